@@ -1,0 +1,3 @@
+namespace QuantumFarm;
+
+internal sealed record HomesteadResidentDestination(StardewValley.Buildings.Building Building, int TankIndex = -1);

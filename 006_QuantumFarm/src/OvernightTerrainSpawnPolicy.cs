@@ -1,0 +1,7 @@
+namespace QuantumFarm;
+
+internal static class OvernightTerrainSpawnPolicy
+{
+    public static bool ShouldAdd(bool tileAlreadyHasTerrainFeature) =>
+        !tileAlreadyHasTerrainFeature;
+}

@@ -1,0 +1,10 @@
+namespace QuantumFarm;
+
+internal enum SlimeEggTier
+{
+    Green,
+    Blue,
+    Red,
+    Purple,
+    Tiger
+}
