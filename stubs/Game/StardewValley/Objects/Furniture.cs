@@ -1,0 +1,7 @@
+// Stand-in for the game's furniture and chests.
+namespace StardewValley.Objects
+{
+    public partial class Furniture : Object { }
+
+    public partial class Chest : Object { }
+}

@@ -1,0 +1,117 @@
+// The host program's game loop: launching, the new save, the clock, ticks and the end of a day, raising SMAPI's events as the game would.
+using Microsoft.Xna.Framework;
+using StardewModdingAPI;
+using StardewModdingAPI.Events;
+using StardewModdingAPI.Framework;
+using StardewValley;
+using StardewValley.Buildings;
+using StardewValley.Characters;
+using StardewValley.Locations;
+
+namespace StardewHost
+{
+    public static class World
+    {
+        private static int gameTimeInterval;
+
+        public static void Launch()
+        {
+            Context.IsGameLaunched = true;
+            ModEvents.Raise(new GameLaunchedEventArgs());
+        }
+
+        /// <summary>Creates a new save: farm, farmhouse, the host player and the starter pet with its bowl.</summary>
+        public static void StartNewSave()
+        {
+            Game1.locations.Clear();
+            var farm = new Farm("Maps/Farm", "Farm");
+            var house = new FarmHouse("Maps/FarmHouse", "FarmHouse");
+            Game1.locations.Add(farm);
+            Game1.locations.Add(house);
+
+            Game1.player = new Farmer("Host", 1, isMainPlayer: true);
+            Game1.player.currentLocation = house;
+            Game1.player.setTileLocation(new Vector2(9, 9));
+            AddPet(farm, "Cat", "Whiskers", farm.GetStarterPetBowlLocation());
+
+            ModEvents.Raise(new SaveCreatedEventArgs());
+            Context.IsWorldReady = true;
+            ModEvents.Raise(new SaveLoadedEventArgs());
+            ModEvents.Raise(new DayStartedEventArgs());
+        }
+
+        /// <summary>Adds a pet and its bowl on a farm tile, as adopting one does.</summary>
+        public static Pet AddPet(Farm farm, string type, string name, Vector2 bowlTile)
+        {
+            var bowl = new PetBowl(bowlTile);
+            bowl.parentLocationName.Value = farm.NameOrUniqueName;
+            farm.buildings.Add(bowl);
+            var pet = new Pet((int)bowlTile.X, (int)bowlTile.Y + 2, "0", type) { Name = name };
+            bowl.AssignPet(pet);
+            Game1.warpCharacter(pet, farm, bowlTile + new Vector2(0, 2));
+            return pet;
+        }
+
+        /// <summary>Passes game ticks: the update events, with the clock moving ten minutes every seven seconds.</summary>
+        public static void PassTicks(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Game1.ticks++;
+                ModEvents.Raise(new UpdateTickingEventArgs((uint)Game1.ticks));
+                ModEvents.Raise(new UpdateTickedEventArgs((uint)Game1.ticks));
+                gameTimeInterval += 16;
+                if (gameTimeInterval >= 7000)
+                {
+                    gameTimeInterval = 0;
+                    PassTenMinutes();
+                }
+            }
+        }
+
+        /// <summary>Moves the clock to a time of day, ten minutes at a time.</summary>
+        public static void PassTimeTo(int time)
+        {
+            while (Game1.timeOfDay < time && Game1.timeOfDay < 2600)
+                PassTenMinutes();
+        }
+
+        private static void PassTenMinutes()
+        {
+            int old = Game1.timeOfDay;
+            Game1.timeOfDay += Game1.timeOfDay % 100 == 50 ? 50 : 10;
+            ModEvents.Raise(new TimeChangedEventArgs(old, Game1.timeOfDay));
+        }
+
+        /// <summary>Ends the day: DayEnding, each location's day update, Saving, the new date and weather, DayStarted.</summary>
+        public static void EndDay()
+        {
+            ModEvents.Raise(new DayEndingEventArgs());
+            Game1.dayOfMonth++;
+            if (Game1.dayOfMonth > 28)
+            {
+                Game1.dayOfMonth = 1;
+                string[] seasons = { "spring", "summer", "fall", "winter" };
+                int next = (Array.IndexOf(seasons, Game1.currentSeason) + 1) % 4;
+                if (next == 0)
+                    Game1.year++;
+                Game1.currentSeason = seasons[next];
+            }
+            Game1.isRaining = Game1.weatherForTomorrow is "Rain" or "Storm";
+            Game1.isLightning = Game1.weatherForTomorrow == "Storm";
+            Game1.weatherForTomorrow = "Sun";
+            Game1.timeOfDay = 600;
+            foreach (GameLocation location in Game1.locations.ToList())
+                location.DayUpdate(Game1.dayOfMonth);
+            ModEvents.Raise(new SavingEventArgs());
+            foreach (Farmer farmer in Game1.getAllFarmers())
+            {
+                FarmHouse home = Utility.getHomeOfFarmer(farmer);
+                farmer.currentLocation = home;
+                farmer.setTileLocation(new Vector2(9, 9));
+            }
+            ModEvents.Raise(new SavedEventArgs());
+            ModEvents.Raise(new DayStartedEventArgs());
+        }
+    }
+}
