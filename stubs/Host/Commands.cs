@@ -8,7 +8,7 @@ using StardewValley.Characters;
 
 namespace StardewHost
 {
-    public class Commands
+    public partial class Commands
     {
         private readonly Dictionary<string, (string Usage, Action<string[]> Run)> host = new(StringComparer.OrdinalIgnoreCase);
 
@@ -25,7 +25,13 @@ namespace StardewHost
             this.host["pets"] = ("pets: shows every pet", _ => ShowPets());
             this.host["hud"] = ("hud: shows the HUD messages of the session", _ => Game1.hudMessages.ForEach(m => HostOutput.Print("HUD", m.message)));
             this.host["adoptpet"] = ("adoptpet <Cat|Dog> <name> <bowlX> <bowlY>: adopts a pet with its own bowl on the farm", a => World.AddPet(Game1.getFarm(), a[0], a[1], new Vector2(int.Parse(a[2]), int.Parse(a[3]))));
+
+            // each other file of this class adds its commands in a private Add…Commands method
+            foreach (var method in typeof(Commands).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Where(m => m.Name.StartsWith("Add") && m.Name.EndsWith("Commands")))
+                method.Invoke(this, null);
         }
+
+        private void Add(string name, string usage, Action<string[]> run) => this.host[name] = (usage, run);
 
         public void Run(string line)
         {

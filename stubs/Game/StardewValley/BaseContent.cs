@@ -7,7 +7,7 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        /// <summary>Registers every base asset; each part of the stand-in adds its own in a partial method.</summary>
+        /// <summary>Registers every base asset; each file of the stand-in adds its own in a private static Register… method of this class.</summary>
         public static void Register()
         {
             ContentCore.BaseAssets["Data/Objects"] = () => new Dictionary<string, ObjectData>
@@ -21,9 +21,8 @@ namespace StardewModdingAPI.Framework
             };
             ContentCore.BaseAssets["Maps/Farm"] = () => xTile.Map.CreateBlank("Farm", 80, 65);
             ContentCore.BaseAssets["Maps/FarmHouse"] = () => xTile.Map.CreateBlank("FarmHouse", 20, 12);
-            RegisterParts();
+            foreach (var method in typeof(BaseContent).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name.StartsWith("Register")))
+                method.Invoke(null, null);
         }
-
-        static partial void RegisterParts();
     }
 }
