@@ -60,6 +60,9 @@ namespace StardewHost
                 Game1.ticks++;
                 ModEvents.Raise(new UpdateTickingEventArgs((uint)Game1.ticks));
                 ModEvents.Raise(new UpdateTickedEventArgs((uint)Game1.ticks));
+                foreach (DelayedAction action in Game1.delayedActions.ToList())
+                    if (action.update(16))
+                        Game1.delayedActions.Remove(action);
                 gameTimeInterval += 16;
                 if (gameTimeInterval >= 7000)
                 {

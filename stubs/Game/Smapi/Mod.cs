@@ -265,7 +265,11 @@ namespace StardewModdingAPI
         public override string ToString() => $"{this.MajorVersion}.{this.MinorVersion}.{this.PatchVersion}";
     }
 
-    public class PerScreen<T>
+}
+
+namespace StardewModdingAPI.Utilities
+{
+    public partial class PerScreen<T>
     {
         private readonly Func<T> create;
         private readonly Dictionary<int, T> values = new();
@@ -293,6 +297,10 @@ namespace StardewModdingAPI
 
         public void ResetAllScreens() => this.values.Clear();
     }
+}
+
+namespace StardewModdingAPI
+{
 
     public class Translation
     {

@@ -1,0 +1,5 @@
+// Stand-in for the game's sound cue interface.
+namespace StardewValley.Audio
+{
+    public partial interface ICue { }
+}

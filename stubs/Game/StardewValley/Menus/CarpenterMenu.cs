@@ -1,0 +1,16 @@
+// Stand-in for the game's carpenter menu: the farm it acts on and what it is doing there (moving, upgrading).
+namespace StardewValley.Menus
+{
+    public partial class CarpenterMenu : IClickableMenu
+    {
+        public enum CarpentryAction { None, Move, Upgrade }
+
+        public GameLocation TargetLocation;
+
+        public CarpenterMenu(string builder, GameLocation? targetLocation = null) => this.TargetLocation = targetLocation ?? Game1.getFarm();
+
+        public CarpentryAction Action { get; set; }
+
+        public override string ToString() => $"CarpenterMenu: {this.Action} on {this.TargetLocation.NameOrUniqueName}";
+    }
+}
