@@ -1,4 +1,4 @@
-// Host commands for FinallyObelisks and FarmMover: the player's items, placing, signs and use; a second farm with buildings and construction records; the open menu; a loaded mod's API.
+// Host commands for FinallyObelisks and FarmMover: the player's items, placing, signs and use; a second farm with buildings and construction records; the open menu, a texture's size; a loaded mod's API.
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using StardewModdingAPI.Framework;
@@ -23,6 +23,7 @@ namespace StardewHost
             this.Add("builder", "builder <key> <type> <x> <y> <days>: adds a construction record on the player's location", a => Game1.netWorldState.Value.Builders[a[0]] = new BuilderData(a[1], int.Parse(a[4]), Game1.currentLocation.NameOrUniqueName, new Point(int.Parse(a[2]), int.Parse(a[3])), false));
             this.Add("buildings", "buildings: shows the buildings and construction records of the player's location", _ => ShowBuildings());
             this.Add("menu", "menu: shows the open menu", _ => HostOutput.Print("Menu", Game1.activeClickableMenu?.ToString() ?? "none"));
+            this.Add("texture", "texture <asset>: loads a texture and shows its size", a => ShowTexture(a[0]));
             this.Add("api", "api <modId> <method> [args]: calls a method of a loaded mod's API and shows the result", a => CallApi(a[0], a[1], a.Skip(2).ToArray()));
         }
 
@@ -71,6 +72,12 @@ namespace StardewHost
         {
             foreach (var pair in location.objects.Pairs)
                 HostOutput.Print("Object", $"{pair.Value.Name} at {location.NameOrUniqueName} {pair.Key.X},{pair.Key.Y}{(string.IsNullOrEmpty(pair.Value.signText.Value) ? "" : $" '{pair.Value.signText.Value}'")}");
+        }
+
+        private static void ShowTexture(string assetName)
+        {
+            var texture = Game1.content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>(assetName);
+            HostOutput.Print("Texture", $"{assetName} {texture.Width}x{texture.Height}");
         }
 
         private static void AddFarm(string name)
