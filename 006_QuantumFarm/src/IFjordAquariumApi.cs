@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using StardewValley;
 using StardewValley.Buildings;
+using Object = StardewValley.Object;
 
 namespace QuantumFarm;
 

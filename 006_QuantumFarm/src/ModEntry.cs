@@ -5,6 +5,7 @@ using StardewModdingAPI.Enums;
 using StardewModdingAPI.Events;
 using StardewValley;
 using DalroVel.Shared;
+using QuantumCarpentry;
 
 namespace QuantumFarm
 {
@@ -242,7 +243,10 @@ namespace QuantumFarm
 
         private void ResetClientConfig()
         {
-            this.clientConfig = new QuantumFarmClientConfig();
+            QuantumFarmClientConfig defaults = new QuantumFarmClientConfig();
+            this.clientConfig.VisitorReturnKey = defaults.VisitorReturnKey;
+            this.clientConfig.ShowHouseLabels = defaults.ShowHouseLabels;
+            this.clientConfig.ShowReadyRoster = defaults.ShowReadyRoster;
         }
 
         private void SaveClientConfig()

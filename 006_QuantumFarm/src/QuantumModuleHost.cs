@@ -14,17 +14,17 @@ internal sealed class QuantumModuleHost
 {
     private static readonly ModuleDefinition[] Definitions =
     [
-        new("HomesteadFarmhands", "HomesteadFarmhands.dll", "devalpha.HomesteadFarmhands"),
+        new("HomesteadFarmhands", "HomesteadFarmhands.dll", "dtorgo.HomesteadFarmhands"),
         new("QuantumCarpentry", "QuantumCarpentry.dll", "YourName.QuantumCarpentry"),
         new("CabinStyles", "CabinStyles.dll", "devalpha.CabinStyles"),
-        new("FarmMover", "FarmMover.dll", "org.devgamma.farmmoever"),
+        new("FarmMover", "FarmMover.dll", "org.draronex.farmmoever"),
         new("MoveGreenhousePlot", "MoveGreenhousePlot.dll", "devdelta.MoveGreenhousePlot"),
         new("WarpToCabin", "WarpToCabin.dll", "devalpha.WarpToCabin"),
         new("PetSpawnLocation", "PetSpawnLocation.dll", "devepsilon.petspawnlocation"),
         new("LevelUpTogether", "LevelUpTogether.dll", "yourname.LevelUpTogether"),
         new("FinallyObelisks", "FinallyObelisks.dll", "devbeta.FinallyObelisks"),
-        new("AllProfessions", "AllProfessions.dll", "devzeta.AllProfessions"),
-        new("CentralStation", "CentralStation.dll", "devbeta.QuantumFarm.Travel"),
+        new("AllProfessions", "AllProfessions.dll", "cantorsdust.AllProfessions"),
+        new("CentralStation", "CentralStation.dll", "dortatro.QuantumFarm.Travel"),
     ];
 
     private readonly IModHelper Helper;
@@ -62,10 +62,10 @@ internal sealed class QuantumModuleHost
         return new Dictionary<string, string>
         {
             ["State"] = Failures.Count == 0 && Definitions.All(item => Loaded.ContainsKey(item.Key)) &&
-                Helper.ModRegistry.IsLoaded("devbeta.QuantumFarm.Content") ? "PASSED" : "FAILED",
+                Helper.ModRegistry.IsLoaded("dortatro.QuantumFarm.Content") ? "PASSED" : "FAILED",
             ["Expected"] = string.Join(",", Definitions.Select(item => item.Key)),
             ["Loaded"] = string.Join(",", Loaded.Keys),
-            ["ContentPack"] = Helper.ModRegistry.IsLoaded("devbeta.QuantumFarm.Content").ToString(),
+            ["ContentPack"] = Helper.ModRegistry.IsLoaded("dortatro.QuantumFarm.Content").ToString(),
             ["Failures"] = string.Join("; ", Failures.Select(item => item.Key + ": " + item.Value)),
         };
     }
