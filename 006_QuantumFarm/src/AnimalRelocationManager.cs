@@ -526,7 +526,7 @@ internal sealed class AnimalRelocationManager
                             building,
                             index,
                             fish,
-                            namedWithGoldenCracker: named));
+                            HasGoldenCracker: named));
                     }
                 }
             }
@@ -768,10 +768,10 @@ internal sealed class AnimalRelocationManager
             Game1.player.UniqueMultiplayerID,
             Game1.player.UniqueMultiplayerID,
             Game1.player.UniqueMultiplayerID,
-            atOwnerFarm: true,
+            requesterAtHomestead: true,
             animalExists: true,
             normalized,
-            duplicate: false);
+            duplicateName: false);
         if (localDecision != AnimalRenameDecision.Allowed)
         {
             Game1.showRedMessage(GetRenameFailureMessage(localDecision));

@@ -153,9 +153,9 @@ internal sealed class EnchantedGroveRugManager {
         PrepareRug(rug, player);
 
         bool accepted = EnchantedGroveRugPolicy.ShouldGrant(
-            isLocalPlayer: true,
-            eventUp: false,
-            hasInventorySpace: player.couldInventoryAcceptThisItem(rug)
+            rugAvailable: true,
+            alreadyGranted: false,
+            inventoryCanAccept: player.couldInventoryAcceptThisItem(rug)
         );
         if (!accepted) {
             if (!this.screens.Value.InventoryWarningShown) {
@@ -232,9 +232,9 @@ internal sealed class EnchantedGroveRugManager {
             }
 
             bool recoverWarrant = EnchantedGroveRugPolicy.ShouldRecover(
-                isRugAvailable: this.IsRugAvailable(),
-                hasWarrant: true,
-                hasExistingRug: false
+                rugAvailable: this.IsRugAvailable(),
+                grantRecorded: true,
+                ownedRugExists: false
             );
             if (!recoverWarrant)
                 continue;

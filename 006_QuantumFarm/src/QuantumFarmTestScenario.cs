@@ -223,10 +223,10 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
         IEnumerable<SlimeBreedingCandidate> adults =
             Enumerable.Range(0, 10).Select(static _ => new SlimeBreedingCandidate(true, SlimeEggTier.Tiger))
                 .Concat(Enumerable.Range(0, 10).Select(static _ => new SlimeBreedingCandidate(false, SlimeEggTier.Tiger)));
-        IReadOnlyDictionary<SlimeEggTier, int> dailyEggs = SlimeHutchBreedingPolicy.GetDailyEggs(adults, fullTroughBreedingPairs: 4);
+        IReadOnlyDictionary<SlimeEggTier, int> dailyEggs = SlimeHutchBreedingPolicy.GetDailyEggs(adults, wateredTroughs: 4);
         validation.Expect(dailyEggs.GetValueOrDefault(SlimeEggTier.Tiger) == 10,
             "a fully watered 10/10 adult tiger hutch produces ten Tiger Slime Eggs");
-        validation.Expect(SlimeHutchBreedingPolicy.GetDailyEggs(adults, fullTroughBreedingPairs: 1).Values.Sum() == 2,
+        validation.Expect(SlimeHutchBreedingPolicy.GetDailyEggs(adults, wateredTroughs: 1).Values.Sum() == 2,
             "one filled trough supports only two breeding pairs");
         validation.Expect(
             SlimeHutchBreedingPolicy.GetEggId(SlimeEggTier.Green) == "(O)680"
@@ -236,8 +236,8 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
             && SlimeHutchBreedingPolicy.GetEggId(SlimeEggTier.Tiger) == "(O)857",
             "slime breeding emits only Stardew's five incubatable egg IDs");
         validation.Expect(
-            SlimeHutchBreedingPolicy.GetSexLabel(male: true) == "Male"
-            && SlimeHutchBreedingPolicy.GetSexLabel(male: false) == "Female",
+            SlimeHutchBreedingPolicy.GetSexLabel(sexMarker: true) == "Male"
+            && SlimeHutchBreedingPolicy.GetSexLabel(sexMarker: false) == "Female",
             "the resident-home matrix reports Stardew's slime sex marker as male or female");
         validation.Expect(
             Enum.GetValues<SlimeEggTier>().Select(SlimeHutchBreedingPolicy.GetEggId).All(static itemId =>
@@ -624,26 +624,26 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
     private static void ValidateAnimalRelocationPolicy(Validation validation)
     {
         validation.Expect(
-            AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, false, false, currentAnimalCount: 4) == AnimalRelocationDecision.Allowed,
+            AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, false, false, targetResidents: 4, targetCapacity: 12) == AnimalRelocationDecision.Allowed,
             "a homestead owner can move their animal into a compatible building with room on the same homestead");
         validation.Expect(
-            AnimalRelocationPolicy.Validate(23, 22, 22, "Homestead2", "Homestead2", true, false, false, currentAnimalCount: 4) == AnimalRelocationDecision.NotOwner,
+            AnimalRelocationPolicy.Validate(23, 22, 22, "Homestead2", "Homestead2", true, false, false, targetResidents: 4, targetCapacity: 12) == AnimalRelocationDecision.NotOwner,
             "animal relocation rejects another player's homestead and animals");
         validation.Expect(
-            AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead3", true, false, false, currentAnimalCount: 4) == AnimalRelocationDecision.WrongFarm,
+            AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead3", true, false, false, targetResidents: 4, targetCapacity: 12) == AnimalRelocationDecision.WrongFarm,
             "animal relocation cannot cross the homestead boundary");
         validation.Expect(
-            AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", false, false, false, currentAnimalCount: 4) == AnimalRelocationDecision.Incompatible
-                && AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, true, false, currentAnimalCount: 4) == AnimalRelocationDecision.UnderConstruction
-                && AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, false, true, currentAnimalCount: 4) == AnimalRelocationDecision.AlreadyHome
-                && AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, false, false, currentAnimalCount: 12) == AnimalRelocationDecision.Full,
+            AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", false, false, false, targetResidents: 4, targetCapacity: 12) == AnimalRelocationDecision.Incompatible
+                && AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, true, false, targetResidents: 4, targetCapacity: 12) == AnimalRelocationDecision.UnderConstruction
+                && AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, false, true, targetResidents: 4, targetCapacity: 12) == AnimalRelocationDecision.AlreadyHome
+                && AnimalRelocationPolicy.Validate(22, 22, 22, "Homestead2", "Homestead2", true, false, false, targetResidents: 12, targetCapacity: 12) == AnimalRelocationDecision.Full,
             "animal relocation rejects incompatible, unfinished, current, and full destination buildings");
         validation.Expect(
-            AnimalRelocationPolicy.ValidateResident(true, true, false, false, 7, 20, safeDestinationAvailable: true) == AnimalRelocationDecision.Allowed
-                && AnimalRelocationPolicy.ValidateResident(false, true, false, false, 7, 20, safeDestinationAvailable: true) == AnimalRelocationDecision.WrongFarm
-                && AnimalRelocationPolicy.ValidateResident(true, false, false, false, 7, 20, safeDestinationAvailable: true) == AnimalRelocationDecision.Incompatible
-                && AnimalRelocationPolicy.ValidateResident(true, true, true, false, 7, 20, safeDestinationAvailable: true) == AnimalRelocationDecision.UnderConstruction
-                && AnimalRelocationPolicy.ValidateResident(true, true, false, true, 7, 20, safeDestinationAvailable: true) == AnimalRelocationDecision.AlreadyHome
+            AnimalRelocationPolicy.ValidateResident(true, true, false, false, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.Allowed
+                && AnimalRelocationPolicy.ValidateResident(false, true, false, false, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.WrongFarm
+                && AnimalRelocationPolicy.ValidateResident(true, false, false, false, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.Incompatible
+                && AnimalRelocationPolicy.ValidateResident(true, true, true, false, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.UnderConstruction
+                && AnimalRelocationPolicy.ValidateResident(true, true, false, true, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.AlreadyHome
                 && AnimalRelocationPolicy.ValidateResident(true, true, false, false, 20, 20, safeDestinationAvailable: true) == AnimalRelocationDecision.Full
                 && AnimalRelocationPolicy.ValidateResident(true, true, false, false, 7, 20, safeDestinationAvailable: false) == AnimalRelocationDecision.NoSafeTile,
             "special-resident relocation rejects cross-farm, incompatible, unfinished, current, full, and blocked Slime Hutch destinations");
@@ -668,16 +668,16 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
         Dictionary<string, int> rowOrder = new();
         bool rowOrderPreserved = AnimalHomeMatrixNavigation.PreserveRowOrder(new[] { "green-a", "green-b", "purple-a" }, static row => row, rowOrder).SequenceEqual(["green-a", "green-b", "purple-a"])
             && AnimalHomeMatrixNavigation.PreserveRowOrder(new[] { "green-b", "purple-a", "green-a", "tiger-a" }, static row => row, rowOrder).SequenceEqual(["green-a", "green-b", "purple-a", "tiger-a"]);
-        validation.Expect(AnimalHomeMatrixNavigation.VisibleColumns(530, columnWidth: 132, available: 6) == 4
-            && AnimalHomeMatrixNavigation.ClampOffset(11, delta: 3, total: 20, visible: 8) == 12
-            && AnimalHomeMatrixNavigation.ClampOffset(2, delta: -5, total: 20, visible: 8) == 0
-            && AnimalHomeMatrixNavigation.VisibleAquariumBoards(520, 168, 8, desired: 3) == 3
-            && AnimalHomeMatrixNavigation.VisibleAquariumBoards(344, 168, 8, desired: 3) == 2
-            && AnimalHomeMatrixNavigation.VisibleAquariumBoards(200, 168, 8, desired: 3) == 1
+        validation.Expect(AnimalHomeMatrixNavigation.VisibleColumns(530, columnWidth: 132, count: 6) == 4
+            && AnimalHomeMatrixNavigation.ClampOffset(11, delta: 3, count: 20, visible: 8) == 12
+            && AnimalHomeMatrixNavigation.ClampOffset(2, delta: -5, count: 20, visible: 8) == 0
+            && AnimalHomeMatrixNavigation.VisibleAquariumBoards(520, 168, 8, count: 3) == 3
+            && AnimalHomeMatrixNavigation.VisibleAquariumBoards(344, 168, 8, count: 3) == 2
+            && AnimalHomeMatrixNavigation.VisibleAquariumBoards(200, 168, 8, count: 3) == 1
             && AnimalHomeMatrixNavigation.GetAquariumTankPosition(0) == (0, 0)
             && AnimalHomeMatrixNavigation.GetAquariumTankPosition(7) == (1, 3)
-            && ResidentRegisterVisual.GetActionTile(new Point(11, 2), hasHeader: true) == new Point(11, 3)
-            && ResidentRegisterVisual.GetActionTile(new Point(14, 2), hasHeader: true) == new Point(14, 3)
+            && ResidentRegisterVisual.GetActionTile(new Point(11, 2), raised: true) == new Point(11, 3)
+            && ResidentRegisterVisual.GetActionTile(new Point(14, 2), raised: true) == new Point(14, 3)
             && ResidentRegisterVisual.GetLayerDepth(2) < 0.0192f
             && ResidentRegisterVisual.GetLayerDepth(2) < 0.0192f
             && rowOrderPreserved
@@ -714,15 +714,15 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
         string[] personalOnly = ["Coop", "Big Coop", "Barn", "Big Barn", "Shed", "Big Shed", "Slime Hutch", "Fish Pond", "Mill", "Greenhouse", "Cabin", "Farmhouse", "garnovex.HomesteadFarmhands_WorkerLodge", "garnovex.FjordAquarium_Aquarium"];
         foreach (string type in communalUtilities)
         {
-            validation.Expect(BuildingPatcher.IsAllowedOnMainFarm(type), $"main farm permits utility building {type}");
+            validation.Expect(BuildingPatcher.IsAllowedOnMainFarm(type, null), $"main farm permits utility building {type}");
         }
 
         foreach (string type in personalOnly)
         {
-            validation.Expect(!BuildingPatcher.IsAllowedOnMainFarm(type), $"main farm rejects Homestead building {type}");
+            validation.Expect(!BuildingPatcher.IsAllowedOnMainFarm(type, null), $"main farm rejects Homestead building {type}");
         }
 
-        validation.Expect(farm.buildings.All(building => building.modData.ContainsKey(this.mainFarm.PlotKey) || BuildingPatcher.IsAllowedOnMainFarm(building.buildingType.Value)),
+        validation.Expect(farm.buildings.All(building => building.modData.ContainsKey(this.mainFarm.PlotKey) || BuildingPatcher.IsAllowedOnMainFarm(building.buildingType.Value, null)),
             "main farm contains only generated plot infrastructure or utility buildings");
         validation.Expect(homesteadLocations.OfType<Farm>().All(homestead => homestead.IsBuildableLocation()),
             "every Homestead accepts agricultural building placement");
@@ -865,7 +865,7 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
                     foreach (Farmer guest in players)
                     {
                         bool privileged = guest == Game1.MasterPlayer || guest == owner;
-                        bool canVisit = privileged || level != HomesteadAccessLevel.Locked;
+                        bool canVisit = privileged || level != HomesteadAccessLevel.Private;
                         bool canModify = privileged || level == HomesteadAccessLevel.Communal;
                         validation.Expect(this.homesteads.CanVisit(homestead, guest) == canVisit, $"{guest.Name} visit permission on {homestead.Name} at {level}");
                         validation.Expect(this.homesteads.CanModify(homestead, guest) == canModify, $"{guest.Name} modify permission on {homestead.Name} at {level}");
