@@ -1,0 +1,5 @@
+// Stand-in for the game's tool data (Data/Tools).
+namespace StardewValley.GameData.Tools
+{
+    public partial class ToolData { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's item inventories.
+namespace StardewValley.Inventories
+{
+    public partial class Inventory { }
+}
