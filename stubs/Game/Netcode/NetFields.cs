@@ -54,6 +54,6 @@ namespace Netcode
 
     public partial class NetRectangle : NetFieldBase<Rectangle, NetRectangle> { public NetRectangle() { } public NetRectangle(Rectangle value) : base(value) { } }
     public partial class NetEnum<T> : NetFieldBase<T, NetEnum<T>> where T : struct, Enum { public NetEnum() { } public NetEnum(T value) : base(value) { } }
-    public partial class NetRef<T> : NetFieldBase<T, NetRef<T>> where T : class? { public NetRef() { } public NetRef(T value) : base(value) { } }
+    public partial class NetRef<T> : NetField<T, NetRef<T>> where T : class? { public NetRef() { } public NetRef(T value) : base(value) { } }
     public partial class NetLocationRef : NetFieldBase<StardewValley.GameLocation, NetLocationRef> { }
 }

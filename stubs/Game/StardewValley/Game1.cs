@@ -61,7 +61,7 @@ namespace StardewValley
 
         /// <summary>Moves the player to a tile of another location and raises Warped.</summary>
         public static void warpFarmer(string locationName, int tileX, int tileY, bool flip)
-            => GameEvents.WarpFarmer(player, getLocationFromName(locationName)!, tileX, tileY, flip ? 1 : 2);
+            => warpFarmer(getLocationRequest(locationName), tileX, tileY, flip ? 1 : 2);
 
         public static void addHUDMessage(HUDMessage message)
         {
