@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using QuantumFarm.Validation;
 using StardewModdingAPI;
 using StardewValley;
 using StardewValley.Buildings;
