@@ -265,7 +265,9 @@ namespace StardewModdingAPI
         public override string ToString() => $"{this.MajorVersion}.{this.MinorVersion}.{this.PatchVersion}";
     }
 
-    public class PerScreen<T>
+    namespace Utilities
+    {
+    public partial class PerScreen<T>
     {
         private readonly Func<T> create;
         private readonly Dictionary<int, T> values = new();
@@ -292,6 +294,7 @@ namespace StardewModdingAPI
         public IEnumerable<KeyValuePair<int, T>> GetActiveValues() => this.values.ToArray();
 
         public void ResetAllScreens() => this.values.Clear();
+    }
     }
 
     public class Translation

@@ -1,0 +1,68 @@
+// Stand-in for the game's buildings: doors, occupants, data and construction state that HomesteadFarmhands uses.
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using Netcode;
+using StardewValley.GameData.Buildings;
+
+namespace StardewValley.Buildings
+{
+    public partial class Building
+    {
+        public readonly NetPoint humanDoor = new(new Point(-1, -1));
+        public readonly NetBool animalDoorOpen = new();
+        public readonly NetInt currentOccupants = new();
+
+        /// <summary>Creates a building of a type from Data/Buildings, laid out from its data.</summary>
+        public static Building CreateInstanceFromId(string typeId, Vector2 tile)
+        {
+            Building building = typeId == "Fish Pond" ? new FishPond() : typeId == "Greenhouse" ? new GreenhouseBuilding() : new Building();
+            building.buildingType.Value = typeId;
+            building.tileX.Value = (int)tile.X;
+            building.tileY.Value = (int)tile.Y;
+            if (building.GetData() is { } data)
+                building.LoadFromBuildingData(data);
+            return building;
+        }
+
+        public BuildingData? GetData() => Game1.buildingData.GetValueOrDefault(this.buildingType.Value);
+        public Point getPointForHumanDoor() => new(this.tileX.Value + this.humanDoor.X, this.tileY.Value + this.humanDoor.Y);
+        public bool intersects(Rectangle boundingBox) => this.GetBoundingBox().Intersects(boundingBox);
+        public bool occupiesTile(int x, int y, bool applyTilePropertyRadius = false) => this.occupiesTile(new Vector2(x, y));
+        public void resetTexture() { }
+        public void load() => this.UpdateIndoorParent();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool isUnderConstruction(bool ignoreUpgrades = true) => this.daysOfConstructionLeft.Value > 0 || (!ignoreUpgrades && this.daysUntilUpgrade.Value > 0);
+
+        public void UpdateIndoorParent()
+        {
+            if (this.indoors.Value is { } interior)
+                interior.uniqueName.Value ??= this.buildingType.Value + this.id.Value;
+        }
+
+        /// <summary>Takes size, door and interior from the building's data.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void LoadFromBuildingData(BuildingData data, bool forUpgrade = false, bool forConstruction = false)
+        {
+            this.tilesWide.Value = data.Size.X;
+            this.tilesHigh.Value = data.Size.Y;
+            this.humanDoor.Value = data.HumanDoor;
+            if (data.IndoorMap != null && this.indoors.Value == null)
+            {
+                GameLocation interior = data.IndoorMapType switch
+                {
+                    "StardewValley.AnimalHouse" => new AnimalHouse("Maps/" + data.IndoorMap, data.IndoorMap),
+                    "StardewValley.SlimeHutch" => new SlimeHutch("Maps/" + data.IndoorMap, data.IndoorMap),
+                    _ => new GameLocation("Maps/" + data.IndoorMap, data.IndoorMap),
+                };
+                interior.isStructure.Value = true;
+                this.indoors.Value = interior;
+                this.UpdateIndoorParent();
+            }
+        }
+    }
+
+    public partial class FishPond : Building { }
+
+    public partial class GreenhouseBuilding : Building { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's parsed item data.
+namespace StardewValley.ItemTypeDefinitions
+{
+    public partial class ParsedItemData { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's minigames.
+namespace StardewValley.Minigames
+{
+    public partial interface IMinigame { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's path finding.
+namespace StardewValley.Pathfinding
+{
+    public partial class PathFindController { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's quests.
+namespace StardewValley.Quests
+{
+    public partial class Quest { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's utility classes.
+namespace StardewValley.Util
+{
+    public partial class BoundingBoxGroup { }
+}
