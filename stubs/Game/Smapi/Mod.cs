@@ -265,8 +265,10 @@ namespace StardewModdingAPI
         public override string ToString() => $"{this.MajorVersion}.{this.MinorVersion}.{this.PatchVersion}";
     }
 
-    namespace Utilities
-    {
+}
+
+namespace StardewModdingAPI.Utilities
+{
     public partial class PerScreen<T>
     {
         private readonly Func<T> create;
@@ -295,7 +297,10 @@ namespace StardewModdingAPI
 
         public void ResetAllScreens() => this.values.Clear();
     }
-    }
+}
+
+namespace StardewModdingAPI
+{
 
     public class Translation
     {

@@ -17,7 +17,6 @@ namespace StardewValley
 
         public static afterFadeFunction? afterDialogues;
         public static GameTime currentGameTime = new();
-        public static xTile.Dimensions.Rectangle viewport = new(0, 0, 1280, 720);
         public static Texture2D staminaRect = TextureFactory.Create(1, 1);
         public static Texture2D shadowTexture = TextureFactory.Create(12, 7);
         public static SpriteFont smallFont = null!;
@@ -26,13 +25,10 @@ namespace StardewValley
         public static bool isGreenRain;
         public static bool screenGlow;
         public static bool screenGlowHold;
-        public static float flashAlpha;
         public static int gameTimeInterval;
         public static Random recentMultiplayerRandom = new();
-        public static readonly NetRef<NetWorldState> netWorldState = new(new NetWorldState());
         public static Dictionary<string, LocationContextData> locationContextData = new() { ["Default"] = new() };
         public static Multiplayer Multiplayer { get; } = new();
-        public static Stats stats => player.stats;
         public static WorldDate Date => new(year, currentSeason, dayOfMonth);
         public static Dictionary<string, BuildingData> buildingData => content.Load<Dictionary<string, BuildingData>>("Data/Buildings");
 
@@ -45,8 +41,6 @@ namespace StardewValley
 
         public static Vector2 GlobalToLocal(xTile.Dimensions.Rectangle viewport, Vector2 globalPosition) => new(globalPosition.X - viewport.X, globalPosition.Y - viewport.Y);
         public static Rectangle GlobalToLocal(xTile.Dimensions.Rectangle viewport, Rectangle globalPosition) => new(globalPosition.X - viewport.X, globalPosition.Y - viewport.Y, globalPosition.Width, globalPosition.Height);
-
-        public static void warpFarmer(string locationName, int tileX, int tileY, int facingDirectionAfterWarp) => warpFarmer(locationName, tileX, tileY, facingDirectionAfterWarp, false);
 
         public static void warpFarmer(string locationName, int tileX, int tileY, int facingDirectionAfterWarp, bool isStructure)
             => StardewModdingAPI.Framework.GameEvents.WarpFarmer(player, getLocationFromName(locationName)!, tileX, tileY, facingDirectionAfterWarp);
@@ -71,7 +65,6 @@ namespace StardewValley
 
     public partial class Stats
     {
-        public uint DaysPlayed { get; set; } = 1;
         public uint ItemsForaged { get; set; }
         public readonly Dictionary<string, uint> Values = new();
 

@@ -16,7 +16,6 @@ namespace StardewValley
 
         public readonly NetCollection<Furniture> furniture = new();
         public readonly NetCollection<Warp> warps = new();
-        public readonly NetCollection<LargeTerrainFeature> largeTerrainFeatures = new();
         public readonly NetCollection<ResourceClump> resourceClumps = new();
         public readonly NetCollection<Debris> debris = new();
         public readonly NetLongDictionary<FarmAnimal, NetRef<FarmAnimal>> animals = new();
@@ -30,7 +29,6 @@ namespace StardewValley
         public bool isFarmBuildingInterior() => this is AnimalHouse;
         public bool isWaterTile(int xTile, int yTile) => this.doesTileHaveProperty(xTile, yTile, "Water", "Back") != null;
         public virtual bool checkForEvents() => false;
-        public void playSound(string audioName, Vector2? position = null, int? pitch = null) { }
 
         public bool CanPlantSeedsHere(string itemId, int tileX, int tileY, bool isGardenPot, out string deniedMessage)
         {

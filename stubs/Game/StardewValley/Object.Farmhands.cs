@@ -24,7 +24,6 @@ namespace StardewValley
         public const int fragility_Strong = 2;
 
         public readonly NetInt fragility = new();
-        public readonly NetLong owner = new();
         public readonly NetBool questItem = new();
         public readonly NetBool showNextIndex = new();
         public readonly NetBool isSpawnedObject = new();
@@ -52,17 +51,6 @@ namespace StardewValley
         }
 
         public virtual bool performToolAction(Tool t) => false;
-
-        /// <summary>Places one of this object on the tile under the pixel position, if free.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual bool placementAction(GameLocation location, int x, int y, Farmer who = null!)
-        {
-            var tile = new Vector2(x / 64, y / 64);
-            if (location.objects.ContainsKey(tile))
-                return false;
-            location.objects.Add(tile, (Object)this.getOne());
-            return true;
-        }
     }
 
     public static partial class DataLoader

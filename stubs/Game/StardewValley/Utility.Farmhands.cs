@@ -63,7 +63,6 @@ namespace StardewValley.Menus
     public partial class CarpenterMenu
     {
         public BlueprintEntry? Blueprint;
-        public GameLocation TargetLocation = null!;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool CanBuildCurrentBlueprint() => this.Blueprint != null;

@@ -27,18 +27,11 @@ namespace StardewValley.Buildings
         public BuildingData? GetData() => Game1.buildingData.GetValueOrDefault(this.buildingType.Value);
         public Point getPointForHumanDoor() => new(this.tileX.Value + this.humanDoor.X, this.tileY.Value + this.humanDoor.Y);
         public bool intersects(Rectangle boundingBox) => this.GetBoundingBox().Intersects(boundingBox);
-        public bool occupiesTile(int x, int y, bool applyTilePropertyRadius = false) => this.occupiesTile(new Vector2(x, y));
         public void resetTexture() { }
         public void load() => this.UpdateIndoorParent();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isUnderConstruction(bool ignoreUpgrades = true) => this.daysOfConstructionLeft.Value > 0 || (!ignoreUpgrades && this.daysUntilUpgrade.Value > 0);
-
-        public void UpdateIndoorParent()
-        {
-            if (this.indoors.Value is { } interior)
-                interior.uniqueName.Value ??= this.buildingType.Value + this.id.Value;
-        }
 
         /// <summary>Takes size, door and interior from the building's data.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -7,11 +7,6 @@ using StardewValley.GameData.WildTrees;
 
 namespace StardewValley.TerrainFeatures
 {
-    public abstract partial class TerrainFeature
-    {
-        public virtual Rectangle getBoundingBox() => new((int)this.Tile.X * 64, (int)this.Tile.Y * 64, 64, 64);
-    }
-
     public partial class HoeDirt
     {
         public const int dry = 0;
