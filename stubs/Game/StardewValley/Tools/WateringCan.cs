@@ -1,13 +1,4 @@
 // Stand-in for the game's tools: the held tool types that farmhands use and check for.
-namespace StardewValley
-{
-    public partial class Tool : Item
-    {
-        public override string TypeDefinitionId => "(T)";
-        public override Item getOne() => (Item)this.MemberwiseClone();
-    }
-}
-
 namespace StardewValley.Tools
 {
     public partial class Hoe : Tool { }
