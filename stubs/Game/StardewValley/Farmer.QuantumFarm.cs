@@ -8,10 +8,8 @@ namespace StardewValley
 {
     public partial class Farmer
     {
-        public const int farmingSkill = 0, fishingSkill = 1, foragingSkill = 2, miningSkill = 3, combatSkill = 4, luckSkill = 5;
+        public const int miningSkill = 3, combatSkill = 4, luckSkill = 5;
 
-        public readonly NetArray<int, NetInt> experiencePoints = new(6);
-        public readonly NetIntList professions = new();
         public readonly List<Point> newLevels = new();
         public readonly NetStringDictionary<Friendship, NetRef<Friendship>> friendshipData = new();
         public readonly NetStringDictionary<int, NetInt> craftingRecipes = new();
@@ -36,7 +34,6 @@ namespace StardewValley
                 this.Items.Add(tool);
         }
 
-        public FarmerTeam team => FarmerTeam.Shared;
         public int LuckLevel => this.luckLevel.Value;
         public bool IsLocalPlayer => this == Game1.player;
         public bool IsDedicatedPlayer => false;
@@ -65,9 +62,6 @@ namespace StardewValley
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void gainExperience(int which, int howMuch) => this.experiencePoints[which] += howMuch;
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public Point getMailboxPosition() => Game1.getFarm().GetMainFarmHouseEntry() + new Point(4, -1);
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -91,7 +85,6 @@ namespace StardewValley
     /// <summary>State shared by all players.</summary>
     public partial class FarmerTeam
     {
-        public static readonly FarmerTeam Shared = new();
         public readonly NetDouble sharedDailyLuck = new();
         public readonly NetBool newLostAndFoundItems = new();
         public readonly NetObjectList<Item> returnedDonations = new();
@@ -105,13 +98,5 @@ namespace StardewValley
         public readonly Dictionary<long, string> statuses = new();
         public void UpdateState(string newState) => this.statuses[Game1.player.UniqueMultiplayerID] = newState;
         public bool TryGetStatusText(long playerId, out string statusText) => this.statuses.TryGetValue(playerId, out statusText!);
-    }
-}
-
-namespace Netcode
-{
-    public partial class NetArray<T, TField> : List<T>, INetSerializable
-    {
-        public NetArray(int size) : base(new T[size]) { }
     }
 }

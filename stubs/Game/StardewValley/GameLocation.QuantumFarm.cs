@@ -6,6 +6,5 @@ namespace StardewValley
 {
     public partial class GameLocation
     {
-        public delegate void afterQuestionBehavior(Farmer who, string whichAnswer);
     }
 }
