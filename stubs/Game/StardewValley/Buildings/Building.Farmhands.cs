@@ -15,7 +15,7 @@ namespace StardewValley.Buildings
         /// <summary>Creates a building of a type from Data/Buildings, laid out from its data.</summary>
         public static Building CreateInstanceFromId(string typeId, Vector2 tile)
         {
-            Building building = typeId == "Fish Pond" ? new FishPond() : typeId == "Greenhouse" ? new GreenhouseBuilding() : new Building();
+            Building building = typeId == "Fish Pond" ? new FishPond() : typeId == "Stable" ? new Stable() : typeId == "Greenhouse" ? new GreenhouseBuilding() : new Building();
             building.buildingType.Value = typeId;
             building.tileX.Value = (int)tile.X;
             building.tileY.Value = (int)tile.Y;

@@ -7,7 +7,7 @@ namespace StardewValley.Menus
 
         public GameLocation TargetLocation;
 
-        public CarpenterMenu(string builder, GameLocation? targetLocation = null) => this.TargetLocation = targetLocation ?? Game1.getFarm();
+        public CarpenterMenu(string builder, GameLocation? targetLocation = null) { this.builder = builder; this.TargetLocation = targetLocation ?? Game1.getFarm(); }
 
         public CarpentryAction Action { get; set; }
 

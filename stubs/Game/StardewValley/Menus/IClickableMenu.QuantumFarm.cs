@@ -1,4 +1,4 @@
-// Stand-in for the game's menus: the input, update and draw hooks that QuantumFarm's menus override.
+// Stand-in for the game's menus: the layout constants, snapping, hover text and the input, update and draw hooks that QuantumFarm's menus use.
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -7,6 +7,17 @@ namespace StardewValley.Menus
 {
     public abstract partial class IClickableMenu
     {
+        public const int borderWidth = 40;
+        public const int spaceToClearTopBorder = 96;
+        public const int spaceToClearSideBorder = 16;
+        public ClickableTextureComponent? upperRightCloseButton;
+        public ClickableTextureComponent? currentlySnappedComponent;
+
+        public static void drawTextureBox(SpriteBatch b, int x, int y, int width, int height, Color color) { }
+        public static void drawHoverText(SpriteBatch b, string text, SpriteFont font) { }
+        public void drawMouse(SpriteBatch b) { }
+        public void populateClickableComponentList() { }
+        public void snapCursorToCurrentSnappedComponent() { }
         public virtual void draw(SpriteBatch b) { }
         public virtual void update(GameTime time) { }
         public virtual void receiveKeyPress(Keys key) { }

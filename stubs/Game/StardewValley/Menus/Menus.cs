@@ -1,23 +1,126 @@
 // Stand-in for the game's smaller menus and components that the parts open, patch or inspect.
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
 namespace StardewValley.Menus
 {
-    public partial class ClickableTextureComponent { }
+    public partial class ClickableTextureComponent
+    {
+        public string name = "";
+        public string? label;
+        public string? hoverText;
+        public Rectangle bounds;
+        public Texture2D? texture;
+        public Rectangle sourceRect;
+        public Rectangle startingSourceRect;
+        public float scale = 1f;
+        public float baseScale = 1f;
+        public bool drawShadow;
+        public int myID = -500;
+        public int upNeighborID = -1;
+        public int downNeighborID = -1;
+        public int rightNeighborID = -1;
 
-    public partial class TextBox { }
+        public ClickableTextureComponent(Rectangle bounds, Texture2D? texture, Rectangle sourceRect, float scale, bool drawShadow = false)
+            : this("", bounds, null, null, texture, sourceRect, scale, drawShadow) { }
 
-    public partial class LevelUpMenu : IClickableMenu { }
+        public ClickableTextureComponent(string name, Rectangle bounds, string? label, string? hoverText, Texture2D? texture, Rectangle sourceRect, float scale, bool drawShadow = false)
+        {
+            this.name = name;
+            this.bounds = bounds;
+            this.label = label;
+            this.hoverText = hoverText;
+            this.texture = texture;
+            this.sourceRect = this.startingSourceRect = sourceRect;
+            this.scale = this.baseScale = scale;
+            this.drawShadow = drawShadow;
+        }
 
-    public partial class ReadyCheckDialog : IClickableMenu { }
+        public bool containsPoint(int x, int y) => this.bounds.Contains(x, y);
+        public void setPosition(int x, int y) => this.bounds = new Rectangle(x, y, this.bounds.Width, this.bounds.Height);
+        public void draw(SpriteBatch b) { }
+    }
 
-    public partial class ShippingMenu : IClickableMenu { }
+    public partial class TextBox
+    {
+        public TextBox(Texture2D? textBoxTexture, Texture2D? caretTexture, SpriteFont? font, Color textColor) { }
 
-    public partial class AnimalQueryMenu : IClickableMenu { }
+        public int X { get; set; }
+        public int Y { get; set; }
+        public bool Selected { get; set; }
+        public string Text { get; set; } = "";
+        public void Draw(SpriteBatch spriteBatch, bool drawShadow = true) { }
+    }
 
-    public partial class PurchaseAnimalsMenu : IClickableMenu { }
+    public partial class LevelUpMenu : IClickableMenu
+    {
+        private int currentSkill;
+        private int currentLevel;
+        public bool isActive = true;
+        public bool isProfessionChooser;
+        public bool informationUp = true;
 
-    public partial class CharacterCustomization : IClickableMenu { }
+        public void okButtonClicked() { this.isActive = false; Game1.activeClickableMenu = null; }
+        public void RemoveLevelFromLevelList() => Game1.player.newLevels.Remove(new Point(this.currentSkill, this.currentLevel));
+        public void getImmediateProfessionPerk(int whichProfession) { }
+    }
 
-    public partial class SaveGameMenu : IClickableMenu { }
+    public partial class ReadyCheckDialog : IClickableMenu
+    {
+        private string message = "";
+        public string checkName = "";
+        public ClickableTextureComponent cancelButton = new(Rectangle.Empty, null, Rectangle.Empty, 1f);
+    }
 
-    public partial class ShopMenu : IClickableMenu { }
+    public partial class ShippingMenu : IClickableMenu
+    {
+        public int currentPage = -1;
+        public ClickableTextureComponent okButton = new(Rectangle.Empty, null, Rectangle.Empty, 1f);
+        public bool CanReceiveInput() => true;
+    }
+
+    public partial class AnimalQueryMenu : IClickableMenu
+    {
+        public TextBox? textBox;
+        public ClickableTextureComponent? moveHomeButton;
+        public bool movingAnimal;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void receiveLeftClick(int x, int y, bool playSound = true) { }
+    }
+
+    public partial class PurchaseAnimalsMenu : IClickableMenu
+    {
+        public GameLocation? TargetLocation;
+        public bool onFarm;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void setUpForAnimalPlacement() => this.onFarm = true;
+
+        public void setUpForReturnToShopMenu() => this.onFarm = false;
+    }
+
+    public partial class CharacterCustomization : IClickableMenu
+    {
+        public List<ClickableTextureComponent> farmTypeButtons = new();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RefreshFarmTypeButtons() { }
+    }
+
+    public partial class SaveGameMenu : IClickableMenu
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void update(GameTime time) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void draw(SpriteBatch b) { }
+    }
+
+    public partial class ShopMenu : IClickableMenu
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool highlightItemToSell(Item i) => true;
+    }
 }
