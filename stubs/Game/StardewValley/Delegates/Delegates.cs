@@ -1,7 +1,10 @@
 // Stand-in for the contexts of game state queries and trigger actions, and the query delegate.
 namespace StardewValley.Delegates
 {
-    public partial class GameStateQueryContext { }
+    public partial class GameStateQueryContext
+    {
+        public Farmer? Player;
+    }
 
     public partial class TriggerActionContext { }
 

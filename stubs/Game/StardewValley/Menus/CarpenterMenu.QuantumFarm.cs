@@ -46,6 +46,7 @@ namespace StardewValley.Menus
             public int Index { get; }
             public BuildingData Data { get; }
             public string? SkinId { get; }
+            public BuildingSkin? Skin => this.Data.Skins.FirstOrDefault(skin => skin.Id == this.SkinId);
             public bool IsUpgrade => !string.IsNullOrEmpty(this.Data.BuildingToUpgrade);
         }
     }

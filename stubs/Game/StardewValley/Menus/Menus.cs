@@ -82,6 +82,7 @@ namespace StardewValley.Menus
 
     public partial class AnimalQueryMenu : IClickableMenu
     {
+        public FarmAnimal? animal;
         public TextBox? textBox;
         public ClickableTextureComponent? moveHomeButton;
         public bool movingAnimal;

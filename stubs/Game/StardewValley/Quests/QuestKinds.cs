@@ -1,6 +1,13 @@
-// Stand-in for the game's quest kinds that the quest of the day is drawn from.
+// Stand-in for the game's quests: their id and the kinds the quest of the day is drawn from.
+using Netcode;
+
 namespace StardewValley.Quests
 {
+    public partial class Quest
+    {
+        public readonly NetString id = new();
+    }
+
     public partial class ItemDeliveryQuest : Quest { }
 
     public partial class ResourceCollectionQuest : Quest { }

@@ -8,5 +8,6 @@ namespace StardewValley.GameData.Buildings
         public string? NameForGeneralType { get; set; }
         public Vector2 BuildMenuDrawOffset { get; set; }
         public bool DrawShadow { get; set; } = true;
+        public int MaxOccupants { get; set; } = 20;
     }
 }
