@@ -106,7 +106,7 @@ namespace Netcode
         bool ChildNeedsTick => false;
     }
 
-    public partial interface INetObject<T> where T : INetSerializable
+    public partial interface INetObject<out T> where T : INetSerializable
     {
         T NetFields { get; }
     }
