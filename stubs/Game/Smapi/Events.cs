@@ -8,7 +8,7 @@ using StardewValley.Objects;
 
 namespace StardewModdingAPI.Enums
 {
-    public enum LoadStage { None, CreatedBasicInfo, CreatedInitialLocations, CreatedLocations, SaveParsed, SaveLoadedBasicInfo, SaveLoadedLocations, Preloaded, Loaded, Ready, ReturningToTitle }
+    public enum LoadStage { None, CreatedBasicInfo, CreatedInitialLocations, CreatedLocations, SaveParsed, SaveLoadedBasicInfo, SaveAddedLocations, SaveLoadedLocations, Preloaded, Loaded, Ready, ReturningToTitle }
 }
 
 namespace StardewModdingAPI.Events

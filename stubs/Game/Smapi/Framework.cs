@@ -65,6 +65,7 @@ namespace StardewModdingAPI.Framework
         [JsonIgnore] public ISemanticVersion Version => new SemanticVersion(this.VersionText ?? "1.0.0");
         [JsonProperty("Version")] public string? VersionText { get; set; }
         [JsonIgnore] public ISemanticVersion? MinimumApiVersion => null;
+        [JsonIgnore] public ISemanticVersion? MinimumGameVersion => null;
         public string UniqueID { get; set; } = "";
         public string? EntryDll { get; set; }
         [JsonIgnore] public IManifestContentPackFor? ContentPackFor => this.ContentPackForData;

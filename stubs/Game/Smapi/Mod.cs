@@ -57,6 +57,7 @@ namespace StardewModdingAPI
         string Author { get; }
         ISemanticVersion Version { get; }
         ISemanticVersion? MinimumApiVersion { get; }
+        ISemanticVersion? MinimumGameVersion { get; }
         string UniqueID { get; }
         string? EntryDll { get; }
         IManifestContentPackFor? ContentPackFor { get; }

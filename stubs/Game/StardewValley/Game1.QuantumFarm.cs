@@ -108,3 +108,29 @@ namespace StardewValley
             => GameEvents.WarpFarmer(player, locationRequest.Location, tileX, tileY, facingDirectionAfterWarp);
     }
 }
+
+namespace StardewValley
+{
+    public partial class Game1
+    {
+        public static void warpCharacter(NPC character, string targetLocationName, Point position) => warpCharacter(character, targetLocationName, position.ToVector2());
+    }
+
+    public partial class LocalizedContentManager
+    {
+        public enum LanguageCode { en, ja, ru, zh, pt, es, de, th, fr, ko, it, tr, hu, mod }
+
+        public static LanguageCode CurrentLanguageCode { get; set; } = LanguageCode.en;
+        public string RootDirectory { get; set; } = "Content";
+        public IServiceProvider ServiceProvider { get; } = new System.ComponentModel.Design.ServiceContainer();
+    }
+
+    /// <summary>The save as loaded from disk, and the serializer for its locations.</summary>
+    public partial class SaveGame
+    {
+        private static System.Xml.Serialization.XmlSerializer? serializer;
+        public static SaveGame? loaded;
+        public List<GameLocation> locations = new();
+        public static System.Xml.Serialization.XmlSerializer locationSerializer => serializer ??= new(typeof(GameLocation));
+    }
+}

@@ -9,7 +9,7 @@ namespace StardewValley
     public partial class Game1
     {
         public static Farmer player = new();
-        public static readonly List<GameLocation> locations = new();
+        public static readonly IList<GameLocation> locations = new List<GameLocation>();
         public static readonly Dictionary<long, Farmer> otherFarmers = new();
         public static LocalizedContentManager content = new();
         public static Random random = new();

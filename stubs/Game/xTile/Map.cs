@@ -90,12 +90,13 @@ namespace xTile.Tiles
         public Layer Layer { get; }
         public TileSheet TileSheet { get; set; }
         public abstract int TileIndex { get; set; }
+        public BlendMode BlendMode { get; set; }
         public IPropertyCollection TileIndexProperties => this.TileSheet.TileIndexProperties.TryGetValue(this.TileIndex, out var p) ? p : new PropertyCollection();
     }
 
     public partial class StaticTile : Tile
     {
-        public StaticTile(Layer layer, TileSheet tileSheet, BlendMode blendMode, int tileIndex) : base(layer, tileSheet) => this.TileIndex = tileIndex;
+        public StaticTile(Layer layer, TileSheet tileSheet, BlendMode blendMode, int tileIndex) : base(layer, tileSheet) { this.TileIndex = tileIndex; this.BlendMode = blendMode; }
         public override int TileIndex { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace StardewValley.Network
     {
         public virtual bool isBarrierReady(string name) => true;
         public bool hasInstance() => false;
+        public bool hasSaved() => false;
     }
 }

@@ -1,0 +1,17 @@
+// QuantumFarm's additions to the game's farm animals: homes, position and the day update the host gates.
+using System.Runtime.CompilerServices;
+using StardewValley.Buildings;
+
+namespace StardewValley
+{
+    public partial class FarmAnimal
+    {
+        public bool CanLiveIn(Building building) => this.GetAnimalData()?.House is not { } house || building.buildingType.Value.Contains(house);
+        public string shortDisplayType() => this.type.Value.Split(' ').Last();
+        public void reload(Building home) => this.home = home;
+        public void setRandomPosition(GameLocation location) => this.Position = (location is Locations.FarmHouse house ? house.getRandomOpenPointInHouse(Game1.random) : new Microsoft.Xna.Framework.Vector2(3, 3)) * 64;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void dayUpdate(GameLocation environment) { }
+    }
+}
