@@ -643,8 +643,8 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
                 && AnimalRelocationPolicy.ValidateResident(true, false, false, false, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.Incompatible
                 && AnimalRelocationPolicy.ValidateResident(true, true, true, false, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.UnderConstruction
                 && AnimalRelocationPolicy.ValidateResident(true, true, false, true, 7, 20, targetHasSafeTile: true) == AnimalRelocationDecision.AlreadyHome
-                && AnimalRelocationPolicy.ValidateResident(true, true, false, false, 20, 20, safeDestinationAvailable: true) == AnimalRelocationDecision.Full
-                && AnimalRelocationPolicy.ValidateResident(true, true, false, false, 7, 20, safeDestinationAvailable: false) == AnimalRelocationDecision.NoSafeTile,
+                && AnimalRelocationPolicy.ValidateResident(true, true, false, false, 20, 20, targetHasSafeTile: true) == AnimalRelocationDecision.Full
+                && AnimalRelocationPolicy.ValidateResident(true, true, false, false, 7, 20, targetHasSafeTile: false) == AnimalRelocationDecision.NoSafeTile,
             "special-resident relocation rejects cross-farm, incompatible, unfinished, current, full, and blocked Slime Hutch destinations");
         validation.Expect(
             AnimalRenamePolicy.Normalize("  Buttercup  ") == "Buttercup"
