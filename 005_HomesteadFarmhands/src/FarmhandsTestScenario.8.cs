@@ -59,8 +59,8 @@ internal sealed partial class FarmhandsTestScenario
 			!GardenerScopeLogic.ShouldCollectLooseForage(false, true, 20, 36, true),
 			failures, ref passes);
 		Check("rancher special-order collection policy counts a new animal-product stack exactly once",
-			FarmhandSpecialOrderPolicy.GetNewCollectionCount(2, countsAsHarvest: false) == 2 &&
-			FarmhandSpecialOrderPolicy.GetNewCollectionCount(2, countsAsHarvest: true) == 0,
+			FarmhandSpecialOrderPolicy.GetNewCollectionCount(2, hasBeenInInventory: false) == 2 &&
+			FarmhandSpecialOrderPolicy.GetNewCollectionCount(2, hasBeenInInventory: true) == 0,
 			failures, ref passes);
 		Check("Farmhands scenario did not alter the Main Farm",
 			farm != Game1.getFarm() && !Game1.getFarm().modData.ContainsKey(ScenarioKey) &&
@@ -213,6 +213,9 @@ internal sealed partial class FarmhandsTestScenario
 
 	private static bool PlayerHas(string qualifiedId)
 		=> Game1.player.Items.Any(item => item?.QualifiedItemId == qualifiedId);
+
+	private static int GetOwnedObjectCount(Farmer who, string qualifiedId)
+		=> who.Items.Where(item => item?.QualifiedItemId == qualifiedId).Sum(item => item.Stack);
 
 	/// <summary>Catches coordinate and building-layout errors.</summary>
 	private static bool TestBuildingEntrancesAreReachable(Farm farm, Building lodge)

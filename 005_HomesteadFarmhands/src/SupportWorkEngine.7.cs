@@ -138,7 +138,7 @@ internal sealed partial class SupportWorkEngine
         public int CompletedActions { get; set; }
     }
 
-    private readonly record struct GardenerTask(GameLocation Location, Vector2 Tile, Vector2 RouteTile, GardenerTaskKind Kind, Building? Building);
+    internal readonly record struct GardenerTask(GameLocation Location, Vector2 Tile, Vector2 RouteTile, GardenerTaskKind Kind, Building? Building);
 
     private sealed class GardenerJob
     {

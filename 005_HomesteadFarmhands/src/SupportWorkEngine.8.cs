@@ -30,7 +30,7 @@ namespace HomesteadFarmhands
             LeavingForHome,
             ReturningHome
         }
-        private enum GardenerTaskKind
+        internal enum GardenerTaskKind
         {
             Debris,
             LooseTreeSeed,
@@ -39,7 +39,10 @@ namespace HomesteadFarmhands
             WildSeedling,
             MachineOutput,
             FruitTree,
-            TreeMoss
+            TreeMoss,
+            ClearGround,
+            MowGrass,
+            ShineFloor
         }
         private enum GrowerStage { Outbound, Inside, Returning, WaitingAtLodge }
         private enum RancherTaskKind

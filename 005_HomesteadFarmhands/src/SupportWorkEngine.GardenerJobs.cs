@@ -82,7 +82,7 @@ internal sealed partial class SupportWorkEngine
                     pair.Key,
                     pair.Key,
                     GardenerTaskKind.MachineOutput,
-                    action);
+                    null); // action
             })
             .ToList();
 
@@ -129,13 +129,13 @@ internal sealed partial class SupportWorkEngine
 
         tasks.AddRange(farm.terrainFeatures.Pairs
             .Where(pair => pair.Value is HoeDirt dirt && dirt.crop == null && farm.isTileOnMap(pair.Key))
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ClearGround, "Remove weeds, a wild seedling, or surface debris from its first visible tile.")));
+            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ClearGround, null))); // "Remove weeds, a wild seedling, or surface debris from its first visible tile."
         tasks.AddRange(farm.terrainFeatures.Pairs
             .Where(pair => pair.Value is Grass)
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.MowGrass, "Cut the grass and gather any hay now.")));
+            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.MowGrass, null))); // "Cut the grass and gather any hay now."
         tasks.AddRange(farm.terrainFeatures.Pairs
             .Where(pair => pair.Value is Flooring)
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ShineFloor, "Shine the floor.")));
+            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ShineFloor, null))); // "Shine the floor."
         tasks = tasks.Select(task => ResolveGardenerActionPoint(task, farm, reachable, origin)).ToList();
         tasks = tasks.Where(task => WorkerRoutePlanner.TryGetGardenerRoute(farm, origin, task, out _)).ToList();
         List<GardenerTask> orderedTasks = tasks

@@ -103,7 +103,7 @@ internal static class WorkerRoutePlanner
                 (pot.X, pot.Y - 1),
                 (pot.X, pot.Y + 1)
             }.Where(candidate => IsLocationWalkable(location, candidate.Item1, candidate.Item2, new Point(candidate.Item1, candidate.Item2))));
-        return new Point(point.x, point.y);
+        return new Point(point.X, point.Y);
     }
 
     /// <summary>Calculates a visible route for Gardener, staying on the start tile when no route is available.</summary>
@@ -124,6 +124,14 @@ internal static class WorkerRoutePlanner
             return new[] { start };
 
         return route.Select(point => new Point(point.X, point.Y)).ToArray();
+    }
+
+    /// <summary>Plans a Gardener route to a task's route tile; false when the route can't reach it.</summary>
+    public static bool TryGetGardenerRoute(Farm farm, Point start, SupportWorkEngine.GardenerTask task, out IReadOnlyList<Point> route)
+    {
+        var goal = new Point((int)task.RouteTile.X, (int)task.RouteTile.Y);
+        route = GetGardenerRoute(farm, start, goal);
+        return route[^1] == goal;
     }
 
     public static int GetGardenerRouteDistance(Farm farm, Point start, Point goal)

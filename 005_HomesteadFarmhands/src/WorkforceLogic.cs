@@ -10,6 +10,7 @@ namespace HomesteadFarmhands;
 internal static class WorkforceLogic
 {
     public const int TicksPerTenGameMinutes = 420;
+    public const int BuriedWalnutCheckTileLimit = 8;
     /// <summary>
     /// Partial ten-minute blocks are dropped, e.g. 600 minutes gives 60 × 420 = 25200 ticks, 125
     /// minutes gives 12 blocks (5040 ticks), and a negative value gives 0.

@@ -31,14 +31,14 @@ public static class NetworkRelayContract
     public static bool IsDevice(string qualifiedItemId) => qualifiedItemId == RelayQualifiedItemId;
     public static RelayDeviceRole ReadRole(ModDataDictionary data) =>
         ReadEnum(data, DeviceRoleKey, RelayDeviceRole.Sender);
-    public static bool IsInputEnabled(ModDataDictionary data) => true;
-    public static bool IsOutputEnabled(ModDataDictionary data) => true;
-    public static void SetChestInputEnabled(ModDataDictionary data, bool enabled) => data.Remove(StoreItemsKey);
-    public static void SetChestOutputEnabled(ModDataDictionary data, bool enabled) => data.Remove(TakeItemsKey);
-    public static bool IsInputControlLocked(ModDataDictionary data) => false;
-    public static bool IsOutputControlLocked(ModDataDictionary data) => false;
-    public static void SetInputControlLocked(ModDataDictionary data, bool locked) => data.Remove(InputControlLockedKey);
-    public static void SetOutputControlLocked(ModDataDictionary data, bool locked) => data.Remove(OutputControlLockedKey);
+    public static bool IsInputEnabled(ModDataDictionary data) => data.GetValueOrDefault(StoreItemsKey) != "false";
+    public static bool IsOutputEnabled(ModDataDictionary data) => data.GetValueOrDefault(TakeItemsKey) != "false";
+    public static void SetChestInputEnabled(ModDataDictionary data, bool enabled) => data[StoreItemsKey] = enabled ? "true" : "false";
+    public static void SetChestOutputEnabled(ModDataDictionary data, bool enabled) => data[TakeItemsKey] = enabled ? "true" : "false";
+    public static bool IsInputControlLocked(ModDataDictionary data) => data.GetValueOrDefault(InputControlLockedKey) == "true";
+    public static bool IsOutputControlLocked(ModDataDictionary data) => data.GetValueOrDefault(OutputControlLockedKey) == "true";
+    public static void SetInputControlLocked(ModDataDictionary data, bool locked) => data[InputControlLockedKey] = locked ? "true" : "false";
+    public static void SetOutputControlLocked(ModDataDictionary data, bool locked) => data[OutputControlLockedKey] = locked ? "true" : "false";
 
     public static RelayChannel ReadChannel(ModDataDictionary data) =>
         ReadEnum(data, DeviceChannelKey, RelayChannel.Red);

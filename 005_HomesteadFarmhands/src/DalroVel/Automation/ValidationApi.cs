@@ -5,3 +5,4 @@ namespace DalroVel.Automation;
 
 public enum RelayDeviceRole { Sender, Receiver }
 public enum RelayDirection { Up, Right, Down, Left }
+public enum RelayChannel { Red, Orange }
