@@ -131,7 +131,7 @@ internal sealed partial class SupportWorkEngine
                 job.Farm,
                 stop.RouteTile,
                 stop.RouteTile,
-                details: "Reached an Aquarium entrance.");
+                detail: "Reached an Aquarium entrance.");
             if (job.Index + 1 < job.Stops.Count)
             {
                 var next = job.Stops[++job.Index];
@@ -161,8 +161,8 @@ internal sealed partial class SupportWorkEngine
                 stop.Building.GetIndoors() ?? job.Farm,
                 stop.RouteTile,
                 stop.RouteTile,
-                quantity: outcome.Outputs + outcome.Requests,
-                details: $"outputs={outcome.Outputs}, requests={outcome.Requests}, " +
+                itemStack: outcome.Outputs + outcome.Requests,
+                detail: $"outputs={outcome.Outputs}, requests={outcome.Requests}, " +
                     $"harvestBlocked={outcome.HarvestBlocked}, supplyBlocked={outcome.SupplyBlocked}");
             if (outcome.HarvestBlocked > 0 || outcome.SupplyBlocked > 0)
             {
@@ -378,7 +378,7 @@ internal sealed partial class SupportWorkEngine
     {
         job.Stage = stage;
         var distance = WorkerRoutePlanner.GetLocationRouteDistance(location, start, goal);
-        job.TicksRemaining = WorkerTravelLogic.GetWaypointTravelTicks(Math.Max(1, distance));
+        job.TicksRemaining = WorkerTravelLogic.GetWaypointTravelTicks(Math.Max(1, distance), 64, 3);
         job.Lodge.modData[FarmhandData.RolePhaseKey("Crabber")] = phase;
         job.Lodge.modData[FarmhandData.RoleLocationKey("Crabber")] = location.NameOrUniqueName;
         job.Lodge.modData[FarmhandData.RoleStartKey("Crabber")] = $"{start.X},{start.Y}";

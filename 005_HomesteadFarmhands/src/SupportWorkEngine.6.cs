@@ -60,7 +60,7 @@ internal sealed partial class SupportWorkEngine
             GreenhouseLayout layout = GetGreenhouseLayout(indoors);
             lodge.modData[FarmhandData.RoleTargetKey("Grower")] = $"{greenhouse.tileX.Value},{greenhouse.tileY.Value}";
             lodge.modData[FarmhandData.RolePhaseKey("Grower")] = "InsideGreenhouse";
-            if (queueKind == WorkQueueKind.Primary)
+            if (queueKind == WorkQueueKind.GreenhouseGather)
             {
                 foreach ((Vector2 tile, TerrainFeature terrainFeature) in indoors.terrainFeatures.Pairs.ToArray())
                 {
@@ -201,7 +201,7 @@ internal sealed partial class SupportWorkEngine
                         }
                     }
 
-                    if (dirt.crop is not null && dirt.state.Value == HoeDirt.unwatered)
+                    if (dirt.crop is not null && dirt.state.Value == HoeDirt.dry)
                     {
                         WateringCan? wateringCan = supply.Items.OfType<WateringCan>().FirstOrDefault();
                         if (wateringCan is not null)
@@ -214,7 +214,7 @@ internal sealed partial class SupportWorkEngine
                         }
                     }
 
-                    if (dirt.crop is not null && dirt.state.Value == HoeDirt.unwatered)
+                    if (dirt.crop is not null && dirt.state.Value == HoeDirt.dry)
                     {
                         missing |= GrowerSupplyNeed.WateringCan;
                     }

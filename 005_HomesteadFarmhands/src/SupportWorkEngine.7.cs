@@ -16,7 +16,7 @@ namespace HomesteadFarmhands;
 
 internal sealed partial class SupportWorkEngine
 {
-    private readonly partial struct RancherTask : IEquatable<RancherTask>
+    private readonly partial record struct RancherTask : IEquatable<RancherTask>
     {
         public bool Equals(RancherTask other)
         {

@@ -56,7 +56,7 @@ internal sealed partial class SupportWorkEngine
                     pair.Value.QualifiedItemId is "(BC)216" or "(BC)165") ||
                 (pair.Value.IsScarecrow() && pair.Value.heldObject.Value == null) ||
                 ((isHomestead || isMainFarm) && pair.Value.QualifiedItemId == "(BC)130") ||
-                (isMainFarm && pair.Value.autoDoneWorkingTimer.Value <= 0 && (
+                (isMainFarm && pair.Value.minutesUntilReady.Value <= 0 && (
                     pair.Value.QualifiedItemId is "(F)313" or "(F)311" ||
                     pair.Value.QualifiedItemId is "(BC)SkillsAndProfessions.AgeGuide" or "(BC)SkillsAndProfessions.InternSmelter" ||
                     pair.Value.minutesUntilReady.Value > 0 && SupportWorkLogic.HasTimedServiceRoute(pair.Value.HasContextTag, pair.Value.QualifiedItemId))))
@@ -67,7 +67,7 @@ internal sealed partial class SupportWorkEngine
                         ? $"Tap the walnut tracker to reveal its {WorkforceLogic.BuriedWalnutCheckTileLimit}-tile counterclockwise search arc."
                         : "Open the revealed walnut tracker and collect any buried walnut found by that detection pass.")
                     : pair.Value.QualifiedItemId is "(BC)SkillsAndProfessions.AgeGuide" or "(BC)SkillsAndProfessions.InternSmelter" ||
-                        (isMainFarm && pair.Value.autoDoneWorkingTimer.Value <= 0 && (pair.Value.QualifiedItemId is "(F)313" or "(F)311" ||
+                        (isMainFarm && pair.Value.minutesUntilReady.Value <= 0 && (pair.Value.QualifiedItemId is "(F)313" or "(F)311" ||
                          pair.Value.minutesUntilReady.Value > 0 && SupportWorkLogic.HasTimedServiceRoute(pair.Value.HasContextTag, pair.Value.QualifiedItemId)))
                         ? "Read the running appliance, wait out only its actual remaining service clock, and follow the fixed Main Farm handoff."
                     : pair.Value.QualifiedItemId == "(BC)216"

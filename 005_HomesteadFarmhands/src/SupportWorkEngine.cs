@@ -139,7 +139,7 @@ internal sealed partial class SupportWorkEngine
                     continue;
                 }
 
-                var availableSupplies = this.GetAvailableGrowerSupplies(job.Supply);
+                var availableSupplies = GetAvailableGrowerSupplies(job.Supply);
                 bool supplyRestock = GrowerSupplyLogic.ShouldResume(job.MissingSupplies, availableSupplies);
                 bool hourlyRecheck = GrowerSupplyLogic.IsHourlyRecheckDue(Game1.timeOfDay, job.NextRecheckMinute);
                 if ((!supplyRestock && !hourlyRecheck) || !WorkerScheduleLogic.MayStartTrip(Game1.timeOfDay, this.config.WorkStartTime, this.config.WorkEndTime))
@@ -157,7 +157,7 @@ internal sealed partial class SupportWorkEngine
                     ? "Supplies were restocked; returning to the assigned greenhouse(s)."
                     : "Beginning the scheduled hourly greenhouse recheck.";
                 job.Lodge.modData[FarmhandData.RolePhaseKey("Grower")] = "WalkingToGreenhouse";
-                this.SetRoleTravel(job.Lodge, "Grower", job.Farm, frontDoor, target, "WalkingToGreenhouse");
+                SetRoleTravel(job.Lodge, "Grower", job.Farm, frontDoor, target, "WalkingToGreenhouse");
                 job.Lodge.modData.Remove(FarmhandData.RoleIssueKey("Grower"));
                 continue;
             }
@@ -197,7 +197,7 @@ internal sealed partial class SupportWorkEngine
                 job.Stage = GrowerStage.Returning;
                 job.TicksRemaining = GetFarmTravelTicks(job.Farm, indoorDoor, frontDoor);
                 job.Lodge.modData[FarmhandData.RolePhaseKey("Grower")] = "ReturningToHarvestChest";
-                this.SetRoleTravel(job.Lodge, "Grower", job.Farm, indoorDoor, frontDoor, "ReturningToHarvestChest");
+                SetRoleTravel(job.Lodge, "Grower", job.Farm, indoorDoor, frontDoor, "ReturningToHarvestChest");
                 continue;
             }
 
@@ -209,7 +209,7 @@ internal sealed partial class SupportWorkEngine
                     this.workQueue.Defer(job.Lodge, "Grower", job.QueueKind,
                         "greenhouse pass made no state change; the queue will rescan at the next ten-minute clock interval");
                 this.workforce.Release(job.Lodge, "Grower");
-                this.ClearRoleTravel(job.Lodge, "Grower");
+                ClearRoleTravel(job.Lodge, "Grower");
                 if (job.MissingSupplies == GrowerSupplyNeed.None)
                 {
                     job.Lodge.modData[FarmhandData.RolePhaseKey("Grower")] = "InsideLodge";
@@ -232,7 +232,7 @@ internal sealed partial class SupportWorkEngine
                 job.Stage = GrowerStage.Outbound;
                 job.TicksRemaining = GetFarmTravelTicks(job.Farm, frontDoor, indoorDoor);
                 job.Lodge.modData[FarmhandData.RolePhaseKey("Grower")] = "WalkingToGreenhouse";
-                this.SetRoleTravel(job.Lodge, "Grower", job.Farm, frontDoor, indoorDoor, "WalkingToGreenhouse");
+                SetRoleTravel(job.Lodge, "Grower", job.Farm, frontDoor, indoorDoor, "WalkingToGreenhouse");
             }
         }
     }
@@ -292,7 +292,7 @@ internal sealed partial class SupportWorkEngine
             foreach (string role in new[] { "Rancher", "Grower", "Gardener" })
             {
                 lodge.modData.Remove(FarmhandData.RolePhaseKey(role));
-                this.ClearRoleTravel(lodge, role);
+                ClearRoleTravel(lodge, role);
             }
 
             lodge.modData.Remove(FarmhandData.RolePhaseKey("Crabber"));
@@ -388,7 +388,7 @@ internal sealed partial class SupportWorkEngine
 
         this.growerJobs[FarmhandData.GetBuildingKey(lodge)] = job;
         lodge.modData[FarmhandData.RoleReportKey("Grower")] = $"Walking to greenhouse 1 of {greenhouses.Count}.";
-        this.SetRoleTravel(lodge, "Grower", farm, frontDoor, firstTarget, "WalkingToGreenhouse");
+        SetRoleTravel(lodge, "Grower", farm, frontDoor, firstTarget, "WalkingToGreenhouse");
         lodge.modData.Remove(FarmhandData.RoleIssueKey("Grower"));
         return true;
     }
