@@ -31,7 +31,7 @@ namespace StardewValley.Buildings
         public void load() => this.UpdateIndoorParent();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool isUnderConstruction(bool ignoreUpgrades = true) => this.daysOfConstructionLeft.Value > 0 || (!ignoreUpgrades && this.daysUntilUpgrade.Value > 0);
+        public bool isUnderConstruction(bool ignoreArchitectural = true) => this.daysOfConstructionLeft.Value > 0 || (!ignoreArchitectural && this.daysUntilUpgrade.Value > 0);
 
         /// <summary>Takes size, door and interior from the building's data.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -58,4 +58,45 @@ namespace StardewValley.Buildings
     public partial class FishPond : Building { }
 
     public partial class GreenhouseBuilding : Building { }
+}
+
+namespace StardewValley.Buildings
+{
+    public partial class FishPond
+    {
+        public readonly NetString fishType = new();
+        public readonly NetInt maxOccupants = new();
+        public readonly NetRef<Item> neededItem = new();
+        public readonly NetInt neededItemCount = new();
+        public readonly NetRef<Item> output = new();
+    }
+}
+
+namespace StardewValley
+{
+    public partial class AnimalHouse
+    {
+
+        public void adoptAnimal(FarmAnimal animal)
+        {
+            this.animals[animal.myID.Value] = animal;
+            this.animalsThatLiveHere.Add(animal.myID.Value);
+            animal.home = Game1.locations.SelectMany(l => l.buildings).FirstOrDefault(b => b.indoors.Value == this);
+            animal.currentLocation = this;
+        }
+    }
+
+    public partial class SlimeHutch
+    {
+        public readonly bool[] waterSpots = new bool[4];
+    }
+}
+
+namespace StardewValley.Locations
+{
+    public partial class FarmHouse
+    {
+        public Point getEntryLocation() => new(3, 11);
+        public Point getKitchenStandingSpot() => new(4, 5);
+    }
 }

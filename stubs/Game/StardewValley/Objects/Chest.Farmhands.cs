@@ -174,3 +174,48 @@ namespace StardewValley.Menus
         public onExit? exitFunction;
     }
 }
+
+namespace StardewValley.Objects
+{
+    public partial class Chest
+    {
+        public bool isTemporarilyInvisible;
+    }
+
+    public partial class Furniture
+    {
+        public Microsoft.Xna.Framework.Rectangle GetBoundingBox() => new((int)this.TileLocation.X * 64, (int)this.TileLocation.Y * 64, 64, 64);
+    }
+}
+
+namespace StardewValley
+{
+    public partial class Object
+    {
+        public bool IsScarecrow() => this.bigCraftable.Value && this.Name.Contains("arecrow");
+    }
+
+    public partial class Fence
+    {
+        public readonly NetBool repairQueued = new();
+
+        public void repair() => this.repairQueued.Value = true;
+
+        public void PerformRepairIfNecessary()
+        {
+            if (this.repairQueued.Value)
+            {
+                this.health.Value = 10;
+                this.repairQueued.Value = false;
+            }
+        }
+    }
+}
+
+namespace StardewValley.Tools
+{
+    public partial class MeleeWeapon
+    {
+        public bool isScythe() => this.ItemId is "47" or "53" or "66";
+    }
+}

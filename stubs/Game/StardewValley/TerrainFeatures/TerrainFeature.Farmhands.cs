@@ -162,3 +162,20 @@ namespace StardewValley
         }
     }
 }
+
+namespace StardewValley.TerrainFeatures
+{
+    public partial class FruitTree
+    {
+        public readonly NetBool greenHouseTileTree = new();
+
+        public bool GreenHouseTileTree { get => this.greenHouseTileTree.Value; set => this.greenHouseTileTree.Value = value; }
+    }
+
+    public partial class Tree
+    {
+        public static Dictionary<string, List<string>> GetWildTreeSeedLookup()
+            => Game1.content.Load<Dictionary<string, WildTreeData>>("Data/WildTrees").Where(p => p.Value.SeedItemId != null)
+                .GroupBy(p => ItemRegistry.Create(p.Value.SeedItemId!).QualifiedItemId).ToDictionary(g => g.Key, g => g.Select(p => p.Key).ToList());
+    }
+}
