@@ -12,8 +12,6 @@ namespace StardewValley
 {
     public partial class GameLocation
     {
-        public delegate void afterQuestionBehavior(Farmer who, string whichAnswer);
-
         public readonly NetCollection<Furniture> furniture = new();
         public readonly NetCollection<Warp> warps = new();
         public readonly NetCollection<ResourceClump> resourceClumps = new();
@@ -82,15 +80,6 @@ namespace StardewValley
         public override void draw(SpriteBatch b) => base.draw(b);
     }
 
-    public partial class Warp(int x, int y, string targetName, int targetX, int targetY, bool flipFarmerX = false, bool npcOnly = false)
-    {
-        public int X => x;
-        public int Y => y;
-        public string TargetName { get; set; } = targetName;
-        public int TargetX { get; set; } = targetX;
-        public int TargetY { get; set; } = targetY;
-    }
-
     public partial class Response(string responseKey, string responseText)
     {
         public string responseKey = responseKey;
@@ -101,18 +90,7 @@ namespace StardewValley
     {
         public readonly NetCollection<long> animalsThatLiveHere = new();
 
-        public AnimalHouse() { }
-
-        public AnimalHouse(string mapPath, string name) : base(mapPath, name) { }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void feedAllAnimals() { }
-    }
-
-    public partial class SlimeHutch : GameLocation
-    {
-        public SlimeHutch() { }
-
-        public SlimeHutch(string mapPath, string name) : base(mapPath, name) { }
     }
 }

@@ -106,10 +106,5 @@ namespace Netcode
         bool ChildNeedsTick => false;
     }
 
-    public partial interface INetObject<T> where T : NetFields
-    {
-        T NetFields { get; }
-    }
-
     public partial class NetFields : INetSerializable { }
 }
