@@ -7,7 +7,5 @@ namespace Netcode
         protected NetField(T value) : base(value) { }
     }
 
-    public partial interface INetObject<T> where T : INetSerializable { T NetFields { get; } }
-
     public partial struct NetVersion { }
 }

@@ -13,38 +13,27 @@ namespace StardewValley
 {
     public partial class Game1
     {
-        public delegate void afterFadeFunction();
-
-        public const int tileSize = 64;
         public const int pixelZoom = 4;
         public static Options options = new();
-        public static Multiplayer Multiplayer = new();
         public static NetSynchronizer? newDaySync;
         public static NetReady netReady = new();
         public static Game1? game1;
         public static KeyboardDispatcher keyboardDispatcher = new();
-        public static WorldDate Date => new() { TotalDays = (year - 1) * 112 + Array.IndexOf(new[] { "spring", "summer", "fall", "winter" }, currentSeason) * 28 + dayOfMonth - 1 };
         public static Season season => Enum.TryParse(currentSeason, true, out Season value) ? value : Season.Spring;
         public static xTile.Dimensions.Rectangle uiViewport = new(0, 0, 1280, 720);
-        public static SpriteFont smallFont = null!;
         public static SpriteFont dialogueFont = null!;
-        public static Texture2D staminaRect = null!;
         public static Texture2D fadeToBlackRect = null!;
         public static Texture2D mouseCursors = null!;
         public static Texture2D buffsIcons = null!;
         public static Color textColor = new(34, 17, 34);
-        public static GameTime currentGameTime = new();
-        public static Dictionary<string, BuildingData> buildingData = new();
         public static Dictionary<string, ObjectData> objectData = new();
-        public static Dictionary<string, object> locationContextData = new() { ["Default"] = new() };
         public static readonly Stack<IClickableMenu> endOfNightMenus = new();
         public static List<WeatherDebris>? debrisWeather = new();
         public static Audio.ICue? currentSong;
         public static Quest? questOfTheDay;
         public static LocationRequest? locationRequest;
-        public static afterFadeFunction? afterDialogues;
         public static readonly Queue<Action> remoteEventQueue = new();
-        public static bool eventUp, dialogueUp, freezeControls, newDay, showingEndOfNightStuff, weddingToday, isDebrisWeather, isGreenRain, screenGlow, screenGlowHold;
+        public static bool dialogueUp, freezeControls, newDay, showingEndOfNightStuff, weddingToday;
         public static float windGust;
 
         public bool IsSaving { get; set; }
@@ -62,15 +51,12 @@ namespace StardewValley
         public static void exitActiveMenu() => activeClickableMenu = null;
         public static void showGlobalMessage(string message) => HostOutput.Print("HUD", message);
         public static string parseText(string text, SpriteFont? whichFont = null, int width = 0) => text;
-        public static Vector2 GlobalToLocal(xTile.Dimensions.Rectangle viewport, Vector2 globalPosition) => new(globalPosition.X - viewport.X, globalPosition.Y - viewport.Y);
-        public static Rectangle GlobalToLocal(xTile.Dimensions.Rectangle viewport, Rectangle globalPosition) => new(globalPosition.X - viewport.X, globalPosition.Y - viewport.Y, globalPosition.Width, globalPosition.Height);
         public static Rectangle getSourceRectForStandardTileSheet(Texture2D tileSheet, int tilePosition, int width = -1, int height = -1) => new(0, 0, width < 0 ? 16 : width, height < 0 ? 16 : height);
         public static int getOldMouseX() => 0;
         public static int getOldMouseY() => 0;
         public static void drawDialogueBox(int x, int y, int width, int height, bool speaker, bool drawOnlyBox, string? message = null, bool objectDialogueWithPortrait = false, bool ignoreTitleSafe = true, int r = -1, int g = -1, int b = -1) { }
         public static string shortDayNameFromDayOfSeason(int dayOfSeason) => new[] { "Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun" }[(dayOfSeason - 1) % 7];
         public static void changeMusicTrack(string newTrackName, bool track_interruptable = false, MusicContext music_context = MusicContext.Default) { }
-        public static void updateWeatherIcon() { }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void showEndOfNightStuff() => showingEndOfNightStuff = true;
@@ -86,12 +72,6 @@ namespace StardewValley
         public Microsoft.Xna.Framework.Input.Keys[] cancelButton = Array.Empty<Microsoft.Xna.Framework.Input.Keys>();
         public Microsoft.Xna.Framework.Input.Keys[] menuButton = Array.Empty<Microsoft.Xna.Framework.Input.Keys>();
         public bool doesInputListContain(Microsoft.Xna.Framework.Input.Keys[] list, Microsoft.Xna.Framework.Input.Keys key) => list.Contains(key);
-    }
-
-    public partial class Multiplayer
-    {
-        private long nextId = 1000;
-        public long getNewID() => ++this.nextId;
     }
 
     public partial class KeyboardDispatcher
@@ -122,9 +102,6 @@ namespace StardewValley
 {
     public partial class Game1
     {
-        public static void warpFarmer(string locationName, int tileX, int tileY, int facingDirectionAfterWarp, bool isStructure)
-            => warpFarmer(getLocationRequest(locationName, isStructure), tileX, tileY, facingDirectionAfterWarp);
-
         /// <summary>Moves the player to the request's location and raises Warped.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void warpFarmer(LocationRequest locationRequest, int tileX, int tileY, int facingDirectionAfterWarp)

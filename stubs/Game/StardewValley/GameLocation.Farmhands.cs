@@ -12,6 +12,8 @@ namespace StardewValley
 {
     public partial class GameLocation
     {
+        public delegate void afterQuestionBehavior(Farmer who, string whichAnswer);
+
         public readonly NetCollection<Furniture> furniture = new();
         public readonly NetCollection<Warp> warps = new();
         public readonly NetCollection<ResourceClump> resourceClumps = new();
@@ -90,7 +92,18 @@ namespace StardewValley
     {
         public readonly NetCollection<long> animalsThatLiveHere = new();
 
+        public AnimalHouse() { }
+
+        public AnimalHouse(string mapPath, string name) : base(mapPath, name) { }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void feedAllAnimals() { }
+    }
+
+    public partial class SlimeHutch : GameLocation
+    {
+        public SlimeHutch() { }
+
+        public SlimeHutch(string mapPath, string name) : base(mapPath, name) { }
     }
 }

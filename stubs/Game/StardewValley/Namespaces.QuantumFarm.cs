@@ -1,10 +1,5 @@
-// Stand-in for two game namespaces that QuantumFarm imports but whose types it doesn't call.
+// Stand-in for a game namespace that QuantumFarm imports but whose types it doesn't call.
 namespace StardewValley.Logging
 {
     public partial interface IGameLogger { }
-}
-
-namespace StardewValley.BellsAndWhistles
-{
-    public partial class SpriteText { }
 }

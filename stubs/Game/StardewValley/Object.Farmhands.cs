@@ -106,5 +106,10 @@ namespace Netcode
         bool ChildNeedsTick => false;
     }
 
+    public partial interface INetObject<T> where T : INetSerializable
+    {
+        T NetFields { get; }
+    }
+
     public partial class NetFields : INetSerializable { }
 }
