@@ -1,5 +1,18 @@
 using DalroVel.Automation;
 using DalroVel.Multiplayer;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using StardewModdingAPI;
+using StardewModdingAPI.Events;
+using StardewModdingAPI.Utilities;
+using StardewValley;
+using StardewValley.Buildings;
+using StardewValley.GameData.Buildings;
+using StardewValley.GameData.Shops;
+using StardewValley.Menus;
+using StardewValley.Objects;
+using StardewValley.TerrainFeatures;
+using Object = StardewValley.Object;
 
 namespace HomesteadFarmhands;
 
