@@ -11,15 +11,6 @@ namespace StardewValley
 
         public NetLongDictionary<FarmAnimal, NetRef<FarmAnimal>> Animals => this.animals;
 
-        public void adoptAnimal(FarmAnimal animal)
-        {
-            this.animals[animal.myID.Value] = animal;
-            if (!this.animalsThatLiveHere.Contains(animal.myID.Value))
-                this.animalsThatLiveHere.Add(animal.myID.Value);
-            animal.home = this.GetParentLocation()?.buildings.FirstOrDefault(b => b.indoors.Value == this);
-            animal.currentLocation = this;
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void DayUpdate(int dayOfMonth) => base.DayUpdate(dayOfMonth);
 
@@ -41,8 +32,6 @@ namespace StardewValley
 
     public partial class SlimeHutch
     {
-        public readonly bool[] waterSpots = new bool[4];
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void DayUpdate(int dayOfMonth) => base.DayUpdate(dayOfMonth);
 

@@ -28,15 +28,9 @@ namespace StardewValley
 
         public string displayName { get => this.customDisplayName ?? this.DisplayName; set => this.customDisplayName = value; }
         public bool IsWeeds() => this.Name == "Weeds";
-        public bool IsScarecrow() => this.bigCraftable.Value && this.Name.Contains("arecrow");
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool totemWarpForReal(Farmer who) => false;
-    }
-
-    public partial class Fence
-    {
-        public void repair() => this.health.Value = 100;
     }
 
     public partial class Debris

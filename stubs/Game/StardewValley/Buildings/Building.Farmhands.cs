@@ -92,11 +92,4 @@ namespace StardewValley
     }
 }
 
-namespace StardewValley.Locations
-{
-    public partial class FarmHouse
-    {
-        public Point getEntryLocation() => new(3, 11);
-        public Point getKitchenStandingSpot() => new(4, 5);
-    }
-}
+

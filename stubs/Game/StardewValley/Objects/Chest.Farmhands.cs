@@ -181,11 +181,6 @@ namespace StardewValley.Objects
     {
         public bool isTemporarilyInvisible;
     }
-
-    public partial class Furniture
-    {
-        public Microsoft.Xna.Framework.Rectangle GetBoundingBox() => new((int)this.TileLocation.X * 64, (int)this.TileLocation.Y * 64, 64, 64);
-    }
 }
 
 namespace StardewValley
