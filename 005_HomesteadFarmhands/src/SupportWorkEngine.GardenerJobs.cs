@@ -56,7 +56,7 @@ internal sealed partial class SupportWorkEngine
                     pair.Value.QualifiedItemId is "(BC)216" or "(BC)165") ||
                 (pair.Value.IsScarecrow() && pair.Value.heldObject.Value == null) ||
                 ((isHomestead || isMainFarm) && pair.Value.QualifiedItemId == "(BC)130") ||
-                (isMainFarm && pair.Value.autoDoneWorkingTimer.Value <= 0 && (
+                (isMainFarm && pair.Value.minutesUntilReady.Value <= 0 && (
                     pair.Value.QualifiedItemId is "(F)313" or "(F)311" ||
                     pair.Value.QualifiedItemId is "(BC)SkillsAndProfessions.AgeGuide" or "(BC)SkillsAndProfessions.InternSmelter" ||
                     pair.Value.minutesUntilReady.Value > 0 && SupportWorkLogic.HasTimedServiceRoute(pair.Value.HasContextTag, pair.Value.QualifiedItemId))))
@@ -67,7 +67,7 @@ internal sealed partial class SupportWorkEngine
                         ? $"Tap the walnut tracker to reveal its {WorkforceLogic.BuriedWalnutCheckTileLimit}-tile counterclockwise search arc."
                         : "Open the revealed walnut tracker and collect any buried walnut found by that detection pass.")
                     : pair.Value.QualifiedItemId is "(BC)SkillsAndProfessions.AgeGuide" or "(BC)SkillsAndProfessions.InternSmelter" ||
-                        (isMainFarm && pair.Value.autoDoneWorkingTimer.Value <= 0 && (pair.Value.QualifiedItemId is "(F)313" or "(F)311" ||
+                        (isMainFarm && pair.Value.minutesUntilReady.Value <= 0 && (pair.Value.QualifiedItemId is "(F)313" or "(F)311" ||
                          pair.Value.minutesUntilReady.Value > 0 && SupportWorkLogic.HasTimedServiceRoute(pair.Value.HasContextTag, pair.Value.QualifiedItemId)))
                         ? "Read the running appliance, wait out only its actual remaining service clock, and follow the fixed Main Farm handoff."
                     : pair.Value.QualifiedItemId == "(BC)216"
@@ -82,7 +82,7 @@ internal sealed partial class SupportWorkEngine
                     pair.Key,
                     pair.Key,
                     GardenerTaskKind.MachineOutput,
-                    action);
+                    null); // action
             })
             .ToList();
 
@@ -129,13 +129,13 @@ internal sealed partial class SupportWorkEngine
 
         tasks.AddRange(farm.terrainFeatures.Pairs
             .Where(pair => pair.Value is HoeDirt dirt && dirt.crop == null && farm.isTileOnMap(pair.Key))
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ClearGround, "Remove weeds, a wild seedling, or surface debris from its first visible tile.")));
+            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ClearGround, null))); // "Remove weeds, a wild seedling, or surface debris from its first visible tile."
         tasks.AddRange(farm.terrainFeatures.Pairs
             .Where(pair => pair.Value is Grass)
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.MowGrass, "Cut the grass and gather any hay now.")));
+            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.MowGrass, null))); // "Cut the grass and gather any hay now."
         tasks.AddRange(farm.terrainFeatures.Pairs
             .Where(pair => pair.Value is Flooring)
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ShineFloor, "Shine the floor.")));
+            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ShineFloor, null))); // "Shine the floor."
         tasks = tasks.Select(task => ResolveGardenerActionPoint(task, farm, reachable, origin)).ToList();
         tasks = tasks.Where(task => WorkerRoutePlanner.TryGetGardenerRoute(farm, origin, task, out _)).ToList();
         List<GardenerTask> orderedTasks = tasks

@@ -174,3 +174,43 @@ namespace StardewValley.Menus
         public onExit? exitFunction;
     }
 }
+
+namespace StardewValley.Objects
+{
+    public partial class Chest
+    {
+        public bool isTemporarilyInvisible;
+    }
+}
+
+namespace StardewValley
+{
+    public partial class Object
+    {
+        public bool IsScarecrow() => this.bigCraftable.Value && this.Name.Contains("arecrow");
+    }
+
+    public partial class Fence
+    {
+        public readonly NetBool repairQueued = new();
+
+        public void repair() => this.repairQueued.Value = true;
+
+        public void PerformRepairIfNecessary()
+        {
+            if (this.repairQueued.Value)
+            {
+                this.health.Value = 10;
+                this.repairQueued.Value = false;
+            }
+        }
+    }
+}
+
+namespace StardewValley.Tools
+{
+    public partial class MeleeWeapon
+    {
+        public bool isScythe() => this.ItemId is "47" or "53" or "66";
+    }
+}
