@@ -20,6 +20,15 @@ namespace StardewValley
 
         public static T Create<T>(string itemId, int amount = 1, int quality = 0, bool allowNull = false) where T : Item => (T)Create(itemId, amount, quality, allowNull);
 
+        /// <summary>Whether the game data has an entry for a qualified or unqualified item id.</summary>
+        public static bool HasData(string itemId)
+        {
+            string id = itemId.StartsWith('(') ? itemId[(itemId.IndexOf(')') + 1)..] : itemId;
+            return itemId.StartsWith(type_bigCraftable)
+                ? Game1.content.Load<Dictionary<string, BigCraftableData>>("Data/BigCraftables").ContainsKey(id)
+                : Game1.content.Load<Dictionary<string, GameData.Objects.ObjectData>>("Data/Objects").ContainsKey(id);
+        }
+
         /// <summary>Fills an object's name, type and category from the game data.</summary>
         internal static void ApplyData(Object item)
         {

@@ -46,8 +46,8 @@ namespace StardewValley
 
     public static partial class ItemRegistry
     {
-        public static bool Exists(string itemId) => GetData(itemId) != null;
-        public static ItemTypeDefinitions.ParsedItemData GetDataOrErrorItem(string itemId) => GetData(itemId)!;
+        public static bool Exists(string itemId) => HasData(itemId);
+        public static ItemTypeDefinitions.ParsedItemData GetDataOrErrorItem(string itemId) => HasData(itemId) ? GetData(itemId)! : new ItemTypeDefinitions.ParsedItemData("(O)Error", "Error Item") { IsErrorItem = true };
     }
 }
 

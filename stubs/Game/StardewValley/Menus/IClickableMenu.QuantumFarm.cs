@@ -16,6 +16,7 @@ namespace StardewValley.Menus
         public static void drawTextureBox(SpriteBatch b, int x, int y, int width, int height, Color color) { }
         public static void drawHoverText(SpriteBatch b, string text, SpriteFont font) { }
         public void drawMouse(SpriteBatch b) { }
+        public void drawHorizontalPartition(SpriteBatch b, int yPosition, bool small = false, int red = -1, int green = -1, int blue = -1) { }
         public void populateClickableComponentList() { }
         public void snapCursorToCurrentSnappedComponent() { }
         public virtual void draw(SpriteBatch b) { }
