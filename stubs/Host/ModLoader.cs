@@ -7,24 +7,24 @@ namespace StardewHost
 {
     public static class ModLoader
     {
-        /// <summary>Loads a mod or content pack folder, or each such folder inside it.</summary>
-        public static void Load(string folder)
+        /// <summary>Loads mod and content pack folders (or the folders inside them): content packs first, as SMAPI does.</summary>
+        public static void LoadAll(IEnumerable<string> folders)
         {
-            if (!File.Exists(Path.Combine(folder, "manifest.json")))
+            var found = folders.SelectMany(Find).Select(folder => (Folder: folder, Manifest: Manifest.Read(folder))).ToList();
+            foreach (var pack in found.Where(p => p.Manifest.EntryDll == null))
             {
-                foreach (string sub in Directory.GetDirectories(folder).Order())
-                    Load(sub);
-                return;
+                ModInfo.Loaded.Add(new ModInfo(pack.Manifest, pack.Folder, null));
+                HostOutput.Print("SMAPI", $"Loaded content pack {pack.Manifest.Name} ({pack.Manifest.UniqueID}) for {pack.Manifest.ContentPackFor?.UniqueID}");
             }
+            foreach (var mod in found.Where(p => p.Manifest.EntryDll != null))
+                Load(mod.Folder, mod.Manifest);
+        }
 
-            Manifest manifest = Manifest.Read(folder);
-            if (manifest.EntryDll == null)
-            {
-                ModInfo.Loaded.Add(new ModInfo(manifest, folder, null));
-                HostOutput.Print("SMAPI", $"Loaded content pack {manifest.Name} ({manifest.UniqueID}) for {manifest.ContentPackFor?.UniqueID}");
-                return;
-            }
+        private static IEnumerable<string> Find(string folder)
+            => File.Exists(Path.Combine(folder, "manifest.json")) ? new[] { folder } : Directory.GetDirectories(folder).Order().SelectMany(Find);
 
+        private static void Load(string folder, Manifest manifest)
+        {
             Assembly assembly = Assembly.LoadFrom(Path.Combine(folder, manifest.EntryDll));
             Type[] modTypes = assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Mod)) && !t.IsAbstract).ToArray();
             if (modTypes.Length != 1)

@@ -13,6 +13,8 @@ namespace StardewHost
             {
                 if (args[i] == "--game")
                     Constants.GamePath = Path.GetFullPath(args[++i]);
+                else if (args[i] == "--farm-type")
+                    World.FarmType = args[++i];
                 else if (args[i] == "--installed")
                     ModLoader.ReportInstalled(args[++i]);
                 else
@@ -21,8 +23,7 @@ namespace StardewHost
             Directory.CreateDirectory(Constants.GamePath);
 
             BaseContent.Register();
-            foreach (string folder in folders)
-                ModLoader.Load(Path.GetFullPath(folder));
+            ModLoader.LoadAll(folders.Select(Path.GetFullPath));
             World.Launch();
             World.StartNewSave();
 

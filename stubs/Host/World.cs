@@ -14,6 +14,9 @@ namespace StardewHost
     {
         private static int gameTimeInterval;
 
+        /// <summary>The farm type chosen for the new save, from Data/AdditionalFarms; null for the standard farm.</summary>
+        public static string? FarmType { get; set; }
+
         public static void Launch()
         {
             Context.IsGameLaunched = true;
@@ -24,7 +27,8 @@ namespace StardewHost
         public static void StartNewSave()
         {
             Game1.locations.Clear();
-            var farm = new Farm("Maps/Farm", "Farm");
+            string? mapName = FarmType == null ? "Farm" : Game1.content.Load<List<StardewValley.GameData.ModFarmType>>("Data/AdditionalFarms").First(t => t.Id == FarmType).MapName;
+            var farm = new Farm("Maps/" + mapName, "Farm");
             var house = new FarmHouse("Maps/FarmHouse", "FarmHouse");
             Game1.locations.Add(farm);
             Game1.locations.Add(house);

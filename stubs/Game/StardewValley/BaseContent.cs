@@ -19,6 +19,7 @@ namespace StardewModdingAPI.Framework
             {
                 ["130"] = new() { Name = "Chest", Price = 0 },
             };
+            ContentCore.BaseAssets["Data/AdditionalFarms"] = () => new List<StardewValley.GameData.ModFarmType>();
             ContentCore.BaseAssets["Maps/Farm"] = () => xTile.Map.CreateBlank("Farm", 80, 65);
             ContentCore.BaseAssets["Maps/FarmHouse"] = () => xTile.Map.CreateBlank("FarmHouse", 20, 12);
             foreach (var method in typeof(BaseContent).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name.StartsWith("Register")))

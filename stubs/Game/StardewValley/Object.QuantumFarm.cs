@@ -29,8 +29,16 @@ namespace StardewValley
         public string displayName { get => this.customDisplayName ?? this.DisplayName; set => this.customDisplayName = value; }
         public bool IsWeeds() => this.Name == "Weeds";
 
+        /// <summary>A farm totem takes the player to the farm, in front of the farmhouse.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool totemWarpForReal(Farmer who) => false;
+        public bool totemWarpForReal(Farmer who)
+        {
+            if (this.QualifiedItemId != "(O)688")
+                return false;
+            Microsoft.Xna.Framework.Point door = Game1.getFarm().GetMainFarmHouseEntry();
+            Game1.warpFarmer("Farm", door.X, door.Y, false);
+            return true;
+        }
     }
 
     public partial class Debris

@@ -11,7 +11,16 @@ namespace StardewValley.Tools
 
     public partial class Axe : Tool { }
 
-    public partial class Wand : Tool { }
+    public partial class Wand : Tool
+    {
+        /// <summary>The return scepter takes the player home, in front of the farmhouse.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void wandWarpForReal()
+        {
+            Microsoft.Xna.Framework.Point door = Game1.getFarm().GetMainFarmHouseEntry();
+            Game1.warpFarmer("Farm", door.X, door.Y, false);
+        }
+    }
 
     public partial class FishingRod : Tool
     {
