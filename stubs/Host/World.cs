@@ -32,6 +32,13 @@ namespace StardewHost
             var house = new FarmHouse("Maps/FarmHouse", "FarmHouse");
             Game1.locations.Add(farm);
             Game1.locations.Add(house);
+            foreach (var (name, _, _) in BaseContent.OtherMaps)
+                Game1.locations.Add(name switch
+                {
+                    "Town" => new Town("Maps/Town", name),
+                    "Cellar" => new Cellar("Maps/Cellar", name),
+                    _ => new GameLocation("Maps/" + name, name) { IsOutdoors = name is not ("Greenhouse" or "FarmCave") },
+                });
 
             Game1.player = new Farmer("Host", 1, isMainPlayer: true);
             Game1.player.currentLocation = house;

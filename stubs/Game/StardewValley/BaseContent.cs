@@ -7,6 +7,13 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
+        /// <summary>The other standard locations of a new save, with their map sizes.</summary>
+        public static readonly (string Name, int Width, int Height)[] OtherMaps =
+        {
+            ("Greenhouse", 20, 24), ("FarmCave", 17, 12), ("Cellar", 13, 20), ("Town", 120, 110), ("BusStop", 35, 30),
+            ("Forest", 120, 120), ("Backwoods", 50, 40), ("Woods", 90, 75), ("Mountain", 135, 41), ("Beach", 104, 50),
+        };
+
         /// <summary>Registers every base asset; each file of the stand-in adds its own in a private static Register… method of this class.</summary>
         public static void Register()
         {
@@ -22,6 +29,8 @@ namespace StardewModdingAPI.Framework
             ContentCore.BaseAssets["Data/AdditionalFarms"] = () => new List<StardewValley.GameData.ModFarmType>();
             ContentCore.BaseAssets["Maps/Farm"] = () => xTile.Map.CreateBlank("Farm", 80, 65);
             ContentCore.BaseAssets["Maps/FarmHouse"] = () => xTile.Map.CreateBlank("FarmHouse", 20, 12);
+            foreach (var (name, width, height) in OtherMaps)
+                ContentCore.BaseAssets["Maps/" + name] = () => xTile.Map.CreateBlank(name, width, height);
             foreach (var method in typeof(BaseContent).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name.StartsWith("Register")))
                 method.Invoke(null, null);
         }
