@@ -1,0 +1,42 @@
+// Stand-in for the game's building data, building materials and menu strings (Data/Buildings, Data/Objects, Strings/StringsFromCSFiles).
+using Microsoft.Xna.Framework;
+using StardewValley.GameData.Buildings;
+using StardewValley.GameData.Objects;
+
+namespace StardewModdingAPI.Framework
+{
+    public static partial class BaseContent
+    {
+        private static void RegisterH002()
+        {
+            Func<object> objects = ContentCore.BaseAssets["Data/Objects"];
+            ContentCore.BaseAssets["Data/Objects"] = () =>
+            {
+                var data = (Dictionary<string, ObjectData>)objects();
+                data["709"] = new() { Name = "Hardwood", Type = "Basic", Category = -16, Price = 15 };
+                data["330"] = new() { Name = "Clay", Type = "Basic", Category = -16, Price = 20 };
+                data["334"] = new() { Name = "Copper Bar", Type = "Basic", Category = -15, Price = 60 };
+                data["335"] = new() { Name = "Iron Bar", Type = "Basic", Category = -15, Price = 120 };
+                return data;
+            };
+            ContentCore.BaseAssets["Strings/StringsFromCSFiles"] = () => new Dictionary<string, string> { ["LoadGameMenu.cs.11020"] = "{0}g" };
+            ContentCore.BaseAssets["Data/Buildings"] = () => new Dictionary<string, BuildingData>
+            {
+                ["Coop"] = Blueprint("Coop", 4000, 3, 6, 3, new Point(2, 2), null, null, ("(O)388", 300), ("(O)390", 100)),
+                ["Big Coop"] = Blueprint("Big Coop", 10000, 3, 6, 3, new Point(2, 2), "Coop", null, ("(O)388", 400), ("(O)390", 150)),
+                ["Deluxe Coop"] = Blueprint("Deluxe Coop", 20000, 3, 6, 3, new Point(2, 2), "Big Coop", null, ("(O)388", 500), ("(O)390", 200)),
+                ["Barn"] = Blueprint("Barn", 6000, 3, 7, 4, new Point(3, 3), null, null, ("(O)388", 350), ("(O)390", 150)),
+                ["Big Barn"] = Blueprint("Big Barn", 12000, 3, 7, 4, new Point(3, 3), "Barn", null, ("(O)388", 450), ("(O)390", 200)),
+                ["Deluxe Barn"] = Blueprint("Deluxe Barn", 25000, 3, 7, 4, new Point(3, 3), "Big Barn", null, ("(O)388", 550), ("(O)390", 300)),
+                ["Stable"] = Blueprint("Stable", 10000, 2, 4, 2, new Point(-1, -1), null, null, ("(O)709", 100), ("(O)335", 5)),
+                ["Silo"] = Blueprint("Silo", 100, 3, 3, 3, new Point(-1, -1), null, null, ("(O)390", 100), ("(O)330", 10), ("(O)334", 5)),
+                ["Shed"] = Blueprint("Shed", 15000, 2, 7, 3, new Point(3, 2), null, null, ("(O)388", 300)),
+                ["FlashShifter.StardewValleyExpandedCP_PremiumCoop"] = Blueprint("Premium Coop", 40000, 4, 8, 4, new Point(3, 3), null, "FALSE", ("(O)709", 200), ("(O)390", 300)),
+                ["FlashShifter.StardewValleyExpandedCP_PremiumBarn"] = Blueprint("Premium Barn", 50000, 4, 9, 5, new Point(4, 4), null, "FALSE", ("(O)709", 250), ("(O)390", 400)),
+            };
+        }
+
+        private static BuildingData Blueprint(string name, int cost, int days, int width, int height, Point door, string? upgradeFrom, string? condition, params (string Id, int Amount)[] materials)
+            => new() { Name = name, Description = $"{name}.", BuildCost = cost, BuildDays = days, Size = new Point(width, height), HumanDoor = door, BuildingToUpgrade = upgradeFrom, BuildCondition = condition, BuildMaterials = materials.Select(m => new BuildingMaterial { ItemId = m.Id, Amount = m.Amount }).ToList() };
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's item iteration context (StardewValley.Internal namespace).
+namespace StardewValley.Internal
+{
+    public partial struct ForEachItemContext { }
+}

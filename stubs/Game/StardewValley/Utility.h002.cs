@@ -1,0 +1,15 @@
+// Stand-in for the game's utilities: text drawn on a menu is printed as a menu line.
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using StardewModdingAPI.Framework;
+
+namespace StardewValley
+{
+    public static partial class Utility
+    {
+        public static void drawTextWithShadow(SpriteBatch b, string text, SpriteFont? font, Vector2 position, Color color, float scale = 1f, float layerDepth = -1f, int horizontalShadowOffset = -1, int verticalShadowOffset = -1, float shadowIntensity = 1f, int numShadows = 3)
+            => HostOutput.Print("Menu", color == Color.Red ? text + " (red)" : text);
+
+        public static string getNumberWithCommas(int number) => number.ToString("#,0");
+    }
+}
