@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using StardewModdingAPI.Framework;
 using StardewValley;
-using StardewValley.Buildings;
 using StardewValley.Locations;
 using StardewValley.Menus;
 using StardewValley.Objects;
@@ -27,11 +26,9 @@ namespace StardewHost
             this.Add("farmhand", "farmhand <name>: a farmhand joins, with a cabin of their own", a => AddFarmhand(a[0]));
             this.Add("as", "as <player> <command...>: runs a command as that player (their own screen)", a => RunAs(a[0], string.Join(" ", a.Skip(1).Select(w => w.Contains(' ') ? $"\"{w}\"" : w))));
             this.Add("chest", "chest <location> <x> <y> [<item> <count>]...: places a chest (if none), puts items in it and shows it", a => Chest(a[0], int.Parse(a[1]), int.Parse(a[2]), a.Skip(3).ToArray()));
-            this.Add("additem", "additem <item> <count>: gives the player items, e.g. additem (O)388 50", a => Game1.player.addItemToInventory(ItemRegistry.Create(a[0], int.Parse(a[1]))));
             this.Add("money", "money <amount>: sets the player's money", a => Game1.player.Money = int.Parse(a[0]));
-            this.Add("addbuilding", "addbuilding <type> <x> <y>: places a finished building on the farm, as if built before", a => AddBuilding(a[0], int.Parse(a[1]), int.Parse(a[2])));
             this.Add("addanimal", "addanimal <name> <x> <y>: puts a farm animal on a farm tile", a => AddAnimal(a[0], int.Parse(a[1]), int.Parse(a[2])));
-            this.Add("farm", "farm: shows the farm's buildings and animals", _ => ShowFarm());
+            this.Add("animals", "animals: shows the farm animals on the farm", _ => ShowAnimals());
             this.Add("playerdata", "playerdata <key> <value>: sets a modData entry on the player", a => Game1.player.modData[a[0]] = a[1]);
         }
 
@@ -78,7 +75,7 @@ namespace StardewHost
             InputHelper.CursorTile = new Vector2(x, y);
             InputHelper.CursorPixels = new Vector2(672, 392);
             menu.receiveLeftClick(672, 392);
-            DelayedAction.Update(1500);
+            World.PassTicks(94);
         }
 
         private static void Cancel()
@@ -148,14 +145,6 @@ namespace StardewHost
             HostOutput.Print("Chest", $"{location.NameOrUniqueName} {x},{y}: {string.Join(", ", chest.Items.Where(i => i != null))}");
         }
 
-        private static void AddBuilding(string type, int x, int y)
-        {
-            var building = new Building(type, new Vector2(x, y));
-            building.owner.Value = Game1.player.UniqueMultiplayerID;
-            building.LoadFromBuildingData(Game1.buildingData[type]);
-            Game1.getFarm().buildStructure(building, new Vector2(x, y), Game1.player, skipSafetyChecks: true);
-        }
-
         private static void AddAnimal(string name, int x, int y)
         {
             var animal = new FarmAnimal { Name = name };
@@ -165,16 +154,10 @@ namespace StardewHost
             Game1.getFarm().animals.Add(animal.myID.Value, animal);
         }
 
-        private static void ShowFarm()
+        private static void ShowAnimals()
         {
-            Farm farm = Game1.getFarm();
-            foreach (Building b in farm.buildings)
-                HostOutput.Print("Farm", $"{b.buildingType.Value} at {b.tileX.Value},{b.tileY.Value}, {b.tilesWide.Value}x{b.tilesHigh.Value}"
-                    + (b.daysOfConstructionLeft.Value > 0 ? $"; built in {b.daysOfConstructionLeft.Value} days" : "")
-                    + (b.daysUntilUpgrade.Value > 0 ? $"; upgrading to {b.upgradeName.Value} in {b.daysUntilUpgrade.Value} days" : "")
-                    + (b.isMoving ? "; being moved" : ""));
-            foreach (FarmAnimal animal in farm.animals.Values)
-                HostOutput.Print("Farm", $"animal {animal.Name} (id {animal.myID.Value}) at {animal.Tile.X},{animal.Tile.Y}");
+            foreach (FarmAnimal animal in Game1.getFarm().animals.Values)
+                HostOutput.Print("Animal", $"{animal.Name} (id {animal.myID.Value}) at Farm {animal.Tile.X},{animal.Tile.Y}");
         }
     }
 }

@@ -9,18 +9,15 @@ namespace StardewModdingAPI.Framework
     {
         private static void RegisterH002()
         {
-            Func<object> objects = ContentCore.BaseAssets["Data/Objects"];
-            ContentCore.BaseAssets["Data/Objects"] = () =>
+            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
             {
-                var data = (Dictionary<string, ObjectData>)objects();
-                data["709"] = new() { Name = "Hardwood", Type = "Basic", Category = -16, Price = 15 };
-                data["330"] = new() { Name = "Clay", Type = "Basic", Category = -16, Price = 20 };
-                data["334"] = new() { Name = "Copper Bar", Type = "Basic", Category = -15, Price = 60 };
-                data["335"] = new() { Name = "Iron Bar", Type = "Basic", Category = -15, Price = 120 };
-                return data;
-            };
-            ContentCore.BaseAssets["Strings/StringsFromCSFiles"] = () => new Dictionary<string, string> { ["LoadGameMenu.cs.11020"] = "{0}g" };
-            ContentCore.BaseAssets["Data/Buildings"] = () => new Dictionary<string, BuildingData>
+                ["709"] = new() { Name = "Hardwood", Type = "Basic", Category = -16, Price = 15 },
+                ["330"] = new() { Name = "Clay", Type = "Basic", Category = -16, Price = 20 },
+                ["334"] = new() { Name = "Copper Bar", Type = "Basic", Category = -15, Price = 60 },
+                ["335"] = new() { Name = "Iron Bar", Type = "Basic", Category = -15, Price = 120 },
+            });
+            ExtendH034("Strings/StringsFromCSFiles", new Dictionary<string, string> { ["LoadGameMenu.cs.11020"] = "{0}g" });
+            ExtendH034("Data/Buildings", new Dictionary<string, BuildingData>
             {
                 ["Coop"] = Blueprint("Coop", 4000, 3, 6, 3, new Point(2, 2), null, null, ("(O)388", 300), ("(O)390", 100)),
                 ["Big Coop"] = Blueprint("Big Coop", 10000, 3, 6, 3, new Point(2, 2), "Coop", null, ("(O)388", 400), ("(O)390", 150)),
@@ -33,7 +30,7 @@ namespace StardewModdingAPI.Framework
                 ["Shed"] = Blueprint("Shed", 15000, 2, 7, 3, new Point(3, 2), null, null, ("(O)388", 300)),
                 ["FlashShifter.StardewValleyExpandedCP_PremiumCoop"] = Blueprint("Premium Coop", 40000, 4, 8, 4, new Point(3, 3), null, "FALSE", ("(O)709", 200), ("(O)390", 300)),
                 ["FlashShifter.StardewValleyExpandedCP_PremiumBarn"] = Blueprint("Premium Barn", 50000, 4, 9, 5, new Point(4, 4), null, "FALSE", ("(O)709", 250), ("(O)390", 400)),
-            };
+            });
         }
 
         private static BuildingData Blueprint(string name, int cost, int days, int width, int height, Point door, string? upgradeFrom, string? condition, params (string Id, int Amount)[] materials)

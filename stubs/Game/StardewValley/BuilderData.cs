@@ -1,4 +1,4 @@
-// Stand-in for the game's builder record (NetWorldState.builders): what a builder is building, where, and for how long.
+// Stand-in for the game's construction record: which building a builder is working on, where, and for how many days.
 using Microsoft.Xna.Framework;
 using Netcode;
 

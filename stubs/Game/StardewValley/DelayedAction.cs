@@ -1,20 +1,26 @@
-// Stand-in for the game's delayed actions: run once the host has passed their delay.
+// Stand-in for the game's delayed actions: a behaviour run once its delay has passed (the host passes it with ticks).
 namespace StardewValley
 {
     public partial class DelayedAction
     {
-        private static readonly List<(Action Behavior, int TimeLeft)> Pending = new();
+        public int timeUntilAction;
+        public Action? behavior;
 
-        public static void functionAfterDelay(Action func, int delay) => Pending.Add((func, delay));
-
-        /// <summary>Passes time for the delayed actions, running those that are due.</summary>
-        public static void Update(int elapsedMilliseconds)
+        public static DelayedAction fadeAfterDelay(Action behaviorAfterFade, int delay)
         {
-            var due = Pending.FindAll(p => p.TimeLeft <= elapsedMilliseconds);
-            Pending.RemoveAll(p => p.TimeLeft <= elapsedMilliseconds);
-            for (int i = 0; i < Pending.Count; i++)
-                Pending[i] = (Pending[i].Behavior, Pending[i].TimeLeft - elapsedMilliseconds);
-            due.ForEach(p => p.Behavior());
+            var action = new DelayedAction { timeUntilAction = delay, behavior = behaviorAfterFade };
+            Game1.delayedActions.Add(action);
+            return action;
+        }
+
+        /// <summary>Counts down the delay and runs the behaviour when it ends; returns whether it ran.</summary>
+        public bool update(int elapsedMilliseconds)
+        {
+            this.timeUntilAction -= elapsedMilliseconds;
+            if (this.timeUntilAction > 0)
+                return false;
+            this.behavior?.Invoke();
+            return true;
         }
     }
 }

@@ -16,7 +16,6 @@ namespace StardewValley
         public OverlaidDictionary Objects => this.objects;
         public bool isWaterTile(int xTile, int yTile) => this.doesTileHaveProperty(xTile, yTile, "Water", "Back") != null;
         public bool isPath(Vector2 tileLocation) => this.terrainFeatures.TryGetValue(tileLocation, out TerrainFeature feature) && feature.isPassable();
-        public bool CanItemBePlacedHere(Vector2 tile, bool itemIsPassable = false, CollisionMask collisionMask = CollisionMask.All) => this.isTilePlaceable(tile, itemIsPassable) && !this.IsTileOccupiedBy(tile, collisionMask);
         public bool isBuildable(Vector2 tileLocation, bool onlyNeedsToBePassable = false) => this.isTilePlaceable(tileLocation) && !this.IsTileOccupiedBy(tileLocation, CollisionMask.Buildings | CollisionMask.Objects | CollisionMask.TerrainFeatures);
 
         /// <summary>Places an existing building (one being moved) at a tile, if its footprint is clear of other buildings, objects and animals.</summary>
