@@ -33,5 +33,6 @@ namespace StardewValley
         public FarmAnimalData? GetAnimalData() => Game1.content.Load<Dictionary<string, FarmAnimalData>>("Data/FarmAnimals").GetValueOrDefault(this.type.Value);
         public bool isAdult() => this.age.Value >= (this.GetAnimalData()?.DaysToMature ?? 1);
         public void growFully() => this.age.Value = Math.Max(this.age.Value, this.GetAnimalData()?.DaysToMature ?? 1);
+        public void StopAllActions() { }
     }
 }

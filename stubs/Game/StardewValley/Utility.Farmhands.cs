@@ -62,10 +62,7 @@ namespace StardewValley.Menus
 {
     public partial class CarpenterMenu
     {
-        public BlueprintEntry? Blueprint;
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool CanBuildCurrentBlueprint() => this.Blueprint != null;
+        public BlueprintEntry Blueprint = null!;
 
         public partial class BlueprintEntry(string id)
         {

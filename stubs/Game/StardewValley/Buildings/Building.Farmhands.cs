@@ -40,6 +40,8 @@ namespace StardewValley.Buildings
             this.tilesWide.Value = data.Size.X;
             this.tilesHigh.Value = data.Size.Y;
             this.humanDoor.Value = data.HumanDoor;
+            if (forConstruction)
+                this.daysOfConstructionLeft.Value = data.BuildDays;
             if (data.IndoorMap != null && this.indoors.Value == null)
             {
                 GameLocation interior = data.IndoorMapType switch

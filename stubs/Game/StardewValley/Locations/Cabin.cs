@@ -9,7 +9,6 @@ namespace StardewValley.Locations
     public partial class Cabin : FarmHouse
     {
         public readonly NetFarmerRef farmhandReference = new();
-        public readonly NetRef<Chest> fridge = new(new Chest());
 
         public Cabin() { }
         public Cabin(string map) : base(map, "Cabin") { }

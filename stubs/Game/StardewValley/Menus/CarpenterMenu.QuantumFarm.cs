@@ -8,17 +8,9 @@ namespace StardewValley.Menus
 {
     public partial class CarpenterMenu
     {
-        private readonly string builder;
-        private string hoverText = "";
-        public readonly List<BlueprintEntry> Blueprints = new();
-        public bool onFarm;
         public Vector2? TargetViewportCenterOnTile;
 
-        public void SetNewActiveBlueprint(int index) => this.Blueprint = this.Blueprints[index];
         public void setUpForBuildingPlacement() => this.onFarm = true;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool tryToBuild() => false;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanDemolishThis() => this.Blueprint is not null;

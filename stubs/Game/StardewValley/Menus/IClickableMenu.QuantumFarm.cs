@@ -14,8 +14,6 @@ namespace StardewValley.Menus
         public ClickableTextureComponent? currentlySnappedComponent;
 
         public static void drawTextureBox(SpriteBatch b, int x, int y, int width, int height, Color color) { }
-        public static void drawHoverText(SpriteBatch b, string text, SpriteFont font) { }
-        public void drawMouse(SpriteBatch b) { }
         public void populateClickableComponentList() { }
         public void snapCursorToCurrentSnappedComponent() { }
         public virtual void draw(SpriteBatch b) { }

@@ -27,6 +27,7 @@ namespace StardewValley.GameData.Buildings
         public List<BuildingSkin> Skins { get; set; } = new();
         public List<BuildingDrawLayer> DrawLayers { get; set; } = new();
         public Dictionary<string, string>? CustomFields { get; set; }
+        public List<BuildingPlacementTile>? AdditionalPlacementTiles { get; set; }
     }
 
     public partial class BuildingMaterial
@@ -39,4 +40,9 @@ namespace StardewValley.GameData.Buildings
     public partial class BuildingSkin { public string Id { get; set; } = ""; }
 
     public partial class BuildingDrawLayer { public string Id { get; set; } = ""; }
+
+    public partial class BuildingPlacementTile
+    {
+        public Rectangle TileArea { get; set; }
+    }
 }
