@@ -52,8 +52,6 @@ namespace StardewValley
         public static void showGlobalMessage(string message) => HostOutput.Print("HUD", message);
         public static string parseText(string text, SpriteFont? whichFont = null, int width = 0) => text;
         public static Rectangle getSourceRectForStandardTileSheet(Texture2D tileSheet, int tilePosition, int width = -1, int height = -1) => new(0, 0, width < 0 ? 16 : width, height < 0 ? 16 : height);
-        public static int getOldMouseX() => 0;
-        public static int getOldMouseY() => 0;
         public static void drawDialogueBox(int x, int y, int width, int height, bool speaker, bool drawOnlyBox, string? message = null, bool objectDialogueWithPortrait = false, bool ignoreTitleSafe = true, int r = -1, int g = -1, int b = -1) { }
         public static string shortDayNameFromDayOfSeason(int dayOfSeason) => new[] { "Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun" }[(dayOfSeason - 1) % 7];
         public static void changeMusicTrack(string newTrackName, bool track_interruptable = false, MusicContext music_context = MusicContext.Default) { }

@@ -23,7 +23,6 @@ namespace StardewValley
         public static void RegisterTouchAction(string key, Action<GameLocation, string[], Farmer, Vector2> action) => registeredTouchActions[key] = action;
 
         public virtual bool IsBuildableLocation() => this is Farm;
-        public bool isBuildable(Vector2 tileLocation, bool onlyNeedsToBePassable = false) => this.IsBuildableLocation() && this.isTileOnMap(tileLocation) && this.isTilePassable(tileLocation) && this.doesTileHaveProperty((int)tileLocation.X, (int)tileLocation.Y, "Buildable", "Back") != "f";
         public bool IsNoSpawnTile(Vector2 tile, string type = "All", bool ignoreTileSheetProperties = false) => this.doesTileHaveProperty((int)tile.X, (int)tile.Y, "NoSpawn", "Back", ignoreTileSheetProperties) is { } value && (value == "All" || value == "True" || value == type);
         public bool CanBeRemotedlyViewed() => this.IsFarm || this.isAlwaysActive.Value;
         public bool IsLightningHere() => Game1.isLightning && this.IsOutdoors;
