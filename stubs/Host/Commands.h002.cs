@@ -1,9 +1,10 @@
-// The host program's commands for Robin's menu, chests, farmhands and farm animals (QuantumCarpentry's jobs).
+// The host program's commands for Robin's menu, chests, farmhands on split screens and farm animals (QuantumCarpentry's jobs).
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using StardewModdingAPI.Events;
 using StardewModdingAPI.Framework;
 using StardewValley;
 using StardewValley.Locations;
@@ -15,16 +16,20 @@ namespace StardewHost
     public partial class Commands
     {
         private static SpriteBatch? screen;
+        private static readonly List<ScreenState> screens = new();
 
         private void AddH002Commands()
         {
+            screens.Add(new ScreenState { Player = Game1.player });
+            ScreenHost.SwitchTo = SwitchScreen;
             this.Add("carpenter", "carpenter [builder]: opens the builder's carpenter menu (Robin's by default) for the farm", a => OpenCarpenter(a.Length > 0 ? a[0] : "Robin"));
             this.Add("blueprint", "blueprint <id>: chooses a blueprint in the open carpenter menu, shows it and presses build", a => ChooseBlueprint(a[0]));
             this.Add("clicktile", "clicktile <x> <y>: clicks a farm tile in the open carpenter menu", a => ClickTile(int.Parse(a[0]), int.Parse(a[1])));
             this.Add("cancel", "cancel: clicks the open carpenter menu's cancel button", _ => Cancel());
             this.Add("houseupgrade", "houseupgrade: accepts Robin's offer to upgrade the house", _ => (Game1.currentLocation ?? Game1.getFarm()).houseUpgradeAccept());
-            this.Add("farmhand", "farmhand <name>: a farmhand joins, with a cabin of their own", a => AddFarmhand(a[0]));
-            this.Add("as", "as <player> <command...>: runs a command as that player (their own screen)", a => RunAs(a[0], string.Join(" ", a.Skip(1).Select(w => w.Contains(' ') ? $"\"{w}\"" : w))));
+            this.Add("farmhand", "farmhand <name>: a farmhand joins on a new split screen, with a cabin of their own", a => AddFarmhand(a[0]));
+            this.Add("as", "as <player> <command...>: runs a command on that player's screen", a => ScreenHost.RunAs(ScreenOf(a[0]), () => this.Run(string.Join(" ", a.Skip(1).Select(w => w.Contains(' ') ? $"\"{w}\"" : w)))));
+            this.Add("screen", "screen <player>: typed commands go to that player's screen from now on ('screen Host' to go back)", a => ScreenHost.SwitchTo(ScreenOf(a[0])));
             this.Add("chest", "chest <location> <x> <y> [<item> <count>]...: places a chest (if none), puts items in it and shows it", a => Chest(a[0], int.Parse(a[1]), int.Parse(a[2]), a.Skip(3).ToArray()));
             this.Add("money", "money <amount>: sets the player's money", a => Game1.player.Money = int.Parse(a[0]));
             this.Add("addanimal", "addanimal <name> <x> <y>: puts a farm animal on a farm tile", a => AddAnimal(a[0], int.Parse(a[1]), int.Parse(a[2])));
@@ -107,31 +112,68 @@ namespace StardewHost
             var cabin = new Cabin("Maps/FarmHouse", $"Cabin{id}");
             Game1.locations.Add(cabin);
             var farmhand = new Farmer(name, id, isMainPlayer: false);
-            farmhand.homeLocation.Value = cabin.NameOrUniqueName;
+            cabin.AssignFarmhand(farmhand);
+            Game1.netWorldState.Value.farmhandData[id] = farmhand;
             farmhand.currentLocation = Game1.getFarm();
             farmhand.setTileLocation(new Vector2(64, 16));
             Game1.otherFarmers[id] = farmhand;
-            HostOutput.Print("Player", $"{name} (id {id}) joined, with {cabin.NameOrUniqueName}.");
+            screens.Add(new ScreenState { Player = farmhand });
+            ScreenHost.ScreenCount = screens.Count;
+            HostOutput.Print("Player", $"{name} (id {id}) joined on screen {screens.Count - 1}, with {cabin.NameOrUniqueName}.");
+            ScreenHost.RunAs(0, () => ModEvents.Raise(new PeerConnectedEventArgs(new MultiplayerHelper.Peer(id, false, true, true, screens.Count - 1))));
+            ScreenHost.RunAs(screens.Count - 1, () =>
+            {
+                ModEvents.Raise(new SaveLoadedEventArgs());
+                ModEvents.Raise(new DayStartedEventArgs());
+            });
         }
 
-        /// <summary>Runs a command with another player as the local player, as on that player's own screen.</summary>
-        private void RunAs(string name, string command)
+        private static int ScreenOf(string name)
         {
-            Farmer self = Game1.player;
-            Farmer other = Game1.getAllFarmers().FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException($"No player named {name}.");
-            Game1.otherFarmers.Remove(other.UniqueMultiplayerID);
-            Game1.otherFarmers[self.UniqueMultiplayerID] = self;
-            Game1.player = other;
-            try
-            {
-                this.Run(command);
-            }
-            finally
-            {
-                Game1.player = self;
-                Game1.otherFarmers.Remove(self.UniqueMultiplayerID);
-                Game1.otherFarmers[other.UniqueMultiplayerID] = other;
-            }
+            int id = screens.FindIndex(s => string.Equals(s.Player.Name, name, StringComparison.OrdinalIgnoreCase));
+            return id >= 0 ? id : throw new InvalidOperationException($"No player named {name} has a screen.");
+        }
+
+        /// <summary>Shows another screen: keeps the shown screen's share of the game's static state and puts that screen's in its place.</summary>
+        private static void SwitchScreen(int id)
+        {
+            List<Farmer> everyone = Game1.getAllFarmers().ToList();
+            ScreenState from = screens[ScreenHost.CurrentScreen], to = screens[id];
+            from.Menu = Game1.activeClickableMenu;
+            from.CurrentEvent = Game1.CurrentEvent;
+            from.EventUp = Game1.eventUp;
+            from.AfterDialogues = Game1.afterDialogues;
+            from.Viewport = Game1.viewport;
+            from.HudMessages = Game1.hudMessages.ToList();
+            from.DelayedActions = Game1.delayedActions.ToList();
+
+            ScreenHost.CurrentScreen = id;
+            Game1.player = to.Player;
+            Game1.otherFarmers.Clear();
+            foreach (Farmer farmer in everyone.Where(f => f != to.Player))
+                Game1.otherFarmers[farmer.UniqueMultiplayerID] = farmer;
+            Game1.activeClickableMenu = to.Menu;
+            Game1.CurrentEvent = to.CurrentEvent;
+            Game1.eventUp = to.EventUp;
+            Game1.afterDialogues = to.AfterDialogues;
+            Game1.viewport = to.Viewport;
+            Game1.hudMessages.Clear();
+            Game1.hudMessages.AddRange(to.HudMessages);
+            Game1.delayedActions.Clear();
+            Game1.delayedActions.AddRange(to.DelayedActions);
+        }
+
+        /// <summary>A local screen's share of the game's static state, kept while another screen is shown.</summary>
+        private sealed class ScreenState
+        {
+            public Farmer Player = null!;
+            public IClickableMenu? Menu;
+            public Event? CurrentEvent;
+            public bool EventUp;
+            public Game1.afterFadeFunction? AfterDialogues;
+            public xTile.Dimensions.Rectangle Viewport = new(0, 0, 1280, 720);
+            public List<HUDMessage> HudMessages = new();
+            public List<DelayedAction> DelayedActions = new();
         }
 
         private static void Chest(string locationName, int x, int y, string[] items)

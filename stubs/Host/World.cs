@@ -69,11 +69,14 @@ namespace StardewHost
             for (int i = 0; i < count; i++)
             {
                 Game1.ticks++;
-                ModEvents.Raise(new UpdateTickingEventArgs((uint)Game1.ticks));
-                ModEvents.Raise(new UpdateTickedEventArgs((uint)Game1.ticks));
-                foreach (DelayedAction action in Game1.delayedActions.ToList())
-                    if (action.update(16))
-                        Game1.delayedActions.Remove(action);
+                OnEachScreen(() =>
+                {
+                    ModEvents.Raise(new UpdateTickingEventArgs((uint)Game1.ticks));
+                    ModEvents.Raise(new UpdateTickedEventArgs((uint)Game1.ticks));
+                    foreach (DelayedAction action in Game1.delayedActions.ToList())
+                        if (action.update(16))
+                            Game1.delayedActions.Remove(action);
+                });
                 gameTimeInterval += 16;
                 if (gameTimeInterval >= 7000)
                 {
@@ -94,7 +97,7 @@ namespace StardewHost
         {
             int old = Game1.timeOfDay;
             Game1.timeOfDay += Game1.timeOfDay % 100 == 50 ? 50 : 10;
-            ModEvents.Raise(new TimeChangedEventArgs(old, Game1.timeOfDay));
+            OnEachScreen(() => ModEvents.Raise(new TimeChangedEventArgs(old, Game1.timeOfDay)));
         }
 
         /// <summary>Ends the day: DayEnding, each location's day update, Saving, the new date and weather, DayStarted.</summary>
@@ -125,7 +128,14 @@ namespace StardewHost
                 farmer.setTileLocation(new Vector2(9, 9));
             }
             ModEvents.Raise(new SavedEventArgs());
-            ModEvents.Raise(new DayStartedEventArgs());
+            OnEachScreen(() => ModEvents.Raise(new DayStartedEventArgs()));
+        }
+
+        /// <summary>Raises a per-screen event on each local screen in turn, with that screen's state, as SMAPI does in split-screen.</summary>
+        public static void OnEachScreen(Action raise)
+        {
+            for (int screen = 0; screen < ScreenHost.ScreenCount; screen++)
+                ScreenHost.RunAs(screen, raise);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace StardewModdingAPI.Framework
     {
         public static Action<string> Sink { get; set; } = Console.WriteLine;
 
-        public static void Print(string kind, string text) => Sink($"[{kind}] {text}");
+        public static void Print(string kind, string text) => Sink($"{(ScreenHost.CurrentScreen > 0 ? $"[{StardewValley.Game1.player.Name}] " : "")}[{kind}] {text}");
     }
 
     /// <summary>Split screens: the host switches which local player the static game state shows.</summary>
