@@ -45,4 +45,12 @@ public class FinallyObelisksTests
         Assert.StartsWith("[Player] Host (id 1) at Farm 5,5;", player[0]);
         Assert.StartsWith("[Player] Host (id 1) at FarmHouse 9,9;", player[1]);
     }
+
+    [Fact]
+    public void O4_AFarmhandTravelsOnTheirOwnScreen()
+    {
+        var host = new HostRun("FinallyObelisks");
+        host.Run(new[] { "farmhand Alex", "screen Alex" }.Concat(Channel).Concat(new[] { "use 20 20", "ticks 5", "player" }).ToArray());
+        Assert.Contains("[Alex] [Player] Alex (id 2) at Homestead1 11,12;", host.Output);
+    }
 }
