@@ -44,7 +44,10 @@ namespace Netcode
         public Dictionary<TKey, TValue>.KeyCollection Keys => this.dict.Keys;
         public Dictionary<TKey, TValue>.ValueCollection Values => this.dict.Values;
         public IEnumerable<KeyValuePair<TKey, TValue>> Pairs => this.dict.ToList();
-        public Dictionary<TKey, TField> FieldDict => this.dict.ToDictionary(p => p.Key, p => (TField)(object)p.Value!);
+        /// <summary>Each value in a net field of its own (a snapshot: changing it doesn't change the dictionary).</summary>
+        public Dictionary<TKey, TField> FieldDict => this.dict.ToDictionary(p => p.Key, p => AsField(p.Value));
+
+        private static TField AsField(TValue value) => value is TField field ? field : (TField)Activator.CreateInstance(typeof(TField), new object?[] { value })!;
         public virtual void Add(TKey key, TValue value) => this.dict.Add(key, value);
         public bool TryAdd(TKey key, TValue value) { if (this.dict.ContainsKey(key)) return false; this.Add(key, value); return true; }
         public virtual void Set(TKey key, TValue value) { if (this.dict.ContainsKey(key)) this.Remove(key); this.Add(key, value); }

@@ -29,6 +29,7 @@ namespace StardewModdingAPI.Framework
             ContentCore.BaseAssets["Data/AdditionalFarms"] = () => new List<StardewValley.GameData.ModFarmType>();
             ContentCore.BaseAssets["Maps/Farm"] = () => xTile.Map.CreateBlank("Farm", 80, 65);
             ContentCore.BaseAssets["Maps/FarmHouse"] = () => xTile.Map.CreateBlank("FarmHouse", 20, 12);
+            ContentCore.BaseAssets["Maps/Cabin"] = () => xTile.Map.CreateBlank("Cabin", 12, 10);
             foreach (var (name, width, height) in OtherMaps)
                 ContentCore.BaseAssets["Maps/" + name] = () => xTile.Map.CreateBlank(name, width, height);
             foreach (var method in typeof(BaseContent).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name.StartsWith("Register")))

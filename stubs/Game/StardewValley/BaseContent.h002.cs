@@ -28,9 +28,21 @@ namespace StardewModdingAPI.Framework
                 ["Stable"] = Blueprint("Stable", 10000, 2, 4, 2, new Point(-1, -1), null, null, ("(O)709", 100), ("(O)335", 5)),
                 ["Silo"] = Blueprint("Silo", 100, 3, 3, 3, new Point(-1, -1), null, null, ("(O)390", 100), ("(O)330", 10), ("(O)334", 5)),
                 ["Shed"] = Blueprint("Shed", 15000, 2, 7, 3, new Point(3, 2), null, null, ("(O)388", 300)),
+                ["Farmhouse"] = Blueprint("Farmhouse", 0, 0, 9, 6, new Point(5, 5), null, "FALSE"),
+                ["Cabin"] = Home(Blueprint("Cabin", 100, 2, 5, 3, new Point(2, 2), null, null, ("(O)388", 10)), "Cabin", "StardewValley.Locations.Cabin"),
+                ["Greenhouse"] = Blueprint("Greenhouse", 0, 0, 7, 6, new Point(3, 5), null, "FALSE"),
+                ["Pet Bowl"] = Blueprint("Pet Bowl", 5000, 2, 2, 2, new Point(-1, -1), null, null, ("(O)388", 25)),
+                ["Shipping Bin"] = Blueprint("Shipping Bin", 250, 0, 2, 1, new Point(-1, -1), null, null, ("(O)388", 150)),
                 ["FlashShifter.StardewValleyExpandedCP_PremiumCoop"] = Blueprint("Premium Coop", 40000, 4, 8, 4, new Point(3, 3), null, "FALSE", ("(O)709", 200), ("(O)390", 300)),
                 ["FlashShifter.StardewValleyExpandedCP_PremiumBarn"] = Blueprint("Premium Barn", 50000, 4, 9, 5, new Point(4, 4), null, "FALSE", ("(O)709", 250), ("(O)390", 400)),
             });
+        }
+
+        private static BuildingData Home(BuildingData data, string indoorMap, string indoorMapType)
+        {
+            data.IndoorMap = indoorMap;
+            data.IndoorMapType = indoorMapType;
+            return data;
         }
 
         private static BuildingData Blueprint(string name, int cost, int days, int width, int height, Point door, string? upgradeFrom, string? condition, params (string Id, int Amount)[] materials)

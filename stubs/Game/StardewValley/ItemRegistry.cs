@@ -12,6 +12,8 @@ namespace StardewValley
         {
             bool big = itemId.StartsWith(type_bigCraftable);
             string id = itemId.StartsWith('(') ? itemId[(itemId.IndexOf(')') + 1)..] : itemId;
+            if (itemId.StartsWith("(F)"))
+                return new Objects.Furniture { ItemId = id, Name = id, Stack = amount };
             var item = new Object(id, amount, quality: quality);
             item.bigCraftable.Value = big;
             ApplyData(item);

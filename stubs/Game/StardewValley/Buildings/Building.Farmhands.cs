@@ -15,7 +15,14 @@ namespace StardewValley.Buildings
         /// <summary>Creates a building of a type from Data/Buildings, laid out from its data.</summary>
         public static Building CreateInstanceFromId(string typeId, Vector2 tile)
         {
-            Building building = typeId == "Fish Pond" ? new FishPond() : typeId == "Stable" ? new Stable() : typeId == "Greenhouse" ? new GreenhouseBuilding() : new Building();
+            Building building = typeId switch
+            {
+                "Fish Pond" => new FishPond(),
+                "Stable" => new Stable(),
+                "Greenhouse" => new GreenhouseBuilding(),
+                "Pet Bowl" => new PetBowl(),
+                _ => new Building(),
+            };
             building.buildingType.Value = typeId;
             building.tileX.Value = (int)tile.X;
             building.tileY.Value = (int)tile.Y;
@@ -48,6 +55,7 @@ namespace StardewValley.Buildings
                 {
                     "StardewValley.AnimalHouse" => new AnimalHouse("Maps/" + data.IndoorMap, data.IndoorMap),
                     "StardewValley.SlimeHutch" => new SlimeHutch("Maps/" + data.IndoorMap, data.IndoorMap),
+                    "StardewValley.Locations.Cabin" => new Locations.Cabin("Maps/" + data.IndoorMap, data.IndoorMap),
                     _ => new GameLocation("Maps/" + data.IndoorMap, data.IndoorMap),
                 };
                 interior.isStructure.Value = true;

@@ -32,7 +32,7 @@ namespace StardewValley.Buildings
         public ModDataDictionary modData { get; } = new();
 
         public GameLocation? GetParentLocation() => Game1.getLocationFromName(this.parentLocationName.Value);
-        public GameLocation? GetIndoors() => this.indoors.Value;
+        public GameLocation? GetIndoors() => this.indoors.Value ?? Game1.getLocationFromName(this.nonInstancedIndoorsName.Value);
         public Rectangle GetBoundingBox() => new(this.tileX.Value * 64, this.tileY.Value * 64, this.tilesWide.Value * 64, this.tilesHigh.Value * 64);
         public bool occupiesTile(Vector2 tile) => tile.X >= this.tileX.Value && tile.Y >= this.tileY.Value && tile.X < this.tileX.Value + this.tilesWide.Value && tile.Y < this.tileY.Value + this.tilesHigh.Value;
 
