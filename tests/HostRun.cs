@@ -19,6 +19,10 @@ public sealed class HostRun
 
     public static string Mod(string name) => Path.Combine(Root, "build", "mods", name);
 
+    /// <summary>QuantumFarm as a player starts it: with its content pack, the frameworks it uses and a new save on its farm type.</summary>
+    public static HostRun QuantumFarm(params string[] more)
+        => new(new[] { "--farm-type", "FrontierFarm", "ContentPatcher", "GenericModConfigMenu", "QuantumFarm.Content", "QuantumFarm" }.Concat(more).ToArray());
+
     public string Run(params string[] lines)
     {
         string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
@@ -27,7 +31,7 @@ public sealed class HostRun
         start.ArgumentList.Add("--game");
         start.ArgumentList.Add(this.GamePath);
         foreach (string mod in this.Mods)
-            start.ArgumentList.Add(mod.Contains('/') ? mod : Mod(mod));
+            start.ArgumentList.Add(mod.Contains('/') || mod.StartsWith("--") || mod == "FrontierFarm" ? mod : Mod(mod));
         using Process process = Process.Start(start)!;
         Task<string> stdout = process.StandardOutput.ReadToEndAsync();
         Task<string> stderr = process.StandardError.ReadToEndAsync();
