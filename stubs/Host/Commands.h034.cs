@@ -120,12 +120,14 @@ namespace StardewHost
                 if (result is IEnumerable<KeyValuePair<string, string>> pairs)
                     foreach (var pair in pairs)
                         HostOutput.Print("API", $"{pair.Key}={pair.Value}");
+                else if (result is IEnumerable<string> list)
+                    HostOutput.Print("API", $"{methodName} returned [{string.Join(", ", list)}]");
                 else
                     HostOutput.Print("API", $"{methodName} returned {result ?? "nothing"}");
             }
             catch (TargetInvocationException ex)
             {
-                HostOutput.Print("API", $"{methodName} failed: {ex.InnerException?.Message}");
+                HostOutput.Print("API", $"{methodName} failed: {ex.GetBaseException().Message}");
             }
         }
     }
