@@ -40,6 +40,7 @@ namespace StardewHost
                     _ => new GameLocation("Maps/" + name, name) { IsOutdoors = name is not ("Greenhouse" or "FarmCave") },
                 });
 
+            Game1.getLocationFromName("Town")!.characters.Add(new NPC(null, new Vector2(20, 20) * 64, "Town", 2, "Robin"));
             Game1.player = new Farmer("Host", 1, isMainPlayer: true);
             Game1.player.currentLocation = house;
             Game1.player.setTileLocation(new Vector2(9, 9));

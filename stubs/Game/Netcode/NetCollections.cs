@@ -48,10 +48,10 @@ namespace Netcode
         public Dictionary<TKey, TField> FieldDict => this.dict.ToDictionary(p => p.Key, p => AsField(p.Value));
 
         private static TField AsField(TValue value) => value is TField field ? field : (TField)Activator.CreateInstance(typeof(TField), new object?[] { value })!;
-        public virtual void Add(TKey key, TValue value) => this.dict.Add(key, value);
+        public virtual void Add(TKey key, TValue value) { this.dict.Add(key, value); this.dictReassigns[key] = default; }
         public bool TryAdd(TKey key, TValue value) { if (this.dict.ContainsKey(key)) return false; this.Add(key, value); return true; }
         public virtual void Set(TKey key, TValue value) { if (this.dict.ContainsKey(key)) this.Remove(key); this.Add(key, value); }
-        public virtual bool Remove(TKey key) => this.dict.Remove(key);
+        public virtual bool Remove(TKey key) => this.dictReassigns.Remove(key) | this.dict.Remove(key);
         public virtual void Clear() { foreach (TKey key in this.dict.Keys.ToList()) this.Remove(key); }
         public bool ContainsKey(TKey key) => this.dict.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => this.dict.TryGetValue(key, out value!);
