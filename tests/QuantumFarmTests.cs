@@ -18,13 +18,14 @@ public class QuantumFarmTests
     public void Q2_TwelveHomesteadsAndTheHostsOwnOne()
     {
         var host = HostRun.QuantumFarm();
-        host.Run("hs_warp 1", "player", "buildings");
+        host.Run("hs_warp 1", "player", "buildings", "warp HomesteadCave1 8 10", "player");
         Assert.Equal(12, host.Lines("[INFO QuantumFarm] Created Homestead").Length);
         Assert.Contains("[Player] Host (id 1) at Homestead1", host.Output);
         string[] buildings = host.Lines("[Building]");
         Assert.Contains(buildings, b => b.StartsWith("[Building] Farmhouse at Homestead1") && b.Contains("HomeProxyOwnerId=1"));
         Assert.Contains(buildings, b => b.StartsWith("[Building] Greenhouse at Homestead1"));
         Assert.Contains(buildings, b => b.StartsWith("[Building] Pet Bowl at Homestead1"));
+        Assert.Contains("[Player] Host (id 1) at HomesteadCave1 8,10", host.Output);
     }
 
     [Fact]
