@@ -112,6 +112,7 @@ namespace StardewHost
             var cabin = new Cabin("Maps/FarmHouse", $"Cabin{id}");
             Game1.locations.Add(cabin);
             var farmhand = new Farmer(name, id, isMainPlayer: false);
+            farmhand.isCustomized.Value = true;
             cabin.AssignFarmhand(farmhand);
             Game1.netWorldState.Value.farmhandData[id] = farmhand;
             farmhand.currentLocation = Game1.getFarm();
