@@ -137,6 +137,8 @@ namespace StardewModdingAPI.Framework
             object? data = loads.Count > 0
                 ? loads.OrderByDescending(p => p.Priority).First().Load()
                 : BaseAssets.TryGetValue(name, out Func<object>? create) ? create() : null;
+            if (data == null && typeof(T) == typeof(Microsoft.Xna.Framework.Graphics.Texture2D))
+                data = StardewValley.TextureFactory.Create(256, 256); // the game's art isn't here: a blank placeholder
             if (data == null)
                 throw new Microsoft.Xna.Framework.Content.ContentLoadException($"The content file was not found: {name}");
 

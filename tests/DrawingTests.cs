@@ -1,0 +1,23 @@
+namespace QuantumFarm.Tests;
+
+/// <summary>Drawing jobs, rendered by the host's screenshot under a display (xvfb-run in CI).</summary>
+public class DrawingTests
+{
+    private static readonly (byte, byte, byte) White = (255, 255, 255);
+
+    [Fact]
+    public void Q22_HouseLabelIsDrawnOverTheOwnersFarmhouse()
+    {
+        // The host's farmhouse on plot 1 stands at tiles 9,6 (9x6); the view is centred on the player at 11,12,
+        // so the house covers screen pixels x 480..1056, y -56..328.
+        var shown = HostRun.QuantumFarm();
+        shown.Run("warp Farm 11 12", $"screenshot {shown.GamePath}/shot.png");
+        var hidden = HostRun.QuantumFarm();
+        Directory.CreateDirectory(Path.Combine(hidden.GamePath, "ConfigFiles-v2"));
+        File.WriteAllText(Path.Combine(hidden.GamePath, "ConfigFiles-v2", "QuantumFarm.json"), "{ \"ShowHouseLabels\": false }");
+        hidden.Run("warp Farm 11 12", $"screenshot {hidden.GamePath}/shot.png");
+
+        Assert.True(new Png(Path.Combine(shown.GamePath, "shot.png")).Count(480, 0, 1056, 328, White) > 50, shown.Output);
+        Assert.Equal(0, new Png(Path.Combine(hidden.GamePath, "shot.png")).Count(480, 0, 1056, 328, White));
+    }
+}
