@@ -1,0 +1,25 @@
+// Stand-in for the game's shops and the items HomesteadFarmhands' jobs name (Data/Shops, Data/Objects, Data/BigCraftables).
+using StardewValley.GameData.BigCraftables;
+using StardewValley.GameData.Objects;
+using StardewValley.GameData.Shops;
+
+namespace StardewModdingAPI.Framework
+{
+    public static partial class BaseContent
+    {
+        private static void RegisterH7()
+        {
+            ContentCore.BaseAssets["Data/Shops"] = () => new Dictionary<string, ShopData>
+            {
+                ["AnimalShop"] = new() { Items = { new() { Id = "(O)178", ItemId = "(O)178" }, new() { Id = "(BC)165", ItemId = "(BC)165" } } },
+                ["Carpenter"] = new() { Items = { new() { Id = "(O)388", ItemId = "(O)388" }, new() { Id = "(O)390", ItemId = "(O)390" } } },
+            };
+            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
+            {
+                ["178"] = new() { Name = "Hay", Type = "Basic", Category = 0, Price = 50 },
+                ["428"] = new() { Name = "Cloth", Type = "Basic", Category = -26, Price = 470 },
+            });
+            ExtendH034("Data/BigCraftables", new Dictionary<string, BigCraftableData> { ["165"] = new() { Name = "Auto-Grabber", DisplayName = "Auto-Grabber" } });
+        }
+    }
+}
