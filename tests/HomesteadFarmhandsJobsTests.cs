@@ -6,7 +6,7 @@ public class HomesteadFarmhandsJobsTests
     private static readonly string[] BuildLodge =
     {
         "ticks 10", "give 388 300", "give 390 100", "give 428 5", "money 30000",
-        "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday",
+        "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday", "hs_warp 1",
     };
 
     private static HostRun Run(params string[] lines)
@@ -21,11 +21,24 @@ public class HomesteadFarmhandsJobsTests
     {
         var host = Run("give 388 300", "give 390 100", "give 428 5", "money 30000",
             "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "carpenterat Farm",
-            "hs_warp 1", "buildings", "build Silo 30 30 3 3", "hay Homestead1", "shop AnimalShop");
+            "buildings", "build Silo 30 30 3 3", "hay Homestead1", "shop AnimalShop");
         Assert.Single(host.Lines("[Menu] Choose a site for the Worker Farmhouse."));
         Assert.Contains("[Building] garnovex.HomesteadFarmhands_WorkerLodge at Homestead1 40,20 (7x3), construction 0 days", host.Output);
         Assert.DoesNotContain("WorkerLodge", host.Lines("[Menu] Carpenter menu (Robin) for Farm:")[0]);
         Assert.Contains("[Hay] Homestead1: 0/999", host.Output);
         Assert.Equal("[Shop] AnimalShop: Hay", host.Lines("[Shop]")[0]);
+    }
+
+    [Fact]
+    public void H3_SuppliesTakesOnlyFarmhandItemsAndHarvestTakesNothing()
+    {
+        var host = Run("give 472 5", "give 178 3", "action 40 22", "deposit 472", "deposit 178", "closemenu", "action 46 22", "deposit 178");
+        Assert.Equal(new[]
+        {
+            "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
+            "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
+            "[Chest] Farmhand Harvest Bin: ",
+        }, host.Lines("[Chest]"));
+        Assert.Equal(2, host.Lines("[Menu] Hay is greyed out").Length);
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the game's shops and the items HomesteadFarmhands' jobs name (Data/Shops, Data/Objects, Data/BigCraftables).
 using StardewValley.GameData.BigCraftables;
+using StardewValley.GameData.Crops;
+using StardewValley.GameData.FruitTrees;
 using StardewValley.GameData.Objects;
 using StardewValley.GameData.Shops;
 
@@ -18,7 +20,13 @@ namespace StardewModdingAPI.Framework
             {
                 ["178"] = new() { Name = "Hay", Type = "Basic", Category = 0, Price = 50 },
                 ["428"] = new() { Name = "Cloth", Type = "Basic", Category = -26, Price = 470 },
+                ["472"] = new() { Name = "Parsnip Seeds", Type = "Seeds", Category = -74, Price = 10 },
+                ["24"] = new() { Name = "Parsnip", Type = "Basic", Category = -75, Price = 35 },
+                ["628"] = new() { Name = "Cherry Sapling", Type = "Basic", Category = -74, Price = 850 },
+                ["685"] = new() { Name = "Bait", Type = "Basic", Category = -21, Price = 1 },
             });
+            ContentCore.BaseAssets["Data/FruitTrees"] = () => new Dictionary<string, FruitTreeData> { ["628"] = new() };
+            ContentCore.BaseAssets["Data/Crops"] = () => new Dictionary<string, CropData> { ["472"] = new() { Seasons = { "spring" }, DaysInPhase = { 1, 1, 1, 1 }, HarvestItemId = "24" } };
             ExtendH034("Data/BigCraftables", new Dictionary<string, BigCraftableData> { ["165"] = new() { Name = "Auto-Grabber", DisplayName = "Auto-Grabber" } });
         }
     }
