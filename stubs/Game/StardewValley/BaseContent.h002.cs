@@ -19,12 +19,12 @@ namespace StardewModdingAPI.Framework
             ExtendH034("Strings/StringsFromCSFiles", new Dictionary<string, string> { ["LoadGameMenu.cs.11020"] = "{0}g" });
             ExtendH034("Data/Buildings", new Dictionary<string, BuildingData>
             {
-                ["Coop"] = Blueprint("Coop", 4000, 3, 6, 3, new Point(2, 2), null, null, ("(O)388", 300), ("(O)390", 100)),
-                ["Big Coop"] = Blueprint("Big Coop", 10000, 3, 6, 3, new Point(2, 2), "Coop", null, ("(O)388", 400), ("(O)390", 150)),
-                ["Deluxe Coop"] = Blueprint("Deluxe Coop", 20000, 3, 6, 3, new Point(2, 2), "Big Coop", null, ("(O)388", 500), ("(O)390", 200)),
-                ["Barn"] = Blueprint("Barn", 6000, 3, 7, 4, new Point(3, 3), null, null, ("(O)388", 350), ("(O)390", 150)),
-                ["Big Barn"] = Blueprint("Big Barn", 12000, 3, 7, 4, new Point(3, 3), "Barn", null, ("(O)388", 450), ("(O)390", 200)),
-                ["Deluxe Barn"] = Blueprint("Deluxe Barn", 25000, 3, 7, 4, new Point(3, 3), "Big Barn", null, ("(O)388", 550), ("(O)390", 300)),
+                ["Coop"] = Home(Blueprint("Coop", 4000, 3, 6, 3, new Point(2, 2), null, null, ("(O)388", 300), ("(O)390", 100)), "Coop", "StardewValley.AnimalHouse"),
+                ["Big Coop"] = Home(Blueprint("Big Coop", 10000, 3, 6, 3, new Point(2, 2), "Coop", null, ("(O)388", 400), ("(O)390", 150)), "Coop", "StardewValley.AnimalHouse"),
+                ["Deluxe Coop"] = Home(Blueprint("Deluxe Coop", 20000, 3, 6, 3, new Point(2, 2), "Big Coop", null, ("(O)388", 500), ("(O)390", 200)), "Coop", "StardewValley.AnimalHouse"),
+                ["Barn"] = Home(Blueprint("Barn", 6000, 3, 7, 4, new Point(3, 3), null, null, ("(O)388", 350), ("(O)390", 150)), "Barn", "StardewValley.AnimalHouse"),
+                ["Big Barn"] = Home(Blueprint("Big Barn", 12000, 3, 7, 4, new Point(3, 3), "Barn", null, ("(O)388", 450), ("(O)390", 200)), "Barn", "StardewValley.AnimalHouse"),
+                ["Deluxe Barn"] = Home(Blueprint("Deluxe Barn", 25000, 3, 7, 4, new Point(3, 3), "Big Barn", null, ("(O)388", 550), ("(O)390", 300)), "Barn", "StardewValley.AnimalHouse"),
                 ["Stable"] = Blueprint("Stable", 10000, 2, 4, 2, new Point(-1, -1), null, null, ("(O)709", 100), ("(O)335", 5)),
                 ["Silo"] = Blueprint("Silo", 100, 3, 3, 3, new Point(-1, -1), null, null, ("(O)390", 100), ("(O)330", 10), ("(O)334", 5)),
                 ["Shed"] = Blueprint("Shed", 15000, 2, 7, 3, new Point(3, 2), null, null, ("(O)388", 300)),

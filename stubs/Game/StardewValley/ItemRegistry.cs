@@ -14,6 +14,8 @@ namespace StardewValley
             string id = itemId.StartsWith('(') ? itemId[(itemId.IndexOf(')') + 1)..] : itemId;
             if (itemId.StartsWith("(F)"))
                 return new Objects.Furniture { ItemId = id, Name = id, Stack = amount };
+            if (itemId.StartsWith("(T)"))
+                return CreateTool(id);
             var item = new Object(id, amount, quality: quality);
             item.bigCraftable.Value = big;
             ApplyData(item);

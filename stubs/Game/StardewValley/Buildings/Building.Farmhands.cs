@@ -35,7 +35,12 @@ namespace StardewValley.Buildings
         public Point getPointForHumanDoor() => new(this.tileX.Value + this.humanDoor.X, this.tileY.Value + this.humanDoor.Y);
         public bool intersects(Rectangle boundingBox) => this.GetBoundingBox().Intersects(boundingBox);
         public void resetTexture() { }
-        public void load() => this.UpdateIndoorParent();
+        public void load()
+        {
+            if (this.indoors.Value == null && this.GetData() is { IndoorMap: not null } data)
+                this.LoadFromBuildingData(data);
+            this.UpdateIndoorParent();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isUnderConstruction(bool ignoreArchitectural = true) => this.daysOfConstructionLeft.Value > 0 || (!ignoreArchitectural && this.daysUntilUpgrade.Value > 0);
@@ -47,6 +52,7 @@ namespace StardewValley.Buildings
             this.tilesWide.Value = data.Size.X;
             this.tilesHigh.Value = data.Size.Y;
             this.humanDoor.Value = data.HumanDoor;
+            this.maxOccupants.Value = data.MaxOccupants;
             if (forConstruction)
                 this.daysOfConstructionLeft.Value = data.BuildDays;
             if (data.IndoorMap != null && this.indoors.Value == null)
