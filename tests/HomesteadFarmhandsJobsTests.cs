@@ -41,4 +41,25 @@ public class HomesteadFarmhandsJobsTests
         }, host.Lines("[Chest]"));
         Assert.Equal(2, host.Lines("[Menu] Hay is greyed out").Length);
     }
+
+    [Fact]
+    public void H4_LedgerFundsHiresDismissesChecksAssignsAndShowsStatus()
+    {
+        string[] ledger = { "action 44 22" }, worker = { "action 44 22", "answer Worker1Menu", "dialogue" };
+        var host = Run(new[] { "money 3000" }
+            .Concat(ledger).Append("answer Fund1000").Concat(ledger).Append("answer Fund5000").Concat(ledger).Append("answer Fund1000")
+            .Concat(worker).Append("answer Hire:Worker1").Concat(worker).Append("answer CheckNow").Concat(worker).Append("answer AssignGreenhouses")
+            .Concat(worker).Append("answer Dismiss:Worker1").Concat(ledger).Concat(new[] { "answer Status", "dialogue" }).ToArray());
+        Assert.Equal(new[]
+        {
+            "[HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.",
+            "[HUD] Deposited 2,000g. Payroll balance: 3,000g / 28,000g.",
+            "[HUD] No funds were deposited; the bank may be full or the player may not have enough money.",
+            "[HUD] Eli was hired and paid 250g for today's shift.",
+            "[HUD] Eli is off duty. Work hours are 610–2600.",
+            "[HUD] Assigned 1 greenhouse to Grower.",
+            "[HUD] Eli's employment has ended.",
+        }, host.Lines("[HUD]"));
+        Assert.Contains("[Dialogue] Payroll: 2,750g / 28,000g.^Daily tasks: no scan yet.", host.Output);
+    }
 }

@@ -133,6 +133,8 @@ internal sealed class ContractManager
             responses.Add(new Response($"Dismiss:{role}", $"Dismiss {FarmhandData.GetWorkerName(building, role)}"));
         else
             responses.Add(new Response($"Hire:{role}", "Hire this worker"));
+        if (hired)
+            responses.AddRange(new Response[] { new("AssignArea", "Select the farmer's field area"), new("CheckNow", "Check for work now"), new("AssignGreenhouses", "Assign greenhouses to the grower") });
         responses.Add(new Response("Leave", "Leave"));
 
         Func<bool> current = CaptureLedgerContext(farm, building);

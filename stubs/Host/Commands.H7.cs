@@ -18,6 +18,7 @@ namespace StardewHost
             this.Add("action", "action <x> <y>: presses the action button (MouseRight) on a tile of the player's location", a => { InputHelper.CursorPixels = default; InputHelper.CursorTile = new Vector2(int.Parse(a[0]), int.Parse(a[1])); Press(SButton.MouseRight); });
             this.Add("deposit", "deposit <itemId>: clicks an item of the player's inventory in the open chest menu", a => Deposit(a[0]));
             this.Add("closemenu", "closemenu: closes the open menu", _ => { IClickableMenu? menu = Game1.activeClickableMenu; menu?.exitThisMenu(); menu?.exitFunction?.Invoke(); });
+            this.Add("dialogue", "dialogue: closes the open dialogue box, running what waits for it", _ => { Game1.afterFadeFunction? after = Game1.afterDialogues; Game1.afterDialogues = null; after?.Invoke(); });
             this.Add("hay", "hay <location>: shows a farm's hay and its silos' capacity", a => HostOutput.Print("Hay", $"{a[0]}: {(Game1.getLocationFromName(a[0]) as Farm)!.piecesOfHay.Value}/{(Game1.getLocationFromName(a[0]) as Farm)!.GetHayCapacity()}"));
         }
 
