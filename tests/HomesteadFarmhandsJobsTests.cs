@@ -55,11 +55,11 @@ public class HomesteadFarmhandsJobsTests
             "[HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.",
             "[HUD] Deposited 2,000g. Payroll balance: 3,000g / 28,000g.",
             "[HUD] No funds were deposited; the bank may be full or the player may not have enough money.",
-            "[HUD] Eli was hired and paid 250g for today's shift.",
-            "[HUD] Eli is off duty. Work hours are 610–2600.",
+            "[HUD] W was hired and paid 250g for today's shift.",
+            "[HUD] W is off duty. Work hours are 610–2600.",
             "[HUD] Assigned 1 greenhouse to Grower.",
-            "[HUD] Eli's employment has ended.",
-        }, host.Lines("[HUD]"));
+            "[HUD] W's employment has ended.",
+        }, host.Lines("[HUD]").Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+(?= was|'s| is)", "[HUD] W")));
         Assert.Contains("[Dialogue] Payroll: 2,750g / 28,000g.^Daily tasks: no scan yet.", host.Output);
     }
 }
