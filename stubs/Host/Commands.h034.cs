@@ -113,7 +113,7 @@ namespace StardewHost
         {
             object api = ModInfo.Find(modId)?.GetApi() ?? throw new ArgumentException($"no API for {modId}");
             MethodInfo method = api.GetType().GetMethod(methodName) ?? throw new ArgumentException($"no method {methodName}");
-            object?[] values = method.GetParameters().Select((p, i) => Convert.ChangeType(args[i], p.ParameterType)).ToArray();
+            object?[] values = method.GetParameters().Select((p, i) => Convert.ChangeType(args[i].StartsWith('$') ? Kept[args[i][1..]] : args[i], p.ParameterType)).ToArray();
             try
             {
                 object? result = method.Invoke(api, values);

@@ -126,9 +126,9 @@ namespace StardewValley
     /// <summary>The save as loaded from disk, and the serializer for its locations.</summary>
     public partial class SaveGame
     {
-        private static System.Xml.Serialization.XmlSerializer? serializer;
+        private static LocationSerializer? serializer;
         public static SaveGame? loaded;
         public List<GameLocation> locations = new();
-        public static System.Xml.Serialization.XmlSerializer locationSerializer => serializer ??= new(typeof(GameLocation));
+        public static LocationSerializer locationSerializer => serializer ??= new();
     }
 }

@@ -1,0 +1,25 @@
+// Host commands for QuantumFarm's public API jobs: keep an API call's text result (a homestead payload) to pass it on as $name.
+using StardewModdingAPI.Framework;
+
+namespace StardewHost
+{
+    public partial class Commands
+    {
+        /// <summary>Text results kept by name; the api command reads an argument $name from here.</summary>
+        public static readonly Dictionary<string, string> Kept = new();
+
+        private void AddH10Commands()
+        {
+            this.Add("keep", "keep <name> <modId> <method> [args]: calls a mod's API method and keeps its text result as $name", a => Keep(a[0], a[1], a[2], a.Skip(3).ToArray()));
+            this.Add("damage", "damage <name>: changes one character in the middle of a kept text, as a damaged payload", a => Kept[a[0]] = Kept[a[0]].Remove(Kept[a[0]].Length / 2, 1).Insert(Kept[a[0]].Length / 2, Kept[a[0]][Kept[a[0]].Length / 2] == 'x' ? "y" : "x"));
+        }
+
+        private static void Keep(string name, string modId, string methodName, string[] args)
+        {
+            object api = ModInfo.Find(modId)?.GetApi() ?? throw new ArgumentException($"no API for {modId}");
+            var method = api.GetType().GetMethod(methodName) ?? throw new ArgumentException($"no method {methodName}");
+            Kept[name] = method.Invoke(api, method.GetParameters().Select((p, i) => Convert.ChangeType(args[i], p.ParameterType)).ToArray())?.ToString() ?? "";
+            HostOutput.Print("API", $"{methodName} returned {Kept[name].Length} characters, kept as ${name}");
+        }
+    }
+}
