@@ -1,0 +1,44 @@
+namespace QuantumFarm.Tests;
+
+public class QuantumFarmApiTests
+{
+    private const string Api = "api dortatro.QuantumFarm";
+
+    private static string[] Suite(string suite) => new[] { "Preflight", "Setup", "Update", "Verify" }.Select(m => $"{Api} {m} {suite}").Append($"{Api} Cleanup {suite}").ToArray();
+
+    [Fact]
+    public void Q24_SuitesRunThroughTheApiAndReportTheirGaps()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { $"{Api} GetTestSuiteIds", $"{Api} GetTestDependencies construction", "hs_warp 1" }
+            .Concat(Suite("construction")).Concat(Suite("world")).Concat(Suite("progression")).Concat(Suite("travel")).ToArray());
+        Assert.Contains("[API] GetTestSuiteIds returned [world, quantumfarm, farmhands, construction, progression, farmhands.automation, travel]", host.Output);
+        Assert.Contains("[API] GetTestDependencies returned [farmhands]", host.Output);
+        string[] states = host.Lines("[API] State=");
+        Assert.Equal("[API] State=PASSED", states[3]); // construction: FarmMover moved the homestead's buildings
+        // world: every failure left names SVE content, which is an outside mod not installed here
+        Assert.All(host.Lines("[ERROR QuantumFarm] [FAIL]"), line => Assert.Matches("SVE|Custom_GrandpasShed", line));
+        Assert.Contains("[API] AllProfessions.Message=Owned profession validation API was unavailable.", host.Output);
+        Assert.Contains("[API] Failures=CabinStyles: Could not load file or assembly", host.Output);
+        Assert.Contains("[API] Verify failed: Owned travel validation method Verify isn't available.", host.Output);
+        Assert.DoesNotContain("command failed", host.Output);
+    }
+
+    [Fact]
+    public void Q24_OwnedHomesteadRoundTripsThroughThePayload()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("hs_warp 1", "chest Homestead1 60 22 388 5", "build Coop 50 20 6 3", "moddata 50 20 test.key hello",
+            $"keep home dortatro.QuantumFarm ExportOwnedHomestead 1", $"{Api} ValidateOwnedHomesteadPayload 1 $home",
+            "build Shed 40 30 7 3", $"{Api} ReplaceOwnedHomestead 1 $home", "hs_warp 1", "buildings", "chest Homestead1 60 22",
+            "damage home", $"{Api} ValidateOwnedHomesteadPayload 1 $home", $"{Api} DescribeOwnedHomestead 1", $"{Api} DescribeMorningWakePolicy");
+        Assert.Contains("[API] ValidateOwnedHomesteadPayload returned \n", host.Output.Replace("\r", ""));
+        Assert.Matches(@"\[API\] ReplaceOwnedHomestead returned [0-9a-f]{64}", host.Output);
+        Assert.Contains("[Building] Coop at Homestead1 50,20 (6x3), construction 0 days; test.key=hello", host.Output);
+        Assert.DoesNotContain("[Building] Shed at Homestead1", host.Output);
+        Assert.Contains("[Chest] Homestead1 60,22: (O)388 Wood x5", host.Output);
+        Assert.Contains("[API] ValidateOwnedHomesteadPayload returned QuantumFarm homestead payload digest mismatch.", host.Output);
+        Assert.Contains("[API] caveName=HomesteadCave1", host.Output);
+        Assert.Contains("[API] TimeoutSeconds=30", host.Output);
+    }
+}
