@@ -71,7 +71,7 @@ namespace StardewHost
         private static void ShowObjects(GameLocation location)
         {
             foreach (var pair in location.objects.Pairs)
-                HostOutput.Print("Object", $"{pair.Value.Name} at {location.NameOrUniqueName} {pair.Key.X},{pair.Key.Y}{(string.IsNullOrEmpty(pair.Value.signText.Value) ? "" : $" '{pair.Value.signText.Value}'")}");
+                HostOutput.Print("Object", $"{pair.Value.Name} at {location.NameOrUniqueName} {pair.Key.X},{pair.Key.Y}{(string.IsNullOrEmpty(pair.Value.signText.Value) ? "" : $" '{pair.Value.signText.Value}'")}{(pair.Value.heldObject.Value is { } held ? $" holding {held.Name}" : "")}");
         }
 
         private static void ShowTexture(string assetName)

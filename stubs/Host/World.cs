@@ -98,6 +98,8 @@ namespace StardewHost
         {
             int old = Game1.timeOfDay;
             Game1.timeOfDay += Game1.timeOfDay % 100 == 50 ? 50 : 10;
+            if (Game1.isLightning)
+                Utility.performLightningUpdate(Game1.timeOfDay);
             OnEachScreen(() => ModEvents.Raise(new TimeChangedEventArgs(old, Game1.timeOfDay)));
         }
 
@@ -105,6 +107,8 @@ namespace StardewHost
         public static void EndDay()
         {
             ModEvents.Raise(new DayEndingEventArgs());
+            if (Game1.isLightning)
+                Utility.overnightLightning(Game1.timeOfDay);
             Game1.dayOfMonth++;
             if (Game1.dayOfMonth > 28)
             {

@@ -15,6 +15,8 @@ namespace StardewModdingAPI.Framework
                 ["680"] = new() { Name = "Green Slime Egg", Type = "Basic", Category = 0, Price = 1000, ContextTags = new() { "slime_egg_item" } },
                 ["857"] = new() { Name = "Tiger Slime Egg", Type = "Basic", Category = 0, Price = 8000, ContextTags = new() { "slime_egg_item" } },
             });
+            ExtendH034("Data/Objects", new Dictionary<string, ObjectData> { ["787"] = new() { Name = "Battery Pack", Type = "Basic", Category = -28, Price = 500 } });
+            ExtendH034("Data/BigCraftables", new Dictionary<string, StardewValley.GameData.BigCraftables.BigCraftableData> { ["9"] = new() { Name = "Lightning Rod", DisplayName = "Lightning Rod", Price = 50 } });
             ExtendH034("Data/Events/Farm", new Dictionary<string, string>());
             ExtendH034("Data/Fish", new Dictionary<string, string>());
             ExtendH034("Data/Locations", new Dictionary<string, StardewValley.GameData.Locations.LocationData>());

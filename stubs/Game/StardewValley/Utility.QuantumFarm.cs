@@ -54,7 +54,7 @@ namespace StardewValley
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void overnightLightning(int timeOfDay) { }
+        public static void overnightLightning(int timeOfDay) { for (int time = timeOfDay + 100; time < 2400; time += 100) performLightningUpdate(time); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static FarmEvent? pickFarmEvent() => null;
