@@ -1,5 +1,8 @@
 // Host commands for QuantumFarm's public API jobs: keep an API call's text result (a homestead payload) to pass it on as $name.
+using Microsoft.Xna.Framework;
 using StardewModdingAPI.Framework;
+using StardewValley;
+using StardewValley.TerrainFeatures;
 
 namespace StardewHost
 {
@@ -12,6 +15,17 @@ namespace StardewHost
         {
             this.Add("keep", "keep <name> <modId> <method> [args]: calls a mod's API method and keeps its text result as $name", a => Keep(a[0], a[1], a[2], a.Skip(3).ToArray()));
             this.Add("damage", "damage <name>: changes one character in the middle of a kept text, as a damaged payload", a => Kept[a[0]] = Kept[a[0]].Remove(Kept[a[0]].Length / 2, 1).Insert(Kept[a[0]].Length / 2, Kept[a[0]][Kept[a[0]].Length / 2] == 'x' ? "y" : "x"));
+            this.Add("plant", "plant <seedId> <x> <y> <width> <height> <phase>: plants a field of crops at a growth phase on the player's location", a => Plant(a[0], int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]), int.Parse(a[4]), int.Parse(a[5])));
+            this.Add("learnrecipe", "learnrecipe <name>: the player learns a crafting recipe", a => Game1.player.craftingRecipes[string.Join(' ', a)] = 0);
+        }
+
+        private static void Plant(string seedId, int x, int y, int width, int height, int phase)
+        {
+            GameLocation location = Game1.currentLocation;
+            for (int tileX = x; tileX < x + width; tileX++)
+                for (int tileY = y; tileY < y + height; tileY++)
+                    location.terrainFeatures[new Vector2(tileX, tileY)] = new HoeDirt(1, location) { crop = new Crop(seedId, tileX, tileY, location) { currentPhase = { Value = phase } } };
+            HostOutput.Print("World", $"planted {width * height} crops of {seedId} at {location.NameOrUniqueName} {x},{y}");
         }
 
         private static void Keep(string name, string modId, string methodName, string[] args)

@@ -54,7 +54,7 @@ namespace StardewValley
         public void doLightningStrike(LightningStrikeEvent lightning) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void DayUpdate(int dayOfMonth) => base.DayUpdate(dayOfMonth);
+        public override void DayUpdate(int dayOfMonth) { base.DayUpdate(dayOfMonth); this.addCrows(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void performTenMinuteUpdate(int timeOfDay) => base.performTenMinuteUpdate(timeOfDay);
