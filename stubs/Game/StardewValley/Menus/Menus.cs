@@ -107,7 +107,7 @@ namespace StardewValley.Menus
         public List<ClickableTextureComponent> farmTypeButtons = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RefreshFarmTypeButtons() { }
+        public void RefreshFarmTypeButtons() { this.farmTypeButtons.Clear(); foreach (var type in Game1.content.Load<List<GameData.ModFarmType>>("Data/AdditionalFarms")) this.farmTypeButtons.Add(new ClickableTextureComponent("ModFarm_" + type.Id, Rectangle.Empty, null, null, type.IconTexture == null ? null : Game1.content.Load<Texture2D>(type.IconTexture), new Rectangle(0, 0, 22, 20), 4f)); }
     }
 
     public partial class SaveGameMenu : IClickableMenu
