@@ -62,4 +62,20 @@ public class HomesteadFarmhandsJobsTests
         }, host.Lines("[HUD]").Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+(?= was|'s| is)", "[HUD] W")));
         Assert.Contains("[Dialogue] Payroll: 2,750g / 28,000g.^Daily tasks: no scan yet.", host.Output);
     }
+
+    [Fact]
+    public void H4_AFarmhandsLedgerRequestsCrossToTheHostAndBack()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { "ticks 10", "farmhand Bob" }.Concat(BuildLodge.Select(l => l.Replace("Homestead1", "Homestead2")).Where(l => l != "hs_warp 1"))
+            .Concat(new[] { "as Bob hs_warp 2", "ticks 40", "as Bob money 1000", "as Bob action 44 22", "as Bob answer Fund5000", "as Bob action 44 22", "as Bob answer Fund1000",
+                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Hire:Worker2",
+                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Dismiss:Worker2" }).ToArray());
+        string[] replies = host.Lines("[Bob] [HUD]");
+        Assert.Equal("[Bob] [HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.", replies[0]);
+        Assert.Equal("[Bob] [HUD] No funds were deposited; the bank may be full or the player may not have enough money.", replies[1]);
+        Assert.EndsWith("was hired and paid 250g for today's shift.", replies[2]);
+        Assert.EndsWith("'s employment has ended.", replies[3]);
+        Assert.Empty(host.Lines("[HUD]"));
+    }
 }

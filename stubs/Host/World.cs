@@ -69,6 +69,7 @@ namespace StardewHost
             for (int i = 0; i < count; i++)
             {
                 Game1.ticks++;
+                Game1.currentGameTime = new GameTime(Game1.currentGameTime.TotalGameTime + TimeSpan.FromMilliseconds(16), TimeSpan.FromMilliseconds(16));
                 OnEachScreen(() =>
                 {
                     ModEvents.Raise(new UpdateTickingEventArgs((uint)Game1.ticks));
