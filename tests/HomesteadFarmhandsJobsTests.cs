@@ -78,4 +78,18 @@ public class HomesteadFarmhandsJobsTests
         Assert.EndsWith("'s employment has ended.", replies[3]);
         Assert.Empty(host.Lines("[HUD]"));
     }
+
+    [Fact]
+    public void H5_DailyWagesComeFromThePayrollBankUntilItIsShort()
+    {
+        string[] status = { "hs_warp 1", "action 44 22", "answer Status", "dialogue" };
+        var host = Run(new[] { "money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+                "action 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
+            .Concat(status).Append("endday").Concat(status).Append("buildings").ToArray());
+        Assert.Contains("payroll for 2 workers at Homestead1|40,20: 500g -> 0g.", host.Output);
+        string[] dialogues = host.Lines("[Dialogue] Payroll: 0g");
+        Assert.Matches(@"Worker 1: \w+ \(paid,.*Worker 2: \w+ \(paid,", dialogues[0]);
+        Assert.Matches(@"Worker 1: \w+ \(unpaid,.*Worker 2: \w+ \(unpaid,", dialogues[1]);
+        Assert.Contains("Issue/Worker2=Payroll is short; 250g is required for today's shift.", host.Lines("[Building] garnovex.HomesteadFarmhands_WorkerLodge")[0]);
+    }
 }

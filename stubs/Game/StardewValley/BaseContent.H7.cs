@@ -2,7 +2,9 @@
 using StardewValley.GameData.BigCraftables;
 using StardewValley.GameData.Crops;
 using StardewValley.GameData.FruitTrees;
+using StardewValley.GameData.Machines;
 using StardewValley.GameData.Objects;
+using StardewValley.GameData.WildTrees;
 using StardewValley.GameData.Shops;
 
 namespace StardewModdingAPI.Framework
@@ -11,11 +13,11 @@ namespace StardewModdingAPI.Framework
     {
         private static void RegisterH7()
         {
-            ContentCore.BaseAssets["Data/Shops"] = () => new Dictionary<string, ShopData>
+            ExtendH034("Data/Shops", new Dictionary<string, ShopData>
             {
                 ["AnimalShop"] = new() { Items = { new() { Id = "(O)178", ItemId = "(O)178" }, new() { Id = "(BC)165", ItemId = "(BC)165" } } },
                 ["Carpenter"] = new() { Items = { new() { Id = "(O)388", ItemId = "(O)388" }, new() { Id = "(O)390", ItemId = "(O)390" } } },
-            };
+            });
             ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
             {
                 ["178"] = new() { Name = "Hay", Type = "Basic", Category = 0, Price = 50 },
@@ -24,9 +26,13 @@ namespace StardewModdingAPI.Framework
                 ["24"] = new() { Name = "Parsnip", Type = "Basic", Category = -75, Price = 35 },
                 ["628"] = new() { Name = "Cherry Sapling", Type = "Basic", Category = -74, Price = 850 },
                 ["685"] = new() { Name = "Bait", Type = "Basic", Category = -21, Price = 1 },
+                ["309"] = new() { Name = "Acorn", Type = "Basic", Category = -74, Price = 20 },
+                ["310"] = new() { Name = "Maple Seed", Type = "Basic", Category = -74, Price = 5 },
             });
-            ContentCore.BaseAssets["Data/FruitTrees"] = () => new Dictionary<string, FruitTreeData> { ["628"] = new() };
-            ContentCore.BaseAssets["Data/Crops"] = () => new Dictionary<string, CropData> { ["472"] = new() { Seasons = { "spring" }, DaysInPhase = { 1, 1, 1, 1 }, HarvestItemId = "24" } };
+            ExtendH034("Data/FruitTrees", new Dictionary<string, FruitTreeData> { ["628"] = new() });
+            ExtendH034("Data/Crops", new Dictionary<string, CropData> { ["472"] = new() { Seasons = { "spring" }, DaysInPhase = { 1, 1, 1, 1 }, HarvestItemId = "24" } });
+            ExtendH034("Data/WildTrees", new Dictionary<string, WildTreeData> { ["1"] = new() { SeedItemId = "(O)309" }, ["2"] = new() { SeedItemId = "(O)310" } });
+            ExtendH034("Data/Machines", new Dictionary<string, MachineData>());
             ExtendH034("Data/BigCraftables", new Dictionary<string, BigCraftableData> { ["165"] = new() { Name = "Auto-Grabber", DisplayName = "Auto-Grabber" } });
         }
     }
