@@ -23,4 +23,22 @@ public class QuantumFarmWorldTests
         Assert.Empty(host.Lines("[Building] Coop at Homestead1 40,30"));
         Assert.Empty(host.Lines("[Player]   item (T)dortatro.QuantumFarm_HomesteadAdmin"));
     }
+
+    [Fact]
+    public void Q18_MainFarmBuildsUtilitiesOnlyAFourthCoopIsRefusedAndVisitorsCantChangeAHomestead()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 100000", "carpenter", "cancel", "farmhand Bob", "ticks 10", "press F8", Wand, "hs_warp 1",
+            "usetool 30 40", "answer Coop", "clicktile 30 30", "usetool 30 40", "answer Coop", "clicktile 38 30", "usetool 30 40", "answer Coop", "clicktile 46 30",
+            "give (O)388 400", "give (O)390 150", "carpenterat Homestead1", "blueprint Coop", "blueprint Barn", "cancel", "cancel",
+            "as Bob money 100000", "as Bob give (O)388 300", "as Bob give (O)390 100", "as Bob hs_warp 1", "as Bob carpenterat Homestead1", "as Bob blueprint Coop",
+            "as Bob carpentermode Move", "as Bob clicktile 31 31", "as Bob carpentermode Demolish", "as Bob clicktile 31 31", "buildings");
+        Assert.Equal(new[] { "Stable", "Silo", "Pet Bowl", "Shipping Bin" }, host.Lines("[Menu]   ").Select(l => l[9..l.IndexOf(':')]));
+        Assert.Single(host.Lines("[HUD] Coop can't be built here."));
+        Assert.Contains("[Menu] Choose a site for the Barn.", host.Output);
+        Assert.Contains("[Bob] [HUD] Coop can't be built here.", host.Output);
+        Assert.Contains("[Bob] [HUD] You don't have permission to move this building.", host.Output);
+        Assert.Contains("[Bob] [HUD] You can't demolish this building.", host.Output);
+        Assert.Equal(3, host.Lines("[Building] Coop at Homestead1").Length);
+    }
 }

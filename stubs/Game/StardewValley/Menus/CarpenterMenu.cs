@@ -3,7 +3,7 @@ namespace StardewValley.Menus
 {
     public partial class CarpenterMenu : IClickableMenu
     {
-        public enum CarpentryAction { None, Move, Upgrade }
+        public enum CarpentryAction { None, Move, Upgrade, Demolish }
 
         public GameLocation TargetLocation;
 

@@ -78,16 +78,18 @@ namespace StardewValley.Menus
                     this.Action = this.Blueprint.IsUpgrade ? CarpentryAction.Upgrade : CarpentryAction.None;
                 }
                 else
-                    Game1.addHUDMessage(new HUDMessage(this.DoesFarmerHaveEnoughResourcesToBuild() ? $"{this.Builder} is busy with another building." : $"Not enough money or materials for {this.Blueprint.DisplayName}.", HUDMessage.error_type));
+                    Game1.addHUDMessage(new HUDMessage(!this.DoesFarmerHaveEnoughResourcesToBuild() ? $"Not enough money or materials for {this.Blueprint.DisplayName}." : this.BuilderBusy() ? $"{this.Builder} is busy with another building." : $"{this.Blueprint.DisplayName} can't be built here.", HUDMessage.error_type));
                 return;
             }
 
             Vector2 tile = new((Game1.viewport.X + Game1.getOldMouseX()) / 64, (Game1.viewport.Y + Game1.getOldMouseY()) / 64);
-            if (this.Action == CarpentryAction.Move)
+            if (this.Action == CarpentryAction.Demolish)
+                this.Demolish(this.TargetLocation.getBuildingAt(tile));
+            else if (this.Action == CarpentryAction.Move)
             {
                 if (this.buildingToMove == null)
                 {
-                    this.buildingToMove = this.TargetLocation.getBuildingAt(tile);
+                    this.buildingToMove = this.TargetLocation.getBuildingAt(tile) is { } building && this.MayMove(building) ? building : null;
                     if (this.buildingToMove != null)
                         this.buildingToMove.isMoving = true;
                 }
@@ -172,7 +174,7 @@ namespace StardewValley.Menus
             public int TilesWide => this.Data.Size.X;
             public int TilesHigh => this.Data.Size.Y;
             public string? UpgradeFrom => this.Data.BuildingToUpgrade;
-            public bool MagicalConstruction => this.Builder == "Wizard";
+            public bool MagicalConstruction => this.Data.MagicalConstruction || this.Builder == "Wizard";
             public string Builder => this.Data.Builder;
         }
     }
