@@ -40,4 +40,22 @@ public class QuantumFarmTravelTests
         Assert.DoesNotContain(after.Split('\n'), l => l.StartsWith("[Object]") && int.Parse(l.TrimEnd('\r').Split(',')[^1]) < 18);
         Assert.Contains("[Object] Stone at Farm", after);
     }
+
+    [Fact]
+    public void Q10_MovePlotQueuesCancelsRefusesPlotOneAndSwapsOvernight()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "qf_moveplot Host 3 confirm", "qf_moveplot Alex 1 confirm", "qf_moveplot Alex 3", "qf_moveplot Alex 3 confirm", "qf_moveplot cancel", "qf_moveplot status",
+            "warp Farm 10 30", "chest Farm 12 30 388 5", "qf_moveplot Alex 3 confirm", "qf_moveplot status", "endday", "warp Farm 10 30", "buildings", "objects Farm");
+        Assert.Contains("[ERROR QuantumFarm] plot 1 is fixed to the host farmhouse", host.Output);
+        Assert.Contains("[ERROR QuantumFarm] Usage: qf_moveplot <player> <2-12> confirm", host.Output);
+        Assert.Contains("[WARN QuantumFarm] This will append a move that exchanges all supported surface state between Alex's projected plot 2 and empty plot 3", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Cancelled all queued Main Farm plot moves.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] No Main Farm plot moves are queued.", host.Output);
+        Assert.Contains("  1. Alex moves from 2 to empty plot 3.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Applied queued move 1/1: moved Alex's owned Main Farm plot area from 2 to 3.", host.Output);
+        Assert.Contains("[Building] Farmhouse at Farm 9,42 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=3; dortatro.QuantumFarm/HomeProxyOwnerId=2", host.Output);
+        Assert.Contains("[Object] Chest at Farm 12,48", host.Output);
+        Assert.DoesNotContain("[Object] Chest at Farm 12,30", host.Output[host.Output.LastIndexOf("[Input] objects")..]);
+    }
 }
