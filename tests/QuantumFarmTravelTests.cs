@@ -1,0 +1,61 @@
+namespace QuantumFarm.Tests;
+
+public class QuantumFarmTravelTests
+{
+    [Fact]
+    public void Q5_WarpCommandsAndTheirErrors()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("hs_warp 3", "player", "hs_warp 13", "hs_home", "player", "farmhand Alex", "ts_warp Alex homestead", "ts_warp Alex tome", "ts_warp Alex toplayer Host", "as Alex player", "ts_warp nobody farm");
+        string[] player = host.Lines("[Player] Host");
+        Assert.StartsWith("[Player] Host (id 1) at Homestead3 ", player[0]);
+        Assert.StartsWith("[Player] Host (id 1) at Farm ", player[1]);
+        Assert.Contains("[ERROR QuantumFarm] Usage: hs_warp <number from 1 to 12>", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Alex: Warped Alex to Homestead2.", host.Output);
+        Assert.Equal(2, host.Lines("[INFO QuantumFarm] Alex: Warped Alex near Host in Farm.").Length);
+        Assert.Contains("[Alex] [Player] Alex (id 2) at Farm ", host.Output);
+        Assert.Contains("[ERROR QuantumFarm] No online target player is named 'nobody'.", host.Output);
+    }
+
+    [Fact]
+    public void Q7_AuditEndsWithItsSummaryCountingItsFailures()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("hs_audit");
+        string summary = host.Lines("[ERROR QuantumFarm] Homestead audit complete:").Concat(host.Lines("[INFO QuantumFarm] Homestead audit complete:")).Single();
+        Assert.Contains($"complete: {host.Lines("[ERROR QuantumFarm] [FAIL]").Length} error(s), 0 warning(s), 1 assigned player(s).", summary);
+        Assert.Contains("[PASS] Homestead1: owner=Host", host.Output);
+        Assert.DoesNotContain("threw an error", host.Output);
+    }
+
+    [Fact]
+    public void Q9_ClearPlotWarnsThenRemovesNaturalGrowthFromThatPlotOnly()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("warp Farm 10 10", "give 674 1", "place 674 5 5", "qf_clearplot current", "objects Farm", "qf_clearplot current confirm", "objects Farm");
+        Assert.Contains("[WARN QuantumFarm] This permanently removes natural debris, trees, fruit trees, stumps, logs, and rocks from main-farm area 1. Run: qf_clearplot 1 confirm", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Cleared main-farm area 1: 48 tree(s), 97 debris object(s), and 9 stump/log/rock clump(s) removed.", host.Output);
+        string after = host.Output[host.Output.LastIndexOf("[Input] objects Farm")..];
+        Assert.Contains("[Object] Weeds at Farm 5,5", host.Output);
+        Assert.DoesNotContain(after.Split('\n'), l => l.StartsWith("[Object]") && int.Parse(l.TrimEnd('\r').Split(',')[^1]) < 18);
+        Assert.Contains("[Object] Stone at Farm", after);
+    }
+
+    [Fact]
+    public void Q10_MovePlotQueuesCancelsRefusesPlotOneAndSwapsOvernight()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "qf_moveplot Host 3 confirm", "qf_moveplot Alex 1 confirm", "qf_moveplot Alex 3", "qf_moveplot Alex 3 confirm", "qf_moveplot cancel", "qf_moveplot status",
+            "warp Farm 10 30", "chest Farm 12 30 388 5", "qf_moveplot Alex 3 confirm", "qf_moveplot status", "endday", "warp Farm 10 30", "buildings", "objects Farm");
+        Assert.Contains("[ERROR QuantumFarm] plot 1 is fixed to the host farmhouse", host.Output);
+        Assert.Contains("[ERROR QuantumFarm] Usage: qf_moveplot <player> <2-12> confirm", host.Output);
+        Assert.Contains("[WARN QuantumFarm] This will append a move that exchanges all supported surface state between Alex's projected plot 2 and empty plot 3", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Cancelled all queued Main Farm plot moves.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] No Main Farm plot moves are queued.", host.Output);
+        Assert.Contains("  1. Alex moves from 2 to empty plot 3.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Applied queued move 1/1: moved Alex's owned Main Farm plot area from 2 to 3.", host.Output);
+        Assert.Contains("[Building] Farmhouse at Farm 9,42 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=3; dortatro.QuantumFarm/HomeProxyOwnerId=2", host.Output);
+        Assert.Contains("[Object] Chest at Farm 12,48", host.Output);
+        Assert.DoesNotContain("[Object] Chest at Farm 12,30", host.Output[host.Output.LastIndexOf("[Input] objects")..]);
+    }
+}
