@@ -15,16 +15,8 @@ namespace StardewHost
             this.Add("usetool", "usetool <x> <y>: uses the held tool on a tile of the player's location", a => UseToolH9(int.Parse(a[0]), int.Parse(a[1])));
             this.Add("hold", "hold <itemId>: holds an item from the player's inventory", a => Game1.player.CurrentToolIndex = Game1.player.Items.IndexOf(Game1.player.Items.First(i => i?.QualifiedItemId == a[0] || i?.ItemId == a[0])));
             this.Add("crops", "crops [location]: counts the crops of a location and those ready to harvest", a => ShowCropsH9(a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation));
-            this.Add("carpenterat", "carpenterat <location> [builder]: opens the builder's carpenter menu (Robin's by default) for a farm", a => OpenCarpenterH9(Game1.getLocationFromName(a[0]) ?? throw new ArgumentException($"no location {a[0]}"), a.Length > 1 ? a[1] : "Robin"));
             this.Add("carpentermode", "carpentermode <Move|Demolish>: chooses moving or demolishing in the open carpenter menu; then clicktile a building", a => CarpenterModeH9(Enum.Parse<CarpenterMenu.CarpentryAction>(a[0], true)));
             this.Add("answer", "answer <key>: chooses the answer with that key in the open question", a => AnswerH9(string.Join(' ', a)));
-        }
-
-        private static void OpenCarpenterH9(GameLocation location, string builder)
-        {
-            var menu = new CarpenterMenu(builder, location);
-            Game1.activeClickableMenu = menu;
-            HostOutput.Print("Menu", $"Carpenter menu ({builder}) for {location.NameOrUniqueName}: {string.Join(", ", menu.Blueprints.Select(b => b.Id))}");
         }
 
         private static void CarpenterModeH9(CarpenterMenu.CarpentryAction action)
