@@ -92,4 +92,18 @@ public class HomesteadFarmhandsJobsTests
         Assert.Matches(@"Worker 1: \w+ \(unpaid,.*Worker 2: \w+ \(unpaid,", dialogues[1]);
         Assert.Contains("Issue/Worker2=Payroll is short; 250g is required for today's shift.", host.Lines("[Building] garnovex.HomesteadFarmhands_WorkerLodge")[0]);
     }
+
+    [Fact]
+    public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
+    {
+        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "farmhands_work", "farmhands_status", "give 472 5", "action 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
+        string[] first = host.Lines("[INFO QuantumFarm]     Queue 1:");
+        Assert.Equal(2, first.Length);
+        Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[0]);
+        Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1 — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[1]);
+        Assert.Contains(host.Lines("[INFO QuantumFarm]     Queue"), l => l.Contains("maintenance, Gardener trip 1 — [Forage and grounds] Clear debris at Farm"));
+        Assert.Contains("[INFO QuantumFarm] Farmhand status [Homestead1|40,20]:", host.Output);
+        Assert.Contains("supplies=tile=40,22, locked=False, items=0/36; harvest=tile=46,22, locked=False, items=0/70", host.Output);
+    }
 }
