@@ -106,4 +106,18 @@ public class HomesteadFarmhandsJobsTests
         Assert.Contains("[INFO QuantumFarm] Farmhand status [Homestead1|40,20]:", host.Output);
         Assert.Contains("supplies=tile=40,22, locked=False, items=0/36; harvest=tile=46,22, locked=False, items=0/70", host.Output);
     }
+
+    [Fact]
+    public void H14_TraceRecordsAWorkersMovesAndExportsThemAsJson()
+    {
+        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "farmhands_trace start", "time 0700", "ticks 600", "farmhands_trace stop", "farmhands_trace status");
+        string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
+        Assert.StartsWith(host.GamePath, exported);
+        var trace = System.Text.Json.JsonDocument.Parse(File.ReadAllText(exported)).RootElement;
+        Assert.Equal("Homestead1|40,20", trace.GetProperty("WorkAtStart")[0].GetProperty("LodgeKey").GetString());
+        Assert.Contains(trace.GetProperty("Samples").EnumerateArray(), sample => sample.TryGetProperty("Event", out var e) && e.GetString() == "assignment-acquired"
+            && sample.GetProperty("WorkerKey").GetString() == "Homestead1|40,20|Worker1");
+        Assert.Matches(@"Farmhand movement trace: stopped, [1-9]\d* sample\(s\), 0 dropped\.", host.Output);
+    }
 }
