@@ -20,4 +20,17 @@ public class DrawingTests
         Assert.True(new Png(Path.Combine(shown.GamePath, "shot.png")).Count(480, 0, 1056, 328, White) > 50, shown.Output);
         Assert.Equal(0, new Png(Path.Combine(hidden.GamePath, "shot.png")).Count(480, 0, 1056, 328, White));
     }
+
+    [Fact]
+    public void C4_IngredientPanelShowsWhatIsMissingInRed()
+    {
+        // the panel's ingredient lines stand at screen x 520..640, y 340..450 beside the blueprint
+        var lacking = new HostRun("QuantumCarpentry");
+        lacking.Run("chest FarmHouse 3 3 (O)388 150", "give (O)388 100", "carpenter", $"screenshot {lacking.GamePath}/shot.png");
+        var enough = new HostRun("QuantumCarpentry");
+        enough.Run("chest FarmHouse 3 3 (O)388 200 (O)390 100", "give (O)388 100", "carpenter", $"screenshot {enough.GamePath}/shot.png");
+
+        Assert.True(new Png(Path.Combine(lacking.GamePath, "shot.png")).Count(520, 340, 640, 450, (255, 0, 0)) > 50, lacking.Output);
+        Assert.Equal(0, new Png(Path.Combine(enough.GamePath, "shot.png")).Count(520, 340, 640, 450, (255, 0, 0)));
+    }
 }

@@ -104,7 +104,7 @@ namespace StardewHost
             return screen;
         }
 
-        private static bool SkipDrawing() => false;
+        private static bool SkipDrawing(SpriteBatch __instance) => __instance != screen;
 
         private static void AddFarmhand(string name)
         {

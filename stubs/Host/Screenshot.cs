@@ -73,12 +73,8 @@ namespace StardewHost
             game.RunOneFrame();
             TextureFactory.CreateWithDevice = Blank;
             var harmony = new Harmony("StardewHost.Screenshot");
-            foreach (MethodInfo method in typeof(SpriteBatch).GetMethods().Where(m => m.DeclaringType == typeof(SpriteBatch) && m.Name is "Draw" or "DrawString"))
-            {
-                harmony.Unpatch(method, HarmonyPatchType.Prefix, "StardewHost.Screen");
-                if (method.Name == "Draw")
-                    harmony.Patch(method, prefix: new HarmonyMethod(typeof(Screenshot).GetMethod(nameof(UseDrawableTexture), BindingFlags.NonPublic | BindingFlags.Static)));
-            }
+            foreach (MethodInfo method in typeof(SpriteBatch).GetMethods().Where(m => m.DeclaringType == typeof(SpriteBatch) && m.Name == "Draw"))
+                harmony.Patch(method, prefix: new HarmonyMethod(typeof(Screenshot).GetMethod(nameof(UseDrawableTexture), BindingFlags.NonPublic | BindingFlags.Static)));
             SpriteFont font = BlockFont();
             Game1.smallFont = Game1.dialogueFont = font;
             return game.GraphicsDevice;

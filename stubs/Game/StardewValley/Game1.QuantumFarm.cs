@@ -22,9 +22,9 @@ namespace StardewValley
         public static Season season => Enum.TryParse(currentSeason, true, out Season value) ? value : Season.Spring;
         public static xTile.Dimensions.Rectangle uiViewport = new(0, 0, 1280, 720);
         public static SpriteFont dialogueFont = null!;
-        public static Texture2D fadeToBlackRect = null!;
-        public static Texture2D mouseCursors = null!;
-        public static Texture2D buffsIcons = null!;
+        public static Texture2D fadeToBlackRect = TextureFactory.Create(1, 1);
+        public static Texture2D mouseCursors = TextureFactory.Create(1024, 2048);
+        public static Texture2D buffsIcons = TextureFactory.Create(192, 48);
         public static Color textColor = new(34, 17, 34);
         public static Dictionary<string, ObjectData> objectData = new();
         public static readonly Stack<IClickableMenu> endOfNightMenus = new();

@@ -10,7 +10,7 @@ namespace StardewValley
     public partial class Game1
     {
         public static ChatBox? chatBox = new();
-        public static Texture2D? mouseCursors_1_6;
+        public static Texture2D mouseCursors_1_6 = TextureFactory.Create(1024, 1024);
         public static Texture2D? menuTexture;
 
         public static int getMouseX() => (int)InputHelper.Cursor().ScreenPixels.X;
