@@ -58,4 +58,28 @@ public class QuantumFarmTravelTests
         Assert.Contains("[Object] Chest at Farm 12,48", host.Output);
         Assert.DoesNotContain("[Object] Chest at Farm 12,30", host.Output[host.Output.LastIndexOf("[Input] objects")..]);
     }
+
+    [Fact]
+    public void Q6_DoorwayBoughtFromRobinIsReadyAfterTwoDaysAndOpensTheTravelMenu()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("money 10000", "give 388 450", "houseupgrade", "endday", "endday", "endday",
+            "action Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "money 20000", "action Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "player",
+            "endday", "action Carpenter", "endday", "warp Farm 19 5", "step 19 3", "answer MyHomestead", "player", "step 42 6", "answer MainFarm", "player",
+            "step 19 3", "answer Access", "answer Private", "hs_doorway_reset", "step 19 3", "hs_doorway_install 1", "step 19 3");
+        Assert.Contains("[Question] 2. Install paired outdoor Homestead entrances — 15,000g (Quantum)", host.Output);
+        Assert.Contains("[Dialogue] You don't have enough money.", host.Output);
+        Assert.Contains("[HUD] Robin started your paired outdoor Homestead entrances. They will be ready in two days.", host.Output);
+        Assert.Contains("money 5000g", host.Lines("[Player] Host")[0]);
+        Assert.Contains("[Dialogue] Robin is working on your paired outdoor Homestead entrances. They will be ready tomorrow.", host.Output);
+        Assert.Equal(2, host.Lines("[HUD] Robin finished your paired outdoor Homestead entrances.").Length);
+        Assert.StartsWith("[Player] Host (id 1) at Homestead1 ", host.Lines("[Player] Host")[1]);
+        Assert.StartsWith("[Player] Host (id 1) at Farm 19,4;", host.Lines("[Player] Host")[2]);
+        Assert.Contains("[HUD] Homestead access set to Private.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Removed your outdoor Homestead entrance.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Immediately installed Host's paired Main Farm and Homestead entrances for plot 1; Robin's wait was skipped.", host.Output);
+        // the menu opens on each step while the doorway stands: three times before the reset, none after it, once after the install
+        Assert.Equal(4, host.Lines("[Question] Where would you like to go?").Length);
+        Assert.Contains("[Question] 4. Access — Private (Access)", host.Output);
+    }
 }

@@ -118,6 +118,7 @@ namespace StardewHost
             Game1.isLightning = Game1.weatherForTomorrow == "Storm";
             Game1.weatherForTomorrow = "Sun";
             Game1.timeOfDay = 600;
+            Game1.stats.DaysPlayed++;
             foreach (GameLocation location in Game1.locations.ToList())
                 location.DayUpdate(Game1.dayOfMonth);
             ModEvents.Raise(new SavingEventArgs());
@@ -126,6 +127,8 @@ namespace StardewHost
                 FarmHouse home = Utility.getHomeOfFarmer(farmer);
                 farmer.currentLocation = home;
                 farmer.setTileLocation(new Vector2(9, 9));
+                if (farmer.daysUntilHouseUpgrade.Value > 0 && --farmer.daysUntilHouseUpgrade.Value == 0)
+                    (farmer.houseUpgradeLevel.Value, farmer.daysUntilHouseUpgrade.Value) = (farmer.houseUpgradeLevel.Value + 1, -1);
             }
             ModEvents.Raise(new SavedEventArgs());
             OnEachScreen(() => ModEvents.Raise(new DayStartedEventArgs()));

@@ -1,4 +1,4 @@
-// Stand-in for the game's object data of the natural debris that QuantumFarm's plots hold and clear (Data/Objects).
+// Stand-in for the game's object data of the natural debris that QuantumFarm's plots hold and clear (Data/Objects), and Robin's menu strings (Strings/Locations, Strings/UI).
 using StardewValley.GameData.Objects;
 
 namespace StardewModdingAPI.Framework
@@ -15,6 +15,19 @@ namespace StardewModdingAPI.Framework
                 ["450"] = new() { Name = "Stone", Type = "Litter", Category = 0 },
                 ["674"] = new() { Name = "Weeds", Type = "Litter", Category = 0 },
             });
+            ExtendH034("Strings/Locations", new Dictionary<string, string>
+            {
+                ["ScienceHouse_CarpenterMenu"] = "Robin: What can I do for you?",
+                ["ScienceHouse_CarpenterMenu_Shop"] = "Shop",
+                ["ScienceHouse_CarpenterMenu_UpgradeHouse"] = "Upgrade House",
+                ["ScienceHouse_CarpenterMenu_UpgradeCabin"] = "Upgrade Cabin",
+                ["ScienceHouse_CarpenterMenu_CommunityUpgrade"] = "Community Upgrade",
+                ["ScienceHouse_CarpenterMenu_RenovateHouse"] = "Renovate House",
+                ["ScienceHouse_CarpenterMenu_RenovateCabin"] = "Renovate Cabin",
+                ["ScienceHouse_CarpenterMenu_Construct"] = "Construct Farm Buildings",
+                ["ScienceHouse_CarpenterMenu_Leave"] = "Leave",
+            });
+            ExtendH034("Strings/UI", new Dictionary<string, string> { ["NotEnoughMoney3"] = "You don't have enough money." });
         }
     }
 }
