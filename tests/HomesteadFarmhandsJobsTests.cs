@@ -6,7 +6,7 @@ public class HomesteadFarmhandsJobsTests
     private static readonly string[] BuildLodge =
     {
         "ticks 10", "give 388 300", "give 390 100", "give 428 5", "money 30000",
-        "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday",
+        "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday", "hs_warp 1",
     };
 
     private static HostRun Run(params string[] lines)
@@ -21,11 +21,89 @@ public class HomesteadFarmhandsJobsTests
     {
         var host = Run("give 388 300", "give 390 100", "give 428 5", "money 30000",
             "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "carpenterat Farm",
-            "hs_warp 1", "buildings", "build Silo 30 30 3 3", "hay Homestead1", "shop AnimalShop");
+            "buildings", "build Silo 30 30 3 3", "hay Homestead1", "shop AnimalShop");
         Assert.Single(host.Lines("[Menu] Choose a site for the Worker Farmhouse."));
         Assert.Contains("[Building] garnovex.HomesteadFarmhands_WorkerLodge at Homestead1 40,20 (7x3), construction 0 days", host.Output);
         Assert.DoesNotContain("WorkerLodge", host.Lines("[Menu] Carpenter menu (Robin) for Farm:")[0]);
         Assert.Contains("[Hay] Homestead1: 0/999", host.Output);
         Assert.Equal("[Shop] AnimalShop: Hay", host.Lines("[Shop]")[0]);
+    }
+
+    [Fact]
+    public void H3_SuppliesTakesOnlyFarmhandItemsAndHarvestTakesNothing()
+    {
+        var host = Run("give 472 5", "give 178 3", "action 40 22", "deposit 472", "deposit 178", "closemenu", "action 46 22", "deposit 178");
+        Assert.Equal(new[]
+        {
+            "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
+            "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
+            "[Chest] Farmhand Harvest Bin: ",
+        }, host.Lines("[Chest]"));
+        Assert.Equal(2, host.Lines("[Menu] Hay is greyed out").Length);
+    }
+
+    [Fact]
+    public void H4_LedgerFundsHiresDismissesChecksAssignsAndShowsStatus()
+    {
+        string[] ledger = { "action 44 22" }, worker = { "action 44 22", "answer Worker1Menu", "dialogue" };
+        var host = Run(new[] { "money 3000" }
+            .Concat(ledger).Append("answer Fund1000").Concat(ledger).Append("answer Fund5000").Concat(ledger).Append("answer Fund1000")
+            .Concat(worker).Append("answer Hire:Worker1").Concat(worker).Append("answer CheckNow").Concat(worker).Append("answer AssignGreenhouses")
+            .Concat(worker).Append("answer Dismiss:Worker1").Concat(ledger).Concat(new[] { "answer Status", "dialogue" }).ToArray());
+        Assert.Equal(new[]
+        {
+            "[HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.",
+            "[HUD] Deposited 2,000g. Payroll balance: 3,000g / 28,000g.",
+            "[HUD] No funds were deposited; the bank may be full or the player may not have enough money.",
+            "[HUD] W was hired and paid 250g for today's shift.",
+            "[HUD] W is off duty. Work hours are 610–2600.",
+            "[HUD] Assigned 1 greenhouse to Grower.",
+            "[HUD] W's employment has ended.",
+        }, host.Lines("[HUD]").Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+(?= was|'s| is)", "[HUD] W")));
+        Assert.Contains("[Dialogue] Payroll: 2,750g / 28,000g.^Daily tasks: no scan yet.", host.Output);
+    }
+
+    [Fact]
+    public void H4_AFarmhandsLedgerRequestsCrossToTheHostAndBack()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { "ticks 10", "farmhand Bob" }.Concat(BuildLodge.Select(l => l.Replace("Homestead1", "Homestead2")).Where(l => l != "hs_warp 1"))
+            .Concat(new[] { "as Bob hs_warp 2", "ticks 40", "as Bob money 1000", "as Bob action 44 22", "as Bob answer Fund5000", "as Bob action 44 22", "as Bob answer Fund1000",
+                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Hire:Worker2",
+                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Dismiss:Worker2" }).ToArray());
+        string[] replies = host.Lines("[Bob] [HUD]");
+        Assert.Equal("[Bob] [HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.", replies[0]);
+        Assert.Equal("[Bob] [HUD] No funds were deposited; the bank may be full or the player may not have enough money.", replies[1]);
+        Assert.EndsWith("was hired and paid 250g for today's shift.", replies[2]);
+        Assert.EndsWith("'s employment has ended.", replies[3]);
+        Assert.Empty(host.Lines("[HUD]"));
+    }
+
+    [Fact]
+    public void H5_DailyWagesComeFromThePayrollBankUntilItIsShort()
+    {
+        string[] status = { "hs_warp 1", "action 44 22", "answer Status", "dialogue" };
+        var host = Run(new[] { "money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+                "action 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
+            .Concat(status).Append("endday").Concat(status).Append("buildings").ToArray());
+        Assert.Contains("payroll for 2 workers at Homestead1|40,20: 500g -> 0g.", host.Output);
+        string[] dialogues = host.Lines("[Dialogue] Payroll: 0g");
+        Assert.Matches(@"Worker 1: \w+ \(paid,.*Worker 2: \w+ \(paid,", dialogues[0]);
+        Assert.Matches(@"Worker 1: \w+ \(unpaid,.*Worker 2: \w+ \(unpaid,", dialogues[1]);
+        Assert.Contains("Issue/Worker2=Payroll is short; 250g is required for today's shift.", host.Lines("[Building] garnovex.HomesteadFarmhands_WorkerLodge")[0]);
+    }
+
+    [Fact]
+    public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
+    {
+        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "farmhands_work", "farmhands_status", "give 472 5", "action 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
+        string[] first = host.Lines("[INFO QuantumFarm]     Queue 1:");
+        Assert.Equal(2, first.Length);
+        Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[0]);
+        Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1 — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[1]);
+        Assert.Contains(host.Lines("[INFO QuantumFarm]     Queue"), l => l.Contains("maintenance, Gardener trip 1 — [Forage and grounds] Clear debris at Farm"));
+        Assert.Contains("[INFO QuantumFarm] Farmhand status [Homestead1|40,20]:", host.Output);
+        Assert.Contains("supplies=tile=40,22, locked=False, items=0/36; harvest=tile=46,22, locked=False, items=0/70", host.Output);
     }
 }

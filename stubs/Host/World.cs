@@ -40,6 +40,7 @@ namespace StardewHost
                     _ => new GameLocation("Maps/" + name, name) { IsOutdoors = name is not ("Greenhouse" or "FarmCave") },
                 });
 
+            Game1.getLocationFromName("Town")!.characters.Add(new NPC(null, new Vector2(20, 20) * 64, "Town", 2, "Robin"));
             Game1.player = new Farmer("Host", 1, isMainPlayer: true);
             Game1.player.currentLocation = house;
             Game1.player.setTileLocation(new Vector2(9, 9));
@@ -69,6 +70,7 @@ namespace StardewHost
             for (int i = 0; i < count; i++)
             {
                 Game1.ticks++;
+                Game1.currentGameTime = new GameTime(Game1.currentGameTime.TotalGameTime + TimeSpan.FromMilliseconds(16), TimeSpan.FromMilliseconds(16));
                 OnEachScreen(() =>
                 {
                     ModEvents.Raise(new UpdateTickingEventArgs((uint)Game1.ticks));
