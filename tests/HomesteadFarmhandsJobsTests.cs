@@ -32,7 +32,7 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H3_SuppliesTakesOnlyFarmhandItemsAndHarvestTakesNothing()
     {
-        var host = Run("give 472 5", "give 178 3", "action 40 22", "deposit 472", "deposit 178", "closemenu", "action 46 22", "deposit 178");
+        var host = Run("give 472 5", "give 178 3", "rightclick 40 22", "deposit 472", "deposit 178", "closemenu", "rightclick 46 22", "deposit 178");
         Assert.Equal(new[]
         {
             "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
@@ -45,7 +45,7 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H4_LedgerFundsHiresDismissesChecksAssignsAndShowsStatus()
     {
-        string[] ledger = { "action 44 22" }, worker = { "action 44 22", "answer Worker1Menu", "dialogue" };
+        string[] ledger = { "rightclick 44 22" }, worker = { "rightclick 44 22", "answer Worker1Menu", "dialogue" };
         var host = Run(new[] { "money 3000" }
             .Concat(ledger).Append("answer Fund1000").Concat(ledger).Append("answer Fund5000").Concat(ledger).Append("answer Fund1000")
             .Concat(worker).Append("answer Hire:Worker1").Concat(worker).Append("answer CheckNow").Concat(worker).Append("answer AssignGreenhouses")
@@ -68,9 +68,9 @@ public class HomesteadFarmhandsJobsTests
     {
         var host = HostRun.QuantumFarm();
         host.Run(new[] { "ticks 10", "farmhand Bob" }.Concat(BuildLodge.Select(l => l.Replace("Homestead1", "Homestead2")).Where(l => l != "hs_warp 1"))
-            .Concat(new[] { "as Bob hs_warp 2", "ticks 40", "as Bob money 1000", "as Bob action 44 22", "as Bob answer Fund5000", "as Bob action 44 22", "as Bob answer Fund1000",
-                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Hire:Worker2",
-                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Dismiss:Worker2" }).ToArray());
+            .Concat(new[] { "as Bob hs_warp 2", "ticks 40", "as Bob money 1000", "as Bob rightclick 44 22", "as Bob answer Fund5000", "as Bob rightclick 44 22", "as Bob answer Fund1000",
+                "as Bob rightclick 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Hire:Worker2",
+                "as Bob rightclick 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Dismiss:Worker2" }).ToArray());
         string[] replies = host.Lines("[Bob] [HUD]");
         Assert.Equal("[Bob] [HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.", replies[0]);
         Assert.Equal("[Bob] [HUD] No funds were deposited; the bank may be full or the player may not have enough money.", replies[1]);
@@ -82,9 +82,9 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H5_DailyWagesComeFromThePayrollBankUntilItIsShort()
     {
-        string[] status = { "hs_warp 1", "action 44 22", "answer Status", "dialogue" };
-        var host = Run(new[] { "money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
-                "action 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
+        string[] status = { "hs_warp 1", "rightclick 44 22", "answer Status", "dialogue" };
+        var host = Run(new[] { "money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+                "rightclick 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
             .Concat(status).Append("endday").Concat(status).Append("buildings").ToArray());
         Assert.Contains("payroll for 2 workers at Homestead1|40,20: 500g -> 0g.", host.Output);
         string[] dialogues = host.Lines("[Dialogue] Payroll: 0g");
@@ -96,8 +96,8 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
     {
-        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
-            "farmhands_work", "farmhands_status", "give 472 5", "action 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
+        var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "farmhands_work", "farmhands_status", "give 472 5", "rightclick 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
         string[] first = host.Lines("[INFO QuantumFarm]     Queue 1:");
         Assert.Equal(2, first.Length);
         Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[0]);
@@ -110,7 +110,7 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H14_TraceRecordsAWorkersMovesAndExportsThemAsJson()
     {
-        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+        var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
             "farmhands_trace start", "time 0700", "ticks 600", "farmhands_trace stop", "farmhands_trace status");
         string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
         Assert.StartsWith(host.GamePath, exported);
@@ -119,5 +119,17 @@ public class HomesteadFarmhandsJobsTests
         Assert.Contains(trace.GetProperty("Samples").EnumerateArray(), sample => sample.TryGetProperty("Event", out var e) && e.GetString() == "assignment-acquired"
             && sample.GetProperty("WorkerKey").GetString() == "Homestead1|40,20|Worker1");
         Assert.Matches(@"Farmhand movement trace: stopped, [1-9]\d* sample\(s\), 0 dropped\.", host.Output);
+    }
+
+    [Fact]
+    public void H12_AutoGrabbersBecomeChestsTheAutoFeederIsOffAndEmptyCrabPotsNeedBait()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "hs_warp 1", "build Silo 30 30 3 3", "build Coop 20 30 6 3", "animalin 20 30 Clucky", "grabber 20 30 176 3",
+            "ticks 70", "indoorobjects 20 30", "hay Homestead1 10", "feedall 20 30", "hay Homestead1", "crabpot 10 40");
+        Assert.Equal("[Object] Retired Auto-Grabber Storage at 3,3: (O)176 176 x3", host.Lines("[Object]")[0]);
+        Assert.Equal("[Animal] Clucky: fullness 0", host.Lines("[Animal]")[0]);
+        Assert.Equal(new[] { "[Hay] Homestead1: 10/999", "[Hay] Homestead1: 10/999" }, host.Lines("[Hay]"));
+        Assert.Equal("[Object] Crab Pot at 10,40: needs bait True", host.Lines("[Object]")[1]);
     }
 }

@@ -3,9 +3,11 @@ using Microsoft.Xna.Framework;
 using StardewModdingAPI;
 using StardewModdingAPI.Framework;
 using StardewValley;
+using StardewValley.Buildings;
 using StardewValley.GameData.Shops;
 using StardewValley.Menus;
 using StardewValley.Objects;
+using Object = StardewValley.Object;
 
 namespace StardewHost
 {
@@ -15,11 +17,16 @@ namespace StardewHost
         {
             this.Add("carpenterat", "carpenterat <location>: opens Robin's carpenter menu for a farm (as answering Robin's 'where?' question)", a => OpenCarpenterAt(Game1.getLocationFromName(a[0]) ?? throw new ArgumentException($"no location {a[0]}")));
             this.Add("shop", "shop <id>: shows a shop's stock from Data/Shops", a => HostOutput.Print("Shop", $"{a[0]}: {string.Join(", ", Game1.content.Load<Dictionary<string, ShopData>>("Data/Shops")[a[0]].Items.Select(i => ItemRegistry.Create(i.ItemId!).DisplayName))}"));
-            this.Add("action", "action <x> <y>: presses the action button (MouseRight) on a tile of the player's location", a => { InputHelper.CursorPixels = default; InputHelper.CursorTile = new Vector2(int.Parse(a[0]), int.Parse(a[1])); Press(SButton.MouseRight); });
+            this.Add("rightclick", "rightclick <x> <y>: presses the action button (MouseRight) on a tile of the player's location", a => { InputHelper.CursorPixels = default; InputHelper.CursorTile = new Vector2(int.Parse(a[0]), int.Parse(a[1])); Press(SButton.MouseRight); });
             this.Add("deposit", "deposit <itemId>: clicks an item of the player's inventory in the open chest menu", a => Deposit(a[0]));
             this.Add("closemenu", "closemenu: closes the open menu", _ => { IClickableMenu? menu = Game1.activeClickableMenu; menu?.exitThisMenu(); menu?.exitFunction?.Invoke(); });
             this.Add("dialogue", "dialogue: closes the open dialogue box, running what waits for it", _ => { Game1.afterFadeFunction? after = Game1.afterDialogues; Game1.afterDialogues = null; after?.Invoke(); });
-            this.Add("hay", "hay <location>: shows a farm's hay and its silos' capacity", a => HostOutput.Print("Hay", $"{a[0]}: {(Game1.getLocationFromName(a[0]) as Farm)!.piecesOfHay.Value}/{(Game1.getLocationFromName(a[0]) as Farm)!.GetHayCapacity()}"));
+            this.Add("animalin", "animalin <bx> <by> <name>: a White Chicken moves into the building at a tile of the player's location", a => AnimalIn(Indoors(a), a[2]));
+            this.Add("grabber", "grabber <bx> <by> <itemId> <count>: an Auto-Grabber holding items stands inside the building at a tile", a => Indoors(a).objects[new Vector2(3, 3)] = Grabber(a[2], int.Parse(a[3])));
+            this.Add("feedall", "feedall <bx> <by>: the animal house's auto-feeder feeds its animals; shows each animal's fullness", a => { AnimalHouse house = (AnimalHouse)Indoors(a); house.feedAllAnimals(); foreach (FarmAnimal animal in house.animals.Values) HostOutput.Print("Animal", $"{animal.Name}: fullness {animal.fullness.Value}"); });
+            this.Add("indoorobjects", "indoorobjects <bx> <by>: shows the objects inside the building at a tile, with what they hold", a => { foreach (var pair in Indoors(a).objects.Pairs) HostOutput.Print("Object", $"{pair.Value.Name} at {pair.Key.X},{pair.Key.Y}{(pair.Value is Chest c ? ": " + string.Join(", ", c.Items.Where(i => i != null)) : pair.Value.heldObject.Value is Chest h ? " holding " + string.Join(", ", h.Items.Where(i => i != null)) : "")}"); });
+            this.Add("crabpot", "crabpot <x> <y>: puts a crab pot without bait on a tile of the player's location and shows whether it needs bait", a => { var pot = new CrabPot(); Game1.currentLocation.objects[new Vector2(int.Parse(a[0]), int.Parse(a[1]))] = pot; HostOutput.Print("Object", $"Crab Pot at {a[0]},{a[1]}: needs bait {pot.NeedsBait(Game1.player)}"); });
+            this.Add("hay", "hay <location> [pieces]: sets a farm's hay (if given) and shows it with its silos' capacity", a => HostOutput.Print("Hay", $"{a[0]}: {(a.Length > 1 ? (Game1.getLocationFromName(a[0]) as Farm)!.piecesOfHay.Value = int.Parse(a[1]) : (Game1.getLocationFromName(a[0]) as Farm)!.piecesOfHay.Value)}/{(Game1.getLocationFromName(a[0]) as Farm)!.GetHayCapacity()}"));
         }
 
         /// <summary>A click on an inventory item in a chest menu: a greyed-out item can't be picked; else the menu's behaviour moves it.</summary>
@@ -33,6 +40,30 @@ namespace StardewHost
             else
                 menu.behaviorFunction(item, Game1.player);
             HostOutput.Print("Chest", $"{chest.DisplayName}: {string.Join(", ", chest.Items.Where(i => i != null))}");
+        }
+
+        private static GameLocation Indoors(string[] args)
+        {
+            Building building = Game1.currentLocation.getBuildingAt(new Vector2(int.Parse(args[0]), int.Parse(args[1]))) ?? throw new ArgumentException("no building there");
+            building.load();
+            return building.GetIndoors() ?? throw new ArgumentException("the building has no inside");
+        }
+
+        private static void AnimalIn(GameLocation house, string name)
+        {
+            var animal = new FarmAnimal("White Chicken", Game1.getAllFarmers().Max(f => f.UniqueMultiplayerID) * 1000 + house.animals.Length + 1, Game1.player.UniqueMultiplayerID) { Name = name };
+            animal.currentLocation = house;
+            house.animals.Add(animal.myID.Value, animal);
+            ((AnimalHouse)house).animalsThatLiveHere.Add(animal.myID.Value);
+        }
+
+        private static Object Grabber(string itemId, int count)
+        {
+            Object grabber = ItemRegistry.Create<Object>("(BC)165");
+            var chest = new Chest(false);
+            chest.Items.Add(ItemRegistry.Create(itemId, count));
+            grabber.heldObject.Value = chest;
+            return grabber;
         }
 
         private static void OpenCarpenterAt(GameLocation location)

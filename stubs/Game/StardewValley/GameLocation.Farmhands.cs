@@ -97,7 +97,12 @@ namespace StardewValley
         public AnimalHouse(string mapPath, string name) : base(mapPath, name) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void feedAllAnimals() { }
+        public void feedAllAnimals()
+        {
+            foreach (FarmAnimal animal in this.animals.Values.Where(a => a.fullness.Value < 255))
+                if (GetHayFromAnySilo(this.GetParentLocation() ?? this) != null)
+                    animal.fullness.Value = 255;
+        }
     }
 
     public partial class SlimeHutch : GameLocation
