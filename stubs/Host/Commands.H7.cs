@@ -7,6 +7,7 @@ using StardewValley.Buildings;
 using StardewValley.GameData.Shops;
 using StardewValley.Menus;
 using StardewValley.Objects;
+using StardewValley.TerrainFeatures;
 using Object = StardewValley.Object;
 
 namespace StardewHost
@@ -26,6 +27,8 @@ namespace StardewHost
             this.Add("feedall", "feedall <bx> <by>: the animal house's auto-feeder feeds its animals; shows each animal's fullness", a => { AnimalHouse house = (AnimalHouse)Indoors(a); house.feedAllAnimals(); foreach (FarmAnimal animal in house.animals.Values) HostOutput.Print("Animal", $"{animal.Name}: fullness {animal.fullness.Value}"); });
             this.Add("indoorobjects", "indoorobjects <bx> <by>: shows the objects inside the building at a tile, with what they hold", a => { foreach (var pair in Indoors(a).objects.Pairs) HostOutput.Print("Object", $"{pair.Value.Name} at {pair.Key.X},{pair.Key.Y}{(pair.Value is Chest c ? ": " + string.Join(", ", c.Items.Where(i => i != null)) : pair.Value.heldObject.Value is Chest h ? " holding " + string.Join(", ", h.Items.Where(i => i != null)) : "")}"); });
             this.Add("crabpot", "crabpot <x> <y>: puts a crab pot without bait on a tile of the player's location and shows whether it needs bait", a => { var pot = new CrabPot(); Game1.currentLocation.objects[new Vector2(int.Parse(a[0]), int.Parse(a[1]))] = pot; HostOutput.Print("Object", $"Crab Pot at {a[0]},{a[1]}: needs bait {pot.NeedsBait(Game1.player)}"); });
+            this.Add("crop", "crop <x> <y> <seedId> <young|ripe|dead> [wet]: hoe dirt with a crop on a tile of the player's location", a => PlantCrop(new Vector2(int.Parse(a[0]), int.Parse(a[1])), a[2], a[3], a.Length > 4));
+            this.Add("dirt", "dirt [location]: shows the hoe dirt of a location: watering and crop phase", a => { GameLocation l = a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation; foreach (var p in l.terrainFeatures.Pairs.Where(p => p.Value is HoeDirt)) { var d = (HoeDirt)p.Value; HostOutput.Print("Dirt", $"{p.Key.X},{p.Key.Y}: {(d.state.Value == HoeDirt.watered ? "wet" : "dry")}, {(d.crop == null ? "no crop" : $"crop {d.crop.netSeedIndex.Value} phase {d.crop.currentPhase.Value}{(d.crop.dead.Value ? " dead" : "")}")}"); } });
             this.Add("hay", "hay <location> [pieces]: sets a farm's hay (if given) and shows it with its silos' capacity", a => HostOutput.Print("Hay", $"{a[0]}: {(a.Length > 1 ? (Game1.getLocationFromName(a[0]) as Farm)!.piecesOfHay.Value = int.Parse(a[1]) : (Game1.getLocationFromName(a[0]) as Farm)!.piecesOfHay.Value)}/{(Game1.getLocationFromName(a[0]) as Farm)!.GetHayCapacity()}"));
         }
 
@@ -40,6 +43,18 @@ namespace StardewHost
             else
                 menu.behaviorFunction(item, Game1.player);
             HostOutput.Print("Chest", $"{chest.DisplayName}: {string.Join(", ", chest.Items.Where(i => i != null))}");
+        }
+
+        private static void PlantCrop(Vector2 tile, string seedId, string stage, bool wet)
+        {
+            GameLocation location = Game1.currentLocation;
+            var dirt = new HoeDirt(wet ? HoeDirt.watered : HoeDirt.dry, location);
+            location.terrainFeatures[tile] = dirt;
+            dirt.Tile = tile;
+            dirt.plant(seedId, Game1.player, false);
+            if (stage == "ripe")
+                dirt.crop!.growCompletely();
+            dirt.crop!.dead.Value = stage == "dead";
         }
 
         private static GameLocation Indoors(string[] args)

@@ -4,6 +4,7 @@ using StardewValley.GameData.Crops;
 using StardewValley.GameData.FruitTrees;
 using StardewValley.GameData.Machines;
 using StardewValley.GameData.Objects;
+using StardewValley.GameData.Tools;
 using StardewValley.GameData.WildTrees;
 using StardewValley.GameData.Shops;
 
@@ -32,6 +33,7 @@ namespace StardewModdingAPI.Framework
             ExtendH034("Data/FruitTrees", new Dictionary<string, FruitTreeData> { ["628"] = new() });
             ExtendH034("Data/Crops", new Dictionary<string, CropData> { ["472"] = new() { Seasons = { "spring" }, DaysInPhase = { 1, 1, 1, 1 }, HarvestItemId = "24" } });
             ExtendH034("Data/WildTrees", new Dictionary<string, WildTreeData> { ["1"] = new() { SeedItemId = "(O)309" }, ["2"] = new() { SeedItemId = "(O)310" } });
+            ExtendH034("Data/Tools", new Dictionary<string, ToolData> { ["Hoe"] = new() { ClassName = "Hoe", Name = "Hoe" }, ["WateringCan"] = new() { ClassName = "WateringCan", Name = "Watering Can" } });
             ExtendH034("Data/Machines", new Dictionary<string, MachineData>());
             ExtendH034("Data/BigCraftables", new Dictionary<string, BigCraftableData> { ["165"] = new() { Name = "Auto-Grabber", DisplayName = "Auto-Grabber" } });
         }
