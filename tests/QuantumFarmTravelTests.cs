@@ -64,8 +64,8 @@ public class QuantumFarmTravelTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("money 10000", "give 388 450", "houseupgrade", "endday", "endday", "endday",
-            "action Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "money 20000", "action Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "player",
-            "endday", "action Carpenter", "endday", "warp Farm 19 5", "step 19 3", "answer MyHomestead", "player", "step 42 6", "answer MainFarm", "player",
+            "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "money 20000", "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "player",
+            "endday", "mapaction Carpenter", "endday", "warp Farm 19 5", "step 19 3", "answer MyHomestead", "player", "step 42 6", "answer MainFarm", "player",
             "step 19 3", "answer Access", "answer Private", "hs_doorway_reset", "step 19 3", "hs_doorway_install 1", "step 19 3");
         Assert.Contains("[Question] 2. Install paired outdoor Homestead entrances — 15,000g (Quantum)", host.Output);
         Assert.Contains("[Dialogue] You don't have enough money.", host.Output);

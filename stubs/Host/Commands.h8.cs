@@ -9,16 +9,16 @@ namespace StardewHost
     {
         private void AddH8Commands()
         {
-            this.Add("answer", "answer <key>: chooses the answer with that key (shown in brackets) in the open question", a => Answer(a[0]));
+            this.Add("answer", "answer <key>: chooses the answer with that key (shown in brackets) in the open question", a => Answer(string.Join(' ', a)));
             this.Add("step", "step <x> <y>: the player walks onto a tile of their location, running its TouchAction", a => Step(int.Parse(a[0]), int.Parse(a[1])));
-            this.Add("action", "action <words...>: the player uses a map Action (such as Carpenter) on their tile", a => Game1.currentLocation.performAction(a, Game1.player, new xTile.Dimensions.Location(Game1.player.TilePoint.X, Game1.player.TilePoint.Y)));
+            this.Add("mapaction", "mapaction <words...>: the player uses a map Action (such as Carpenter) on their tile", a => Game1.currentLocation.performAction(a, Game1.player, new xTile.Dimensions.Location(Game1.player.TilePoint.X, Game1.player.TilePoint.Y)));
         }
 
         /// <summary>Answers the open question, then closes the dialogue, running what waits for it.</summary>
         private static void Answer(string key)
         {
-            GameLocation? location = Game1.currentLocation?.afterQuestion != null ? Game1.currentLocation : Game1.locations.FirstOrDefault(l => l.afterQuestion != null);
-            if (location?.afterQuestion is not { } behavior)
+            GameLocation location = Game1.currentLocation;
+            if (location.afterQuestion is not { } behavior)
             {
                 HostOutput.Print("SMAPI", "No question is open.");
                 return;
