@@ -82,4 +82,20 @@ public class QuantumFarmTravelTests
         Assert.Equal(4, host.Lines("[Question] Where would you like to go?").Length);
         Assert.Contains("[Question] 4. Access — Private (Access)", host.Output);
     }
+
+    [Fact]
+    public void Q4_TotemScepterExitsFestivalAndLoadingLeadToTheFarmhandsOwnPlot()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex give 688", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player",
+            "as Alex give (T)ReturnScepter", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player",
+            "as Alex warp BusStop 1 23", "as Alex step 0 23", "as Alex player", "as Alex warp Forest 68 1", "as Alex step 68 0", "as Alex player",
+            "as Alex warp Backwoods 14 38", "as Alex step 14 39", "as Alex player", "as Alex festival Town 10 10", "as Alex leavefestival", "ticks 2", "as Alex player",
+            "as Alex hs_warp 2", "hs_warp 1", "reload", "ticks 10", "as Alex player", "player");
+        string[] places = host.Lines("[Alex] [Player] Alex (id 2) at").Select(l => l.Split(';')[0]["[Alex] [Player] Alex (id 2) at ".Length..]).ToArray();
+        // plot 2 spans rows 18-35: its porch, the bus stop, forest and backwoods exits, the porch again after the festival and after loading
+        Assert.Equal(new[] { "Farm 11,27", "Farm 11,27", "Farm 37,28", "Farm 30,34", "Farm 30,22", "Farm 11,27", "Farm 11,27" }, places);
+        Assert.Contains("[Alex] [INFO QuantumFarm] Returning Alex from their homestead startup location to main-farm plot 2.", host.Output);
+        Assert.StartsWith("[Player] Host (id 1) at Farm 11,9;", host.Lines("[Player] Host").Last());
+    }
 }

@@ -1,5 +1,7 @@
-// Stand-in for the game's object data of the natural debris that QuantumFarm's plots hold and clear (Data/Objects), and Robin's menu strings (Strings/Locations, Strings/UI).
+// Stand-in for the game's object data of the natural debris that QuantumFarm's plots hold and clear (Data/Objects), Robin's menu strings (Strings/Locations, Strings/UI),
+// the return scepter (Data/Tools) and the exits of the maps beside the farm (their Warp map property).
 using StardewValley.GameData.Objects;
+using StardewValley.GameData.Tools;
 
 namespace StardewModdingAPI.Framework
 {
@@ -14,6 +16,7 @@ namespace StardewModdingAPI.Framework
                 ["343"] = new() { Name = "Stone", Type = "Litter", Category = 0 },
                 ["450"] = new() { Name = "Stone", Type = "Litter", Category = 0 },
                 ["674"] = new() { Name = "Weeds", Type = "Litter", Category = 0 },
+                ["688"] = new() { Name = "Warp Totem: Farm", Type = "Basic", Category = 0, Price = 20 },
             });
             ExtendH034("Strings/Locations", new Dictionary<string, string>
             {
@@ -27,6 +30,17 @@ namespace StardewModdingAPI.Framework
                 ["ScienceHouse_CarpenterMenu_Construct"] = "Construct Farm Buildings",
                 ["ScienceHouse_CarpenterMenu_Leave"] = "Leave",
             });
+            ExtendH034("Data/Tools", new Dictionary<string, ToolData> { ["ReturnScepter"] = new() { ClassName = "Wand", Name = "Return Scepter", DisplayName = "Return Scepter" } });
+            foreach (var (name, warp) in new[] { ("BusStop", "0 23 Farm 79 17"), ("Forest", "68 0 Farm 41 64"), ("Backwoods", "14 39 Farm 40 0") })
+            {
+                Func<object> blank = ContentCore.BaseAssets["Maps/" + name];
+                ContentCore.BaseAssets["Maps/" + name] = () =>
+                {
+                    var map = (xTile.Map)blank();
+                    map.Properties["Warp"] = new xTile.ObjectModel.PropertyValue(warp);
+                    return map;
+                };
+            }
             ExtendH034("Strings/UI", new Dictionary<string, string> { ["NotEnoughMoney3"] = "You don't have enough money." });
         }
     }

@@ -13,7 +13,11 @@ namespace StardewValley
         public void setExitLocation(string location, int x, int y) => (this.exitLocation, this.exitX, this.exitY) = (location, x, y);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void exitEvent() => Game1.CurrentEvent = null;
+        public void exitEvent()
+        {
+            Game1.CurrentEvent = null;
+            DelayedAction.functionAfterDelay(() => { if (this.exitLocation != null) Game1.warpFarmer(this.exitLocation, this.exitX, this.exitY, false); }, 0);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void hostActionChooseCave(Farmer who, BinaryReader reader) { }
