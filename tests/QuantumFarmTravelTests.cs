@@ -64,8 +64,8 @@ public class QuantumFarmTravelTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("money 10000", "give 388 450", "houseupgrade", "endday", "endday", "endday",
-            "action Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "money 20000", "action Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "player",
-            "endday", "action Carpenter", "endday", "warp Farm 19 5", "step 19 3", "answer MyHomestead", "player", "step 42 6", "answer MainFarm", "player",
+            "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "money 20000", "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "player",
+            "endday", "mapaction Carpenter", "endday", "warp Farm 19 5", "step 19 3", "answer MyHomestead", "player", "step 42 6", "answer MainFarm", "player",
             "step 19 3", "answer Access", "answer Private", "hs_doorway_reset", "step 19 3", "hs_doorway_install 1", "step 19 3");
         Assert.Contains("[Question] 2. Install paired outdoor Homestead entrances — 15,000g (Quantum)", host.Output);
         Assert.Contains("[Dialogue] You don't have enough money.", host.Output);
@@ -81,5 +81,21 @@ public class QuantumFarmTravelTests
         // the menu opens on each step while the doorway stands: three times before the reset, none after it, once after the install
         Assert.Equal(4, host.Lines("[Question] Where would you like to go?").Length);
         Assert.Contains("[Question] 4. Access — Private (Access)", host.Output);
+    }
+
+    [Fact]
+    public void Q4_TotemScepterExitsFestivalAndLoadingLeadToTheFarmhandsOwnPlot()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex give 688", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player",
+            "as Alex give (T)ReturnScepter", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player",
+            "as Alex warp BusStop 1 23", "as Alex step 0 23", "as Alex player", "as Alex warp Forest 68 1", "as Alex step 68 0", "as Alex player",
+            "as Alex warp Backwoods 14 38", "as Alex step 14 39", "as Alex player", "as Alex festival Town 10 10", "as Alex leavefestival", "ticks 2", "as Alex player",
+            "as Alex hs_warp 2", "hs_warp 1", "reload", "ticks 10", "as Alex player", "player");
+        string[] places = host.Lines("[Alex] [Player] Alex (id 2) at").Select(l => l.Split(';')[0]["[Alex] [Player] Alex (id 2) at ".Length..]).ToArray();
+        // plot 2 spans rows 18-35: its porch, the bus stop, forest and backwoods exits, the porch again after the festival and after loading
+        Assert.Equal(new[] { "Farm 11,27", "Farm 11,27", "Farm 37,28", "Farm 30,34", "Farm 30,22", "Farm 11,27", "Farm 11,27" }, places);
+        Assert.Contains("[Alex] [INFO QuantumFarm] Returning Alex from their homestead startup location to main-farm plot 2.", host.Output);
+        Assert.StartsWith("[Player] Host (id 1) at Farm 11,9;", host.Lines("[Player] Host").Last());
     }
 }
