@@ -41,4 +41,21 @@ public class QuantumFarmWorldTests
         Assert.Contains("[Bob] [HUD] You can't demolish this building.", host.Output);
         Assert.Equal(3, host.Lines("[Building] Coop at Homestead1").Length);
     }
+
+    [Fact]
+    public void Q17_PairedStablesShareOneHorseThatFollowsThePlayerAndACancelledSecondPlacementIsReported()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 30000", "give (O)709 200", "give (O)335 10", "carpenter", "blueprint Stable", "clicktile 30 12", "cancel", "ticks 5",
+            "clicktile 50 20", "player", "ticks 5", "endday", "endday", "warp Farm 30 10", "hs_warp 1", "ticks 5", "horses", "warp Farm 30 10", "ticks 5", "horses",
+            "farmhand Bob", "as Bob money 30000", "as Bob give (O)709 200", "as Bob give (O)335 10", "as Bob carpenter", "as Bob blueprint Stable",
+            "as Bob clicktile 28 3", "as Bob cancel", "ticks 5", "as Bob cancel", "ticks 5");
+        Assert.Contains("[HUD] Now place the linked stable on Host's Homestead.", host.Output);
+        Assert.Contains("[HUD] Robin started both linked stables. They share one horse.", host.Output);
+        Assert.Contains("[Player] Host (id 1) at FarmHouse 9,9; money 20000g", host.Output);
+        string[] horses = host.Lines("[Horse]");
+        Assert.Equal(new[] { "[Horse] Horse at Homestead1 51,22; stables Farm 30,12, Homestead1 50,20", "[Horse] Horse at Farm 31,14; stables Farm 30,12, Homestead1 50,20" }, horses);
+        Assert.Contains("[Bob] [HUD] Now place the linked stable on Bob's Homestead.", host.Output);
+        Assert.Contains("[Bob] [HUD] Linked stable placement was cancelled; the first stable remains under construction.", host.Output);
+    }
 }

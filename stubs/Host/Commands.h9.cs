@@ -2,6 +2,8 @@
 using Microsoft.Xna.Framework;
 using StardewModdingAPI.Framework;
 using StardewValley;
+using StardewValley.Buildings;
+using StardewValley.Characters;
 using StardewValley.Menus;
 using StardewValley.TerrainFeatures;
 using StardewValley.Tools;
@@ -16,6 +18,7 @@ namespace StardewHost
             this.Add("hold", "hold <itemId>: holds an item from the player's inventory", a => Game1.player.CurrentToolIndex = Game1.player.Items.IndexOf(Game1.player.Items.First(i => i?.QualifiedItemId == a[0] || i?.ItemId == a[0])));
             this.Add("crops", "crops [location]: counts the crops of a location and those ready to harvest", a => ShowCropsH9(a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation));
             this.Add("carpentermode", "carpentermode <Move|Demolish>: chooses moving or demolishing in the open carpenter menu; then clicktile a building", a => CarpenterModeH9(Enum.Parse<CarpenterMenu.CarpentryAction>(a[0], true)));
+            this.Add("horses", "horses: shows every horse and the stables it belongs to", _ => ShowHorsesH9());
             this.Add("answer", "answer <key>: chooses the answer with that key in the open question", a => AnswerH9(string.Join(' ', a)));
         }
 
@@ -29,6 +32,15 @@ namespace StardewHost
             menu.Action = action;
             menu.onFarm = true;
             HostOutput.Print("Menu", $"{action}: choose a building.");
+        }
+
+        private static void ShowHorsesH9()
+        {
+            var stables = Game1.locations.SelectMany(l => l.buildings).OfType<Stable>().ToList();
+            foreach (Horse horse in Game1.locations.SelectMany(l => l.characters).OfType<Horse>())
+                HostOutput.Print("Horse", $"{horse.Name} at {horse.currentLocation?.NameOrUniqueName} {horse.Tile.X},{horse.Tile.Y}; stables {string.Join(", ", stables.Where(s => s.HorseId == horse.HorseId).Select(s => $"{s.parentLocationName.Value} {s.tileX.Value},{s.tileY.Value}"))}");
+            foreach (Stable stable in stables)
+                HostOutput.Print("Stable", $"at {stable.parentLocationName.Value} {stable.tileX.Value},{stable.tileY.Value}, owner {stable.owner.Value}, construction {stable.daysOfConstructionLeft.Value} days, horse {(stable.HorseId == Guid.Empty ? "none" : stable.HorseId.ToString()[..8])}");
         }
 
         private static void ShowCropsH9(GameLocation location)

@@ -35,7 +35,7 @@ namespace StardewValley
             constructed = null!;
             if (!skipSafetyChecks && !this.IsBuildingSiteClear(null, tileLocation, data.Size.X, data.Size.Y, data.AdditionalPlacementTiles))
                 return false;
-            constructed = new Building(typeId, tileLocation);
+            constructed = Building.CreateInstanceFromId(typeId, tileLocation);
             constructed.owner.Value = who.UniqueMultiplayerID;
             constructed.LoadFromBuildingData(data, forConstruction: !magicalConstruction);
             return this.buildStructure(constructed, tileLocation, who, skipSafetyChecks: true);

@@ -23,9 +23,11 @@ namespace StardewValley.Buildings
             return found;
         }
 
-        /// <summary>Brings the stable's horse, when nobody rides it, to the tile in front of the stable.</summary>
+        /// <summary>Brings the stable's horse, when nobody rides it, to the tile in front of the stable; a built stable without one gets its horse.</summary>
         public void grabHorse()
         {
+            if (this.getStableHorse() == null && !this.isUnderConstruction() && this.GetParentLocation() is { } home)
+                home.characters.Add(new Horse { HorseId = this.HorseId == Guid.Empty ? this.HorseId = Guid.NewGuid() : this.HorseId, Name = "Horse", currentLocation = home });
             if (this.getStableHorse() is { rider: null } horse && this.GetParentLocation() is { } location)
                 Game1.warpCharacter(horse, location, new Vector2(this.tileX.Value + 1, this.tileY.Value + this.tilesHigh.Value));
         }
