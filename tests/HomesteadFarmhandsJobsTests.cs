@@ -78,4 +78,46 @@ public class HomesteadFarmhandsJobsTests
         Assert.EndsWith("'s employment has ended.", replies[3]);
         Assert.Empty(host.Lines("[HUD]"));
     }
+
+    [Fact]
+    public void H5_DailyWagesComeFromThePayrollBankUntilItIsShort()
+    {
+        string[] status = { "hs_warp 1", "action 44 22", "answer Status", "dialogue" };
+        var host = Run(new[] { "money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+                "action 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
+            .Concat(status).Append("endday").Concat(status).Append("buildings").ToArray());
+        Assert.Contains("payroll for 2 workers at Homestead1|40,20: 500g -> 0g.", host.Output);
+        string[] dialogues = host.Lines("[Dialogue] Payroll: 0g");
+        Assert.Matches(@"Worker 1: \w+ \(paid,.*Worker 2: \w+ \(paid,", dialogues[0]);
+        Assert.Matches(@"Worker 1: \w+ \(unpaid,.*Worker 2: \w+ \(unpaid,", dialogues[1]);
+        Assert.Contains("Issue/Worker2=Payroll is short; 250g is required for today's shift.", host.Lines("[Building] garnovex.HomesteadFarmhands_WorkerLodge")[0]);
+    }
+
+    [Fact]
+    public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
+    {
+        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "farmhands_work", "farmhands_status", "give 472 5", "action 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
+        string[] first = host.Lines("[INFO QuantumFarm]     Queue 1:");
+        Assert.Equal(2, first.Length);
+        Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[0]);
+        Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1 — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[1]);
+        Assert.Contains(host.Lines("[INFO QuantumFarm]     Queue"), l => l.Contains("maintenance, Gardener trip 1 — [Forage and grounds] Clear debris at Farm"));
+        Assert.Contains("[INFO QuantumFarm] Farmhand status [Homestead1|40,20]:", host.Output);
+        Assert.Contains("supplies=tile=40,22, locked=False, items=0/36; harvest=tile=46,22, locked=False, items=0/70", host.Output);
+    }
+
+    [Fact]
+    public void H14_TraceRecordsAWorkersMovesAndExportsThemAsJson()
+    {
+        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "farmhands_trace start", "time 0700", "ticks 600", "farmhands_trace stop", "farmhands_trace status");
+        string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
+        Assert.StartsWith(host.GamePath, exported);
+        var trace = System.Text.Json.JsonDocument.Parse(File.ReadAllText(exported)).RootElement;
+        Assert.Equal("Homestead1|40,20", trace.GetProperty("WorkAtStart")[0].GetProperty("LodgeKey").GetString());
+        Assert.Contains(trace.GetProperty("Samples").EnumerateArray(), sample => sample.TryGetProperty("Event", out var e) && e.GetString() == "assignment-acquired"
+            && sample.GetProperty("WorkerKey").GetString() == "Homestead1|40,20|Worker1");
+        Assert.Matches(@"Farmhand movement trace: stopped, [1-9]\d* sample\(s\), 0 dropped\.", host.Output);
+    }
 }
