@@ -19,7 +19,6 @@ namespace StardewHost
             this.Add("crops", "crops [location]: counts the crops of a location and those ready to harvest", a => ShowCropsH9(a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation));
             this.Add("carpentermode", "carpentermode <Move|Demolish>: chooses moving or demolishing in the open carpenter menu; then clicktile a building", a => CarpenterModeH9(Enum.Parse<CarpenterMenu.CarpentryAction>(a[0], true)));
             this.Add("horses", "horses: shows every horse and the stables it belongs to", _ => ShowHorsesH9());
-            this.Add("answer", "answer <key>: chooses the answer with that key in the open question", a => AnswerH9(string.Join(' ', a)));
         }
 
         private static void CarpenterModeH9(CarpenterMenu.CarpentryAction action)
@@ -58,19 +57,6 @@ namespace StardewHost
             }
             HostOutput.Print("Player", $"uses the {hoe.Name} at {Game1.currentLocation.NameOrUniqueName} {x},{y}");
             hoe.DoFunction(Game1.currentLocation, x * 64 + 32, y * 64 + 32, 1, Game1.player);
-        }
-
-        private static void AnswerH9(string key)
-        {
-            GameLocation location = Game1.currentLocation;
-            GameLocation.afterQuestionBehavior? answer = location.afterQuestion;
-            if (answer == null)
-            {
-                HostOutput.Print("SMAPI", "No question is open.");
-                return;
-            }
-            location.afterQuestion = null;
-            answer(Game1.player, key);
         }
     }
 }
