@@ -40,4 +40,62 @@ public class QuantumFarmTravelTests
         Assert.DoesNotContain(after.Split('\n'), l => l.StartsWith("[Object]") && int.Parse(l.TrimEnd('\r').Split(',')[^1]) < 18);
         Assert.Contains("[Object] Stone at Farm", after);
     }
+
+    [Fact]
+    public void Q10_MovePlotQueuesCancelsRefusesPlotOneAndSwapsOvernight()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "qf_moveplot Host 3 confirm", "qf_moveplot Alex 1 confirm", "qf_moveplot Alex 3", "qf_moveplot Alex 3 confirm", "qf_moveplot cancel", "qf_moveplot status",
+            "warp Farm 10 30", "chest Farm 12 30 388 5", "qf_moveplot Alex 3 confirm", "qf_moveplot status", "endday", "warp Farm 10 30", "buildings", "objects Farm");
+        Assert.Contains("[ERROR QuantumFarm] plot 1 is fixed to the host farmhouse", host.Output);
+        Assert.Contains("[ERROR QuantumFarm] Usage: qf_moveplot <player> <2-12> confirm", host.Output);
+        Assert.Contains("[WARN QuantumFarm] This will append a move that exchanges all supported surface state between Alex's projected plot 2 and empty plot 3", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Cancelled all queued Main Farm plot moves.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] No Main Farm plot moves are queued.", host.Output);
+        Assert.Contains("  1. Alex moves from 2 to empty plot 3.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Applied queued move 1/1: moved Alex's owned Main Farm plot area from 2 to 3.", host.Output);
+        Assert.Contains("[Building] Farmhouse at Farm 9,42 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=3; dortatro.QuantumFarm/HomeProxyOwnerId=2", host.Output);
+        Assert.Contains("[Object] Chest at Farm 12,48", host.Output);
+        Assert.DoesNotContain("[Object] Chest at Farm 12,30", host.Output[host.Output.LastIndexOf("[Input] objects")..]);
+    }
+
+    [Fact]
+    public void Q6_DoorwayBoughtFromRobinIsReadyAfterTwoDaysAndOpensTheTravelMenu()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("money 10000", "give 388 450", "houseupgrade", "endday", "endday", "endday",
+            "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "money 20000", "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "player",
+            "endday", "mapaction Carpenter", "endday", "warp Farm 19 5", "step 19 3", "answer MyHomestead", "player", "step 42 6", "answer MainFarm", "player",
+            "step 19 3", "answer Access", "answer Private", "hs_doorway_reset", "step 19 3", "hs_doorway_install 1", "step 19 3");
+        Assert.Contains("[Question] 2. Install paired outdoor Homestead entrances — 15,000g (Quantum)", host.Output);
+        Assert.Contains("[Dialogue] You don't have enough money.", host.Output);
+        Assert.Contains("[HUD] Robin started your paired outdoor Homestead entrances. They will be ready in two days.", host.Output);
+        Assert.Contains("money 5000g", host.Lines("[Player] Host")[0]);
+        Assert.Contains("[Dialogue] Robin is working on your paired outdoor Homestead entrances. They will be ready tomorrow.", host.Output);
+        Assert.Equal(2, host.Lines("[HUD] Robin finished your paired outdoor Homestead entrances.").Length);
+        Assert.StartsWith("[Player] Host (id 1) at Homestead1 ", host.Lines("[Player] Host")[1]);
+        Assert.StartsWith("[Player] Host (id 1) at Farm 19,4;", host.Lines("[Player] Host")[2]);
+        Assert.Contains("[HUD] Homestead access set to Private.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Removed your outdoor Homestead entrance.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Immediately installed Host's paired Main Farm and Homestead entrances for plot 1; Robin's wait was skipped.", host.Output);
+        // the menu opens on each step while the doorway stands: three times before the reset, none after it, once after the install
+        Assert.Equal(4, host.Lines("[Question] Where would you like to go?").Length);
+        Assert.Contains("[Question] 4. Access — Private (Access)", host.Output);
+    }
+
+    [Fact]
+    public void Q4_TotemScepterExitsFestivalAndLoadingLeadToTheFarmhandsOwnPlot()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex give 688", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player",
+            "as Alex give (T)ReturnScepter", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player",
+            "as Alex warp BusStop 1 23", "as Alex step 0 23", "as Alex player", "as Alex warp Forest 68 1", "as Alex step 68 0", "as Alex player",
+            "as Alex warp Backwoods 14 38", "as Alex step 14 39", "as Alex player", "as Alex festival Town 10 10", "as Alex leavefestival", "ticks 2", "as Alex player",
+            "as Alex hs_warp 2", "hs_warp 1", "reload", "ticks 10", "as Alex player", "player");
+        string[] places = host.Lines("[Alex] [Player] Alex (id 2) at").Select(l => l.Split(';')[0]["[Alex] [Player] Alex (id 2) at ".Length..]).ToArray();
+        // plot 2 spans rows 18-35: its porch, the bus stop, forest and backwoods exits, the porch again after the festival and after loading
+        Assert.Equal(new[] { "Farm 11,27", "Farm 11,27", "Farm 37,28", "Farm 30,34", "Farm 30,22", "Farm 11,27", "Farm 11,27" }, places);
+        Assert.Contains("[Alex] [INFO QuantumFarm] Returning Alex from their homestead startup location to main-farm plot 2.", host.Output);
+        Assert.StartsWith("[Player] Host (id 1) at Farm 11,9;", host.Lines("[Player] Host").Last());
+    }
 }

@@ -23,4 +23,39 @@ public class QuantumFarmWorldTests
         Assert.Empty(host.Lines("[Building] Coop at Homestead1 40,30"));
         Assert.Empty(host.Lines("[Player]   item (T)dortatro.QuantumFarm_HomesteadAdmin"));
     }
+
+    [Fact]
+    public void Q18_MainFarmBuildsUtilitiesOnlyAFourthCoopIsRefusedAndVisitorsCantChangeAHomestead()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 100000", "carpenter", "cancel", "farmhand Bob", "ticks 10", "press F8", Wand, "hs_warp 1",
+            "usetool 30 40", "answer Coop", "clicktile 30 30", "usetool 30 40", "answer Coop", "clicktile 38 30", "usetool 30 40", "answer Coop", "clicktile 46 30",
+            "give (O)388 400", "give (O)390 150", "carpenterat Homestead1", "blueprint Coop", "blueprint Barn", "cancel", "cancel",
+            "as Bob money 100000", "as Bob give (O)388 300", "as Bob give (O)390 100", "as Bob hs_warp 1", "as Bob carpenterat Homestead1", "as Bob blueprint Coop",
+            "as Bob carpentermode Move", "as Bob clicktile 31 31", "as Bob carpentermode Demolish", "as Bob clicktile 31 31", "buildings");
+        Assert.Equal(new[] { "Stable", "Silo", "Pet Bowl", "Shipping Bin" }, host.Lines("[Menu]   ").Select(l => l[9..l.IndexOf(':')]));
+        Assert.Single(host.Lines("[HUD] Coop can't be built here."));
+        Assert.Contains("[Menu] Choose a site for the Barn.", host.Output);
+        Assert.Contains("[Bob] [HUD] Coop can't be built here.", host.Output);
+        Assert.Contains("[Bob] [HUD] You don't have permission to move this building.", host.Output);
+        Assert.Contains("[Bob] [HUD] You can't demolish this building.", host.Output);
+        Assert.Equal(3, host.Lines("[Building] Coop at Homestead1").Length);
+    }
+
+    [Fact]
+    public void Q17_PairedStablesShareOneHorseThatFollowsThePlayerAndACancelledSecondPlacementIsReported()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 30000", "give (O)709 200", "give (O)335 10", "carpenter", "blueprint Stable", "clicktile 30 12", "cancel", "ticks 5",
+            "clicktile 50 20", "player", "ticks 5", "endday", "endday", "warp Farm 30 10", "hs_warp 1", "ticks 5", "horses", "warp Farm 30 10", "ticks 5", "horses",
+            "farmhand Bob", "as Bob money 30000", "as Bob give (O)709 200", "as Bob give (O)335 10", "as Bob carpenter", "as Bob blueprint Stable",
+            "as Bob clicktile 28 3", "as Bob cancel", "ticks 5", "as Bob cancel", "ticks 5");
+        Assert.Contains("[HUD] Now place the linked stable on Host's Homestead.", host.Output);
+        Assert.Contains("[HUD] Robin started both linked stables. They share one horse.", host.Output);
+        Assert.Contains("[Player] Host (id 1) at FarmHouse 9,9; money 20000g", host.Output);
+        string[] horses = host.Lines("[Horse]");
+        Assert.Equal(new[] { "[Horse] Horse at Homestead1 51,22; stables Farm 30,12, Homestead1 50,20", "[Horse] Horse at Farm 31,14; stables Farm 30,12, Homestead1 50,20" }, horses);
+        Assert.Contains("[Bob] [HUD] Now place the linked stable on Bob's Homestead.", host.Output);
+        Assert.Contains("[Bob] [HUD] Linked stable placement was cancelled; the first stable remains under construction.", host.Output);
+    }
 }

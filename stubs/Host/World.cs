@@ -70,6 +70,7 @@ namespace StardewHost
             for (int i = 0; i < count; i++)
             {
                 Game1.ticks++;
+                Game1.currentGameTime = new GameTime(Game1.currentGameTime.TotalGameTime + TimeSpan.FromMilliseconds(16), TimeSpan.FromMilliseconds(16));
                 OnEachScreen(() =>
                 {
                     ModEvents.Raise(new UpdateTickingEventArgs((uint)Game1.ticks));
@@ -123,6 +124,7 @@ namespace StardewHost
             Game1.isLightning = Game1.weatherForTomorrow == "Storm";
             Game1.weatherForTomorrow = "Sun";
             Game1.timeOfDay = 600;
+            Game1.stats.DaysPlayed++;
             foreach (GameLocation location in Game1.locations.ToList())
                 location.DayUpdate(Game1.dayOfMonth);
             ModEvents.Raise(new SavingEventArgs());
@@ -131,6 +133,8 @@ namespace StardewHost
                 FarmHouse home = Utility.getHomeOfFarmer(farmer);
                 farmer.currentLocation = home;
                 farmer.setTileLocation(new Vector2(9, 9));
+                if (farmer.daysUntilHouseUpgrade.Value > 0 && --farmer.daysUntilHouseUpgrade.Value == 0)
+                    (farmer.houseUpgradeLevel.Value, farmer.daysUntilHouseUpgrade.Value) = (farmer.houseUpgradeLevel.Value + 1, -1);
             }
             ModEvents.Raise(new SavedEventArgs());
             OnEachScreen(() => ModEvents.Raise(new DayStartedEventArgs()));
