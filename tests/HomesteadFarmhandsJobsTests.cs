@@ -147,4 +147,15 @@ public class HomesteadFarmhandsJobsTests
         Assert.Equal(new[] { "[Dirt] 30,30: dry, no crop", "[Dirt] 31,30: dry, no crop", "[Dirt] 32,30: wet, crop 472 phase 0" }, host.Lines("[Dirt]"));
         Assert.Equal("[Chest] Homestead1 46,22: (O)24 Parsnip x1", host.Lines("[Chest]").Last());
     }
+
+    [Fact]
+    public void H8_TheRancherPetsAndFeedsFromTheSiloAndCollectsProducts()
+    {
+        var host = Run(new[] { "build Silo 30 30 3 3", "build Coop 20 26 6 3", "animalin 20 26 Clucky", "hay Homestead1 20", "putin 20 26 3 4 176" }.Concat(HireOne)
+            .Concat(new[] { "time 0700", "ticks 3000", "animalsin 20 26", "hay Homestead1", "indoorobjects 20 26", "chest Homestead1 46 22" }).ToArray());
+        Assert.Equal("[Animal] Clucky: fullness 255, pet True, friendship 15, produce none", host.Lines("[Animal]")[0]);
+        Assert.Equal("[Hay] Homestead1: 19/999", host.Lines("[Hay]")[1]);
+        Assert.Empty(host.Lines("[Object]"));
+        Assert.Equal("[Chest] Homestead1 46,22: (O)176 Egg x1", host.Lines("[Chest]").Last());
+    }
 }
