@@ -108,7 +108,7 @@ namespace StardewHost
 
         private static void AddFarmhand(string name)
         {
-            long id = Game1.getAllFarmers().Max(f => f.UniqueMultiplayerID) + 1;
+            long id = Game1.getOnlineFarmers().Max(f => f.UniqueMultiplayerID) + 1;
             var cabin = new Cabin("Maps/FarmHouse", $"Cabin{id}");
             Game1.locations.Add(cabin);
             var farmhand = new Farmer(name, id, isMainPlayer: false);

@@ -39,8 +39,8 @@ namespace StardewValley
         public static bool IsMultiplayerSession => IsMultiplayer;
         public static Farmer MasterPlayer => player.IsMainPlayer ? player : otherFarmers.Values.First(f => f.IsMainPlayer);
 
-        public static IEnumerable<Farmer> getAllFarmers() => new[] { player }.Concat(otherFarmers.Values).DistinctBy(f => f.UniqueMultiplayerID).OrderBy(f => f.IsMainPlayer ? 0 : 1).ToList();
-        public static IEnumerable<Farmer> getOnlineFarmers() => getAllFarmers();
+        public static IEnumerable<Farmer> getAllFarmers() => getOnlineFarmers().Concat(netWorldState.Value.farmhandData.Values).DistinctBy(f => f.UniqueMultiplayerID).ToList();
+        public static IEnumerable<Farmer> getOnlineFarmers() => new[] { player }.Concat(otherFarmers.Values).DistinctBy(f => f.UniqueMultiplayerID).OrderBy(f => f.IsMainPlayer ? 0 : 1).ToList();
         public static Farm getFarm() => (Farm)getLocationFromName("Farm")!;
 
         public static GameLocation? getLocationFromName(string? name)
