@@ -58,4 +58,16 @@ public class QuantumFarmWorldTests
         Assert.Contains("[Bob] [HUD] Now place the linked stable on Bob's Homestead.", host.Output);
         Assert.Contains("[Bob] [HUD] Linked stable placement was cancelled; the first stable remains under construction.", host.Output);
     }
+
+    [Fact]
+    public void Q20_PairedSlimesWithWateredTroughsLayEggsByTheRuleAndNoneWithoutWater()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "slime 0 255 0 female",
+            "slime 60 60 220 male \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"",
+            "endday", "objects SlimeHutch", "warp SlimeHutch 5 5", "troughs 1", "endday", "objects SlimeHutch");
+        // one trough carries two pairs: blue with blue, green with the spare blue (the lower tier)
+        Assert.Equal(new[] { "[Object] Green Slime Egg at SlimeHutch 1,1", "[Object] Blue Slime Egg at SlimeHutch 2,1" }, host.Lines("[Object]"));
+    }
 }

@@ -5,6 +5,7 @@ using StardewValley;
 using StardewValley.Buildings;
 using StardewValley.Characters;
 using StardewValley.Menus;
+using StardewValley.Monsters;
 using StardewValley.TerrainFeatures;
 using StardewValley.Tools;
 
@@ -18,6 +19,8 @@ namespace StardewHost
             this.Add("hold", "hold <itemId>: holds an item from the player's inventory", a => Game1.player.CurrentToolIndex = Game1.player.Items.IndexOf(Game1.player.Items.First(i => i?.QualifiedItemId == a[0] || i?.ItemId == a[0])));
             this.Add("crops", "crops [location]: counts the crops of a location and those ready to harvest", a => ShowCropsH9(a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation));
             this.Add("carpentermode", "carpentermode <Move|Demolish>: chooses moving or demolishing in the open carpenter menu; then clicktile a building", a => CarpenterModeH9(Enum.Parse<CarpenterMenu.CarpentryAction>(a[0], true)));
+            this.Add("slime", "slime <r> <g> <b> <male|female> [name]: puts a grown slime of that colour in the player's location", a => AddSlimeH9(new Color(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])), a[3] == "male", a.Length > 4 ? string.Join(' ', a.Skip(4)) : "Green Slime"));
+            this.Add("troughs", "troughs <count>: fills that many water troughs of the slime hutch the player is in", a => { var hutch = (SlimeHutch)Game1.currentLocation; for (int i = 0; i < hutch.waterSpots.Length; i++) hutch.waterSpots[i] = i < int.Parse(a[0]); });
             this.Add("horses", "horses: shows every horse and the stables it belongs to", _ => ShowHorsesH9());
         }
 
@@ -31,6 +34,16 @@ namespace StardewHost
             menu.Action = action;
             menu.onFarm = true;
             HostOutput.Print("Menu", $"{action}: choose a building.");
+        }
+
+        private static void AddSlimeH9(Color color, bool male, string name)
+        {
+            var slime = new GreenSlime { Name = name, currentLocation = Game1.currentLocation };
+            slime.color.Value = color;
+            slime.cute.Value = male;
+            slime.setTileLocation(new Vector2(3 + Game1.currentLocation.characters.Count, 3));
+            Game1.currentLocation.characters.Add(slime);
+            HostOutput.Print("World", $"added a {(male ? "male" : "female")} {name} ({color.R},{color.G},{color.B}) to {Game1.currentLocation.NameOrUniqueName}");
         }
 
         private static void ShowHorsesH9()

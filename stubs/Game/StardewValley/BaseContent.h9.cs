@@ -1,4 +1,6 @@
-// Stand-in for the game's content: tool data that mods add tools to, chickens, strawberries and the coop and barn interiors.
+// Stand-in for the game's content: tool data that mods add tools to, chickens, strawberries, slime eggs, the slime hutch and the coop, barn and hutch interiors.
+using Microsoft.Xna.Framework;
+using StardewValley.GameData.Buildings;
 using StardewValley.GameData.Crops;
 using StardewValley.GameData.FarmAnimals;
 using StardewValley.GameData.Objects;
@@ -17,7 +19,19 @@ namespace StardewModdingAPI.Framework
             {
                 ["400"] = new() { Name = "Strawberry", Type = "Basic", Category = -79, Price = 120 },
                 ["745"] = new() { Name = "Strawberry Seeds", Type = "Seeds", Category = -74, Price = 0 },
+                ["337"] = new() { Name = "Iridium Bar", Type = "Basic", Category = -15, Price = 1000 },
+                ["338"] = new() { Name = "Refined Quartz", Type = "Basic", Category = -15, Price = 50 },
+                ["680"] = new() { Name = "Green Slime Egg", Type = "Basic", Price = 1000 },
+                ["413"] = new() { Name = "Blue Slime Egg", Type = "Basic", Price = 1750 },
+                ["437"] = new() { Name = "Red Slime Egg", Type = "Basic", Price = 2500 },
+                ["439"] = new() { Name = "Purple Slime Egg", Type = "Basic", Price = 5000 },
+                ["857"] = new() { Name = "Tiger Slime Egg", Type = "Basic", Price = 8000 },
             });
+            ExtendH034("Data/Buildings", new Dictionary<string, BuildingData>
+            {
+                ["Slime Hutch"] = new() { Name = "Slime Hutch", Description = "Slime Hutch.", BuildCost = 10000, BuildDays = 3, Size = new Point(11, 6), HumanDoor = new Point(5, 5), IndoorMap = "SlimeHutch", IndoorMapType = "StardewValley.SlimeHutch", BuildMaterials = new() { new() { ItemId = "(O)390", Amount = 500 }, new() { ItemId = "(O)338", Amount = 10 }, new() { ItemId = "(O)337", Amount = 1 } } },
+            });
+            ContentCore.BaseAssets["Maps/SlimeHutch"] = () => xTile.Map.CreateBlank("SlimeHutch", 16, 13);
             ContentCore.BaseAssets["Maps/Coop"] = () => xTile.Map.CreateBlank("Coop", 20, 10);
             ContentCore.BaseAssets["Maps/Barn"] = () => xTile.Map.CreateBlank("Barn", 22, 14);
         }
