@@ -1,0 +1,40 @@
+// Host commands for QuantumFarm's public API jobs: keep an API call's text result (a homestead payload) to pass it on as $name.
+using Microsoft.Xna.Framework;
+using StardewModdingAPI.Framework;
+using StardewValley;
+using StardewValley.TerrainFeatures;
+
+namespace StardewHost
+{
+    public partial class Commands
+    {
+        /// <summary>Text results kept by name; the api command reads an argument $name from here.</summary>
+        public static readonly Dictionary<string, string> Kept = new();
+
+        private void AddH10Commands()
+        {
+            this.Add("keep", "keep <name> <modId> <method> [args]: calls a mod's API method and keeps its text result as $name", a => Keep(a[0], a[1], a[2], a.Skip(3).ToArray()));
+            this.Add("damage", "damage <name>: changes one character in the middle of a kept text, as a damaged payload", a => Kept[a[0]] = Kept[a[0]].Remove(Kept[a[0]].Length / 2, 1).Insert(Kept[a[0]].Length / 2, Kept[a[0]][Kept[a[0]].Length / 2] == 'x' ? "y" : "x"));
+            this.Add("plant", "plant <seedId> <x> <y> <width> <height> <phase>: plants a field of crops at a growth phase on the player's location", a => Plant(a[0], int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]), int.Parse(a[4]), int.Parse(a[5])));
+            this.Add("learnrecipe", "learnrecipe <name>: the player learns a crafting recipe", a => Game1.player.craftingRecipes[string.Join(' ', a)] = 0);
+            this.Add("terrain", "terrain [location]: counts the terrain features of a location by kind", a => HostOutput.Print("Terrain", string.Join(", ", (a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation).terrainFeatures.Values.GroupBy(f => f.GetType().Name).OrderBy(g => g.Key).Select(g => $"{g.Key} {g.Count()}"))));
+        }
+
+        private static void Plant(string seedId, int x, int y, int width, int height, int phase)
+        {
+            GameLocation location = Game1.currentLocation;
+            for (int tileX = x; tileX < x + width; tileX++)
+                for (int tileY = y; tileY < y + height; tileY++)
+                    location.terrainFeatures[new Vector2(tileX, tileY)] = new HoeDirt(1, location) { crop = new Crop(seedId, tileX, tileY, location) { currentPhase = { Value = phase } } };
+            HostOutput.Print("World", $"planted {width * height} crops of {seedId} at {location.NameOrUniqueName} {x},{y}");
+        }
+
+        private static void Keep(string name, string modId, string methodName, string[] args)
+        {
+            object api = ModInfo.Find(modId)?.GetApi() ?? throw new ArgumentException($"no API for {modId}");
+            var method = api.GetType().GetMethod(methodName) ?? throw new ArgumentException($"no method {methodName}");
+            Kept[name] = method.Invoke(api, method.GetParameters().Select((p, i) => Convert.ChangeType(args[i], p.ParameterType)).ToArray())?.ToString() ?? "";
+            HostOutput.Print("API", $"{methodName} returned {Kept[name].Length} characters, kept as ${name}");
+        }
+    }
+}
