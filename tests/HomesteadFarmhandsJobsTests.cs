@@ -127,7 +127,7 @@ public class HomesteadFarmhandsJobsTests
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "hs_warp 1", "build Silo 30 30 3 3", "build Coop 20 30 6 3", "animalin 20 30 Clucky", "grabber 20 30 176 3",
             "ticks 70", "indoorobjects 20 30", "hay Homestead1 10", "feedall 20 30", "hay Homestead1", "crabpot 10 40");
-        Assert.Equal("[Object] Retired Auto-Grabber Storage at 3,3: (O)176 176 x3", host.Lines("[Object]")[0]);
+        Assert.Equal("[Object] Retired Auto-Grabber Storage at 3,3: (O)176 Egg x3", host.Lines("[Object]")[0]);
         Assert.Equal("[Animal] Clucky: fullness 0", host.Lines("[Animal]")[0]);
         Assert.Equal(new[] { "[Hay] Homestead1: 10/999", "[Hay] Homestead1: 10/999" }, host.Lines("[Hay]"));
         Assert.Equal("[Object] Crab Pot at 10,40: needs bait True", host.Lines("[Object]")[1]);
