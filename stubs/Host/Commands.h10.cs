@@ -23,6 +23,10 @@ namespace StardewHost
             this.Add("addlocation", "addlocation <name>: adds a plain indoor location to the world", a => Game1.locations.Add(new GameLocation("Maps/" + a[0], a[0])));
             this.Add("schedule", "schedule <npc>: shows an NPC's schedule data (Characters/schedules/<npc>)", a => { foreach (var pair in Game1.content.Load<Dictionary<string, string>>("Characters/schedules/" + a[0])) HostOutput.Print("Schedule", $"{pair.Key}: {pair.Value}"); });
             this.Add("farmselect", "farmselect: opens the new-farm menu and shows its farm type buttons", _ => FarmSelect());
+            this.Add("dig", "dig <x> <y>: digs up an artifact spot on a tile of the player's location", a => Game1.currentLocation.digUpArtifactSpot(int.Parse(a[0]), int.Parse(a[1]), Game1.player));
+            this.Add("treasure", "treasure: opens a fishing treasure chest and closes it", _ => new StardewValley.Tools.FishingRod().openTreasureMenuEndFunction(0));
+            this.Add("skills", "skills: shows the player's skill experience and levels", _ => HostOutput.Print("Player", $"experience {string.Join(",", Game1.player.experiencePoints)}; luck level {Game1.player.LuckLevel}"));
+            this.Add("skillspage", "skillspage: opens the skills page and shows its skill rows", _ => { foreach (var row in new StardewValley.Menus.SkillsPage(0, 0, 800, 600).skillAreas) HostOutput.Print("Menu", $"skill row {row.name} at y {row.bounds.Y}{(row.hoverText == null ? "" : ": " + row.hoverText.Replace(Environment.NewLine, " / "))}"); });
         }
 
         private static void FarmSelect()

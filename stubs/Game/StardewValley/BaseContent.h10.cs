@@ -11,6 +11,7 @@ namespace StardewModdingAPI.Framework
             ExtendH034("Data/BigCraftables", new Dictionary<string, StardewValley.GameData.BigCraftables.BigCraftableData> { ["9"] = new() { Name = "Lightning Rod", DisplayName = "Lightning Rod", Price = 50 } });
             // SVE's Victor, as that outside mod would serve him: one day in Olivia's cellar
             ExtendH034("Characters/schedules/Victor", new Dictionary<string, string> { ["spring"] = "900 Custom_OliviaCellar 5 6 2/1700 Custom_VictorRoom 4 5 0" });
+            ExtendH034("Strings/1_6_Strings", new Dictionary<string, string> { ["NewIdeas"] = "New ideas!" });
             ExtendH034("Data/Events/Farm", new Dictionary<string, string>());
             ExtendH034("Data/Fish", new Dictionary<string, string>());
             ExtendH034("Data/Locations", new Dictionary<string, StardewValley.GameData.Locations.LocationData>());

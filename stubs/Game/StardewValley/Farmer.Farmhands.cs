@@ -25,7 +25,7 @@ namespace StardewValley
         private static int GetLevel(int xp) => new[] { 100, 380, 770, 1300, 2150, 3300, 4800, 6900, 10000, 15000 }.Count(step => xp >= step);
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void gainExperience(int which, int howMuch) => this.experiencePoints[which] += howMuch;
+        public void gainExperience(int which, int howMuch) => this.experiencePoints[which] += which == luckSkill ? 0 : howMuch;
 
         public void caughtFish(string itemId, int size, bool from_fish_pond = false, int numberCaught = 1)
         {

@@ -24,6 +24,7 @@ namespace StardewValley.Tools
 
     public partial class FishingRod : Tool
     {
-        public void openTreasureMenuEndFunction(int remainingFish) { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void openTreasureMenuEndFunction(int remainingFish) => Game1.player.gainExperience(Farmer.luckSkill, 10);
     }
 }
