@@ -60,4 +60,20 @@ public class QuantumFarmApiTests
         Assert.Contains("[Schedule] spring: 900 Custom_JenkinsHouse 5 6 2", host.Output);
         Assert.DoesNotContain("failed", host.Output);
     }
+
+    [Fact]
+    public void Q21_LuckExperienceLevelsProfessionScreenAndSkillsRow()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("warp Farm 20 20", "dig 20 21", "treasure", "skills", $"{Api} ApplyLuckExperienceSync 3000", "skills",
+            $"{Api} DescribeMultiplayerLuckState", "endnight", $"{Api} DescribeMultiplayerLuckState", "skillspage");
+        Assert.Contains("[Player] experience 0,0,0,0,0,35; luck level 0", host.Output); // 25 from the spot, 10 from the treasure
+        Assert.Contains("[Player] experience 0,0,0,0,0,3000; luck level 5", host.Output);
+        string[] night = host.Lines("[Menu] night screen");
+        Assert.Equal(new[] { "[Menu] night screen LuckProfessionMenu: Gambler, Assistant", "[Menu] night screen SaveGameMenu" }, night);
+        Assert.Equal(new[] { "[API] DailyLuck=0", "[API] DailyLuck=0.01" }, host.Lines("[API] DailyLuck=")); // the Gambler's better luck next morning
+        Assert.Equal(6, host.Lines("[Menu] skill row").Length);
+        Assert.Contains("[Menu] skill row 5 at y 394", host.Output);
+        Assert.DoesNotContain("failed", host.Output);
+    }
 }

@@ -27,6 +27,27 @@ namespace StardewHost
             this.Add("treasure", "treasure: opens a fishing treasure chest and closes it", _ => new StardewValley.Tools.FishingRod().openTreasureMenuEndFunction(0));
             this.Add("skills", "skills: shows the player's skill experience and levels", _ => HostOutput.Print("Player", $"experience {string.Join(",", Game1.player.experiencePoints)}; luck level {Game1.player.LuckLevel}"));
             this.Add("skillspage", "skillspage: opens the skills page and shows its skill rows", _ => { foreach (var row in new StardewValley.Menus.SkillsPage(0, 0, 800, 600).skillAreas) HostOutput.Print("Menu", $"skill row {row.name} at y {row.bounds.Y}{(row.hoverText == null ? "" : ": " + row.hoverText.Replace(Environment.NewLine, " / "))}"); });
+            this.Add("endnight", "endnight: goes through the end-of-night screens, confirming each, then ends the day", _ => EndNight());
+        }
+
+        private static void EndNight()
+        {
+            Game1.endOfNightMenus.Push(new StardewValley.Menus.SaveGameMenu());
+            Game1.showEndOfNightStuff();
+            var time = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(300));
+            for (int step = 0; step < 20 && (Game1.activeClickableMenu != null || Game1.endOfNightMenus.Count > 0); step++)
+            {
+                var menu = Game1.activeClickableMenu ??= Game1.endOfNightMenus.Pop();
+                menu.update(time);
+                var shown = Game1.activeClickableMenu ?? menu;
+                object? professions = shown.GetType().GetProperty("ProfessionIds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(shown);
+                HostOutput.Print("Menu", $"night screen {shown.GetType().Name}{(professions is IEnumerable<string> ids ? ": " + string.Join(", ", ids) : "")}");
+                shown.receiveGamePadButton(Microsoft.Xna.Framework.Input.Buttons.A);
+                shown.update(time);
+                if (Game1.activeClickableMenu == shown)
+                    Game1.activeClickableMenu = null;
+            }
+            World.EndDay();
         }
 
         private static void FarmSelect()
