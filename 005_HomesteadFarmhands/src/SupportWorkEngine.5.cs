@@ -313,8 +313,9 @@ namespace HomesteadFarmhands
             => WorkerTravelLogic.GetWaypointTravelTicks(WorkerRoutePlanner.GetGardenerRouteDistance(farm, start, target), 64, 3);
         private List<StardewValley.Buildings.Building> GetAssignedGreenhouses(Farm farm, StardewValley.Buildings.Building lodge)
             => farm.buildings
-                .Where(building => building is GreenhouseBuilding
+                .Where(building => (building is GreenhouseBuilding
                     || (building.buildingType.Value?.Contains("Greenhouse", StringComparison.OrdinalIgnoreCase) ?? false))
+                    && FarmhandData.ParsePoints(lodge.modData.GetValueOrDefault(FarmhandData.RoleZoneKey("Grower"))).Contains(new Point(building.tileX.Value, building.tileY.Value)))
                 .DistinctBy(building => building.GetIndoors())
                 .OrderBy(building => Vector2.DistanceSquared(
                     new Vector2(building.tileX.Value, building.tileY.Value),
