@@ -97,7 +97,7 @@ public class HomesteadFarmhandsJobsTests
     public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
     {
         var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
-            "farmhands_work", "farmhands_status", "give 472 5", "rightclick 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
+            "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses", "farmhands_work", "farmhands_status", "give 472 5", "rightclick 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
         string[] first = host.Lines("[INFO QuantumFarm]     Queue 1:");
         Assert.Equal(2, first.Length);
         Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[0]);
@@ -127,7 +127,7 @@ public class HomesteadFarmhandsJobsTests
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "hs_warp 1", "build Silo 30 30 3 3", "build Coop 20 30 6 3", "animalin 20 30 Clucky", "grabber 20 30 176 3",
             "ticks 70", "indoorobjects 20 30", "hay Homestead1 10", "feedall 20 30", "hay Homestead1", "crabpot 10 40");
-        Assert.Equal("[Object] Retired Auto-Grabber Storage at 3,3: (O)176 176 x3", host.Lines("[Object]")[0]);
+        Assert.Equal("[Object] Retired Auto-Grabber Storage at 3,3: (O)176 Egg x3", host.Lines("[Object]")[0]);
         Assert.Equal("[Animal] Clucky: fullness 0", host.Lines("[Animal]")[0]);
         Assert.Equal(new[] { "[Hay] Homestead1: 10/999", "[Hay] Homestead1: 10/999" }, host.Lines("[Hay]"));
         Assert.Equal("[Object] Crab Pot at 10,40: needs bait True", host.Lines("[Object]")[1]);
@@ -173,5 +173,15 @@ public class HomesteadFarmhandsJobsTests
         Assert.Equal("[Chest] Homestead1 46,22: (O)24 Parsnip x1", assigned.Lines("[Chest]").Last());
         Assert.DoesNotContain(unassigned.Lines("[Dirt]"), l => l.Contains(": wet"));
         Assert.Contains("[Dirt] 20,5: dry, crop 472 phase 4", unassigned.Output);
+    }
+
+    [Fact]
+    public void H10_TheGardenerDoesTheTrackersWorkOnTheHomesteadThenOnThePlot()
+    {
+        var host = Run(new[] { "drop 30 30 294", "drop 31 30 309", "drop 32 30 16 spawned" }.Concat(HireOne)
+            .Concat(new[] { "time 0700", "ticks 3000", "farmhands_status", "objects Homestead1", "chest Homestead1 46 22" }).ToArray());
+        Assert.Equal(new[] { "[Object] Farmhand Supply Locker at Homestead1 40,22", "[Object] Farmhand Harvest Bin at Homestead1 46,22" }, host.Lines("[Object]"));
+        Assert.Equal("[Chest] Homestead1 46,22: (O)16 Wild Horseradish x1, (O)309 Acorn x1", host.Lines("[Chest]").Last());
+        Assert.Matches(@"Gardener status \[Farm\|Homestead1\|40,20\]: .*cleared=[1-9].*kind=Debris", host.Output);
     }
 }

@@ -127,15 +127,21 @@ internal sealed partial class SupportWorkEngine
                     null)));
         }
 
+        bool InScope(Vector2 tile) => GardenerScopeLogic.IsInScope(isHomestead, isMainFarm, mainFarmTop, (int)tile.Y);
         tasks.AddRange(farm.terrainFeatures.Pairs
-            .Where(pair => pair.Value is HoeDirt dirt && dirt.crop == null && farm.isTileOnMap(pair.Key))
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ClearGround, null))); // "Remove weeds, a wild seedling, or surface debris from its first visible tile."
-        tasks.AddRange(farm.terrainFeatures.Pairs
-            .Where(pair => pair.Value is Grass)
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.MowGrass, null))); // "Cut the grass and gather any hay now."
-        tasks.AddRange(farm.terrainFeatures.Pairs
-            .Where(pair => pair.Value is Flooring)
-            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, GardenerTaskKind.ShineFloor, null))); // "Shine the floor."
+            .Where(pair => InScope(pair.Key))
+            .Select(pair => (pair.Key, Kind: pair.Value switch
+            {
+                Tree { hasMoss.Value: true } => GardenerTaskKind.TreeMoss,
+                FruitTree { fruit.Count: > 0 } => GardenerTaskKind.FruitTree,
+                Tree wild when GardenerTreeLogic.ShouldRemove(wild.growthStage.Value, 5, GardenerTreeLogic.IsPlayerProtected(wild.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/ManualSapling"))) => GardenerTaskKind.WildSeedling,
+                _ => (GardenerTaskKind?)null,
+            }))
+            .Concat(farm.Objects.Pairs.Where(pair => InScope(pair.Key)).Select(pair => (pair.Key, Kind: IsBrokenFence(pair.Value) ? GardenerTaskKind.FenceRepair
+                : IsLooseForage(pair.Value) ? GardenerTaskKind.LooseForage : IsLooseWildTreeSeed(pair.Value) ? GardenerTaskKind.LooseTreeSeed
+                : IsGardenerDebris(pair.Value) ? GardenerTaskKind.Debris : (GardenerTaskKind?)null)))
+            .Where(pair => pair.Kind != null)
+            .Select(pair => new GardenerTask(farm, pair.Key, pair.Key, pair.Kind!.Value, null))); // the tracker's gardener work items
         tasks = tasks.Select(task => ResolveGardenerActionPoint(task, farm, reachable, origin)).ToList();
         tasks = tasks.Where(task => WorkerRoutePlanner.TryGetGardenerRoute(farm, origin, task, out _)).ToList();
         List<GardenerTask> orderedTasks = tasks
