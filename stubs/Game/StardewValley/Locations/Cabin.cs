@@ -14,7 +14,7 @@ namespace StardewValley.Locations
         public Cabin(string map) : base(map, "Cabin") { }
         public Cabin(string mapPath, string name) : base(mapPath, name) { }
 
-        public new Farmer? owner => this.farmhandReference.Value;
+        public override Farmer? owner => this.farmhandReference.Value;
         public bool HasOwner => this.farmhandReference.Value != null;
 
         public bool CanAssignTo(Farmer farmer) => !this.HasOwner || this.owner == farmer || this.owner!.isUnclaimedFarmhand;

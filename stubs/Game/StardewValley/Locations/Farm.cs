@@ -36,7 +36,7 @@ namespace StardewValley.Locations
 
         public FarmHouse(string mapPath, string name) : base(mapPath, name) { }
 
-        public Farmer? owner => Game1.getAllFarmers().FirstOrDefault(f => f.homeLocation.Value == this.NameOrUniqueName);
+        public virtual Farmer? owner => Game1.getAllFarmers().FirstOrDefault(f => f.homeLocation.Value == this.NameOrUniqueName);
 
         /// <summary>A random tile inside the house that is passable and free.</summary>
         public Vector2 getRandomOpenPointInHouse(Random r, int buffer = 0, int tries = 30)
