@@ -98,4 +98,18 @@ public class QuantumFarmTravelTests
         Assert.Contains("[Alex] [INFO QuantumFarm] Returning Alex from their homestead startup location to main-farm plot 2.", host.Output);
         Assert.StartsWith("[Player] Host (id 1) at Farm 11,9;", host.Lines("[Player] Host").Last());
     }
+
+    [Fact]
+    public void Q8_TestHarnessAddsFixturePlayersVerifiesAndCleansUp()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("qf_test setup confirm", "qf_test assign", "qf_test players", "hs_audit", "qf_test verify", "qf_test cleanup confirm", "qf_test players");
+        Assert.Contains("[INFO QuantumFarm] Added 11 QuantumFarm fixture player(s); 11 fixture players now exist.", host.Output);
+        Assert.Contains("[INFO QuantumFarm]   QF Test 12 [-7443999999999999988] -> Homestead12, plot=12, offline", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Homestead audit complete: 0 error(s), 0 warning(s), 12 assigned player(s).", host.Output);
+        Assert.Matches(@"QuantumFarm integration result: \d+ passed, \d+ failed\.", host.Lines("[ERROR QuantumFarm] QuantumFarm integration result:").Concat(host.Lines("[INFO QuantumFarm] QuantumFarm integration result:")).Last());
+        Assert.DoesNotContain("test command failed", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Removed 11 QuantumFarm fixture player(s) and reconciled assignments.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] QuantumFarm test roster: 1 eligible player(s), 0 fixture(s).", host.Output);
+    }
 }
