@@ -21,11 +21,6 @@ namespace StardewModdingAPI.Framework
                 ["745"] = new() { Name = "Strawberry Seeds", Type = "Seeds", Category = -74, Price = 0 },
                 ["337"] = new() { Name = "Iridium Bar", Type = "Basic", Category = -15, Price = 1000 },
                 ["338"] = new() { Name = "Refined Quartz", Type = "Basic", Category = -15, Price = 50 },
-                ["680"] = new() { Name = "Green Slime Egg", Type = "Basic", Price = 1000 },
-                ["413"] = new() { Name = "Blue Slime Egg", Type = "Basic", Price = 1750 },
-                ["437"] = new() { Name = "Red Slime Egg", Type = "Basic", Price = 2500 },
-                ["439"] = new() { Name = "Purple Slime Egg", Type = "Basic", Price = 5000 },
-                ["857"] = new() { Name = "Tiger Slime Egg", Type = "Basic", Price = 8000 },
             });
             ExtendH034("Data/Buildings", new Dictionary<string, BuildingData>
             {
