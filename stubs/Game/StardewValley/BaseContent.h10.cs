@@ -7,16 +7,11 @@ namespace StardewModdingAPI.Framework
     {
         private static void RegisterH10()
         {
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
-            {
-                ["413"] = new() { Name = "Blue Slime Egg", Type = "Basic", Category = 0, Price = 1750, ContextTags = new() { "slime_egg_item" } },
-                ["437"] = new() { Name = "Red Slime Egg", Type = "Basic", Category = 0, Price = 2500, ContextTags = new() { "slime_egg_item" } },
-                ["439"] = new() { Name = "Purple Slime Egg", Type = "Basic", Category = 0, Price = 5000, ContextTags = new() { "slime_egg_item" } },
-                ["680"] = new() { Name = "Green Slime Egg", Type = "Basic", Category = 0, Price = 1000, ContextTags = new() { "slime_egg_item" } },
-                ["857"] = new() { Name = "Tiger Slime Egg", Type = "Basic", Category = 0, Price = 8000, ContextTags = new() { "slime_egg_item" } },
-            });
             ExtendH034("Data/Objects", new Dictionary<string, ObjectData> { ["787"] = new() { Name = "Battery Pack", Type = "Basic", Category = -28, Price = 500 } });
             ExtendH034("Data/BigCraftables", new Dictionary<string, StardewValley.GameData.BigCraftables.BigCraftableData> { ["9"] = new() { Name = "Lightning Rod", DisplayName = "Lightning Rod", Price = 50 } });
+            // SVE's Victor, as that outside mod would serve him: one day in Olivia's cellar
+            ExtendH034("Characters/schedules/Victor", new Dictionary<string, string> { ["spring"] = "900 Custom_OliviaCellar 5 6 2/1700 Custom_VictorRoom 4 5 0" });
+            ExtendH034("Strings/1_6_Strings", new Dictionary<string, string> { ["NewIdeas"] = "New ideas!" });
             ExtendH034("Data/Events/Farm", new Dictionary<string, string>());
             ExtendH034("Data/Fish", new Dictionary<string, string>());
             ExtendH034("Data/Locations", new Dictionary<string, StardewValley.GameData.Locations.LocationData>());
