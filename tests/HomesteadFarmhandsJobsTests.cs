@@ -97,7 +97,7 @@ public class HomesteadFarmhandsJobsTests
     public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
     {
         var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
-            "farmhands_work", "farmhands_status", "give 472 5", "rightclick 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
+            "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses", "farmhands_work", "farmhands_status", "give 472 5", "rightclick 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
         string[] first = host.Lines("[INFO QuantumFarm]     Queue 1:");
         Assert.Equal(2, first.Length);
         Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[0]);
@@ -157,5 +157,31 @@ public class HomesteadFarmhandsJobsTests
         Assert.Equal("[Hay] Homestead1: 19/999", host.Lines("[Hay]")[1]);
         Assert.Empty(host.Lines("[Object]"));
         Assert.Equal("[Chest] Homestead1 46,22: (O)176 Egg x1", host.Lines("[Chest]").Last());
+    }
+
+    [Fact]
+    public void H9_TheGrowerHarvestsPlantsAndWatersOnlyAnAssignedGreenhouse()
+    {
+        string[] assign = { "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses" };
+        string[] supplies = { "give (T)Hoe", "give (T)WateringCan", "give 472 10", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "deposit 472", "closemenu" };
+        string[] work = { "time 0700", "ticks 6000", "dirt Greenhouse", "chest Homestead1 46 22" };
+        string[] ripe = { "warp Greenhouse 5 5", "crop 20 5 472 ripe", "hs_warp 1" };
+        var assigned = Run(ripe.Concat(HireOne).Concat(assign).Concat(supplies).Concat(work).ToArray());
+        var unassigned = Run(ripe.Concat(HireOne).Concat(supplies).Concat(work).ToArray());
+        Assert.Equal(10, assigned.Lines("[Dirt]").Count(l => l.EndsWith(": wet, crop 472 phase 0")));
+        Assert.Contains("[Dirt] 20,5: dry, no crop", assigned.Output);
+        Assert.Equal("[Chest] Homestead1 46,22: (O)24 Parsnip x1", assigned.Lines("[Chest]").Last());
+        Assert.DoesNotContain(unassigned.Lines("[Dirt]"), l => l.Contains(": wet"));
+        Assert.Contains("[Dirt] 20,5: dry, crop 472 phase 4", unassigned.Output);
+    }
+
+    [Fact]
+    public void H10_TheGardenerDoesTheTrackersWorkOnTheHomesteadThenOnThePlot()
+    {
+        var host = Run(new[] { "drop 30 30 294", "drop 31 30 309", "drop 32 30 16 spawned" }.Concat(HireOne)
+            .Concat(new[] { "time 0700", "ticks 3000", "farmhands_status", "objects Homestead1", "chest Homestead1 46 22" }).ToArray());
+        Assert.Equal(new[] { "[Object] Farmhand Supply Locker at Homestead1 40,22", "[Object] Farmhand Harvest Bin at Homestead1 46,22" }, host.Lines("[Object]"));
+        Assert.Equal("[Chest] Homestead1 46,22: (O)16 Wild Horseradish x1, (O)309 Acorn x1", host.Lines("[Chest]").Last());
+        Assert.Matches(@"Gardener status \[Farm\|Homestead1\|40,20\]: .*cleared=[1-9].*kind=Debris", host.Output);
     }
 }
