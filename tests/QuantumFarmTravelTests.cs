@@ -112,4 +112,20 @@ public class QuantumFarmTravelTests
         Assert.Contains("[INFO QuantumFarm] Removed 11 QuantumFarm fixture player(s) and reconciled assignments.", host.Output);
         Assert.Contains("[INFO QuantumFarm] QuantumFarm test roster: 1 eligible player(s), 0 fixture(s).", host.Output);
     }
+
+    [Fact]
+    public void Q13_VisitorsLeaveWithF7CannotChangeTheHomesteadButUseDoorsAndPrivateRefusesEntry()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex hs_warp 1", "as Alex press F7", "as Alex player", "as Alex hs_warp 1", "as Alex give 388 1",
+            "as Alex press MouseLeft", "as Alex action 66 14", "as Alex action 64 15", "as Alex player",
+            "hs_doorway_install 1", "warp Farm 19 5", "step 19 3", "answer Access", "answer Private", "as Alex press F7", "as Alex hs_warp 1", "as Alex player");
+        string[] alex = host.Lines("[Alex] [Player] Alex (id 2) at");
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[0]);
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Homestead1 ", alex[1]);
+        // a tool swing and an action on open ground are blocked; the farmhouse door (64,15) is not
+        Assert.Equal(2, host.Lines("[Alex] [HUD] Visitors may explore and enter buildings, but can't change this homestead.").Length);
+        Assert.Contains("[Alex] [HUD] That homestead is private.", host.Output);
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[2]);
+    }
 }
