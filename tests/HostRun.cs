@@ -31,7 +31,7 @@ public sealed class HostRun
         start.ArgumentList.Add("--game");
         start.ArgumentList.Add(this.GamePath);
         foreach (string mod in this.Mods)
-            start.ArgumentList.Add(mod.Contains('/') || mod.StartsWith("--") || mod == "FrontierFarm" ? mod : Mod(mod));
+            start.ArgumentList.Add(mod.Contains('/') || mod.StartsWith("--") || !Directory.Exists(Mod(mod)) ? mod : Mod(mod));
         using Process process = Process.Start(start)!;
         Task<string> stdout = process.StandardOutput.ReadToEndAsync();
         Task<string> stderr = process.StandardError.ReadToEndAsync();

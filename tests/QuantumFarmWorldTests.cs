@@ -70,4 +70,16 @@ public class QuantumFarmWorldTests
         // one trough carries two pairs: blue with blue, green with the spare blue (the lower tier)
         Assert.Equal(new[] { "[Object] Green Slime Egg at SlimeHutch 1,1", "[Object] Blue Slime Egg at SlimeHutch 2,1" }, host.Lines("[Object]"));
     }
+
+    [Fact]
+    public void Q16_WithSveTheNexusPadIsGrantedOnceAndStepsIntoTheEnchantedGroveAndBack()
+    {
+        const string Rug = "(F)dortatro.QuantumFarm_EnchantedGroveRug";
+        var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
+        host.Run("ticks 70", $"iteminfo {Rug}", $"place {Rug} 5 5", "ticks 2", "step 5 5", "player", "seeevent 908074", "step 5 6", "step 5 5", "player",
+            "step 30 14", "player", "endday", "ticks 70");
+        Assert.Single(host.Lines("[HUD] You received a Nexus Pad for your farmhouse. Its magic has not awakened yet."));
+        Assert.Contains("trash False, drop False, ship False, sell False", host.Output);
+        Assert.Equal(new[] { "FarmHouse 5,5", "Custom_EnchantedGrove 30,15", "FarmHouse 5,6" }, host.Lines("[Player] Host").Select(l => string.Join(' ', l.Split(' ')[5..7]).TrimEnd(';')));
+    }
 }

@@ -41,6 +41,8 @@ namespace StardewHost
                 });
 
             Game1.getLocationFromName("Town")!.characters.Add(new NPC(null, new Vector2(20, 20) * 64, "Town", 2, "Robin"));
+            if (ModInfo.Find("FlashShifter.StardewValleyExpandedCP") != null)
+                Game1.locations.Add(new GameLocation("Maps/Custom_EnchantedGrove", "Custom_EnchantedGrove") { IsOutdoors = true });
             Game1.player = new Farmer("Host", 1, isMainPlayer: true);
             Game1.player.currentLocation = house;
             Game1.player.setTileLocation(new Vector2(9, 9));
