@@ -98,4 +98,34 @@ public class QuantumFarmTravelTests
         Assert.Contains("[Alex] [INFO QuantumFarm] Returning Alex from their homestead startup location to main-farm plot 2.", host.Output);
         Assert.StartsWith("[Player] Host (id 1) at Farm 11,9;", host.Lines("[Player] Host").Last());
     }
+
+    [Fact]
+    public void Q8_TestHarnessAddsFixturePlayersVerifiesAndCleansUp()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("qf_test setup confirm", "qf_test assign", "qf_test players", "hs_audit", "qf_test verify", "qf_test cleanup confirm", "qf_test players");
+        Assert.Contains("[INFO QuantumFarm] Added 11 QuantumFarm fixture player(s); 11 fixture players now exist.", host.Output);
+        Assert.Contains("[INFO QuantumFarm]   QF Test 12 [-7443999999999999988] -> Homestead12, plot=12, offline", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Homestead audit complete: 0 error(s), 0 warning(s), 12 assigned player(s).", host.Output);
+        Assert.Matches(@"QuantumFarm integration result: \d+ passed, \d+ failed\.", host.Lines("[ERROR QuantumFarm] QuantumFarm integration result:").Concat(host.Lines("[INFO QuantumFarm] QuantumFarm integration result:")).Last());
+        Assert.DoesNotContain("test command failed", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Removed 11 QuantumFarm fixture player(s) and reconciled assignments.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] QuantumFarm test roster: 1 eligible player(s), 0 fixture(s).", host.Output);
+    }
+
+    [Fact]
+    public void Q13_VisitorsLeaveWithF7CannotChangeTheHomesteadButUseDoorsAndPrivateRefusesEntry()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex hs_warp 1", "as Alex press F7", "as Alex player", "as Alex hs_warp 1", "as Alex give 388 1",
+            "as Alex press MouseLeft", "as Alex action 66 14", "as Alex action 64 15", "as Alex player",
+            "hs_doorway_install 1", "warp Farm 19 5", "step 19 3", "answer Access", "answer Private", "as Alex press F7", "as Alex hs_warp 1", "as Alex player");
+        string[] alex = host.Lines("[Alex] [Player] Alex (id 2) at");
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[0]);
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Homestead1 ", alex[1]);
+        // a tool swing and an action on open ground are blocked; the farmhouse door (64,15) is not
+        Assert.Equal(2, host.Lines("[Alex] [HUD] Visitors may explore and enter buildings, but can't change this homestead.").Length);
+        Assert.Contains("[Alex] [HUD] That homestead is private.", host.Output);
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[2]);
+    }
 }
