@@ -76,4 +76,16 @@ public class QuantumFarmApiTests
         Assert.Contains("[Menu] skill row 5 at y 394", host.Output);
         Assert.DoesNotContain("failed", host.Output);
     }
+
+    [Fact]
+    public void Q22_ReadyCheckRosterOnTheHostAndTheFarmhand()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Bob", "readycheck festivalStart", "ticks 120", "readymessage",
+            "as Bob readycheck festivalStart", "as Bob ticks 120", "as Bob readymessage", "ticks 60", "readymessage");
+        Assert.Contains("[Dialogue] 1/2 ready | Bob — Waiting | Host — Ready", host.Output);
+        Assert.Contains("[Bob] [Dialogue] 2/2 ready | Bob — Ready | Host — Ready", host.Output); // through the roster request and reply
+        Assert.Contains("[Dialogue] 2/2 ready | Bob — Ready | Host — Ready", host.Output.Replace("[Bob] [Dialogue]", ""));
+        Assert.DoesNotContain("failed", host.Output);
+    }
 }

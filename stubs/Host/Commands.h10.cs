@@ -28,6 +28,15 @@ namespace StardewHost
             this.Add("skills", "skills: shows the player's skill experience and levels", _ => HostOutput.Print("Player", $"experience {string.Join(",", Game1.player.experiencePoints)}; luck level {Game1.player.LuckLevel}"));
             this.Add("skillspage", "skillspage: opens the skills page and shows its skill rows", _ => { foreach (var row in new StardewValley.Menus.SkillsPage(0, 0, 800, 600).skillAreas) HostOutput.Print("Menu", $"skill row {row.name} at y {row.bounds.Y}{(row.hoverText == null ? "" : ": " + row.hoverText.Replace(Environment.NewLine, " / "))}"); });
             this.Add("endnight", "endnight: goes through the end-of-night screens, confirming each, then ends the day", _ => EndNight());
+            this.Add("readycheck", "readycheck <name>: this screen's player is ready in a named ready check and waits in its dialog", a => { Game1.dialogueFont ??= MeasuringFont(); Game1.netReady.SetLocalReady(a[0], true); Game1.activeClickableMenu = new StardewValley.Menus.ReadyCheckDialog { checkName = a[0] }; });
+            this.Add("readymessage", "readymessage: shows the text of the open ready-check dialog", _ => HostOutput.Print("Dialogue", typeof(StardewValley.Menus.ReadyCheckDialog).GetField("message", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Game1.activeClickableMenu)?.ToString()?.Replace(Environment.NewLine, " | ") ?? ""));
+        }
+
+        /// <summary>A font that measures text (every glyph 8 by 16 pixels) for menus sized from their text, before any screenshot loads the drawing font.</summary>
+        private static Microsoft.Xna.Framework.Graphics.SpriteFont MeasuringFont()
+        {
+            var chars = Enumerable.Range(32, 95).Select(c => (char)c).ToList();
+            return new Microsoft.Xna.Framework.Graphics.SpriteFont(null, chars.Select(_ => new Rectangle(0, 0, 7, 14)).ToList(), chars.Select(_ => new Rectangle(0, 0, 8, 16)).ToList(), chars, 16, 0, chars.Select(_ => new Vector3(0, 8, 0)).ToList(), '?');
         }
 
         private static void EndNight()

@@ -13,6 +13,7 @@ namespace StardewModdingAPI.Framework
             ExtendH034("Characters/schedules/Victor", new Dictionary<string, string> { ["spring"] = "900 Custom_OliviaCellar 5 6 2/1700 Custom_VictorRoom 4 5 0" });
             ExtendH034("Strings/1_6_Strings", new Dictionary<string, string> { ["NewIdeas"] = "New ideas!" });
             ExtendH034("Data/Festivals/FestivalDates", new Dictionary<string, string> { ["spring13"] = "Egg Festival", ["spring24"] = "Flower Dance", ["summer11"] = "Luau", ["summer28"] = "Dance of the Moonlight Jellies", ["fall16"] = "Stardew Valley Fair", ["fall27"] = "Spirit's Eve", ["winter8"] = "Festival of Ice", ["winter25"] = "Feast of the Winter Star" });
+            ExtendH034("Strings/UI", new Dictionary<string, string> { ["ReadyCheck"] = "{0}/{1} ready" });
             ExtendH034("Data/Events/Farm", new Dictionary<string, string>());
             ExtendH034("Data/Fish", new Dictionary<string, string>());
             ExtendH034("Data/Locations", new Dictionary<string, StardewValley.GameData.Locations.LocationData>());

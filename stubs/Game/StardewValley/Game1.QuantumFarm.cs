@@ -85,12 +85,12 @@ namespace StardewValley
     public partial class NetReady
     {
         private readonly Dictionary<string, ReadyCheck> ReadyChecks = new();
-        public int GetNumberReady(string checkName) => this.ReadyChecks.TryGetValue(checkName, out ReadyCheck? check) ? check.ReadyStates.Count : 0;
+        public int GetNumberReady(string checkName) => this.ReadyChecks.TryGetValue(checkName, out ReadyCheck? check) ? check.ReadyStates.Values.Count(state => state == ReadyState.Ready) : 0;
         public int GetNumberRequired(string checkName) => this.ReadyChecks.TryGetValue(checkName, out ReadyCheck? check) ? check.RequiredFarmers.Count : 0;
 
         private sealed class ReadyCheck
         {
-            public readonly Dictionary<long, bool> ReadyStates = new();
+            public readonly Dictionary<long, ReadyState> ReadyStates = new();
             public readonly List<long> RequiredFarmers = new();
         }
     }
