@@ -33,4 +33,17 @@ public class DrawingTests
         Assert.True(new Png(Path.Combine(lacking.GamePath, "shot.png")).Count(520, 340, 640, 450, (255, 0, 0)) > 50, lacking.Output);
         Assert.Equal(0, new Png(Path.Combine(enough.GamePath, "shot.png")).Count(520, 340, 640, 450, (255, 0, 0)));
     }
+
+    [Fact]
+    public void H13_FundsLabelIsDrawnAboveTheWorkerFarmhouse()
+    {
+        // the lodge stands at tiles 40,20 (7x3); with the view centred on the player at 43,24 its top edge is at screen y 60
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "give 388 300", "give 390 100", "give 428 5", "money 30000", "carpenterat Homestead1",
+            "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday", "warp Homestead1 43 24",
+            $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        Assert.True(shot.Count(448, 20, 832, 62, White) > 50, host.Output);
+        Assert.Equal(0, shot.Count(680, 62, 1280, 720, White)); // nothing white below the label, right of Robin's open menu
+    }
 }
