@@ -184,4 +184,13 @@ public class HomesteadFarmhandsJobsTests
         Assert.Equal("[Chest] Homestead1 46,22: (O)16 Wild Horseradish x1, (O)309 Acorn x1", host.Lines("[Chest]").Last());
         Assert.Matches(@"Gardener status \[Farm\|Homestead1\|40,20\]: .*cleared=[1-9].*kind=Debris", host.Output);
     }
+
+    [Fact]
+    public void H11_TheCrabberEmptiesAndRebaitsTheOwnersCrabPots()
+    {
+        var host = Run(new[] { "crabpot 20 30 715", "crabpot 22 30" }.Concat(HireOne)
+            .Concat(new[] { "give 685 5", "rightclick 40 22", "deposit 685", "closemenu", "time 0700", "ticks 4000", "crabpots", "chest Homestead1 46 22" }).ToArray());
+        Assert.Equal(new[] { "[Object] Crab Pot at 20,30: bait Bait, catch none", "[Object] Crab Pot at 22,30: bait Bait, catch none" }, host.Lines("[Object] Crab Pot at 2").Skip(2));
+        Assert.Equal("[Chest] Homestead1 46,22: (O)715 Lobster x1", host.Lines("[Chest]").Last());
+    }
 }

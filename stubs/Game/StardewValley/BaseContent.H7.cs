@@ -28,6 +28,7 @@ namespace StardewModdingAPI.Framework
                 ["628"] = new() { Name = "Cherry Sapling", Type = "Basic", Category = -74, Price = 850 },
                 ["685"] = new() { Name = "Bait", Type = "Basic", Category = -21, Price = 1 },
                 ["16"] = new() { Name = "Wild Horseradish", Type = "Basic", Category = -81, Price = 50 },
+                ["715"] = new() { Name = "Lobster", Type = "Fish", Category = -4, Price = 120 },
                 ["176"] = new() { Name = "Egg", Type = "Basic", Category = -5, Price = 50 },
                 ["309"] = new() { Name = "Acorn", Type = "Basic", Category = -74, Price = 20 },
                 ["310"] = new() { Name = "Maple Seed", Type = "Basic", Category = -74, Price = 5 },
