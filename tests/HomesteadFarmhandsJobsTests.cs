@@ -49,7 +49,7 @@ public class HomesteadFarmhandsJobsTests
         var host = Run(new[] { "money 3000" }
             .Concat(ledger).Append("answer Fund1000").Concat(ledger).Append("answer Fund5000").Concat(ledger).Append("answer Fund1000")
             .Concat(worker).Append("answer Hire:Worker1").Concat(worker).Append("answer CheckNow").Concat(worker).Append("answer AssignGreenhouses")
-            .Concat(worker).Append("answer Dismiss:Worker1").Concat(ledger).Concat(new[] { "answer Status", "dialogue" }).ToArray());
+            .Concat(worker).Concat(new[] { "answer AssignArea", "leftclick 28 28", "leftclick 33 31" }).Concat(worker).Append("answer Dismiss:Worker1").Concat(ledger).Concat(new[] { "answer Status", "dialogue" }).ToArray());
         Assert.Equal(new[]
         {
             "[HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.",
@@ -58,6 +58,9 @@ public class HomesteadFarmhandsJobsTests
             "[HUD] W was hired and paid 250g for today's shift.",
             "[HUD] W is off duty. Work hours are 610–2600.",
             "[HUD] Assigned 1 greenhouse to Grower.",
+            "[HUD] On the homestead, click one corner of the farmer's work area. Right-click or Escape cancels.",
+            "[HUD] First corner selected. Move to the opposite corner and click to confirm.",
+            "[HUD] Assigned 24 tiles to Farmer, including 24 current field tiles.",
             "[HUD] W's employment has ended.",
         }, host.Lines("[HUD]").Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+(?= was|'s| is)", "[HUD] W")));
         Assert.Contains("[Dialogue] Payroll: 2,750g / 28,000g.^Daily tasks: no scan yet.", host.Output);
