@@ -128,4 +128,19 @@ public class QuantumFarmTravelTests
         Assert.Contains("[Alex] [HUD] That homestead is private.", host.Output);
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[2]);
     }
+
+    [Fact]
+    public void Q14_FirstEntryIntoTheOwnedCaveOffersBatsOrMushrooms()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "eventseen 65", "hs_warp 1", "step 67 6", "ticks 10", "answer Mushrooms", "objects",
+            "as Alex eventseen 65", "as Alex hs_warp 2", "as Alex step 67 6", "ticks 10", "as Alex answer Bats", "endday", "warp HomesteadCave2 8 10", "objects");
+        Assert.Equal(2, host.Lines("[Question] How should this homestead cave be used? This choice is permanent.").Length + host.Lines("[Alex] [Question] How should this homestead cave be used?").Length);
+        Assert.Contains("[HUD] Your homestead cave is now home to mushrooms.", host.Output);
+        Assert.Equal(6, host.Lines("[Object] Mushroom Box at HomesteadCave1").Length);
+        Assert.Contains("[Object] Dehydrator at HomesteadCave1 10,5", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Set Homestead2's cave choice to Bats for player 2.", host.Output);
+        Assert.DoesNotContain("at HomesteadCave2", string.Join("\n", host.Lines("[Object] Mushroom Box")));
+        Assert.DoesNotContain("failed in the DayStarted event", host.Output);
+    }
 }

@@ -17,6 +17,7 @@ namespace StardewHost
             this.Add("festival", "festival <location> <x> <y>: the player is at a festival there (the festival's exit tile)", a => { Game1.warpFarmer(a[0], int.Parse(a[1]), int.Parse(a[2]), false); Game1.CurrentEvent = new Event { isFestival = true }; Game1.CurrentEvent.setExitLocation(a[0], int.Parse(a[1]), int.Parse(a[2])); });
             this.Add("leavefestival", "leavefestival: the festival ends and the player leaves it (pass ticks for the fade)", _ => Game1.CurrentEvent?.exitEvent());
             this.Add("reload", "reload: saves, returns to the title and loads the save again, each player where they stand (the world stays in memory)", _ => Reload());
+            this.Add("eventseen", "eventseen <id>: the player has seen an event (such as 65, the farm cave's)", a => Game1.player.eventsSeen.Add(a[0]));
             this.Add("mapaction", "mapaction <words...>: the player uses a map Action (such as Carpenter) on their tile", a => Game1.currentLocation.performAction(a, Game1.player, new xTile.Dimensions.Location(Game1.player.TilePoint.X, Game1.player.TilePoint.Y)));
         }
 

@@ -30,6 +30,7 @@ namespace StardewModdingAPI.Framework
                 ["ScienceHouse_CarpenterMenu_Construct"] = "Construct Farm Buildings",
                 ["ScienceHouse_CarpenterMenu_Leave"] = "Leave",
             });
+            ExtendH034("Data/BigCraftables", new Dictionary<string, StardewValley.GameData.BigCraftables.BigCraftableData> { ["128"] = new() { Name = "Mushroom Box" }, ["Dehydrator"] = new() { Name = "Dehydrator" } });
             ExtendH034("Data/Tools", new Dictionary<string, ToolData> { ["ReturnScepter"] = new() { ClassName = "Wand", Name = "Return Scepter", DisplayName = "Return Scepter" } });
             foreach (var (name, warp) in new[] { ("BusStop", "0 23 Farm 79 17"), ("Forest", "68 0 Farm 41 64"), ("Backwoods", "14 39 Farm 40 0") })
             {
