@@ -21,7 +21,6 @@ namespace StardewHost
             this.Add("carpentermode", "carpentermode <Move|Demolish>: chooses moving or demolishing in the open carpenter menu; then clicktile a building", a => CarpenterModeH9(Enum.Parse<CarpenterMenu.CarpentryAction>(a[0], true)));
             this.Add("slime", "slime <r> <g> <b> <male|female> [name]: puts a grown slime of that colour in the player's location", a => AddSlimeH9(new Color(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])), a[3] == "male", a.Length > 4 ? string.Join(' ', a.Skip(4)) : "Green Slime"));
             this.Add("troughs", "troughs <count>: fills that many water troughs of the slime hutch the player is in", a => { var hutch = (SlimeHutch)Game1.currentLocation; for (int i = 0; i < hutch.waterSpots.Length; i++) hutch.waterSpots[i] = i < int.Parse(a[0]); });
-            this.Add("seeevent", "seeevent <id>: the player has seen an event", a => Game1.player.eventsSeen.Add(a[0]));
             this.Add("iteminfo", "iteminfo <itemId>: shows whether an item of the player's inventory can be trashed, dropped, shipped or sold", a => ShowItemInfoH9(a[0]));
             this.Add("horses", "horses: shows every horse and the stables it belongs to", _ => ShowHorsesH9());
         }
