@@ -41,4 +41,45 @@ public class QuantumFarmWorldTests
         Assert.Contains("[Bob] [HUD] You can't demolish this building.", host.Output);
         Assert.Equal(3, host.Lines("[Building] Coop at Homestead1").Length);
     }
+
+    [Fact]
+    public void Q17_PairedStablesShareOneHorseThatFollowsThePlayerAndACancelledSecondPlacementIsReported()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 30000", "give (O)709 200", "give (O)335 10", "carpenter", "blueprint Stable", "clicktile 30 12", "cancel", "ticks 5",
+            "clicktile 50 20", "player", "ticks 5", "endday", "endday", "warp Farm 30 10", "hs_warp 1", "ticks 5", "horses", "warp Farm 30 10", "ticks 5", "horses",
+            "farmhand Bob", "as Bob money 30000", "as Bob give (O)709 200", "as Bob give (O)335 10", "as Bob carpenter", "as Bob blueprint Stable",
+            "as Bob clicktile 28 3", "as Bob cancel", "ticks 5", "as Bob cancel", "ticks 5");
+        Assert.Contains("[HUD] Now place the linked stable on Host's Homestead.", host.Output);
+        Assert.Contains("[HUD] Robin started both linked stables. They share one horse.", host.Output);
+        Assert.Contains("[Player] Host (id 1) at FarmHouse 9,9; money 20000g", host.Output);
+        string[] horses = host.Lines("[Horse]");
+        Assert.Equal(new[] { "[Horse] Horse at Homestead1 51,22; stables Farm 30,12, Homestead1 50,20", "[Horse] Horse at Farm 31,14; stables Farm 30,12, Homestead1 50,20" }, horses);
+        Assert.Contains("[Bob] [HUD] Now place the linked stable on Bob's Homestead.", host.Output);
+        Assert.Contains("[Bob] [HUD] Linked stable placement was cancelled; the first stable remains under construction.", host.Output);
+    }
+
+    [Fact]
+    public void Q20_PairedSlimesWithWateredTroughsLayEggsByTheRuleAndNoneWithoutWater()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "slime 0 255 0 female",
+            "slime 60 60 220 male \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"",
+            "endday", "objects SlimeHutch", "warp SlimeHutch 5 5", "troughs 1", "endday", "objects SlimeHutch");
+        // one trough carries two pairs: blue with blue, green with the spare blue (the lower tier)
+        Assert.Equal(new[] { "[Object] Green Slime Egg at SlimeHutch 1,1", "[Object] Blue Slime Egg at SlimeHutch 2,1" }, host.Lines("[Object]"));
+    }
+
+    [Fact]
+    public void Q16_WithSveTheNexusPadIsGrantedOnceAndStepsIntoTheEnchantedGroveAndBack()
+    {
+        const string Rug = "(F)dortatro.QuantumFarm_EnchantedGroveRug";
+        var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
+        host.Run("ticks 70", $"iteminfo {Rug}", $"place {Rug} 5 5", "ticks 2", "step 5 5", "player", "seeevent 908074", "step 5 6", "step 5 5", "player",
+            "step 30 14", "player", "endday", "ticks 70");
+        Assert.Single(host.Lines("[HUD] You received a Nexus Pad for your farmhouse. Its magic has not awakened yet."));
+        Assert.Contains("trash False, drop False, ship False, sell False", host.Output);
+        Assert.Equal(new[] { "FarmHouse 5,5", "Custom_EnchantedGrove 30,15", "FarmHouse 5,6" }, host.Lines("[Player] Host").Select(l => string.Join(' ', l.Split(' ')[5..7]).TrimEnd(';')));
+    }
 }

@@ -71,7 +71,7 @@ namespace StardewHost
         private static void ShowObjects(GameLocation location)
         {
             foreach (var pair in location.objects.Pairs)
-                HostOutput.Print("Object", $"{pair.Value.Name} at {location.NameOrUniqueName} {pair.Key.X},{pair.Key.Y}{(string.IsNullOrEmpty(pair.Value.signText.Value) ? "" : $" '{pair.Value.signText.Value}'")}");
+                HostOutput.Print("Object", $"{pair.Value.Name} at {location.NameOrUniqueName} {pair.Key.X},{pair.Key.Y}{(string.IsNullOrEmpty(pair.Value.signText.Value) ? "" : $" '{pair.Value.signText.Value}'")}{(pair.Value.heldObject.Value is { } held ? $" holding {held.Name}" : "")}");
         }
 
         private static void ShowTexture(string assetName)
@@ -113,7 +113,7 @@ namespace StardewHost
         {
             object api = ModInfo.Find(modId)?.GetApi() ?? throw new ArgumentException($"no API for {modId}");
             MethodInfo method = api.GetType().GetMethod(methodName) ?? throw new ArgumentException($"no method {methodName}");
-            object?[] values = method.GetParameters().Select((p, i) => Convert.ChangeType(args[i], p.ParameterType)).ToArray();
+            object?[] values = method.GetParameters().Select((p, i) => Convert.ChangeType(args[i].StartsWith('$') ? Kept[args[i][1..]] : args[i], p.ParameterType)).ToArray();
             try
             {
                 object? result = method.Invoke(api, values);

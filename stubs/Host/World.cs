@@ -41,6 +41,8 @@ namespace StardewHost
                 });
 
             Game1.getLocationFromName("Town")!.characters.Add(new NPC(null, new Vector2(20, 20) * 64, "Town", 2, "Robin"));
+            if (ModInfo.Find("FlashShifter.StardewValleyExpandedCP") != null)
+                Game1.locations.Add(new GameLocation("Maps/Custom_EnchantedGrove", "Custom_EnchantedGrove") { IsOutdoors = true });
             Game1.player = new Farmer("Host", 1, isMainPlayer: true);
             Game1.player.currentLocation = house;
             Game1.player.setTileLocation(new Vector2(9, 9));
@@ -99,6 +101,8 @@ namespace StardewHost
         {
             int old = Game1.timeOfDay;
             Game1.timeOfDay += Game1.timeOfDay % 100 == 50 ? 50 : 10;
+            if (Game1.isLightning)
+                Utility.performLightningUpdate(Game1.timeOfDay);
             OnEachScreen(() => ModEvents.Raise(new TimeChangedEventArgs(old, Game1.timeOfDay)));
         }
 
@@ -106,6 +110,8 @@ namespace StardewHost
         public static void EndDay()
         {
             ModEvents.Raise(new DayEndingEventArgs());
+            if (Game1.isLightning)
+                Utility.overnightLightning(Game1.timeOfDay);
             Game1.dayOfMonth++;
             if (Game1.dayOfMonth > 28)
             {

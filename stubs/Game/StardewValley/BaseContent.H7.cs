@@ -4,6 +4,7 @@ using StardewValley.GameData.Crops;
 using StardewValley.GameData.FruitTrees;
 using StardewValley.GameData.Machines;
 using StardewValley.GameData.Objects;
+using StardewValley.GameData.Tools;
 using StardewValley.GameData.WildTrees;
 using StardewValley.GameData.Shops;
 
@@ -26,12 +27,16 @@ namespace StardewModdingAPI.Framework
                 ["24"] = new() { Name = "Parsnip", Type = "Basic", Category = -75, Price = 35 },
                 ["628"] = new() { Name = "Cherry Sapling", Type = "Basic", Category = -74, Price = 850 },
                 ["685"] = new() { Name = "Bait", Type = "Basic", Category = -21, Price = 1 },
+                ["16"] = new() { Name = "Wild Horseradish", Type = "Basic", Category = -81, Price = 50 },
+                ["715"] = new() { Name = "Lobster", Type = "Fish", Category = -4, Price = 120 },
+                ["176"] = new() { Name = "Egg", Type = "Basic", Category = -5, Price = 50 },
                 ["309"] = new() { Name = "Acorn", Type = "Basic", Category = -74, Price = 20 },
                 ["310"] = new() { Name = "Maple Seed", Type = "Basic", Category = -74, Price = 5 },
             });
             ExtendH034("Data/FruitTrees", new Dictionary<string, FruitTreeData> { ["628"] = new() });
             ExtendH034("Data/Crops", new Dictionary<string, CropData> { ["472"] = new() { Seasons = { "spring" }, DaysInPhase = { 1, 1, 1, 1 }, HarvestItemId = "24" } });
             ExtendH034("Data/WildTrees", new Dictionary<string, WildTreeData> { ["1"] = new() { SeedItemId = "(O)309" }, ["2"] = new() { SeedItemId = "(O)310" } });
+            ExtendH034("Data/Tools", new Dictionary<string, ToolData> { ["Hoe"] = new() { ClassName = "Hoe", Name = "Hoe" }, ["WateringCan"] = new() { ClassName = "WateringCan", Name = "Watering Can" } });
             ExtendH034("Data/Machines", new Dictionary<string, MachineData>());
             ExtendH034("Data/BigCraftables", new Dictionary<string, BigCraftableData> { ["165"] = new() { Name = "Auto-Grabber", DisplayName = "Auto-Grabber" } });
         }

@@ -1,0 +1,79 @@
+namespace QuantumFarm.Tests;
+
+public class QuantumFarmApiTests
+{
+    private const string Api = "api dortatro.QuantumFarm";
+
+    private static string[] Suite(string suite) => new[] { "Preflight", "Setup", "Update", "Verify" }.Select(m => $"{Api} {m} {suite}").Append($"{Api} Cleanup {suite}").ToArray();
+
+    [Fact]
+    public void Q24_SuitesRunThroughTheApiAndReportTheirGaps()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { $"{Api} GetTestSuiteIds", $"{Api} GetTestDependencies construction", "hs_warp 1" }
+            .Concat(Suite("construction")).Concat(Suite("world")).Concat(Suite("progression")).Concat(Suite("travel")).ToArray());
+        Assert.Contains("[API] GetTestSuiteIds returned [world, quantumfarm, farmhands, construction, progression, farmhands.automation, travel]", host.Output);
+        Assert.Contains("[API] GetTestDependencies returned [farmhands]", host.Output);
+        string[] states = host.Lines("[API] State=");
+        Assert.Equal("[API] State=PASSED", states[3]); // construction: FarmMover moved the homestead's buildings
+        // world: every failure left names SVE content, which is an outside mod not installed here
+        Assert.All(host.Lines("[ERROR QuantumFarm] [FAIL]"), line => Assert.Matches("SVE|Custom_GrandpasShed", line));
+        Assert.Contains("[API] AllProfessions.Message=Owned profession validation API was unavailable.", host.Output);
+        Assert.Contains("[API] Failures=CabinStyles: Could not load file or assembly", host.Output);
+        Assert.Contains("[API] Verify failed: Owned travel validation method Verify isn't available.", host.Output);
+        Assert.DoesNotContain("command failed", host.Output);
+    }
+
+    [Fact]
+    public void Q24_OwnedHomesteadRoundTripsThroughThePayload()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("hs_warp 1", "chest Homestead1 60 22 388 5", "build Coop 50 20 6 3", "moddata 50 20 test.key hello",
+            $"keep home dortatro.QuantumFarm ExportOwnedHomestead 1", $"{Api} ValidateOwnedHomesteadPayload 1 $home",
+            "build Shed 40 30 7 3", $"{Api} ReplaceOwnedHomestead 1 $home", "hs_warp 1", "buildings", "chest Homestead1 60 22",
+            "damage home", $"{Api} ValidateOwnedHomesteadPayload 1 $home", $"{Api} DescribeOwnedHomestead 1", $"{Api} DescribeMorningWakePolicy");
+        Assert.Contains("[API] ValidateOwnedHomesteadPayload returned \n", host.Output.Replace("\r", ""));
+        Assert.Matches(@"\[API\] ReplaceOwnedHomestead returned [0-9a-f]{64}", host.Output);
+        Assert.Contains("[Building] Coop at Homestead1 50,20 (6x3), construction 0 days; test.key=hello", host.Output);
+        Assert.DoesNotContain("[Building] Shed at Homestead1", host.Output);
+        Assert.Contains("[Chest] Homestead1 60,22: (O)388 Wood x5", host.Output);
+        Assert.Contains("[API] ValidateOwnedHomesteadPayload returned QuantumFarm homestead payload digest mismatch.", host.Output);
+        Assert.Contains("[API] caveName=HomesteadCave1", host.Output);
+        Assert.Contains("[API] TimeoutSeconds=30", host.Output);
+    }
+
+    [Fact]
+    public void Q23_LightningCrowsWeedsAndTheSmallFixes()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("weather Storm", "endday", "hs_warp 1", "give (BC)9", "place (BC)9 60 25", "time 1200", "objects Homestead1",
+            "plant 745 40 30 8 8 3", "endday", "crops Homestead1", "learnrecipe Scarecrow", "endday", "crops Homestead1",
+            "hs_warp 2", "plant 745 0 0 80 32 3", "endday", "terrain Homestead2",
+            "seeevent 992553", "ticks 120", "recipes", "farmselect", "addlocation Custom_JenkinsHouse", "schedule Victor");
+        Assert.Contains("[Object] Lightning Rod at Homestead1 60,25 holding Battery Pack", host.Output);
+        string[] crops = host.Lines("[Crops] Homestead1");
+        Assert.StartsWith("[Crops] Homestead1: 64 crops", crops[0]); // no crows before anyone knows the Scarecrow recipe
+        Assert.DoesNotContain("64 crops", crops[1]);
+        Assert.Matches(@"\[Terrain\] Grass \d+, HoeDirt 2560", host.Output); // weeds only beside the full field
+        Assert.Contains("[Player] crafting recipes: Scarecrow, Furnace", host.Output);
+        Assert.Contains("[Menu] farm type ModFarm_FrontierFarm: icon 44x40, source 44x40, scale 2", host.Output);
+        Assert.Contains("[Schedule] spring: 900 Custom_JenkinsHouse 5 6 2", host.Output);
+        Assert.DoesNotContain("failed", host.Output);
+    }
+
+    [Fact]
+    public void Q21_LuckExperienceLevelsProfessionScreenAndSkillsRow()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("warp Farm 20 20", "dig 20 21", "treasure", "skills", $"{Api} ApplyLuckExperienceSync 3000", "skills",
+            $"{Api} DescribeMultiplayerLuckState", "endnight", $"{Api} DescribeMultiplayerLuckState", "skillspage");
+        Assert.Contains("[Player] experience 0,0,0,0,0,35; luck level 0", host.Output); // 25 from the spot, 10 from the treasure
+        Assert.Contains("[Player] experience 0,0,0,0,0,3000; luck level 5", host.Output);
+        string[] night = host.Lines("[Menu] night screen");
+        Assert.Equal(new[] { "[Menu] night screen LuckProfessionMenu: Gambler, Assistant", "[Menu] night screen SaveGameMenu" }, night);
+        Assert.Equal(new[] { "[API] DailyLuck=0", "[API] DailyLuck=0.01" }, host.Lines("[API] DailyLuck=")); // the Gambler's better luck next morning
+        Assert.Equal(6, host.Lines("[Menu] skill row").Length);
+        Assert.Contains("[Menu] skill row 5 at y 394", host.Output);
+        Assert.DoesNotContain("failed", host.Output);
+    }
+}
