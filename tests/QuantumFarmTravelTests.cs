@@ -143,4 +143,15 @@ public class QuantumFarmTravelTests
         Assert.DoesNotContain("at HomesteadCave2", string.Join("\n", host.Lines("[Object] Mushroom Box")));
         Assert.DoesNotContain("failed in the DayStarted event", host.Output);
     }
+
+    [Fact]
+    public void Q15_ANewPetGoesToTheOwnersHomesteadBowl()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex namepet Rex", "hs_doorway_install 2", "as Alex namepet Rex", "pets", "as Alex namepet Max");
+        Assert.Contains("[Alex] [WARN QuantumFarm] Rejected a starter-pet naming request without an unlocked owned Homestead.", host.Output);
+        Assert.Contains("[Alex] [INFO QuantumFarm] Placed Alex's starter Cat on Homestead2.", host.Output);
+        Assert.Contains(host.Lines("[Pet]"), l => l.StartsWith("[Pet] Rex (Cat) at Homestead2 "));
+        Assert.Contains("[Alex] [WARN QuantumFarm] Rejected Alex's starter-pet request because Homestead2 has no free pet bowl.", host.Output);
+    }
 }

@@ -18,6 +18,7 @@ namespace StardewHost
             this.Add("leavefestival", "leavefestival: the festival ends and the player leaves it (pass ticks for the fade)", _ => Game1.CurrentEvent?.exitEvent());
             this.Add("reload", "reload: saves, returns to the title and loads the save again, each player where they stand (the world stays in memory)", _ => Reload());
             this.Add("eventseen", "eventseen <id>: the player has seen an event (such as 65, the farm cave's)", a => Game1.player.eventsSeen.Add(a[0]));
+            this.Add("namepet", "namepet <name>: the player names the pet of their adoption event; the host receives the request", a => NamePetH8(a[0]));
             this.Add("mapaction", "mapaction <words...>: the player uses a map Action (such as Carpenter) on their tile", a => Game1.currentLocation.performAction(a, Game1.player, new xTile.Dimensions.Location(Game1.player.TilePoint.X, Game1.player.TilePoint.Y)));
         }
 
@@ -45,6 +46,14 @@ namespace StardewHost
                 wand.wandWarpForReal();
             else if (Game1.player.CurrentItem is StardewValley.Object item)
                 item.totemWarpForReal(Game1.player);
+        }
+
+        private static void NamePetH8(string name)
+        {
+            var stream = new MemoryStream();
+            new BinaryWriter(stream).Write(name);
+            stream.Position = 0;
+            typeof(Event).GetMethod("hostActionNamePet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(Game1.CurrentEvent ?? new Event(), new object[] { Game1.player, new BinaryReader(stream) });
         }
 
         private static void Reload()
