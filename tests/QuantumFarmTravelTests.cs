@@ -118,7 +118,7 @@ public class QuantumFarmTravelTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Alex", "as Alex hs_warp 1", "as Alex press F7", "as Alex player", "as Alex hs_warp 1", "as Alex give 388 1",
-            "as Alex press MouseLeft", "as Alex action 66 14", "as Alex action 64 15", "as Alex player",
+            "as Alex press MouseLeft", "as Alex rightclick 66 14", "as Alex rightclick 64 15", "as Alex player",
             "hs_doorway_install 1", "warp Farm 19 5", "step 19 3", "answer Access", "answer Private", "as Alex press F7", "as Alex hs_warp 1", "as Alex player");
         string[] alex = host.Lines("[Alex] [Player] Alex (id 2) at");
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[0]);
@@ -127,5 +127,31 @@ public class QuantumFarmTravelTests
         Assert.Equal(2, host.Lines("[Alex] [HUD] Visitors may explore and enter buildings, but can't change this homestead.").Length);
         Assert.Contains("[Alex] [HUD] That homestead is private.", host.Output);
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[2]);
+    }
+
+    [Fact]
+    public void Q14_FirstEntryIntoTheOwnedCaveOffersBatsOrMushrooms()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "eventseen 65", "hs_warp 1", "step 67 6", "ticks 10", "answer Mushrooms", "objects",
+            "as Alex eventseen 65", "as Alex hs_warp 2", "as Alex step 67 6", "ticks 10", "as Alex answer Bats", "endday", "warp HomesteadCave2 8 10", "objects");
+        Assert.Equal(2, host.Lines("[Question] How should this homestead cave be used? This choice is permanent.").Length + host.Lines("[Alex] [Question] How should this homestead cave be used?").Length);
+        Assert.Contains("[HUD] Your homestead cave is now home to mushrooms.", host.Output);
+        Assert.Equal(6, host.Lines("[Object] Mushroom Box at HomesteadCave1").Length);
+        Assert.Contains("[Object] Dehydrator at HomesteadCave1 10,5", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Set Homestead2's cave choice to Bats for player 2.", host.Output);
+        Assert.DoesNotContain("at HomesteadCave2", string.Join("\n", host.Lines("[Object] Mushroom Box")));
+        Assert.DoesNotContain("failed in the DayStarted event", host.Output);
+    }
+
+    [Fact]
+    public void Q15_ANewPetGoesToTheOwnersHomesteadBowl()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex namepet Rex", "hs_doorway_install 2", "as Alex namepet Rex", "pets", "as Alex namepet Max");
+        Assert.Contains("[Alex] [WARN QuantumFarm] Rejected a starter-pet naming request without an unlocked owned Homestead.", host.Output);
+        Assert.Contains("[Alex] [INFO QuantumFarm] Placed Alex's starter Cat on Homestead2.", host.Output);
+        Assert.Contains(host.Lines("[Pet]"), l => l.StartsWith("[Pet] Rex (Cat) at Homestead2 "));
+        Assert.Contains("[Alex] [WARN QuantumFarm] Rejected Alex's starter-pet request because Homestead2 has no free pet bowl.", host.Output);
     }
 }
