@@ -68,7 +68,7 @@ public class QuantumFarmWorldTests
             "slime 60 60 220 male \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"",
             "endday", "objects SlimeHutch", "warp SlimeHutch 5 5", "troughs 1", "endday", "objects SlimeHutch");
         // one trough carries two pairs: blue with blue, green with the spare blue (the lower tier)
-        Assert.Equal(new[] { "[Object] Green Slime Egg at SlimeHutch 1,1", "[Object] Blue Slime Egg at SlimeHutch 2,1" }, host.Lines("[Object]"));
+        Assert.Equal(new[] { "[Object] Green Slime Egg at SlimeHutch 1,4", "[Object] Blue Slime Egg at SlimeHutch 2,4" }, host.Lines("[Object]"));
     }
 
     [Fact]
@@ -81,5 +81,17 @@ public class QuantumFarmWorldTests
         Assert.Single(host.Lines("[HUD] You received a Nexus Pad for your farmhouse. Its magic has not awakened yet."));
         Assert.Contains("trash False, drop False, ship False, sell False", host.Output);
         Assert.Equal(new[] { "FarmHouse 5,5", "Custom_EnchantedGrove 30,15", "FarmHouse 5,6" }, host.Lines("[Player] Host").Select(l => string.Join(' ', l.Split(' ')[5..7]).TrimEnd(';')));
+    }
+
+    [Fact]
+    public void Q19_TheSlimeHutchRegisterOpensTheResidentMatrixForItsOwnerOnly()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "rightclick 14 3", "menu", "closemenu",
+            "farmhand Bob", "as Bob warp SlimeHutch 5 5", "as Bob rightclick 14 3", "as Bob menu");
+        Assert.Contains("[Menu] QuantumFarm.AnimalHomeMatrixMenu", host.Output);
+        Assert.Contains("[Bob] [Red] Only the Homestead owner can use this resident register.", host.Output);
+        Assert.Contains("[Bob] [Menu] none", host.Output);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's content: tool data that mods add tools to, chickens, strawberries, the slime hutch, the coop, barn and hutch interiors, and SVE's Enchanted Grove map (its warp tile) when SVE is reported installed.
+// Stand-in for the game's content: tool data that mods add tools to, chickens, strawberries, the slime hutch (its back wall), the coop, barn and hutch interiors, and SVE's Enchanted Grove map (its warp tile) when SVE is reported installed.
 using Microsoft.Xna.Framework;
 using StardewValley.GameData.Buildings;
 using StardewValley.GameData.Crops;
@@ -31,7 +31,15 @@ namespace StardewModdingAPI.Framework
             {
                 ["Slime Hutch"] = new() { Name = "Slime Hutch", Description = "Slime Hutch.", BuildCost = 10000, BuildDays = 3, Size = new Point(11, 6), HumanDoor = new Point(5, 5), IndoorMap = "SlimeHutch", IndoorMapType = "StardewValley.SlimeHutch", BuildMaterials = new() { new() { ItemId = "(O)390", Amount = 500 }, new() { ItemId = "(O)338", Amount = 10 }, new() { ItemId = "(O)337", Amount = 1 } } },
             });
-            ContentCore.BaseAssets["Maps/SlimeHutch"] = () => xTile.Map.CreateBlank("SlimeHutch", 16, 13);
+            ContentCore.BaseAssets["Maps/SlimeHutch"] = () =>
+            {
+                xTile.Map map = xTile.Map.CreateBlank("SlimeHutch", 16, 13);
+                xTile.Layers.Layer wall = map.GetLayer("Buildings")!;
+                for (int x = 0; x < 16; x++)
+                    for (int y = 0; y < 4; y++)
+                        wall.Tiles[x, y] = new xTile.Tiles.StaticTile(wall, map.TileSheets[0], xTile.Tiles.BlendMode.Alpha, 0);
+                return map;
+            };
             ContentCore.BaseAssets["Maps/Custom_EnchantedGrove"] = () =>
             {
                 xTile.Map map = xTile.Map.CreateBlank("Custom_EnchantedGrove", 60, 40);
