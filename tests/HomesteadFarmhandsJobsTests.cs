@@ -49,7 +49,7 @@ public class HomesteadFarmhandsJobsTests
         var host = Run(new[] { "money 3000" }
             .Concat(ledger).Append("answer Fund1000").Concat(ledger).Append("answer Fund5000").Concat(ledger).Append("answer Fund1000")
             .Concat(worker).Append("answer Hire:Worker1").Concat(worker).Append("answer CheckNow").Concat(worker).Append("answer AssignGreenhouses")
-            .Concat(worker).Append("answer Dismiss:Worker1").Concat(ledger).Concat(new[] { "answer Status", "dialogue" }).ToArray());
+            .Concat(worker).Concat(new[] { "answer AssignArea", "leftclick 28 28", "leftclick 33 31" }).Concat(worker).Append("answer Dismiss:Worker1").Concat(ledger).Concat(new[] { "answer Status", "dialogue" }).ToArray());
         Assert.Equal(new[]
         {
             "[HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.",
@@ -58,6 +58,9 @@ public class HomesteadFarmhandsJobsTests
             "[HUD] W was hired and paid 250g for today's shift.",
             "[HUD] W is off duty. Work hours are 610–2600.",
             "[HUD] Assigned 1 greenhouse to Grower.",
+            "[HUD] On the homestead, click one corner of the farmer's work area. Right-click or Escape cancels.",
+            "[HUD] First corner selected. Move to the opposite corner and click to confirm.",
+            "[HUD] Assigned 24 tiles to Farmer, including 24 current field tiles.",
             "[HUD] W's employment has ended.",
         }, host.Lines("[HUD]").Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+(?= was|'s| is)", "[HUD] W")));
         Assert.Contains("[Dialogue] Payroll: 2,750g / 28,000g.^Daily tasks: no scan yet.", host.Output);
@@ -183,5 +186,14 @@ public class HomesteadFarmhandsJobsTests
         Assert.Equal(new[] { "[Object] Farmhand Supply Locker at Homestead1 40,22", "[Object] Farmhand Harvest Bin at Homestead1 46,22" }, host.Lines("[Object]"));
         Assert.Equal("[Chest] Homestead1 46,22: (O)16 Wild Horseradish x1, (O)309 Acorn x1", host.Lines("[Chest]").Last());
         Assert.Matches(@"Gardener status \[Farm\|Homestead1\|40,20\]: .*cleared=[1-9].*kind=Debris", host.Output);
+    }
+
+    [Fact]
+    public void H11_TheCrabberEmptiesAndRebaitsTheOwnersCrabPots()
+    {
+        var host = Run(new[] { "crabpot 20 30 715", "crabpot 22 30" }.Concat(HireOne)
+            .Concat(new[] { "give 685 5", "rightclick 40 22", "deposit 685", "closemenu", "time 0700", "ticks 4000", "crabpots", "chest Homestead1 46 22" }).ToArray());
+        Assert.Equal(new[] { "[Object] Crab Pot at 20,30: bait Bait, catch none", "[Object] Crab Pot at 22,30: bait Bait, catch none" }, host.Lines("[Object] Crab Pot at 2").Skip(2));
+        Assert.Equal("[Chest] Homestead1 46,22: (O)715 Lobster x1", host.Lines("[Chest]").Last());
     }
 }
