@@ -145,13 +145,17 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q15_ANewPetGoesToTheOwnersHomesteadBowl()
+    public void Q15_ANewPetGoesToTheOwnersHomesteadBowlAndTheSpousePatioSitsOnTheHomestead()
     {
         var host = HostRun.QuantumFarm();
-        host.Run("farmhand Alex", "as Alex namepet Rex", "hs_doorway_install 2", "as Alex namepet Rex", "pets", "as Alex namepet Max");
+        host.Run("farmhand Alex", "as Alex namepet Rex", "hs_doorway_install 2", "as Alex namepet Rex", "pets", "as Alex namepet Max",
+            "as Alex marry Sam", "marry Abigail", "endday", "patio Abigail", "as Alex patio Sam");
         Assert.Contains("[Alex] [WARN QuantumFarm] Rejected a starter-pet naming request without an unlocked owned Homestead.", host.Output);
         Assert.Contains("[Alex] [INFO QuantumFarm] Placed Alex's starter Cat on Homestead2.", host.Output);
         Assert.Contains(host.Lines("[Pet]"), l => l.StartsWith("[Pet] Rex (Cat) at Homestead2 "));
         Assert.Contains("[Alex] [WARN QuantumFarm] Rejected Alex's starter-pet request because Homestead2 has no free pet bowl.", host.Output);
+        // the spouse's patio is on the married player's own homestead
+        Assert.Contains("[NPC] Abigail at Homestead1 56,20", host.Output);
+        Assert.Contains("[Alex] [NPC] Sam at Homestead2 56,20", host.Output);
     }
 }

@@ -19,6 +19,8 @@ namespace StardewHost
             this.Add("reload", "reload: saves, returns to the title and loads the save again, each player where they stand (the world stays in memory)", _ => Reload());
             this.Add("eventseen", "eventseen <id>: the player has seen an event (such as 65, the farm cave's)", a => Game1.player.eventsSeen.Add(a[0]));
             this.Add("namepet", "namepet <name>: the player names the pet of their adoption event; the host receives the request", a => NamePetH8(a[0]));
+            this.Add("marry", "marry <name>: the player marries a villager, who moves into the player's home", a => MarryH8(a[0]));
+            this.Add("patio", "patio <name>: the spouse spends the morning on the patio, then shows where they are", a => { NPC spouse = Game1.getCharacterFromName(a[0])!; spouse.setUpForOutdoorPatioActivity(); HostOutput.Print("NPC", $"{spouse.Name} at {spouse.currentLocation?.NameOrUniqueName} {spouse.Tile.X},{spouse.Tile.Y}"); });
             this.Add("mapaction", "mapaction <words...>: the player uses a map Action (such as Carpenter) on their tile", a => Game1.currentLocation.performAction(a, Game1.player, new xTile.Dimensions.Location(Game1.player.TilePoint.X, Game1.player.TilePoint.Y)));
         }
 
@@ -54,6 +56,13 @@ namespace StardewHost
             new BinaryWriter(stream).Write(name);
             stream.Position = 0;
             typeof(Event).GetMethod("hostActionNamePet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(Game1.CurrentEvent ?? new Event(), new object[] { Game1.player, new BinaryReader(stream) });
+        }
+
+        private static void MarryH8(string name)
+        {
+            GameLocation home = Utility.getHomeOfFarmer(Game1.player);
+            home.characters.Add(new NPC(null, new Vector2(5, 5) * 64, home.NameOrUniqueName, 2, name));
+            Game1.player.spouse = name;
         }
 
         private static void Reload()

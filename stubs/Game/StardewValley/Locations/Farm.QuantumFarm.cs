@@ -54,7 +54,7 @@ namespace StardewValley
         public void doLightningStrike(LightningStrikeEvent lightning) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void DayUpdate(int dayOfMonth) { base.DayUpdate(dayOfMonth); this.addCrows(); for (int i = 0; i < 10; i++) this.spawnWeeds(false); }
+        public override void DayUpdate(int dayOfMonth) { base.DayUpdate(dayOfMonth); this.addCrows(); for (int i = 0; i < 10; i++) this.spawnWeeds(false); this.UpdatePatio(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void performTenMinuteUpdate(int timeOfDay) => base.performTenMinuteUpdate(timeOfDay);
