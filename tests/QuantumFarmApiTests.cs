@@ -49,7 +49,7 @@ public class QuantumFarmApiTests
         host.Run("weather Storm", "endday", "hs_warp 1", "give (BC)9", "place (BC)9 60 25", "time 2400", "objects Homestead1",
             "plant 745 40 30 8 8 3", "endday", "crops Homestead1", "learnrecipe Scarecrow", "endday", "crops Homestead1",
             "hs_warp 2", "plant 745 0 0 80 16 3", "endday", "terrain Homestead2",
-            "seeevent 992553", "ticks 120", "recipes", "farmselect", "addlocation Custom_JenkinsHouse", "schedule Victor");
+            "eventseen 992553", "ticks 120", "recipes", "farmselect", "addlocation Custom_JenkinsHouse", "schedule Victor");
         Assert.Contains("[Object] Lightning Rod at Homestead1 60,25 holding Battery Pack", host.Output);
         string[] crops = host.Lines("[Crops] Homestead1");
         Assert.StartsWith("[Crops] Homestead1: 64 crops", crops[0]); // no crows before anyone knows the Scarecrow recipe

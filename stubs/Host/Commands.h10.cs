@@ -18,7 +18,6 @@ namespace StardewHost
             this.Add("plant", "plant <seedId> <x> <y> <width> <height> <phase>: plants a field of crops at a growth phase on the player's location", a => Plant(a[0], int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]), int.Parse(a[4]), int.Parse(a[5])));
             this.Add("learnrecipe", "learnrecipe <name>: the player learns a crafting recipe", a => Game1.player.craftingRecipes[string.Join(' ', a)] = 0);
             this.Add("terrain", "terrain [location]: counts the terrain features of a location by kind", a => HostOutput.Print("Terrain", string.Join(", ", (a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation).terrainFeatures.Values.GroupBy(f => f.GetType().Name).OrderBy(g => g.Key).Select(g => $"{g.Key} {g.Count()}"))));
-            this.Add("seeevent", "seeevent <id>: the player has seen an event", a => Game1.player.eventsSeen.Add(a[0]));
             this.Add("recipes", "recipes: shows the player's crafting recipes", _ => HostOutput.Print("Player", "crafting recipes: " + string.Join(", ", Game1.player.craftingRecipes.Keys)));
             this.Add("addlocation", "addlocation <name>: adds a plain indoor location to the world", a => Game1.locations.Add(new GameLocation("Maps/" + a[0], a[0])));
             this.Add("schedule", "schedule <npc>: shows an NPC's schedule data (Characters/schedules/<npc>)", a => { foreach (var pair in Game1.content.Load<Dictionary<string, string>>("Characters/schedules/" + a[0])) HostOutput.Print("Schedule", $"{pair.Key}: {pair.Value}"); });
