@@ -76,7 +76,7 @@ public class QuantumFarmWorldTests
     {
         const string Rug = "(F)dortatro.QuantumFarm_EnchantedGroveRug";
         var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
-        host.Run("ticks 70", $"iteminfo {Rug}", $"place {Rug} 5 5", "ticks 2", "step 5 5", "player", "seeevent 908074", "step 5 6", "step 5 5", "player",
+        host.Run("ticks 70", $"iteminfo {Rug}", $"place {Rug} 5 5", "ticks 2", "step 5 5", "player", "eventseen 908074", "step 5 6", "step 5 5", "player",
             "step 30 14", "player", "endday", "ticks 70");
         Assert.Single(host.Lines("[HUD] You received a Nexus Pad for your farmhouse. Its magic has not awakened yet."));
         Assert.Contains("trash False, drop False, ship False, sell False", host.Output);
