@@ -32,7 +32,7 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H3_SuppliesTakesOnlyFarmhandItemsAndHarvestTakesNothing()
     {
-        var host = Run("give 472 5", "give 178 3", "action 40 22", "deposit 472", "deposit 178", "closemenu", "action 46 22", "deposit 178");
+        var host = Run("give 472 5", "give 178 3", "rightclick 40 22", "deposit 472", "deposit 178", "closemenu", "rightclick 46 22", "deposit 178");
         Assert.Equal(new[]
         {
             "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
@@ -45,7 +45,7 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H4_LedgerFundsHiresDismissesChecksAssignsAndShowsStatus()
     {
-        string[] ledger = { "action 44 22" }, worker = { "action 44 22", "answer Worker1Menu", "dialogue" };
+        string[] ledger = { "rightclick 44 22" }, worker = { "rightclick 44 22", "answer Worker1Menu", "dialogue" };
         var host = Run(new[] { "money 3000" }
             .Concat(ledger).Append("answer Fund1000").Concat(ledger).Append("answer Fund5000").Concat(ledger).Append("answer Fund1000")
             .Concat(worker).Append("answer Hire:Worker1").Concat(worker).Append("answer CheckNow").Concat(worker).Append("answer AssignGreenhouses")
@@ -71,9 +71,9 @@ public class HomesteadFarmhandsJobsTests
     {
         var host = HostRun.QuantumFarm();
         host.Run(new[] { "ticks 10", "farmhand Bob" }.Concat(BuildLodge.Select(l => l.Replace("Homestead1", "Homestead2")).Where(l => l != "hs_warp 1"))
-            .Concat(new[] { "as Bob hs_warp 2", "ticks 40", "as Bob money 1000", "as Bob action 44 22", "as Bob answer Fund5000", "as Bob action 44 22", "as Bob answer Fund1000",
-                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Hire:Worker2",
-                "as Bob action 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Dismiss:Worker2" }).ToArray());
+            .Concat(new[] { "as Bob hs_warp 2", "ticks 40", "as Bob money 1000", "as Bob rightclick 44 22", "as Bob answer Fund5000", "as Bob rightclick 44 22", "as Bob answer Fund1000",
+                "as Bob rightclick 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Hire:Worker2",
+                "as Bob rightclick 44 22", "as Bob answer Worker2Menu", "as Bob dialogue", "as Bob answer Dismiss:Worker2" }).ToArray());
         string[] replies = host.Lines("[Bob] [HUD]");
         Assert.Equal("[Bob] [HUD] Deposited 1,000g. Payroll balance: 1,000g / 28,000g.", replies[0]);
         Assert.Equal("[Bob] [HUD] No funds were deposited; the bank may be full or the player may not have enough money.", replies[1]);
@@ -85,9 +85,9 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H5_DailyWagesComeFromThePayrollBankUntilItIsShort()
     {
-        string[] status = { "hs_warp 1", "action 44 22", "answer Status", "dialogue" };
-        var host = Run(new[] { "money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
-                "action 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
+        string[] status = { "hs_warp 1", "rightclick 44 22", "answer Status", "dialogue" };
+        var host = Run(new[] { "money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+                "rightclick 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
             .Concat(status).Append("endday").Concat(status).Append("buildings").ToArray());
         Assert.Contains("payroll for 2 workers at Homestead1|40,20: 500g -> 0g.", host.Output);
         string[] dialogues = host.Lines("[Dialogue] Payroll: 0g");
@@ -99,8 +99,8 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
     {
-        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
-            "action 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses", "farmhands_work", "farmhands_status", "give 472 5", "action 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
+        var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses", "farmhands_work", "farmhands_status", "give 472 5", "rightclick 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
         string[] first = host.Lines("[INFO QuantumFarm]     Queue 1:");
         Assert.Equal(2, first.Length);
         Assert.EndsWith("priority 9 greenhouse planting, Grower trip 1, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)", first[0]);
@@ -113,7 +113,7 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H14_TraceRecordsAWorkersMovesAndExportsThemAsJson()
     {
-        var host = Run("money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+        var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
             "farmhands_trace start", "time 0700", "ticks 600", "farmhands_trace stop", "farmhands_trace status");
         string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
         Assert.StartsWith(host.GamePath, exported);
@@ -138,14 +138,14 @@ public class HomesteadFarmhandsJobsTests
 
     private static readonly string[] HireOne =
     {
-        "money 1000", "action 44 22", "answer Fund1000", "action 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+        "money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
     };
 
     [Fact]
     public void H7_TheFarmerHarvestsIntoHarvestClearsDeadCropsAndWatersDryOnes()
     {
         var host = Run(new[] { "crop 30 30 472 ripe", "crop 31 30 472 dead", "crop 32 30 472 young" }.Concat(HireOne)
-            .Concat(new[] { "give (T)Hoe", "give (T)WateringCan", "action 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "closemenu",
+            .Concat(new[] { "give (T)Hoe", "give (T)WateringCan", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "closemenu",
                 "time 0700", "ticks 3000", "dirt", "chest Homestead1 46 22" }).ToArray());
         Assert.Equal(new[] { "[Dirt] 30,30: dry, no crop", "[Dirt] 31,30: dry, no crop", "[Dirt] 32,30: wet, crop 472 phase 0" }, host.Lines("[Dirt]"));
         Assert.Equal("[Chest] Homestead1 46,22: (O)24 Parsnip x1", host.Lines("[Chest]").Last());
@@ -165,8 +165,8 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H9_TheGrowerHarvestsPlantsAndWatersOnlyAnAssignedGreenhouse()
     {
-        string[] assign = { "action 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses" };
-        string[] supplies = { "give (T)Hoe", "give (T)WateringCan", "give 472 10", "action 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "deposit 472", "closemenu" };
+        string[] assign = { "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses" };
+        string[] supplies = { "give (T)Hoe", "give (T)WateringCan", "give 472 10", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "deposit 472", "closemenu" };
         string[] work = { "time 0700", "ticks 6000", "dirt Greenhouse", "chest Homestead1 46 22" };
         string[] ripe = { "warp Greenhouse 5 5", "crop 20 5 472 ripe", "hs_warp 1" };
         var assigned = Run(ripe.Concat(HireOne).Concat(assign).Concat(supplies).Concat(work).ToArray());
@@ -192,7 +192,7 @@ public class HomesteadFarmhandsJobsTests
     public void H11_TheCrabberEmptiesAndRebaitsTheOwnersCrabPots()
     {
         var host = Run(new[] { "crabpot 20 30 715", "crabpot 22 30" }.Concat(HireOne)
-            .Concat(new[] { "give 685 5", "action 40 22", "deposit 685", "closemenu", "time 0700", "ticks 4000", "crabpots", "chest Homestead1 46 22" }).ToArray());
+            .Concat(new[] { "give 685 5", "rightclick 40 22", "deposit 685", "closemenu", "time 0700", "ticks 4000", "crabpots", "chest Homestead1 46 22" }).ToArray());
         Assert.Equal(new[] { "[Object] Crab Pot at 20,30: bait Bait, catch none", "[Object] Crab Pot at 22,30: bait Bait, catch none" }, host.Lines("[Object] Crab Pot at 2").Skip(2));
         Assert.Equal("[Chest] Homestead1 46,22: (O)715 Lobster x1", host.Lines("[Chest]").Last());
     }
