@@ -158,4 +158,12 @@ public class QuantumFarmTravelTests
         Assert.Contains("[NPC] Abigail at Homestead1 56,20", host.Output);
         Assert.Contains("[Alex] [NPC] Sam at Homestead2 56,20", host.Output);
     }
+
+    [Fact]
+    public void Q15_AFarmEventPlaysOnlyOnTheOwnersHomesteadOnceTheDoorwayIsUnlocked()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("warp Farm 10 10", "hs_warp 1", "hs_doorway_install 1", "warp Farm 10 12", "farmhand Alex", "hs_doorway_install 2", "as Alex hs_warp 1", "hs_warp 1", "hs_home", "hs_warp 1", "as Alex hs_warp 2");
+        Assert.Equal(new[] { "[Event] event 65 plays at Homestead1", "[Alex] [Event] event 65 plays at Homestead2" }, host.Output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Contains("[Event]")).ToArray());
+    }
 }

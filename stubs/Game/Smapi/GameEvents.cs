@@ -28,6 +28,8 @@ namespace StardewModdingAPI.Framework
             who.FacingDirection = facing;
             if (Context.IsWorldReady)
                 ModEvents.Raise(new WarpedEventArgs(who, old, target));
+            if (Context.IsWorldReady && who == Game1.player)
+                target.checkForEvents();
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's object data of the natural debris that QuantumFarm's plots hold and clear (Data/Objects), Robin's menu strings (Strings/Locations, Strings/UI),
+// Stand-in for the game's object data of the natural debris that QuantumFarm's plots hold and clear (Data/Objects), Robin's menu strings (Strings/Locations, Strings/UI), the farm cave event (Data/Events/Farm),
 // the return scepter (Data/Tools) and the exits of the maps beside the farm (their Warp map property).
 using StardewValley.GameData.Objects;
 using StardewValley.GameData.Tools;
@@ -31,6 +31,7 @@ namespace StardewModdingAPI.Framework
                 ["ScienceHouse_CarpenterMenu_Leave"] = "Leave",
             });
             ExtendH034("Data/BigCraftables", new Dictionary<string, StardewValley.GameData.BigCraftables.BigCraftableData> { ["128"] = new() { Name = "Mushroom Box" }, ["Dehydrator"] = new() { Name = "Dehydrator" } });
+            ExtendH034("Data/Events/Farm", new Dictionary<string, string> { ["65/H"] = "none/-1000 -1000/farmer 8 8 0 Demetrius 8 6 2/end" });
             ExtendH034("Data/Tools", new Dictionary<string, ToolData> { ["ReturnScepter"] = new() { ClassName = "Wand", Name = "Return Scepter", DisplayName = "Return Scepter" } });
             foreach (var (name, warp) in new[] { ("BusStop", "0 23 Farm 79 17"), ("Forest", "68 0 Farm 41 64"), ("Backwoods", "14 39 Farm 40 0") })
             {
