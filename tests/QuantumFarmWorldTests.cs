@@ -94,4 +94,21 @@ public class QuantumFarmWorldTests
         Assert.Contains("[Bob] [Red] Only the Homestead owner can use this resident register.", host.Output);
         Assert.Contains("[Bob] [Menu] none", host.Output);
     }
+
+    [Fact]
+    public void Q11_RepeatingDayRewindsToASunnyDayAndOnlyOnlineOwnersPropertyAdvances()
+    {
+        const string Api = "api dortatro.QuantumFarm";
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "qf_test setup confirm", "qf_test assign", "weather Rain", "endday", "hs_warp 1", "plant 745 30 30 2 2 1", "hs_warp 2", "plant 745 30 30 2 2 1",
+            "warp Farm 30 30", "plant 745 30 12 1 1 1", "plant 745 30 30 1 1 1", "player", "press F9", "answer Yes", "player",
+            $"{Api} IsHostSoloModeActive", $"{Api} ShouldAutomateLocation Homestead1", $"{Api} ShouldAutomateLocation Homestead2",
+            "endday", "endday", "crops Homestead1", "crops Homestead2", "crops Farm");
+        string[] days = host.Lines("[Player] Host");
+        Assert.Contains("day spring 2 Y1 600; raining True", days[0]);
+        Assert.Contains("day spring 1 Y1 600; raining False", days[1]);
+        Assert.Equal(new[] { "[API] IsHostSoloModeActive returned True", "[API] ShouldAutomateLocation returned True", "[API] ShouldAutomateLocation returned False" }, host.Lines("[API]"));
+        // the host's homestead and plot 1 grew two nights; the offline QF Test 2's homestead and plot 2 stayed as they were
+        Assert.Equal(new[] { "[Crops] Homestead1: 4 crops, 0 ready; phase 1 day 2: 4", "[Crops] Homestead2: 4 crops, 0 ready; phase 1 day 0: 4", "[Crops] Farm: 2 crops, 0 ready; phase 1 day 0: 1; phase 1 day 2: 1" }, host.Lines("[Crops]"));
+    }
 }

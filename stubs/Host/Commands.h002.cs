@@ -138,7 +138,7 @@ namespace StardewHost
         /// <summary>Shows another screen: keeps the shown screen's share of the game's static state and puts that screen's in its place.</summary>
         private static void SwitchScreen(int id)
         {
-            List<Farmer> everyone = Game1.getAllFarmers().ToList();
+            List<Farmer> everyone = Game1.getOnlineFarmers().ToList();
             ScreenState from = screens[ScreenHost.CurrentScreen], to = screens[id];
             from.Menu = Game1.activeClickableMenu;
             from.CurrentEvent = Game1.CurrentEvent;

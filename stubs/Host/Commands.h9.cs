@@ -66,7 +66,7 @@ namespace StardewHost
         private static void ShowCropsH9(GameLocation location)
         {
             var crops = location.terrainFeatures.Values.OfType<HoeDirt>().Select(d => d.crop).Where(c => c != null).ToList();
-            HostOutput.Print("Crops", $"{location.NameOrUniqueName}: {crops.Count} crops, {crops.Count(c => c!.currentPhase.Value >= c.phaseDays.Count - 1)} ready{string.Concat(crops.GroupBy(c => c!.currentPhase.Value).OrderBy(g => g.Key).Select(g => $"; phase {g.Key}: {g.Count()}"))}");
+            HostOutput.Print("Crops", $"{location.NameOrUniqueName}: {crops.Count} crops, {crops.Count(c => c!.currentPhase.Value >= c.phaseDays.Count - 1)} ready{string.Concat(crops.GroupBy(c => (c!.currentPhase.Value, c.dayOfCurrentPhase.Value)).OrderBy(g => g.Key).Select(g => $"; phase {g.Key.Item1} day {g.Key.Item2}: {g.Count()}"))}");
         }
 
         private static void UseToolH9(int x, int y)

@@ -7,24 +7,25 @@ namespace Netcode
     public partial class NetCollection<T> : IList<T>, INetSerializable
     {
         private readonly List<T> list = new();
+        private readonly List<Guid> guids = new();
 
         public NetCollection() { }
-        public NetCollection(IEnumerable<T> values) => this.list.AddRange(values);
+        public NetCollection(IEnumerable<T> values) => this.AddRange(values);
 
         public T this[int index] { get => this.list[index]; set => this.list[index] = value; }
         public int Count => this.list.Count;
         public bool IsReadOnly => false;
-        public virtual void Add(T item) => this.list.Add(item);
+        public virtual void Add(T item) { this.list.Add(item); this.guids.Add(Guid.NewGuid()); }
         public void AddRange(IEnumerable<T> items) { foreach (T item in items.ToList()) this.Add(item); }
-        public virtual void Clear() => this.list.Clear();
+        public virtual void Clear() { this.list.Clear(); this.guids.Clear(); }
         public bool Contains(T item) => this.list.Contains(item);
         public void CopyTo(T[] array, int arrayIndex) => this.list.CopyTo(array, arrayIndex);
         public IEnumerator<T> GetEnumerator() => this.list.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
         public int IndexOf(T item) => this.list.IndexOf(item);
-        public virtual void Insert(int index, T item) => this.list.Insert(index, item);
-        public virtual bool Remove(T item) => this.list.Remove(item);
-        public virtual void RemoveAt(int index) => this.list.RemoveAt(index);
+        public virtual void Insert(int index, T item) { this.list.Insert(index, item); this.guids.Insert(index, Guid.NewGuid()); }
+        public virtual bool Remove(T item) { int index = this.list.IndexOf(item); if (index >= 0) this.RemoveAt(index); return index >= 0; }
+        public virtual void RemoveAt(int index) { this.list.RemoveAt(index); this.guids.RemoveAt(index); }
         public int RemoveWhere(Func<T, bool> match) { var gone = this.list.Where(match).ToList(); foreach (T item in gone) this.Remove(item); return gone.Count; }
         public void Set(IEnumerable<T> values) { this.Clear(); this.AddRange(values); }
     }
@@ -44,8 +45,8 @@ namespace Netcode
         public Dictionary<TKey, TValue>.KeyCollection Keys => this.dict.Keys;
         public Dictionary<TKey, TValue>.ValueCollection Values => this.dict.Values;
         public IEnumerable<KeyValuePair<TKey, TValue>> Pairs => this.dict.ToList();
-        /// <summary>Each value in a net field of its own (a snapshot: changing it doesn't change the dictionary).</summary>
-        public Dictionary<TKey, TField> FieldDict => this.dict.ToDictionary(p => p.Key, p => AsField(p.Value));
+        /// <summary>Each value in a net field of its own, as a live view: removing or setting a field changes the dictionary's values.</summary>
+        public FieldView FieldDict => new(this.dict);
 
         private static TField AsField(TValue value) => value is TField field ? field : (TField)Activator.CreateInstance(typeof(TField), new object?[] { value })!;
         public virtual void Add(TKey key, TValue value) { this.dict.Add(key, value); this.dictReassigns[key] = default; }

@@ -116,6 +116,8 @@ namespace StardewValley
                 building.dayUpdate(dayOfMonth);
             foreach (NPC character in this.characters.ToList())
                 character.dayUpdate(dayOfMonth);
+            foreach (TerrainFeatures.TerrainFeature feature in this.terrainFeatures.Values.ToList())
+                feature.dayUpdate();
         }
     }
 
