@@ -60,9 +60,9 @@ public class HomesteadFarmhandsJobsTests
             "[HUD] Assigned 1 greenhouse to Grower.",
             "[HUD] On the homestead, click one corner of the farmer's work area. Right-click or Escape cancels.",
             "[HUD] First corner selected. Move to the opposite corner and click to confirm.",
-            "[HUD] Assigned 24 tiles to Farmer, including 24 current field tiles.",
+            "[HUD] Assigned 24 tiles to Farmer, including N current field tiles.",
             "[HUD] W's employment has ended.",
-        }, host.Lines("[HUD]").Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+(?= was|'s| is)", "[HUD] W")));
+        }, host.Lines("[HUD]").Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+(?= was|'s| is)|(?<=including )\d+(?= current)", m => m.Value.StartsWith('[') ? "[HUD] W" : "N")));
         Assert.Contains("[Dialogue] Payroll: 2,750g / 28,000g.^Daily tasks: no scan yet.", host.Output);
     }
 

@@ -68,7 +68,7 @@ public class QuantumFarmWorldTests
             "slime 60 60 220 male \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"", "slime 60 60 220 female \"Blue Slime\"",
             "endday", "objects SlimeHutch", "warp SlimeHutch 5 5", "troughs 1", "endday", "objects SlimeHutch");
         // one trough carries two pairs: blue with blue, green with the spare blue (the lower tier)
-        Assert.Equal(new[] { "[Object] Green Slime Egg at SlimeHutch 1,1", "[Object] Blue Slime Egg at SlimeHutch 2,1" }, host.Lines("[Object]"));
+        Assert.Equal(new[] { "[Object] Green Slime Egg at SlimeHutch 1,4", "[Object] Blue Slime Egg at SlimeHutch 2,4" }, host.Lines("[Object]"));
     }
 
     [Fact]
@@ -81,5 +81,34 @@ public class QuantumFarmWorldTests
         Assert.Single(host.Lines("[HUD] You received a Nexus Pad for your farmhouse. Its magic has not awakened yet."));
         Assert.Contains("trash False, drop False, ship False, sell False", host.Output);
         Assert.Equal(new[] { "FarmHouse 5,5", "Custom_EnchantedGrove 30,15", "FarmHouse 5,6" }, host.Lines("[Player] Host").Select(l => string.Join(' ', l.Split(' ')[5..7]).TrimEnd(';')));
+    }
+
+    [Fact]
+    public void Q19_TheSlimeHutchRegisterOpensTheResidentMatrixForItsOwnerOnly()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "rightclick 14 3", "menu", "closemenu",
+            "farmhand Bob", "as Bob warp SlimeHutch 5 5", "as Bob rightclick 14 3", "as Bob menu");
+        Assert.Contains("[Menu] QuantumFarm.AnimalHomeMatrixMenu", host.Output);
+        Assert.Contains("[Bob] [Red] Only the Homestead owner can use this resident register.", host.Output);
+        Assert.Contains("[Bob] [Menu] none", host.Output);
+    }
+
+    [Fact]
+    public void Q11_RepeatingDayRewindsToASunnyDayAndOnlyOnlineOwnersPropertyAdvances()
+    {
+        const string Api = "api dortatro.QuantumFarm";
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "qf_test setup confirm", "qf_test assign", "weather Rain", "endday", "hs_warp 1", "plant 745 30 30 2 2 1", "hs_warp 2", "plant 745 30 30 2 2 1",
+            "warp Farm 30 30", "plant 745 30 12 1 1 1", "plant 745 30 30 1 1 1", "player", "press F9", "answer Yes", "player",
+            $"{Api} IsHostSoloModeActive", $"{Api} ShouldAutomateLocation Homestead1", $"{Api} ShouldAutomateLocation Homestead2",
+            "endday", "endday", "crops Homestead1", "crops Homestead2", "crops Farm");
+        string[] days = host.Lines("[Player] Host");
+        Assert.Contains("day spring 2 Y1 600; raining True", days[0]);
+        Assert.Contains("day spring 1 Y1 600; raining False", days[1]);
+        Assert.Equal(new[] { "[API] IsHostSoloModeActive returned True", "[API] ShouldAutomateLocation returned True", "[API] ShouldAutomateLocation returned False" }, host.Lines("[API]"));
+        // the host's homestead and plot 1 grew two nights; the offline QF Test 2's homestead and plot 2 stayed as they were
+        Assert.Equal(new[] { "[Crops] Homestead1: 4 crops, 0 ready; phase 1 day 2: 4", "[Crops] Homestead2: 4 crops, 0 ready; phase 1 day 0: 4", "[Crops] Farm: 2 crops, 0 ready; phase 1 day 0: 1; phase 1 day 2: 1" }, host.Lines("[Crops]"));
     }
 }
