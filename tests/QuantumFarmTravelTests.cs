@@ -166,4 +166,17 @@ public class QuantumFarmTravelTests
         host.Run("warp Farm 10 10", "hs_warp 1", "hs_doorway_install 1", "warp Farm 10 12", "farmhand Alex", "hs_doorway_install 2", "as Alex hs_warp 1", "hs_warp 1", "hs_home", "hs_warp 1", "as Alex hs_warp 2");
         Assert.Equal(new[] { "[Event] event 65 plays at Homestead1", "[Alex] [Event] event 65 plays at Homestead2" }, host.Output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Contains("[Event]")).ToArray());
     }
+
+    [Fact]
+    public void PlotMoveQueue_LaterMovesStartFromEachPlayersProjectedPlotAndApplyInOrder()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "farmhand Bob", "qf_moveplot Alex 3 confirm", "qf_moveplot Alex 4", "qf_moveplot Alex 4 confirm", "qf_moveplot Bob 3 confirm", "endday", "warp Farm 10 10", "buildings");
+        Assert.Contains("[INFO QuantumFarm] Queued move 1: Alex (2) ↔ Bob (3) overnight.", host.Output);
+        Assert.Contains("between Alex's projected plot 3 and empty plot 4", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Queued move 3: Bob's owned Main Farm plot area moves from 2 to empty plot 3 overnight.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Applied queued move 3/3: moved Bob's owned Main Farm plot area from 2 to 3.", host.Output);
+        Assert.Contains("[Building] Farmhouse at Farm 9,60 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=4; dortatro.QuantumFarm/HomeProxyOwnerId=2", host.Output);
+        Assert.Contains("[Building] Farmhouse at Farm 9,42 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=3; dortatro.QuantumFarm/HomeProxyOwnerId=3", host.Output);
+    }
 }
