@@ -118,7 +118,7 @@ public class QuantumFarmTravelTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Alex", "as Alex hs_warp 1", "as Alex press F7", "as Alex player", "as Alex hs_warp 1", "as Alex give 388 1",
-            "as Alex press MouseLeft", "as Alex action 66 14", "as Alex action 64 15", "as Alex player",
+            "as Alex press MouseLeft", "as Alex rightclick 66 14", "as Alex rightclick 64 15", "as Alex player",
             "hs_doorway_install 1", "warp Farm 19 5", "step 19 3", "answer Access", "answer Private", "as Alex press F7", "as Alex hs_warp 1", "as Alex player");
         string[] alex = host.Lines("[Alex] [Player] Alex (id 2) at");
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[0]);

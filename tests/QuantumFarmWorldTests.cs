@@ -88,8 +88,8 @@ public class QuantumFarmWorldTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
-            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "action 14 3", "menu", "closemenu",
-            "farmhand Bob", "as Bob warp SlimeHutch 5 5", "as Bob action 14 3", "as Bob menu");
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "rightclick 14 3", "menu", "closemenu",
+            "farmhand Bob", "as Bob warp SlimeHutch 5 5", "as Bob rightclick 14 3", "as Bob menu");
         Assert.Contains("[Menu] QuantumFarm.AnimalHomeMatrixMenu", host.Output);
         Assert.Contains("[Bob] [Red] Only the Homestead owner can use this resident register.", host.Output);
         Assert.Contains("[Bob] [Menu] none", host.Output);
