@@ -88,4 +88,26 @@ public class QuantumFarmApiTests
         Assert.Contains("[Dialogue] 2/2 ready | Bob — Ready | Host — Ready", host.Output.Replace("[Bob] [Dialogue]", ""));
         Assert.DoesNotContain("failed", host.Output);
     }
+
+    [Fact]
+    public void LuckLevelCurveThroughTheExperienceSync()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run($"{Api} ApplyLuckExperienceSync 99", "skills", $"{Api} ApplyLuckExperienceSync 100", "skills",
+            $"{Api} ApplyLuckExperienceSync 50", "skills", $"{Api} ApplyLuckExperienceSync 14999", "skills", $"{Api} ApplyLuckExperienceSync 15000", "skills");
+        // the code's curve: level 1 from 100 XP, level 10 from 15,000; a sync never lowers the experience
+        Assert.Equal(new[] { "99; luck level 0", "100; luck level 1", "100; luck level 1", "14999; luck level 9", "15000; luck level 10" },
+            host.Lines("[Player] experience 0,0,0,0,0,").Select(l => l["[Player] experience 0,0,0,0,0,".Length..]));
+    }
+
+    [Theory]
+    [InlineData("", "Custom_OliviaCellar")] // no Jenkins house to send him to
+    [InlineData("Custom_JenkinsHouse Custom_OliviaCellar", "Custom_OliviaCellar")] // the cellar is there
+    [InlineData("Custom_JenkinsHouse", "Custom_JenkinsHouse")]
+    public void VictorsScheduleIsRewrittenOnlyWhereTheCellarIsMissing(string locations, string expected)
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(locations.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(l => "addlocation " + l).Append("schedule Victor").ToArray());
+        Assert.Contains($"[Schedule] spring: 900 {expected} 5 6 2", host.Output);
+    }
 }
