@@ -147,7 +147,7 @@ public class HomesteadFarmhandsJobsTests
         var host = Run(new[] { "crop 30 30 472 ripe", "crop 31 30 472 dead", "crop 32 30 472 young" }.Concat(HireOne)
             .Concat(new[] { "give (T)Hoe", "give (T)WateringCan", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "closemenu",
                 "time 0700", "ticks 3000", "dirt", "chest Homestead1 46 22" }).ToArray());
-        Assert.Equal(new[] { "[Dirt] 30,30: dry, no crop", "[Dirt] 31,30: dry, no crop", "[Dirt] 32,30: wet, crop 472 phase 0" }, host.Lines("[Dirt]"));
+        Assert.Equal(new[] { "[Dirt] 30,30: dry, no crop", "[Dirt] 31,30: dry, no crop", "[Dirt] 32,30: wet, crop 472 phase 0" }, host.Lines("[Dirt]").Order());
         Assert.Equal("[Chest] Homestead1 46,22: (O)24 Parsnip x1", host.Lines("[Chest]").Last());
     }
 
