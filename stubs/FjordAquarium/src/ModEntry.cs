@@ -16,8 +16,8 @@ namespace FjordAquarium
         public override void Entry(IModHelper helper)
         {
             helper.Events.GameLoop.DayStarted += (_, _) => this.api.StartDay();
-            helper.ConsoleCommands.Add("aquarium_stock", "aquarium_stock <tank> <fishId> <population> <capacity>: stocks a tank of the first Aquarium on the player's location", (_, a) => this.api.Stock(int.Parse(a[0]), a[1], int.Parse(a[2]), int.Parse(a[3])));
-            helper.ConsoleCommands.Add("aquarium_tanks", "aquarium_tanks: shows the tanks of the Aquariums on the player's location", (_, _) => this.api.Show());
+            helper.ConsoleCommands.Add("aquarium_stock", "aquarium_stock <tank> <fishId> <population> <capacity>: stocks a tank of the first Aquarium", (_, a) => this.api.Stock(int.Parse(a[0]), a[1], int.Parse(a[2]), int.Parse(a[3])));
+            helper.ConsoleCommands.Add("aquarium_tanks", "aquarium_tanks: shows the tanks of every Aquarium", (_, _) => this.api.Show());
         }
 
         public override object GetApi() => this.api;
@@ -92,7 +92,7 @@ namespace FjordAquarium
             {
                 if (tank.heldObject.Value is not { } output || (qualifiedItemIds != null && !qualifiedItemIds.Contains(output.QualifiedItemId)))
                     continue;
-                Item? left = harvest?.addItem(output) ?? output;
+                Item? left = harvest != null ? harvest.addItem(output) : output;
                 tank.heldObject.Value = left as Object;
                 tank.readyForHarvest.Value = left != null;
                 result[left == null ? "Outputs" : "HarvestBlocked"]++;
@@ -163,14 +163,14 @@ namespace FjordAquarium
 
         internal void Stock(int tank, string fishId, int population, int capacity)
         {
-            Building aquarium = Game1.currentLocation.buildings.First(this.IsAquarium);
+            Building aquarium = Aquariums().First();
             this.EnsureInterior(aquarium);
             this.ConfigureFixtureTank(this.GetTanks(aquarium)[tank], fishId, population, capacity);
         }
 
         internal void Show()
         {
-            foreach (Building aquarium in Game1.currentLocation.buildings.Where(this.IsAquarium))
+            foreach (Building aquarium in Aquariums())
                 foreach ((Object tank, int index) in this.GetTanks(aquarium).Select((tank, index) => (tank, index)))
                     HostOutput.Print("Aquarium", $"tank {index}: {tank.modData.GetValueOrDefault(FishKey) ?? "empty"} {Read(tank, CountKey)}/{Read(tank, CapacityKey)}, output {tank.heldObject.Value?.QualifiedItemId ?? "none"}, request {Read(tank, RequestCountKey)} {tank.modData.GetValueOrDefault(RequestKey)}");
         }
