@@ -111,4 +111,30 @@ public class QuantumFarmWorldTests
         // the host's homestead and plot 1 grew two nights; the offline QF Test 2's homestead and plot 2 stayed as they were
         Assert.Equal(new[] { "[Crops] Homestead1: 4 crops, 0 ready; phase 1 day 2: 4", "[Crops] Homestead2: 4 crops, 0 ready; phase 1 day 0: 4", "[Crops] Farm: 2 crops, 0 ready; phase 1 day 0: 1; phase 1 day 2: 1" }, host.Lines("[Crops]"));
     }
+
+    [Fact]
+    public void Q19_TheAnimalMenuMoveButtonOpensTheMatrixThatMovesAndRenamesAnimalsForTheOwnerOnly()
+    {
+        var host = HostRun.QuantumFarm();
+        // the matrix's first row at y 210, its home columns at x 450 and 574, its rename button at 400,620
+        host.Run("ticks 10", "press F8", Wand, "hs_warp 1", "usetool 30 30", "answer Coop", "clicktile 40 30", "usetool 30 30", "answer Coop", "clicktile 48 30",
+            "animalmenu White Chicken", "movebutton", "menu", "menuclick 574 210", "menuclick 100 210", "type Clucky", "menuclick 400 620",
+            "menuclick 100 258", "type Clucky", "menuclick 400 620",
+            "farmhand Bob", "as Bob hs_warp 1", "as Bob animalmenu White Chicken", "as Bob movebutton", "as Bob menuclick 450 210", "as Bob menuclick 100 258", "as Bob type Bobby", "as Bob menuclick 400 620");
+        Assert.Contains("[Menu] QuantumFarm.AnimalHomeMatrixMenu", host.Output);
+        Assert.Contains("[HUD] Moved White Chicken to Coop.", host.Output);
+        Assert.Contains("[HUD] Renamed White Chicken to Clucky.", host.Output);
+        Assert.Contains("[HUD] Another animal already has that name.", host.Output);
+        Assert.Contains("[Bob] [HUD] Only the homestead owner can move this animal.", host.Output);
+        Assert.Contains("[Bob] [HUD] Only the Homestead owner can rename this animal.", host.Output);
+    }
+
+    [Fact]
+    public void Q11_F9IsRefusedWhileTheHostHasNoHomestead()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "endday", "locationdata Homestead1 dortatro.QuantumFarm/OwnerId 99", "press F9", "player");
+        Assert.Contains("[HUD] The host doesn't have an assigned homestead to advance.", host.Output);
+        Assert.Contains("day spring 2 Y1 600", host.Lines("[Player] Host")[0]);
+    }
 }
