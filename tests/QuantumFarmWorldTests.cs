@@ -137,4 +137,15 @@ public class QuantumFarmWorldTests
         Assert.Contains("[HUD] The host doesn't have an assigned homestead to advance.", host.Output);
         Assert.Contains("day spring 2 Y1 600", host.Lines("[Player] Host")[0]);
     }
+
+    [Fact]
+    public void AnimalRelocationAndRenamePoliciesRefuseAFullHomeABuildingSiteAnEmptyNameAndALongOne()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 100000", "give (O)388 400", "give (O)390 150", "press F8", Wand, "hs_warp 1",
+            "usetool 30 30", "answer Coop", "clicktile 40 30", "usetool 30 30", "answer Coop", "clicktile 48 30", "carpenterat Homestead1", "blueprint Coop", "clicktile 56 30", "cancel",
+            "animalmenu White Chicken", "movebutton", "menuclick 574 210", "menuclick 574 258", "menuclick 706 306",
+            "menuclick 100 210", "type", "menuclick 400 620", "type Abcdefghijklmnopqrstuvwxy", "menuclick 400 620");
+        Assert.Equal(new[] { "[Red] That destination is full.", "[Red] That building is still under construction.", "[Red] Enter a name for the animal.", "[Red] Animal names can have at most 24 characters." }, host.Lines("[Red]"));
+    }
 }
