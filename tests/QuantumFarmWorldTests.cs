@@ -148,4 +148,14 @@ public class QuantumFarmWorldTests
             "menuclick 100 210", "type", "menuclick 400 620", "type Abcdefghijklmnopqrstuvwxy", "menuclick 400 620");
         Assert.Equal(new[] { "[Red] That destination is full.", "[Red] That building is still under construction.", "[Red] Enter a name for the animal.", "[Red] Animal names can have at most 24 characters." }, host.Lines("[Red]"));
     }
+
+    [Fact]
+    public void RepeatingConstructionPolicyAdvancesAHomesteadBuildingOverAFestivalNightOnlyInRepeatingDayMode()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { "ticks 10", "money 100000", "give (O)388 400", "give (O)390 150" }.Concat(Enumerable.Repeat("endday", 11))
+            .Concat(new[] { "carpenterat Homestead1", "blueprint Coop", "clicktile 56 30", "cancel", "endday", "hs_warp 1", "buildings", "press F9", "answer Yes", "endday", "hs_warp 1", "buildings" }).ToArray());
+        // Robin rests on the Egg Festival (spring 13): the coop waits, until the repeating day's festival night advances it
+        Assert.Equal(new[] { "[Building] Coop at Homestead1 56,30 (6x3), construction 3 days", "[Building] Coop at Homestead1 56,30 (6x3), construction 2 days" }, host.Lines("[Building] Coop"));
+    }
 }

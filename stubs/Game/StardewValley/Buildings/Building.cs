@@ -37,7 +37,7 @@ namespace StardewValley.Buildings
         public bool occupiesTile(Vector2 tile) => tile.X >= this.tileX.Value && tile.Y >= this.tileY.Value && tile.X < this.tileX.Value + this.tilesWide.Value && tile.Y < this.tileY.Value + this.tilesHigh.Value;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void dayUpdate(int dayOfMonth) => this.AdvanceConstruction();
+        public virtual void dayUpdate(int dayOfMonth) { if (!Utility.isFestivalDay(dayOfMonth, Game1.season)) this.AdvanceConstruction(); }
     }
 
     /// <summary>A pet bowl: a two-by-two building that a pet belongs to, watered by rain.</summary>
