@@ -111,4 +111,51 @@ public class QuantumFarmWorldTests
         // the host's homestead and plot 1 grew two nights; the offline QF Test 2's homestead and plot 2 stayed as they were
         Assert.Equal(new[] { "[Crops] Homestead1: 4 crops, 0 ready; phase 1 day 2: 4", "[Crops] Homestead2: 4 crops, 0 ready; phase 1 day 0: 4", "[Crops] Farm: 2 crops, 0 ready; phase 1 day 0: 1; phase 1 day 2: 1" }, host.Lines("[Crops]"));
     }
+
+    [Fact]
+    public void Q19_TheAnimalMenuMoveButtonOpensTheMatrixThatMovesAndRenamesAnimalsForTheOwnerOnly()
+    {
+        var host = HostRun.QuantumFarm();
+        // the matrix's first row at y 210, its home columns at x 450 and 574, its rename button at 400,620
+        host.Run("ticks 10", "press F8", Wand, "hs_warp 1", "usetool 30 30", "answer Coop", "clicktile 40 30", "usetool 30 30", "answer Coop", "clicktile 48 30",
+            "animalmenu White Chicken", "movebutton", "menu", "menuclick 574 210", "menuclick 100 210", "type Clucky", "menuclick 400 620",
+            "menuclick 100 258", "type Clucky", "menuclick 400 620",
+            "farmhand Bob", "as Bob hs_warp 1", "as Bob animalmenu White Chicken", "as Bob movebutton", "as Bob menuclick 450 210", "as Bob menuclick 100 258", "as Bob type Bobby", "as Bob menuclick 400 620");
+        Assert.Contains("[Menu] QuantumFarm.AnimalHomeMatrixMenu", host.Output);
+        Assert.Contains("[HUD] Moved White Chicken to Coop.", host.Output);
+        Assert.Contains("[HUD] Renamed White Chicken to Clucky.", host.Output);
+        Assert.Contains("[HUD] Another animal already has that name.", host.Output);
+        Assert.Contains("[Bob] [HUD] Only the homestead owner can move this animal.", host.Output);
+        Assert.Contains("[Bob] [HUD] Only the Homestead owner can rename this animal.", host.Output);
+    }
+
+    [Fact]
+    public void Q11_F9IsRefusedWhileTheHostHasNoHomestead()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "endday", "locationdata Homestead1 dortatro.QuantumFarm/OwnerId 99", "press F9", "player");
+        Assert.Contains("[HUD] The host doesn't have an assigned homestead to advance.", host.Output);
+        Assert.Contains("day spring 2 Y1 600", host.Lines("[Player] Host")[0]);
+    }
+
+    [Fact]
+    public void AnimalRelocationAndRenamePoliciesRefuseAFullHomeABuildingSiteAnEmptyNameAndALongOne()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 100000", "give (O)388 400", "give (O)390 150", "press F8", Wand, "hs_warp 1",
+            "usetool 30 30", "answer Coop", "clicktile 40 30", "usetool 30 30", "answer Coop", "clicktile 48 30", "carpenterat Homestead1", "blueprint Coop", "clicktile 56 30", "cancel",
+            "animalmenu White Chicken", "movebutton", "menuclick 574 210", "menuclick 574 258", "menuclick 706 306",
+            "menuclick 100 210", "type", "menuclick 400 620", "type Abcdefghijklmnopqrstuvwxy", "menuclick 400 620");
+        Assert.Equal(new[] { "[Red] That destination is full.", "[Red] That building is still under construction.", "[Red] Enter a name for the animal.", "[Red] Animal names can have at most 24 characters." }, host.Lines("[Red]"));
+    }
+
+    [Fact]
+    public void RepeatingConstructionPolicyAdvancesAHomesteadBuildingOverAFestivalNightOnlyInRepeatingDayMode()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { "ticks 10", "money 100000", "give (O)388 400", "give (O)390 150" }.Concat(Enumerable.Repeat("endday", 11))
+            .Concat(new[] { "carpenterat Homestead1", "blueprint Coop", "clicktile 56 30", "cancel", "endday", "hs_warp 1", "buildings", "press F9", "answer Yes", "endday", "hs_warp 1", "buildings" }).ToArray());
+        // Robin rests on the Egg Festival (spring 13): the coop waits, until the repeating day's festival night advances it
+        Assert.Equal(new[] { "[Building] Coop at Homestead1 56,30 (6x3), construction 3 days", "[Building] Coop at Homestead1 56,30 (6x3), construction 2 days" }, host.Lines("[Building] Coop"));
+    }
 }
