@@ -179,4 +179,19 @@ public class QuantumFarmTravelTests
         Assert.Contains("[Building] Farmhouse at Farm 9,60 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=4; dortatro.QuantumFarm/HomeProxyOwnerId=2", host.Output);
         Assert.Contains("[Building] Farmhouse at Farm 9,42 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=3; dortatro.QuantumFarm/HomeProxyOwnerId=3", host.Output);
     }
+    [Fact]
+    public void AccessLevels_AFarmhandsRequestReachesTheHostPrivateRefusesCommunalAllowsEdits()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "farmhand Bob", "hs_doorway_install 2", "hs_doorway_install 1", "as Alex warp Farm 19 23", "as Alex step 19 21", "as Alex answer Access", "as Alex answer Private",
+            "as Alex step 19 22", "as Alex step 19 21", "as Bob hs_warp 2", "warp Farm 19 5", "step 19 3", "answer Access", "answer Communal", "as Bob hs_warp 1", "as Bob give 388 1", "as Bob press MouseLeft",
+            "qf_moveplot Alex 2 confirm", "qf_moveplot Alex 13 confirm");
+        // the farmhand's choice goes to the host, and the host's ownership snapshot comes back to the farmhand's menu
+        Assert.Contains("[Alex] [Question] 4. Access — Private (Access)", host.Output);
+        Assert.Contains("[Bob] [HUD] That homestead is private.", host.Output);
+        Assert.Contains("[HUD] Homestead access set to Communal.", host.Output);
+        Assert.DoesNotContain("[Bob] [HUD] Visitors may explore", host.Output);
+        Assert.Contains("[ERROR QuantumFarm] saved player 2 is already projected into plot 2", host.Output);
+        Assert.Single(host.Lines("[ERROR QuantumFarm] Usage: qf_moveplot <player> <2-12> confirm"));
+    }
 }
