@@ -122,8 +122,8 @@ public class QuantumFarmTravelTests
             "hs_doorway_install 1", "warp Farm 19 5", "step 19 3", "answer Access", "answer Private", "as Alex press F7", "as Alex hs_warp 1", "as Alex player");
         string[] alex = host.Lines("[Alex] [Player] Alex (id 2) at");
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[0]);
-        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Homestead1 ", alex[1]);
-        // a tool swing and an action on open ground are blocked; the farmhouse door (64,15) is not
+        // a tool swing and an action on open ground are blocked; the farmhouse door (64,15) is not: the visitor goes inside
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at FarmHouse ", alex[1]);
         Assert.Equal(2, host.Lines("[Alex] [HUD] Visitors may explore and enter buildings, but can't change this homestead.").Length);
         Assert.Contains("[Alex] [HUD] That homestead is private.", host.Output);
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[2]);

@@ -18,7 +18,7 @@ namespace StardewHost
         {
             this.Add("carpenterat", "carpenterat <location>: opens Robin's carpenter menu for a farm (as answering Robin's 'where?' question)", a => OpenCarpenterAt(Game1.getLocationFromName(a[0]) ?? throw new ArgumentException($"no location {a[0]}")));
             this.Add("shop", "shop <id>: shows a shop's stock from Data/Shops", a => HostOutput.Print("Shop", $"{a[0]}: {string.Join(", ", Game1.content.Load<Dictionary<string, ShopData>>("Data/Shops")[a[0]].Items.Select(i => ItemRegistry.Create(i.ItemId!).DisplayName))}"));
-            this.Add("rightclick", "rightclick <x> <y>: presses the action button (MouseRight) on a tile of the player's location", a => { InputHelper.CursorPixels = default; InputHelper.CursorTile = new Vector2(int.Parse(a[0]), int.Parse(a[1])); Press(SButton.MouseRight); });
+            this.Add("rightclick", "rightclick <x> <y>: presses the action button (MouseRight) on a tile of the player's location", a => { InputHelper.CursorPixels = default; InputHelper.CursorTile = new Vector2(int.Parse(a[0]), int.Parse(a[1])); Press(SButton.MouseRight); UseDoor(); });
             this.Add("leftclick", "leftclick <x> <y>: presses the use-tool button (MouseLeft) on a tile of the player's location", a => { InputHelper.CursorPixels = default; InputHelper.CursorTile = new Vector2(int.Parse(a[0]), int.Parse(a[1])); Press(SButton.MouseLeft); });
             this.Add("deposit", "deposit <itemId>: clicks an item of the player's inventory in the open chest menu", a => Deposit(a[0]));
             this.Add("closemenu", "closemenu: closes the open menu", _ => { IClickableMenu? menu = Game1.activeClickableMenu; menu?.exitThisMenu(); menu?.exitFunction?.Invoke(); });

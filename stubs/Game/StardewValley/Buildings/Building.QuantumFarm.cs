@@ -18,7 +18,7 @@ namespace StardewValley.Buildings
         public void InitializeIndoor(BuildingData data, bool forConstruction, bool forUpgrade) => this.LoadFromBuildingData(data, forUpgrade, forConstruction);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual bool doAction(Vector2 tileLocation, Farmer who) => false;
+        public virtual bool doAction(Vector2 tileLocation, Farmer who) => this.UseDoor(tileLocation, who);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool OnUseHumanDoor(Farmer who) => true;
