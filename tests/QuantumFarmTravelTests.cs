@@ -194,4 +194,12 @@ public class QuantumFarmTravelTests
         Assert.Contains("[ERROR QuantumFarm] saved player 2 is already projected into plot 2", host.Output);
         Assert.Single(host.Lines("[ERROR QuantumFarm] Usage: qf_moveplot <player> <2-12> confirm"));
     }
+    [Fact]
+    public void PlotAssignment_AMovedPlotSurvivesReloadingWhileTheHomesteadStaysTheSame()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "qf_moveplot Alex 3 confirm", "endday", "reload", "ticks 10", "as Alex give 688", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player", "hs_audit");
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,45;", host.Lines("[Alex] [Player] Alex (id 2) at").Single());
+        Assert.Contains("[PASS] Homestead2: owner=Alex,", host.Output);
+    }
 }
