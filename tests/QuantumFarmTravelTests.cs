@@ -122,8 +122,8 @@ public class QuantumFarmTravelTests
             "hs_doorway_install 1", "warp Farm 19 5", "step 19 3", "answer Access", "answer Private", "as Alex press F7", "as Alex hs_warp 1", "as Alex player");
         string[] alex = host.Lines("[Alex] [Player] Alex (id 2) at");
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[0]);
-        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Homestead1 ", alex[1]);
-        // a tool swing and an action on open ground are blocked; the farmhouse door (64,15) is not
+        // a tool swing and an action on open ground are blocked; the farmhouse door (64,15) is not: the visitor goes inside
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at FarmHouse ", alex[1]);
         Assert.Equal(2, host.Lines("[Alex] [HUD] Visitors may explore and enter buildings, but can't change this homestead.").Length);
         Assert.Contains("[Alex] [HUD] That homestead is private.", host.Output);
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", alex[2]);
@@ -178,5 +178,28 @@ public class QuantumFarmTravelTests
         Assert.Contains("[INFO QuantumFarm] Applied queued move 3/3: moved Bob's owned Main Farm plot area from 2 to 3.", host.Output);
         Assert.Contains("[Building] Farmhouse at Farm 9,60 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=4; dortatro.QuantumFarm/HomeProxyOwnerId=2", host.Output);
         Assert.Contains("[Building] Farmhouse at Farm 9,42 (9x6), construction 0 days; dortatro.QuantumFarm/MainFarmPlot=3; dortatro.QuantumFarm/HomeProxyOwnerId=3", host.Output);
+    }
+    [Fact]
+    public void AccessLevels_AFarmhandsRequestReachesTheHostPrivateRefusesCommunalAllowsEdits()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "farmhand Bob", "hs_doorway_install 2", "hs_doorway_install 1", "as Alex warp Farm 19 23", "as Alex step 19 21", "as Alex answer Access", "as Alex answer Private",
+            "as Alex step 19 22", "as Alex step 19 21", "as Bob hs_warp 2", "warp Farm 19 5", "step 19 3", "answer Access", "answer Communal", "as Bob hs_warp 1", "as Bob give 388 1", "as Bob press MouseLeft",
+            "qf_moveplot Alex 2 confirm", "qf_moveplot Alex 13 confirm");
+        // the farmhand's choice goes to the host, and the host's ownership snapshot comes back to the farmhand's menu
+        Assert.Contains("[Alex] [Question] 4. Access — Private (Access)", host.Output);
+        Assert.Contains("[Bob] [HUD] That homestead is private.", host.Output);
+        Assert.Contains("[HUD] Homestead access set to Communal.", host.Output);
+        Assert.DoesNotContain("[Bob] [HUD] Visitors may explore", host.Output);
+        Assert.Contains("[ERROR QuantumFarm] saved player 2 is already projected into plot 2", host.Output);
+        Assert.Single(host.Lines("[ERROR QuantumFarm] Usage: qf_moveplot <player> <2-12> confirm"));
+    }
+    [Fact]
+    public void PlotAssignment_AMovedPlotSurvivesReloadingWhileTheHomesteadStaysTheSame()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "qf_moveplot Alex 3 confirm", "endday", "reload", "ticks 10", "as Alex give 688", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player", "hs_audit");
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,45;", host.Lines("[Alex] [Player] Alex (id 2) at").Single());
+        Assert.Contains("[PASS] Homestead2: owner=Alex,", host.Output);
     }
 }
