@@ -1,4 +1,4 @@
-// Stand-in for Generic Mod Config Menu (spacechase0.GenericModConfigMenu): keeps each mod's registered options; console commands list them and set one, then save as the menu's Save button does.
+// Stand-in for Generic Mod Config Menu (spacechase0.GenericModConfigMenu): keeps each mod's registered options; console commands list them and set one (or reset all), then save as the menu's Save button does.
 using StardewModdingAPI;
 using StardewModdingAPI.Framework;
 
@@ -12,6 +12,7 @@ namespace GenericModConfigMenu
         {
             helper.ConsoleCommands.Add("gmcm_list", "gmcm_list: shows every mod's config menu and its options", (_, _) => this.api.List());
             helper.ConsoleCommands.Add("gmcm_set", "gmcm_set <mod id> <option name> <value>: sets an option and saves the mod's config", (_, args) => this.api.Set(args[0], args[1], args[2]));
+            helper.ConsoleCommands.Add("gmcm_reset", "gmcm_reset <mod id>: resets a mod's options to their defaults and saves, as the menu's Reset then Save buttons do", (_, args) => this.api.Reset(args[0]));
         }
 
         public override object GetApi() => this.api;
@@ -22,7 +23,7 @@ namespace GenericModConfigMenu
     {
         private readonly Dictionary<string, ModMenu> menus = new(StringComparer.OrdinalIgnoreCase);
 
-        public void Register(IManifest mod, Action reset, Action save, bool titleScreenOnly = false) => this.menus[mod.UniqueID] = new ModMenu(mod, save, new List<Option>());
+        public void Register(IManifest mod, Action reset, Action save, bool titleScreenOnly = false) => this.menus[mod.UniqueID] = new ModMenu(mod, reset, save, new List<Option>());
 
         public void AddSectionTitle(IManifest mod, Func<string> text, Func<string>? tooltip = null) => this.menus[mod.UniqueID].Options.Add(new Option(() => $"== {text()} ==", null, null));
 
@@ -56,7 +57,15 @@ namespace GenericModConfigMenu
             HostOutput.Print("Menu", $"{menu.Mod.Name}: {option.Name()} = {option.Get!()} (saved)");
         }
 
-        private record ModMenu(IManifest Mod, Action Save, List<Option> Options);
+        public void Reset(string modId)
+        {
+            ModMenu menu = this.menus[modId];
+            menu.Reset();
+            menu.Save();
+            HostOutput.Print("Menu", $"{menu.Mod.Name}: options reset (saved)");
+        }
+
+        private record ModMenu(IManifest Mod, Action Reset, Action Save, List<Option> Options);
 
         private record Option(Func<string> Name, Func<object>? Get, Action<string>? Set);
     }

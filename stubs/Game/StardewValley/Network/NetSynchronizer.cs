@@ -4,7 +4,7 @@ namespace StardewValley.Network
     public partial class NetSynchronizer
     {
         public virtual bool isBarrierReady(string name) => true;
-        public bool hasInstance() => false;
-        public bool hasSaved() => false;
+        public bool hasInstance() => this.Instance;
+        public bool hasSaved() => this.Saved;
     }
 }
