@@ -110,4 +110,62 @@ public class QuantumFarmApiTests
         host.Run(locations.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(l => "addlocation " + l).Append("schedule Victor").ToArray());
         Assert.Contains($"[Schedule] spring: 900 {expected} 5 6 2", host.Output);
     }
+
+    [Fact]
+    public void Q22_MorningCountdownShowsAJokeThenAdvancesTheNightScreens()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("morning 32", "drawntext", $"screenshot {host.GamePath}/shot.png");
+        string[] screens = host.Lines("[Menu] night screen");
+        Assert.Equal("[Menu] night screen ShippingMenu at 0s", screens[0]);
+        Assert.Equal(new[] { "LevelUpMenu", "LevelUpMenu", "SaveGameMenu" }, screens[1..].Select(l => Assert.Single(System.Text.RegularExpressions.Regex.Matches(l, @"screen (\w+) at 3[01]s")).Groups[1].Value));
+        Assert.Contains("[Player] professions 0", host.Output); // the farming chooser's left-hand default
+        var jokes = System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(Path.Combine(HostRun.Root, "006_QuantumFarm", "assets", "dad-jokes.json")))!;
+        Assert.Contains(host.Lines("[Drawn] "), line => jokes.Contains(line["[Drawn] ".Length..]));
+        Assert.Contains("[Drawn] Waking everyone up", host.Output);
+    }
+
+    [Fact]
+    public void Q22_HouseLabelsFollowTheClientSettingAfterAConfigMenuReset()
+    {
+        var host = HostRun.QuantumFarm();
+        Directory.CreateDirectory(Path.Combine(host.GamePath, "ConfigFiles-v2"));
+        File.WriteAllText(Path.Combine(host.GamePath, "ConfigFiles-v2", "QuantumFarm.json"), "{ \"ShowHouseLabels\": false }");
+        host.Run("warp Farm 11 12", $"screenshot {host.GamePath}/hidden.png", "gmcm_reset dortatro.QuantumFarm", $"screenshot {host.GamePath}/shown.png");
+        // the host's farmhouse on plot 1 covers screen pixels x 480..1056, y -56..328 (see DrawingTests)
+        Assert.Equal(0, new Png(Path.Combine(host.GamePath, "hidden.png")).Count(480, 0, 1056, 328, (255, 255, 255)));
+        Assert.True(new Png(Path.Combine(host.GamePath, "shown.png")).Count(480, 0, 1056, 328, (255, 255, 255)) > 50, host.Output);
+        Assert.Contains("\"ShowHouseLabels\": true", File.ReadAllText(Path.Combine(host.GamePath, "ConfigFiles-v2", "QuantumFarm.json")));
+    }
+
+    [Fact]
+    public void FarmhandAcceptsEachNewerRosterReplyFromTheHost()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Bob", "as Bob readycheck wakeUp", "as Bob ticks 120", "as Bob readymessage",
+            "readycheck wakeUp", "as Bob ticks 120", "as Bob readymessage");
+        Assert.Equal(new[] { "[Bob] [Dialogue] 1/2 ready | Bob — Ready | Host — Waiting", "[Bob] [Dialogue] 2/2 ready | Bob — Ready | Host — Ready" },
+            host.Lines("[Bob] [Dialogue]"));
+    }
+
+    [Theory]
+    [InlineData("festival Town 10 10", "", "Farm")] // a festival sends the player to their own porch
+    [InlineData("festival Town 10 10", "forcedfrom Saloon", "Town")] // a forced event's return stays in force
+    [InlineData("event Town 10 10", "", "Town")] // a plain event keeps its own exit
+    public void OnlyAFestivalWithoutAForcedReturnEndsOnTheOwnPorch(string start, string forced, string expected)
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { start, forced, "leavefestival", "ticks 2", "player" }.Where(c => c != "").ToArray());
+        Assert.Contains($"[Player] Host (id 1) at {expected} ", host.Output);
+    }
+
+    [Fact]
+    public void ProgressionVerifyCountsOnlyTheSetupOfThisPlayerAndSave()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run($"{Api} Verify progression", $"{Api} Setup progression", $"{Api} Verify progression", $"{Api} Preflight progression", $"{Api} Verify progression");
+        // Preflight drops the setup's binding, as Reset does
+        Assert.Equal(new[] { "False", "True", "False" }, host.Lines("[API] SetupSessionCurrent=").Select(l => l["[API] SetupSessionCurrent=".Length..]));
+        Assert.Contains("[API] ProgressionFixture=NOT_PREPARED", host.Output);
+    }
 }

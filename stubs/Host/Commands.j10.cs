@@ -14,6 +14,8 @@ namespace StardewHost
         private void AddJ10Commands()
         {
             this.Add("morning", "morning <seconds>: ends the night with the shipping, a level-up, a profession and the save screens queued, then passes ticks for that many real seconds, showing each screen as it opens", a => Morning(double.Parse(a[0])));
+            this.Add("event", "event <location> <x> <y>: the player is in a plain (not festival) event there, which exits to that tile", a => { Game1.warpFarmer(a[0], int.Parse(a[1]), int.Parse(a[2]), false); Game1.CurrentEvent = new Event(); Game1.CurrentEvent.setExitLocation(a[0], int.Parse(a[1]), int.Parse(a[2])); });
+            this.Add("forcedfrom", "forcedfrom <location>: the player's current event was forced on them in a location, which the game returns them to", a => Game1.player.locationBeforeForcedEvent.Value = a[0]);
             this.Add("drawntext", "drawntext: from now on, shows every text that a screenshot draws", _ => new Harmony("StardewHost.DrawnText").Patch(typeof(SpriteBatch).GetMethod("DrawString", new[] { typeof(SpriteFont), typeof(string), typeof(Vector2), typeof(Color) }), prefix: new HarmonyMethod(typeof(Commands), nameof(PrintDrawnText))));
         }
 
