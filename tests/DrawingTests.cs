@@ -46,4 +46,26 @@ public class DrawingTests
         Assert.True(shot.Count(448, 20, 832, 62, White) > 50, host.Output);
         Assert.Equal(0, shot.Count(680, 62, 1280, 720, White)); // nothing white below the label, right of Robin's open menu
     }
+
+    [Fact]
+    public void Q21_SkillsPageDrawsTheLuckRowBelowTheFiveSkills()
+    {
+        // the page opens at 0,0; its rows' names stand at screen x 212..360, 68 pixels apart, the sixth (Luck) at y 394
+        var host = HostRun.QuantumFarm();
+        host.Run("skillsmenu", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        Assert.True(shot.Count(212, 394, 360, 430, White) > 1000, host.Output);
+        Assert.Equal(0, shot.Count(212, 440, 360, 720, White));
+    }
+
+    [Fact]
+    public void Q22_ReadyRosterLinesAreDrawnInTheReadyCheckDialog()
+    {
+        // the dialog sized to its three lines is centred; its text starts at screen 588,256, one line each 16 pixels
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Bob", "readycheck festivalStart", "ticks 120", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        Assert.True(shot.Count(588, 272, 700, 304, (34, 17, 34)) > 300, host.Output); // the roster's two player lines
+        Assert.Equal(0, shot.Count(0, 304, 1280, 720, (34, 17, 34)));
+    }
 }

@@ -27,7 +27,7 @@ namespace StardewValley.Menus
             }
         }
 
-        /// <summary>Draws nothing here; walks the same rows as the constructor, as the game's draw does.</summary>
+        /// <summary>Draws a block for each row's skill name; walks the same rows as the constructor, as the game's draw does.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void draw(SpriteBatch b)
         {
@@ -38,6 +38,7 @@ namespace StardewValley.Menus
                 int rowY = row < 5 ? top + row * 68 : -1;
                 if (rowY < 0 || skill < 0)
                     continue;
+                b.Draw(Game1.staminaRect, new Rectangle(this.xPositionOnScreen + borderWidth + spaceToClearTopBorder + 76, rowY, 148, 36), Color.White);
             }
         }
     }
