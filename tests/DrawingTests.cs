@@ -68,4 +68,21 @@ public class DrawingTests
         Assert.True(shot.Count(588, 272, 700, 304, (34, 17, 34)) > 300, host.Output); // the roster's two player lines
         Assert.Equal(0, shot.Count(0, 304, 1280, 720, (34, 17, 34)));
     }
+
+    [Fact]
+    public void H4_WorkAreaSelectionIsOutlinedFromTheFirstCornerToTheCursor()
+    {
+        // corner 40,26 and cursor 45,28 with the view centred on the player at 43,24: the outline spans screen x 416..800, y 456..648
+        var host = HostRun.QuantumFarm();
+        string[] worker = { "rightclick 44 22", "answer Worker1Menu", "dialogue" };
+        host.Run(new[] { "ticks 10", "give 388 300", "give 390 100", "give 428 5", "money 30000", "carpenterat Homestead1",
+            "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday", "warp Homestead1 43 24",
+            "money 3000", "rightclick 44 22", "answer Fund5000" }.Concat(worker).Append("answer Hire:Worker1").Concat(worker)
+            .Concat(new[] { "answer AssignArea", "leftclick 40 26", "cursor 45 28", $"screenshot {host.GamePath}/shot.png" }).ToArray());
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        (byte, byte, byte) lime = (50, 205, 50);
+        Assert.True(shot.Count(416, 456, 800, 460, lime) > 1000, host.Output); // the top edge
+        Assert.True(shot.Count(796, 456, 800, 648, lime) > 500); // the right edge, at the cursor's tile
+        Assert.Equal(0, shot.Count(0, 0, 1280, 450, lime) + shot.Count(804, 0, 1280, 720, lime));
+    }
 }

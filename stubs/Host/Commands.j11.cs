@@ -1,4 +1,6 @@
 // Host commands for the drawing jobs: open the menus that a screenshot then draws.
+using Microsoft.Xna.Framework;
+using StardewModdingAPI.Framework;
 using StardewValley;
 
 namespace StardewHost
@@ -8,6 +10,7 @@ namespace StardewHost
         private void AddJ11Commands()
         {
             this.Add("skillsmenu", "skillsmenu: opens the skills page as the open menu (at 0,0, 800 by 600)", _ => Game1.activeClickableMenu = new StardewValley.Menus.SkillsPage(0, 0, 800, 600));
+            this.Add("cursor", "cursor <x> <y>: moves the mouse cursor over a tile of the player's location, without clicking", a => { InputHelper.CursorPixels = default; InputHelper.CursorTile = new Vector2(int.Parse(a[0]), int.Parse(a[1])); });
         }
     }
 }
