@@ -85,4 +85,17 @@ public class DrawingTests
         Assert.True(shot.Count(796, 456, 800, 648, lime) > 500); // the right edge, at the cursor's tile
         Assert.Equal(0, shot.Count(0, 0, 1280, 450, lime) + shot.Count(804, 0, 1280, 720, lime));
     }
+
+    [Fact]
+    public void Q19_ResidentMatrixDrawsTheSlimeRowInItsTierColour()
+    {
+        // the menu's first resident row stands at screen x 72.., y 192..224, left of the destination grid
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "rightclick 14 3", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        (byte, byte, byte) green = (46, 228, 27);
+        Assert.True(shot.Count(64, 192, 300, 224, green) > 300, host.Output);
+        Assert.Equal(0, shot.Count(0, 224, 1280, 720, green) + shot.Count(300, 0, 1280, 224, green));
+    }
 }
