@@ -98,4 +98,16 @@ public class DrawingTests
         Assert.True(shot.Count(64, 192, 300, 224, green) > 300, host.Output);
         Assert.Equal(0, shot.Count(0, 224, 1280, 720, green) + shot.Count(300, 0, 1280, 224, green));
     }
+
+    [Fact]
+    public void Q16_NexusPadGlowsOverItsTile()
+    {
+        // the pad at tile 5,5 with the view centred on the player at 9,9 covers screen x 352..416, y 72..136
+        var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
+        host.Run("ticks 70", "place (F)dortatro.QuantumFarm_EnchantedGroveRug 5 5", "ticks 2", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        (byte, byte, byte) floor = (96, 128, 72);
+        Assert.Equal(0, shot.Count(360, 80, 408, 128, floor)); // brightened by the glow
+        Assert.True(shot.Count(296, 80, 344, 128, floor) > 2000, host.Output); // the plain tile beside it
+    }
 }
