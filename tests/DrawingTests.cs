@@ -110,4 +110,15 @@ public class DrawingTests
         Assert.Equal(0, shot.Count(360, 80, 408, 128, floor)); // brightened by the glow
         Assert.True(shot.Count(296, 80, 344, 128, floor) > 2000, host.Output); // the plain tile beside it
     }
+
+    [Fact]
+    public void Q6_RobinStandsAtThePendingDoorwaySite()
+    {
+        // the plot-1 doorway site is at tile 21.5,5; with the view centred on the player at 21,6 Robin covers screen x 608..672, y 136..264
+        var host = HostRun.QuantumFarm();
+        host.Run("money 30000", "give 388 450", "houseupgrade", "endday", "endday", "endday", "warp Farm 21 6", $"screenshot {host.GamePath}/before.png",
+            "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "warp Farm 21 6", $"screenshot {host.GamePath}/after.png");
+        Assert.Equal(0, new Png(Path.Combine(host.GamePath, "before.png")).Count(608, 136, 672, 264, White));
+        Assert.True(new Png(Path.Combine(host.GamePath, "after.png")).Count(608, 136, 672, 264, White) > 5000, host.Output);
+    }
 }
