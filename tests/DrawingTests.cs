@@ -46,4 +46,79 @@ public class DrawingTests
         Assert.True(shot.Count(448, 20, 832, 62, White) > 50, host.Output);
         Assert.Equal(0, shot.Count(680, 62, 1280, 720, White)); // nothing white below the label, right of Robin's open menu
     }
+
+    [Fact]
+    public void Q21_SkillsPageDrawsTheLuckRowBelowTheFiveSkills()
+    {
+        // the page opens at 0,0; its rows' names stand at screen x 212..360, 68 pixels apart, the sixth (Luck) at y 394
+        var host = HostRun.QuantumFarm();
+        host.Run("skillsmenu", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        Assert.True(shot.Count(212, 394, 360, 430, White) > 1000, host.Output);
+        Assert.Equal(0, shot.Count(212, 440, 360, 720, White));
+    }
+
+    [Fact]
+    public void Q22_ReadyRosterLinesAreDrawnInTheReadyCheckDialog()
+    {
+        // the dialog sized to its three lines is centred; its text starts at screen 588,256, one line each 16 pixels
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Bob", "readycheck festivalStart", "ticks 120", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        Assert.True(shot.Count(588, 272, 700, 304, (34, 17, 34)) > 300, host.Output); // the roster's two player lines
+        Assert.Equal(0, shot.Count(0, 304, 1280, 720, (34, 17, 34)));
+    }
+
+    [Fact]
+    public void H4_WorkAreaSelectionIsOutlinedFromTheFirstCornerToTheCursor()
+    {
+        // corner 40,26 and cursor 45,28 with the view centred on the player at 43,24: the outline spans screen x 416..800, y 456..648
+        var host = HostRun.QuantumFarm();
+        string[] worker = { "rightclick 44 22", "answer Worker1Menu", "dialogue" };
+        host.Run(new[] { "ticks 10", "give 388 300", "give 390 100", "give 428 5", "money 30000", "carpenterat Homestead1",
+            "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday", "warp Homestead1 43 24",
+            "money 3000", "rightclick 44 22", "answer Fund5000" }.Concat(worker).Append("answer Hire:Worker1").Concat(worker)
+            .Concat(new[] { "answer AssignArea", "leftclick 40 26", "cursor 45 28", $"screenshot {host.GamePath}/shot.png" }).ToArray());
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        (byte, byte, byte) lime = (50, 205, 50);
+        Assert.True(shot.Count(416, 456, 800, 460, lime) > 1000, host.Output); // the top edge
+        Assert.True(shot.Count(796, 456, 800, 648, lime) > 500); // the right edge, at the cursor's tile
+        Assert.Equal(0, shot.Count(0, 0, 1280, 450, lime) + shot.Count(804, 0, 1280, 720, lime));
+    }
+
+    [Fact]
+    public void Q19_ResidentMatrixDrawsTheSlimeRowInItsTierColour()
+    {
+        // the menu's first resident row stands at screen x 72.., y 192..224, left of the destination grid
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 0 255 0 male", "rightclick 14 3", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        (byte, byte, byte) green = (46, 228, 27);
+        Assert.True(shot.Count(64, 192, 300, 224, green) > 300, host.Output);
+        Assert.Equal(0, shot.Count(0, 224, 1280, 720, green) + shot.Count(300, 0, 1280, 224, green));
+    }
+
+    [Fact]
+    public void Q16_NexusPadGlowsOverItsTile()
+    {
+        // the pad at tile 5,5 with the view centred on the player at 9,9 covers screen x 352..416, y 72..136
+        var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
+        host.Run("ticks 70", "place (F)dortatro.QuantumFarm_EnchantedGroveRug 5 5", "ticks 2", $"screenshot {host.GamePath}/shot.png");
+        var shot = new Png(Path.Combine(host.GamePath, "shot.png"));
+        (byte, byte, byte) floor = (96, 128, 72);
+        Assert.Equal(0, shot.Count(360, 80, 408, 128, floor)); // brightened by the glow
+        Assert.True(shot.Count(296, 80, 344, 128, floor) > 2000, host.Output); // the plain tile beside it
+    }
+
+    [Fact]
+    public void Q6_RobinStandsAtThePendingDoorwaySite()
+    {
+        // the plot-1 doorway site is at tile 21.5,5; with the view centred on the player at 21,6 Robin covers screen x 608..672, y 136..264
+        var host = HostRun.QuantumFarm();
+        host.Run("money 30000", "give 388 450", "houseupgrade", "endday", "endday", "endday", "warp Farm 21 6", $"screenshot {host.GamePath}/before.png",
+            "mapaction Carpenter", "answer Upgrade", "answer Quantum", "answer Yes", "warp Farm 21 6", $"screenshot {host.GamePath}/after.png");
+        Assert.Equal(0, new Png(Path.Combine(host.GamePath, "before.png")).Count(608, 136, 672, 264, White));
+        Assert.True(new Png(Path.Combine(host.GamePath, "after.png")).Count(608, 136, 672, 264, White) > 5000, host.Output);
+    }
 }
