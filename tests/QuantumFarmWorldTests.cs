@@ -158,4 +158,19 @@ public class QuantumFarmWorldTests
         // Robin rests on the Egg Festival (spring 13): the coop waits, until the repeating day's festival night advances it
         Assert.Equal(new[] { "[Building] Coop at Homestead1 56,30 (6x3), construction 3 days", "[Building] Coop at Homestead1 56,30 (6x3), construction 2 days" }, host.Lines("[Building] Coop"));
     }
+
+    [Fact]
+    public void Q19_TheAquariumRegisterMovesAndSwapsFishPopulationsBetweenTanks()
+    {
+        var host = HostRun.QuantumFarm("FjordAquarium");
+        // two boards: the first Aquarium's tanks 1 and 2 at x 440 and 541, the second's tank 1 at x 852, all on row y 220
+        host.Run("ticks 10", "hs_warp 1", "build garnovex.HomesteadFarmhands_Aquarium 50 30 3 3", "build garnovex.HomesteadFarmhands_Aquarium 54 30 3 3",
+            "aquarium_stock 0 699 3 5", "aquarium_stock 1 700 2 4", "warp Aquarium50_30 5 5", "rightclick 7 3",
+            "menuclick 541 220", "menuclick 852 220", "menuclick 440 220", "menuclick 541 220", "aquarium_tanks");
+        Assert.Contains("[Red] Bullhead ×2 already lives there.", host.Output);
+        Assert.Contains("[HUD] Moved the fish population to Aquarium (54,30), tank 1.", host.Output);
+        Assert.Contains("[HUD] Swapped fish populations with Aquarium (50,30), tank 1.", host.Output);
+        Assert.Contains("[HUD] Moved the fish population to Aquarium (50,30), tank 2.", host.Output);
+        Assert.Equal(new[] { "[Aquarium] tank 1: 700 2/4, output none, request 0 ", "[Aquarium] tank 0: 699 3/5, output none, request 0 " }, host.Lines("[Aquarium]").Where(l => !l.Contains("empty")));
+    }
 }

@@ -621,12 +621,11 @@ internal sealed class AnimalRelocationManager
         {
             if (building.isUnderConstruction())
                 return AnimalRelocationDecision.UnderConstruction;
-            var error = AquariumApi?.GetTankPopulationTransferError(
+            var error = AquariumApi is null ? "The Aquarium service is unavailable." : AquariumApi.GetTankPopulationTransferError(
                     resident.SourceBuilding,
                     resident.SourceIndex,
                     building,
-                    destination.TankIndex) ??
-                "The Aquarium service is unavailable.";
+                    destination.TankIndex);
             if (string.IsNullOrEmpty(error))
                 return AnimalRelocationDecision.Allowed;
 

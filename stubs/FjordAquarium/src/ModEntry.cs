@@ -1,6 +1,7 @@
-// Stand-in for Fjord Aquarium (garnovex.FjordAquarium): the Aquarium building's eight fish tanks; each stocked tank yields output and asks for a fish at day start; console commands stock a tank and show the tanks.
+// Stand-in for Fjord Aquarium (garnovex.FjordAquarium): the Aquarium building's eight fish tanks; each stocked tank yields output and asks for a fish at day start; its interior map (Maps/Aquarium); console commands stock a tank and show the tanks.
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
+using StardewModdingAPI.Events;
 using StardewModdingAPI.Framework;
 using StardewValley;
 using StardewValley.Buildings;
@@ -16,11 +17,27 @@ namespace FjordAquarium
         public override void Entry(IModHelper helper)
         {
             helper.Events.GameLoop.DayStarted += (_, _) => this.api.StartDay();
+            helper.Events.Content.AssetRequested += (_, e) =>
+            {
+                if (e.NameWithoutLocale.IsEquivalentTo("Maps/Aquarium"))
+                    e.LoadFrom(() => CreateMap(), AssetLoadPriority.Exclusive);
+            };
             helper.ConsoleCommands.Add("aquarium_stock", "aquarium_stock <tank> <fishId> <population> <capacity>: stocks a tank of the first Aquarium", (_, a) => this.api.Stock(int.Parse(a[0]), a[1], int.Parse(a[2]), int.Parse(a[3])));
             helper.ConsoleCommands.Add("aquarium_tanks", "aquarium_tanks: shows the tanks of every Aquarium", (_, _) => this.api.Show());
         }
 
         public override object GetApi() => this.api;
+
+        /// <summary>The interior: a blank room whose top four rows are the back wall.</summary>
+        private static xTile.Map CreateMap()
+        {
+            xTile.Map map = xTile.Map.CreateBlank("Aquarium", 14, 10);
+            xTile.Layers.Layer wall = map.GetLayer("Buildings")!;
+            for (int x = 0; x < 14; x++)
+                for (int y = 0; y < 4; y++)
+                    wall.Tiles[x, y] = new xTile.Tiles.StaticTile(wall, map.TileSheets[0], xTile.Tiles.BlendMode.Alpha, 0);
+            return map;
+        }
     }
 
     /// <summary>The API that mods reach through the mod registry; only the members the parts call.</summary>
