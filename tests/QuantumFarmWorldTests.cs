@@ -173,4 +173,20 @@ public class QuantumFarmWorldTests
         Assert.Contains("[HUD] Moved the fish population to Aquarium (50,30), tank 2.", host.Output);
         Assert.Equal(new[] { "[Aquarium] tank 1: 700 2/4, output none, request 0 ", "[Aquarium] tank 0: 699 3/5, output none, request 0 " }, host.Lines("[Aquarium]").Where(l => !l.Contains("empty")));
     }
+
+    [Fact]
+    public void Q11_ARealOnlineFarmhandsHomesteadAdvancesWhileAFarmhandWhoLeftStaysFrozen()
+    {
+        const string Api = "api dortatro.QuantumFarm";
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "farmhand Bob", "farmhand Carol", "ticks 10", "endday", "hs_warp 2", "plant 745 30 30 2 2 1", "hs_warp 3", "plant 745 30 30 2 2 1",
+            "warp Farm 30 30", "press F9", "answer Yes", "leave Carol", $"{Api} IsHostSoloModeActive", $"as Bob {Api} IsHostSoloModeActive",
+            $"{Api} ShouldAutomateLocation Homestead2", $"{Api} ShouldAutomateLocation Homestead3", "endday", "endday", "crops Homestead2", "crops Homestead3");
+        Assert.Contains("[Bob] [HUD] Repeating-day mode is active. Online players' homesteads and Main Farm plots will advance; offline players' property remains frozen.", host.Output);
+        Assert.Contains("[HUD] A player left repeating-day mode; their homestead is now frozen.", host.Output);
+        Assert.Equal(new[] { "[API] IsHostSoloModeActive returned True", "[Bob] [API] IsHostSoloModeActive returned True", "[API] ShouldAutomateLocation returned True", "[API] ShouldAutomateLocation returned False" },
+            host.Output.Split('\n').Where(l => l.Contains("[API]")).Select(l => l.TrimEnd('\r')));
+        // Bob's homestead grew two nights; Carol, offline since she left, finds hers as she left it
+        Assert.Equal(new[] { "[Crops] Homestead2: 4 crops, 0 ready; phase 1 day 2: 4", "[Crops] Homestead3: 4 crops, 0 ready; phase 1 day 0: 4" }, host.Lines("[Crops]"));
+    }
 }
