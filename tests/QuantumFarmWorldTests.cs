@@ -189,4 +189,16 @@ public class QuantumFarmWorldTests
         // Bob's homestead grew two nights; Carol, offline since she left, finds hers as she left it
         Assert.Equal(new[] { "[Crops] Homestead2: 4 crops, 0 ready; phase 1 day 2: 4", "[Crops] Homestead3: 4 crops, 0 ready; phase 1 day 0: 4" }, host.Lines("[Crops]"));
     }
+
+    [Fact]
+    public void RepeatingConstructionRecoveryAdvancesAConstructionThatStalledOverAnOrdinaryNightOnlyInRepeatingDayMode()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "endday", "hs_warp 1", "build Coop 56 30 6 3 3", "builder Robin Coop 56 30 3", "skipdayupdate Homestead1", "endday", "hs_warp 1", "buildings",
+            "press F9", "answer Yes", "skipdayupdate Homestead1", "endday", "hs_warp 1", "buildings");
+        // the night's day update misses the homestead both times: an ordinary night leaves the coop as it was; a repeating day's night repairs it and Robin's record
+        Assert.Equal(new[] { "[Building] Coop at Homestead1 56,30 (6x3), construction 3 days", "[Building] Coop at Homestead1 56,30 (6x3), construction 2 days" }, host.Lines("[Building] Coop"));
+        Assert.Equal(new[] { "[Builder] Robin: Coop at 56,30, 3 days", "[Builder] Robin: Coop at 56,30, 2 days" }, host.Lines("[Builder]"));
+        Assert.Single(host.Lines("[INFO QuantumFarm] Recovered stalled repeating-day construction for Coop at Homestead1 (56, 30) before saving."));
+    }
 }

@@ -1,4 +1,4 @@
-// The host program's command for a farmhand leaving the game (the repeating day's offline owners).
+// The host program's commands for a farmhand leaving the game (the repeating day's offline owners) and a location that tonight's day update misses.
 using StardewModdingAPI.Events;
 using StardewModdingAPI.Framework;
 using StardewValley;
@@ -7,9 +7,13 @@ namespace StardewHost
 {
     public partial class Commands
     {
+        /// <summary>Locations that the coming night's day update leaves out, once.</summary>
+        public static readonly HashSet<string> SkipDayUpdate = new();
+
         private void AddK9Commands()
         {
             this.Add("leave", "leave <player>: the farmhand on the last split screen leaves; they stay in the save, offline", a => Leave(ScreenOf(a[0])));
+            this.Add("skipdayupdate", "skipdayupdate <location>: tonight's day update misses the location, as when the game finished its day before the overnight synchronization", a => SkipDayUpdate.Add(a[0]));
         }
 
         private static void Leave(int id)

@@ -127,7 +127,7 @@ namespace StardewHost
             Game1.weatherForTomorrow = "Sun";
             Game1.timeOfDay = 600;
             Game1.stats.DaysPlayed++;
-            foreach (GameLocation location in Game1.locations.ToList())
+            foreach (GameLocation location in Game1.locations.ToList().Where(l => !Commands.SkipDayUpdate.Remove(l.NameOrUniqueName)))
                 location.DayUpdate(Game1.dayOfMonth);
             ModEvents.Raise(new SavingEventArgs());
             foreach (Farmer farmer in Game1.getAllFarmers())
