@@ -121,4 +121,22 @@ public class DrawingTests
         Assert.Equal(0, new Png(Path.Combine(host.GamePath, "before.png")).Count(608, 136, 672, 264, White));
         Assert.True(new Png(Path.Combine(host.GamePath, "after.png")).Count(608, 136, 672, 264, White) > 5000, host.Output);
     }
+
+    [Fact]
+    public void H13_AWalkingWorkerIsDrawnAtItsTile()
+    {
+        // with the view centred on the player at 34,26, a worker at tile x,y is drawn 64x128 from screen x*64-1568, y*64-1368
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "give 388 300", "give 390 100", "give 428 5", "money 30000", "carpenterat Homestead1",
+            "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday", "warp Homestead1 34 26",
+            "crop 30 30 472 ripe", "money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+            "time 0700", "ticks 100", "farmhands_status", $"screenshot {host.GamePath}/first.png", "ticks 60", "farmhands_status", $"screenshot {host.GamePath}/second.png");
+        var at = host.Lines("[INFO QuantumFarm] Farmhand avatar").Select(l => System.Text.RegularExpressions.Regex.Match(l, @"position=([\d.]+),([\d.]+)"))
+            .Select(m => ((int)(float.Parse(m.Groups[1].Value) * 64) - 1568, (int)(float.Parse(m.Groups[2].Value) * 64) - 1368)).ToArray();
+        var first = new Png(Path.Combine(host.GamePath, "first.png"));
+        var second = new Png(Path.Combine(host.GamePath, "second.png"));
+        Assert.True(first.Count(at[0].Item1 + 2, at[0].Item2 + 2, at[0].Item1 + 62, at[0].Item2 + 126, White) > 7000, host.Output);
+        Assert.True(second.Count(at[1].Item1 + 2, at[1].Item2 + 2, at[1].Item1 + 62, at[1].Item2 + 126, White) > 7000);
+        Assert.Equal(0, second.Count(at[0].Item1 + 2, at[0].Item2 + 2, at[0].Item1 + 62, at[0].Item2 + 126, White)); // it walked on
+    }
 }

@@ -15,6 +15,7 @@ namespace StardewValley
         public int SpriteWidth { get; set; } = 16;
         public int SpriteHeight { get; set; } = 32;
         public int CurrentFrame { get; set; }
+        private float timer;
 
         public void faceDirection(int direction) => this.CurrentFrame = direction switch { 0 => 2 * this.framesPerAnimation, 1 => this.framesPerAnimation, 3 => 3 * this.framesPerAnimation, _ => 0 };
         public void StopAnimation() { }
@@ -22,11 +23,15 @@ namespace StardewValley
         public void AnimateRight(GameTime gameTime, int intervalOffset = 0, string soundForFootstep = "") => this.Animate(gameTime, 1);
         public void AnimateDown(GameTime gameTime, int intervalOffset = 0, string soundForFootstep = "") => this.Animate(gameTime, 0);
         public void AnimateLeft(GameTime gameTime, int intervalOffset = 0, string soundForFootstep = "") => this.Animate(gameTime, 3);
-        public void draw(SpriteBatch b, Vector2 screenPosition, float layerDepth) { }
+        public void draw(SpriteBatch b, Vector2 screenPosition, float layerDepth) => b.Draw(this.spriteTexture, screenPosition, new Rectangle(this.CurrentFrame * this.SpriteWidth % this.spriteTexture!.Width, this.CurrentFrame * this.SpriteWidth / this.spriteTexture.Width * this.SpriteHeight, this.SpriteWidth, this.SpriteHeight), Color.White, 0f, Vector2.Zero, 4f, SpriteEffects.None, layerDepth);
 
         private void Animate(GameTime gameTime, int row)
         {
             int first = row * this.framesPerAnimation;
+            this.timer += (float)gameTime.ElapsedGameTime.TotalMilliseconds;
+            if (this.CurrentFrame >= first && this.CurrentFrame < first + this.framesPerAnimation && this.timer <= this.interval)
+                return;
+            this.timer = 0f;
             this.CurrentFrame = this.CurrentFrame < first || this.CurrentFrame >= first + this.framesPerAnimation - 1 ? first : this.CurrentFrame + 1;
         }
     }
