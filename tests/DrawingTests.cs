@@ -139,4 +139,18 @@ public class DrawingTests
         Assert.True(second.Count(at[1].Item1 + 2, at[1].Item2 + 2, at[1].Item1 + 62, at[1].Item2 + 126, White) > 7000);
         Assert.Equal(0, second.Count(at[0].Item1 + 2, at[0].Item2 + 2, at[0].Item1 + 62, at[0].Item2 + 126, White)); // it walked on
     }
+
+    [Fact]
+    public void Q22_MorningCountdownIsDrawnOverTheSaveScreen()
+    {
+        // one player and a one-line joke: the joke panel spans screen x 184..1096, y 327..415, the player's red "Waiting" starts at 656,435
+        var host = HostRun.QuantumFarm();
+        host.Run("morning 1", $"screenshot {host.GamePath}/shipping.png", "nightnext", "nightnext", "nightnext", "ticks 60", $"screenshot {host.GamePath}/save.png");
+        var shot = new Png(Path.Combine(host.GamePath, "save.png"));
+        (byte, byte, byte) border = (222, 169, 96);
+        Assert.Equal(4 * 88, shot.Count(184, 327, 188, 415, border)); // the panel's left edge
+        Assert.Equal(0, shot.Count(0, 0, 1280, 327, border) + shot.Count(0, 415, 1280, 720, border));
+        Assert.True(shot.Count(656, 435, 720, 451, (178, 34, 34)) > 300, host.Output);
+        Assert.Equal(0, new Png(Path.Combine(host.GamePath, "shipping.png")).Count(0, 0, 1280, 720, border)); // only over the save screen
+    }
 }
