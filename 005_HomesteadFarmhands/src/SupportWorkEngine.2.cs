@@ -187,7 +187,10 @@ internal sealed partial class SupportWorkEngine
             if (task.Kind == RancherTaskKind.AnimalCare && task.Animal is { } animal)
             {
                 if (task.Building is not null)
+                {
                     task.Building.animalDoorOpen.Value = true;
+                    task.Building.GetIndoors().modData[CoopHayDoorManager.OpenedByRancherKey] = "true";
+                }
                 if (!animal.wasPet.Value)
                 {
                     animal.wasPet.Value = true;

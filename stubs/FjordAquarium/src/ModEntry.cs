@@ -1,4 +1,4 @@
-// Stand-in for Fjord Aquarium (garnovex.FjordAquarium): the Aquarium building's eight fish tanks; each stocked tank yields output and asks for a fish at day start; console commands stock a tank and show the tanks.
+// Stand-in for Fjord Aquarium (garnovex.FjordAquarium): the Aquarium building's eight fish tanks; each stocked tank yields output and asks for a fish at day start (a request for another item, as a migrated Fish Pond's, raises its capacity); console commands stock a tank and show the tanks.
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
 using StardewModdingAPI.Framework;
@@ -68,6 +68,14 @@ namespace FjordAquarium
                     farm.buildings.Remove(pond);
                     farm.buildings.Add(aquarium);
                     this.EnsureInterior(aquarium);
+                    if (string.IsNullOrEmpty(pond.fishType.Value))
+                        continue;
+                    Object first = this.GetTanks(aquarium)[0];
+                    this.ConfigureFixtureTank(first, pond.fishType.Value, pond.currentOccupants.Value, pond.maxOccupants.Value);
+                    Set(first, RequestKey, pond.neededItem.Value?.QualifiedItemId);
+                    first.modData[RequestCountKey] = (pond.neededItem.Value != null ? pond.neededItemCount.Value : 0).ToString();
+                    first.heldObject.Value = (pond.output.Value as Object)!;
+                    first.readyForHarvest.Value = first.heldObject.Value != null;
                 }
             }
         }
@@ -114,7 +122,8 @@ namespace FjordAquarium
                 fish.Stack--;
                 if (fish.Stack <= 0)
                     supply!.Items.Remove(fish);
-                tank.modData[CountKey] = (Read(tank, CountKey) + 1).ToString();
+                string grows = tank.modData[RequestKey] == "(O)" + tank.modData.GetValueOrDefault(FishKey) ? CountKey : CapacityKey;
+                tank.modData[grows] = (Read(tank, grows) + 1).ToString();
                 tank.modData[RequestCountKey] = (Read(tank, RequestCountKey) - 1).ToString();
                 result["Requests"]++;
             }
