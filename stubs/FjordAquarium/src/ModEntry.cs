@@ -1,4 +1,4 @@
-// Stand-in for Fjord Aquarium (garnovex.FjordAquarium): the Aquarium building's eight fish tanks; each stocked tank yields output and asks for a fish at day start (a request for another item, as a migrated Fish Pond's, raises its capacity); console commands stock a tank and show the tanks.
+// Stand-in for Fjord Aquarium (garnovex.FjordAquarium): the Aquarium building's eight fish tanks; each stocked tank yields output and asks for a fish at day start; console commands stock a tank and show the tanks.
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
 using StardewModdingAPI.Framework;
@@ -70,6 +70,7 @@ namespace FjordAquarium
                     this.EnsureInterior(aquarium);
                     if (string.IsNullOrEmpty(pond.fishType.Value))
                         continue;
+                    // The pond's fish, its request (an item other than the fish raises capacity when filled) and its output move into the first tank.
                     Object first = this.GetTanks(aquarium)[0];
                     this.ConfigureFixtureTank(first, pond.fishType.Value, pond.currentOccupants.Value, pond.maxOccupants.Value);
                     Set(first, RequestKey, pond.neededItem.Value?.QualifiedItemId);
