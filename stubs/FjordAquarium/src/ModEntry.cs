@@ -85,6 +85,15 @@ namespace FjordAquarium
                     farm.buildings.Remove(pond);
                     farm.buildings.Add(aquarium);
                     this.EnsureInterior(aquarium);
+                    if (string.IsNullOrEmpty(pond.fishType.Value))
+                        continue;
+                    // The pond's fish, its request (an item other than the fish raises capacity when filled) and its output move into the first tank.
+                    Object first = this.GetTanks(aquarium)[0];
+                    this.ConfigureFixtureTank(first, pond.fishType.Value, pond.currentOccupants.Value, pond.maxOccupants.Value);
+                    Set(first, RequestKey, pond.neededItem.Value?.QualifiedItemId);
+                    first.modData[RequestCountKey] = (pond.neededItem.Value != null ? pond.neededItemCount.Value : 0).ToString();
+                    first.heldObject.Value = (pond.output.Value as Object)!;
+                    first.readyForHarvest.Value = first.heldObject.Value != null;
                 }
             }
         }
@@ -131,7 +140,8 @@ namespace FjordAquarium
                 fish.Stack--;
                 if (fish.Stack <= 0)
                     supply!.Items.Remove(fish);
-                tank.modData[CountKey] = (Read(tank, CountKey) + 1).ToString();
+                string grows = tank.modData[RequestKey] == "(O)" + tank.modData.GetValueOrDefault(FishKey) ? CountKey : CapacityKey;
+                tank.modData[grows] = (Read(tank, grows) + 1).ToString();
                 tank.modData[RequestCountKey] = (Read(tank, RequestCountKey) - 1).ToString();
                 result["Requests"]++;
             }
