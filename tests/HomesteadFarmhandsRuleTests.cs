@@ -1,0 +1,46 @@
+using System.Text.RegularExpressions;
+
+namespace QuantumFarm.Tests;
+
+/// <summary>The rules HomesteadFarmhands' jobs rest on, run through the host program on a homestead with a Worker Farmhouse.</summary>
+public class HomesteadFarmhandsRuleTests
+{
+    private static readonly string[] BuildLodge =
+    {
+        "ticks 10", "give 388 300", "give 390 100", "give 428 5", "money 30000",
+        "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "clicktile 40 20", "endday", "endday", "endday", "hs_warp 1",
+    };
+
+    private static string[] Hire(int worker) => new[] { "rightclick 44 22", $"answer Worker{worker}Menu", "dialogue", $"answer Hire:Worker{worker}" };
+
+    private static HostRun Run(params string[] lines)
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(BuildLodge.Concat(lines).ToArray());
+        return host;
+    }
+
+    private static string[] Hud(HostRun host) => host.Lines("[HUD]").Select(l => Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+ was", "[HUD] W was")).ToArray();
+
+    [Fact]
+    public void Payroll_PaysAWageOnlyWhenTheBankCoversItOncePerDayAndCapsDeposits()
+    {
+        var host = Run(new[] { "money 499", "rightclick 44 22", "answer Fund1000" }.Concat(Hire(1)).Concat(Hire(2))
+            .Concat(new[] { "money 1", "rightclick 44 22", "answer Fund1000", "moddata 40 20 garnovex.HomesteadFarmhands/PayrollBalance 27600",
+                "money 40000", "rightclick 44 22", "answer Fund1000", "endday", "hs_warp 1", "ticks 100", "rightclick 44 22", "answer Status", "dialogue" }).ToArray());
+        Assert.Equal(new[]
+        {
+            "[HUD] Deposited 499g. Payroll balance: 499g / 28,000g.",
+            "[HUD] W was hired and paid 250g for today's shift.",
+            "[HUD] W was hired. Deposit at least 250g to start today's shift.",
+            "[HUD] Deposited 1g. Payroll balance: 0g / 28,000g.",
+            "[HUD] Deposited 400g. Payroll balance: 28,000g / 28,000g.",
+        }, Hud(host));
+        Assert.Equal(new[]
+        {
+            "[INFO QuantumFarm] Reconciled 1:spring:4 payroll for 1 worker at Homestead1|40,20: 250g -> 0g.",
+            "[INFO QuantumFarm] Reconciled 1:spring:5 payroll for 2 workers at Homestead1|40,20: 28,000g -> 27,500g.",
+        }, host.Lines("[INFO QuantumFarm] Reconciled"));
+        Assert.StartsWith("[Dialogue] Payroll: 27,500g / 28,000g.", host.Lines("[Dialogue] Payroll")[0]);
+    }
+}
