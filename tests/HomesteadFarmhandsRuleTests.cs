@@ -43,4 +43,14 @@ public class HomesteadFarmhandsRuleTests
         }, host.Lines("[INFO QuantumFarm] Reconciled"));
         Assert.StartsWith("[Dialogue] Payroll: 27,500g / 28,000g.", host.Lines("[Dialogue] Payroll")[0]);
     }
+
+    [Fact]
+    public void SupplyAllowList_TakesToolsFencesBaitFertilizerAndSaplingsButNotProduce()
+    {
+        var host = Run("give (T)Hoe", "give 322 5", "give 685 5", "give 368 5", "give 628 1", "give 24 2", "rightclick 40 22",
+            "deposit (T)Hoe", "deposit 322", "deposit 685", "deposit 368", "deposit 628", "deposit 24");
+        Assert.Equal("[Chest] Farmhand Supply Locker: (T)Hoe Hoe x1, (O)322 Wood Fence x5, (O)685 Bait x5, (O)368 Basic Fertilizer x5, (O)628 Cherry Sapling x1",
+            host.Lines("[Chest]").Last());
+        Assert.Equal(new[] { "[Menu] Parsnip is greyed out; it can't be put in." }, host.Lines("[Menu] Parsnip"));
+    }
 }
