@@ -53,4 +53,19 @@ public class HomesteadFarmhandsRuleTests
             host.Lines("[Chest]").Last());
         Assert.Equal(new[] { "[Menu] Parsnip is greyed out; it can't be put in." }, host.Lines("[Menu] Parsnip"));
     }
+
+    [Fact]
+    public void WorkArea_RefusesTooWideAndUnworkableAreasAndCountsOnlyFreeFieldTiles()
+    {
+        var host = Run(new[] { "money 1000", "rightclick 44 22", "answer Fund1000" }.Concat(Hire(1)).Concat(new[] { "drop 38 19 294", "rightclick 44 22", "answer Worker1Menu", "dialogue",
+            "answer AssignArea", "leftclick 42 21", "leftclick 10 21", "leftclick 41 20", "leftclick 38 19", "buildings" }).ToArray());
+        Assert.Equal(new[]
+        {
+            "[HUD] First corner selected. Move to the opposite corner and click to confirm.",
+            "[HUD] The work area can be at most 25 by 25 tiles.",
+            "[HUD] The selected area contains no tilled or tillable field tiles.",
+            "[HUD] Assigned 15 tiles to Farmer, including 8 current field tiles.",
+        }, host.Lines("[HUD]").TakeLast(4));
+        Assert.Contains("FieldZone=38,19;39,19;40,19;41,19;42,19;38,20;39,20;40,20;41,20;42,20;38,21;39,21;40,21;41,21;42,21;", host.Output);
+    }
 }
