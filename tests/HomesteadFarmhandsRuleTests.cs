@@ -68,4 +68,31 @@ public class HomesteadFarmhandsRuleTests
         }, host.Lines("[HUD]").TakeLast(4));
         Assert.Contains("FieldZone=38,19;39,19;40,19;41,19;42,19;38,20;39,20;40,20;41,20;42,20;38,21;39,21;40,21;41,21;42,21;", host.Output);
     }
+
+    [Fact]
+    public void WorkQueueLogic_ClassifiesEachKindOfWorkIntoItsQueueAndRole()
+    {
+        var host = HostRun.QuantumFarm("FjordAquarium");
+        host.Run(BuildLodge.Concat(new[] { "build garnovex.HomesteadFarmhands_Aquarium 50 30 3 3", "endday", "aquarium_stock 0 698 3 5", "endday", "hs_warp 1",
+            "crop 30 30 472 ripe", "crop 31 30 472 young", "drop 32 30 294", "drop 33 30 16 spawned", "crabpot 20 40 715", "crabpot 22 40", "build Coop 20 26 6 3",
+            "animalin 20 26 Clucky", "putin 20 26 3 4 176", "warp Greenhouse 5 5", "crop 20 5 472 ripe", "hs_warp 1", "farmhands_work" }).ToArray());
+        string[] queue = host.Lines("[INFO QuantumFarm]     Queue ").Select(l => Regex.Replace(l, @"^.*?Queue \d+: | trip \d+", "")).ToArray();
+        foreach (string expected in new[]
+        {
+            "priority 1 greenhouse gathering, Grower — [Greenhouses] Harvest greenhouse crop at Greenhouse (20,5) — (O)24",
+            "priority 2 timed machine gathering, Crabber — [Aquariums] Collect aquarium output at Aquarium50_30 (2,2) — (O)812",
+            "priority 3 barn and coop gathering, Rancher — [Animal care] Gather indoor animal product at Coop (3,4) — (O)176",
+            "priority 4 animal care, Rancher — [Animal care] Pet animal at Coop (0,0) — Clucky",
+            "priority 4 animal care, Rancher — [Animal care] Feed animal at Coop (0,0) — Clucky",
+            "priority 5 crab-pot gathering, Crabber — [Crab pots] Harvest crab pot at Homestead1 (20,40) — (O)715",
+            "priority 6 other gathering, Farmer — [Crops] Harvest crop at Homestead1 (30,30) — (O)24",
+            "priority 6 other gathering, Gardener — [Forage and grounds] Gather forage at Homestead1 (33,30) — (O)16",
+            "priority 7 crab-pot replenishing, Crabber, BLOCKED: waiting for bait in SUPPLIES — [Crab pots] Replenish bait at Homestead1 (22,40)",
+            "priority 8 Aquarium replenishing, Crabber, BLOCKED: waiting for (O)698 in SUPPLIES — [Aquariums] Fulfill aquarium request at Aquarium50_30 (2,2) — (O)698",
+            "priority 9 greenhouse planting, Grower, BLOCKED: waiting for crop seeds in SUPPLIES — [Greenhouses] Plant empty bed at Greenhouse (0,0)",
+            "priority 10 maintenance, Farmer — [Crops] Water crop at Homestead1 (31,30) — 24",
+            "priority 10 maintenance, Gardener — [Forage and grounds] Clear debris at Homestead1 (32,30) — (O)294",
+        })
+            Assert.Contains(expected, queue);
+    }
 }
