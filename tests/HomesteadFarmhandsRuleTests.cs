@@ -95,4 +95,20 @@ public class HomesteadFarmhandsRuleTests
         })
             Assert.Contains(expected, queue);
     }
+
+    [Fact]
+    public void CrabPotBatching_ATripCarriesAtMostTwoCatchTypesAndTakesEveryPotOfThoseTypes()
+    {
+        var host = Run(new[] { "crabpot 20 30 715", "crabpot 22 30 716", "crabpot 24 30 717", "crabpot 26 30 715", "money 1000", "rightclick 44 22", "answer Fund1000" }
+            .Concat(Hire(1)).Concat(new[] { "farmhands_trace start", "time 0700", "ticks 4000", "farmhands_trace stop" }).ToArray());
+        string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
+        string trips = string.Concat(System.Text.Json.JsonDocument.Parse(File.ReadAllText(exported)).RootElement.GetProperty("Samples").EnumerateArray()
+            .Select(e => e.TryGetProperty("Event", out var name) ? name.GetString() switch
+            {
+                "crab-pot-harvested" => $"{e.GetProperty("TaskTile").GetProperty("X")}:{e.GetProperty("ItemId").GetString()} ",
+                "cargo-deposited" => "| ",
+                _ => "",
+            } : ""));
+        Assert.Equal("20:(O)715 22:(O)716 26:(O)715 | 24:(O)717 | ", trips);
+    }
 }
