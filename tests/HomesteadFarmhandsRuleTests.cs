@@ -111,4 +111,28 @@ public class HomesteadFarmhandsRuleTests
             } : ""));
         Assert.Equal("20:(O)715 22:(O)716 26:(O)715 | 24:(O)717 | ", trips);
     }
+
+    [Fact]
+    public void TryAcquire_OneWorkerPerRoleAndADeferredItemWaitsForTheClock()
+    {
+        var host = Run(new[] { "crop 31 30 472 young", "money 1000", "rightclick 44 22", "answer Fund1000" }.Concat(Hire(1)).Concat(Hire(2))
+            .Concat(new[] { "farmhands_trace start", "time 0700", "ticks 30", "farmhands_work", "give (T)WateringCan", "rightclick 40 22", "deposit (T)WateringCan", "closemenu",
+                "ticks 30", "farmhands_work", "ticks 1500", "dirt", "farmhands_trace stop" }).ToArray());
+        Assert.Equal(2, host.Lines("[INFO QuantumFarm]     Queue").Count(l => l.Contains("Farmer trip 1, BLOCKED: The SUPPLIES chest needs a hoe. — [Crops] Water crop at Homestead1 (31,30)")));
+        Assert.Equal("[Dirt] 31,30: wet, crop 472 phase 0", host.Lines("[Dirt]").Single());
+        string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
+        string[] events = System.Text.Json.JsonDocument.Parse(File.ReadAllText(exported)).RootElement.GetProperty("Samples").EnumerateArray()
+            .Where(e => e.TryGetProperty("Event", out var name) && name.GetString()!.StartsWith("assignment-"))
+            .Select(e => $"{e.GetProperty("GameTime")} {e.GetProperty("WorkerKey").GetString()![^7..]} {e.GetProperty("Capability").GetString()} {(e.GetProperty("Event").GetString() == "assignment-acquired" ? "+" : "-")}").ToArray();
+        Assert.Equal(new[] { "700 Worker1 Farmer +", "700 Worker1 Farmer -", "700 Worker1 Gardener +" }, events.Take(3));
+        Assert.Equal("710 Worker2 Farmer +", events.First(e => e.Contains("Worker2")));
+        var holders = new Dictionary<string, string>();
+        foreach (string[] e in events.Select(e => e.Split(' ')))
+        {
+            if (e[3] == "-")
+                Assert.True(holders.Remove(e[2]));
+            else
+                Assert.True(!holders.ContainsValue(e[1]) && holders.TryAdd(e[2], e[1]), string.Join(" ", e));
+        }
+    }
 }
