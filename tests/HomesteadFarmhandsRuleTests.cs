@@ -57,16 +57,16 @@ public class HomesteadFarmhandsRuleTests
     [Fact]
     public void WorkArea_RefusesTooWideAndUnworkableAreasAndCountsOnlyFreeFieldTiles()
     {
-        var host = Run(new[] { "money 1000", "rightclick 44 22", "answer Fund1000" }.Concat(Hire(1)).Concat(new[] { "drop 38 19 294", "rightclick 44 22", "answer Worker1Menu", "dialogue",
-            "answer AssignArea", "leftclick 42 21", "leftclick 10 21", "leftclick 41 20", "leftclick 38 19", "buildings" }).ToArray());
+        var host = Run(new[] { "money 1000", "rightclick 44 22", "answer Fund1000" }.Concat(Hire(1)).Concat(new[] { "drop 39 19 294", "crop 40 19 472 young", "crop 41 19 472 young",
+            "crop 39 20 472 young", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignArea", "leftclick 41 20", "leftclick 10 21", "leftclick 42 21", "leftclick 39 19", "buildings" }).ToArray());
         Assert.Equal(new[]
         {
             "[HUD] First corner selected. Move to the opposite corner and click to confirm.",
             "[HUD] The work area can be at most 25 by 25 tiles.",
             "[HUD] The selected area contains no tilled or tillable field tiles.",
-            "[HUD] Assigned 15 tiles to Farmer, including 8 current field tiles.",
+            "[HUD] Assigned 6 tiles to Farmer, including 3 current field tiles.",
         }, host.Lines("[HUD]").TakeLast(4));
-        Assert.Contains("FieldZone=38,19;39,19;40,19;41,19;42,19;38,20;39,20;40,20;41,20;42,20;38,21;39,21;40,21;41,21;42,21;", host.Output);
+        Assert.Contains("FieldZone=39,19;40,19;41,19;39,20;40,20;41,20;", host.Output);
     }
 
     [Fact]
@@ -126,6 +126,7 @@ public class HomesteadFarmhandsRuleTests
             .Select(e => $"{e.GetProperty("GameTime")} {e.GetProperty("WorkerKey").GetString()![^7..]} {e.GetProperty("Capability").GetString()} {(e.GetProperty("Event").GetString() == "assignment-acquired" ? "+" : "-")}").ToArray();
         Assert.Equal(new[] { "700 Worker1 Farmer +", "700 Worker1 Farmer -", "700 Worker1 Gardener +" }, events.Take(3));
         Assert.Equal("710 Worker2 Farmer +", events.First(e => e.Contains("Worker2")));
+        Assert.True(events.Count(e => e.EndsWith("Gardener +")) > 1, "a released role is acquired again");
         var holders = new Dictionary<string, string>();
         foreach (string[] e in events.Select(e => e.Split(' ')))
         {
