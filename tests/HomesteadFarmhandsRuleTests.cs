@@ -115,7 +115,7 @@ public class HomesteadFarmhandsRuleTests
     [Fact]
     public void TryAcquire_OneWorkerPerRoleAndADeferredItemWaitsForTheClock()
     {
-        var host = Run(new[] { "crop 31 30 472 young", "money 1000", "rightclick 44 22", "answer Fund1000" }.Concat(Hire(1)).Concat(Hire(2))
+        var host = Run(new[] { "crop 31 30 472 young", "drop 33 30 16 spawned", "money 1000", "rightclick 44 22", "answer Fund1000" }.Concat(Hire(1)).Concat(Hire(2))
             .Concat(new[] { "farmhands_trace start", "time 0700", "ticks 30", "farmhands_work", "give (T)WateringCan", "rightclick 40 22", "deposit (T)WateringCan", "closemenu",
                 "ticks 30", "farmhands_work", "ticks 1500", "dirt", "farmhands_trace stop" }).ToArray());
         Assert.Equal(2, host.Lines("[INFO QuantumFarm]     Queue").Count(l => l.Contains("Farmer trip 1, BLOCKED: The SUPPLIES chest needs a hoe. — [Crops] Water crop at Homestead1 (31,30)")));
@@ -124,8 +124,8 @@ public class HomesteadFarmhandsRuleTests
         string[] events = System.Text.Json.JsonDocument.Parse(File.ReadAllText(exported)).RootElement.GetProperty("Samples").EnumerateArray()
             .Where(e => e.TryGetProperty("Event", out var name) && name.GetString()!.StartsWith("assignment-"))
             .Select(e => $"{e.GetProperty("GameTime")} {e.GetProperty("WorkerKey").GetString()![^7..]} {e.GetProperty("Capability").GetString()} {(e.GetProperty("Event").GetString() == "assignment-acquired" ? "+" : "-")}").ToArray();
-        Assert.Equal(new[] { "700 Worker1 Farmer +", "700 Worker1 Farmer -", "700 Worker1 Gardener +" }, events.Take(3));
-        Assert.Equal("710 Worker2 Farmer +", events.First(e => e.Contains("Worker2")));
+        // the Gardener's forage tops the queue; while it is held, the Farmer skips it, takes the other worker, defers its water job and waits for 7:10
+        Assert.Equal(new[] { "700 Worker1 Gardener +", "700 Worker2 Farmer +", "700 Worker2 Farmer -", "710 Worker2 Farmer +" }, events.Take(4));
         Assert.True(events.Count(e => e.EndsWith("Gardener +")) > 1, "a released role is acquired again");
         var holders = new Dictionary<string, string>();
         foreach (string[] e in events.Select(e => e.Split(' ')))
