@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace QuantumFarm.Tests;
@@ -19,6 +20,11 @@ public class HomesteadFarmhandsRuleTests
         host.Run(BuildLodge.Concat(lines).ToArray());
         return host;
     }
+
+    /// <summary>The exported movement trace's work and assignment events, as (event name, sample).</summary>
+    private static IEnumerable<(string Event, JsonElement Sample)> TraceEvents(HostRun host)
+        => JsonDocument.Parse(File.ReadAllText(host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1])).RootElement
+            .GetProperty("Samples").EnumerateArray().Where(e => e.TryGetProperty("Event", out _)).Select(e => (e.GetProperty("Event").GetString() ?? "", e));
 
     private static string[] Hud(HostRun host) => host.Lines("[HUD]").Select(l => Regex.Replace(l, @"^\[HUD\] [A-Z][a-z]+ was", "[HUD] W was")).ToArray();
 
@@ -101,14 +107,12 @@ public class HomesteadFarmhandsRuleTests
     {
         var host = Run(new[] { "crabpot 20 30 715", "crabpot 22 30 716", "crabpot 24 30 717", "crabpot 26 30 715", "money 1000", "rightclick 44 22", "answer Fund1000" }
             .Concat(Hire(1)).Concat(new[] { "farmhands_trace start", "time 0700", "ticks 4000", "farmhands_trace stop" }).ToArray());
-        string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
-        string trips = string.Concat(System.Text.Json.JsonDocument.Parse(File.ReadAllText(exported)).RootElement.GetProperty("Samples").EnumerateArray()
-            .Select(e => e.TryGetProperty("Event", out var name) ? name.GetString() switch
-            {
-                "crab-pot-harvested" => $"{e.GetProperty("TaskTile").GetProperty("X")}:{e.GetProperty("ItemId").GetString()} ",
-                "cargo-deposited" => "| ",
-                _ => "",
-            } : ""));
+        string trips = string.Concat(TraceEvents(host).Select(e => e.Event switch
+        {
+            "crab-pot-harvested" => $"{e.Sample.GetProperty("TaskTile").GetProperty("X")}:{e.Sample.GetProperty("ItemId").GetString()} ",
+            "cargo-deposited" => "| ",
+            _ => "",
+        }));
         Assert.Equal("20:(O)715 22:(O)716 26:(O)715 | 24:(O)717 | ", trips);
     }
 
@@ -120,10 +124,8 @@ public class HomesteadFarmhandsRuleTests
                 "ticks 30", "farmhands_work", "ticks 1500", "dirt", "farmhands_trace stop" }).ToArray());
         Assert.Equal(2, host.Lines("[INFO QuantumFarm]     Queue").Count(l => l.Contains("Farmer trip 1, BLOCKED: The SUPPLIES chest needs a hoe. — [Crops] Water crop at Homestead1 (31,30)")));
         Assert.Equal("[Dirt] 31,30: wet, crop 472 phase 0", host.Lines("[Dirt]").Single());
-        string exported = host.Lines("[INFO QuantumFarm] Farmhand movement trace exported to ")[0].Split(" exported to ")[1];
-        string[] events = System.Text.Json.JsonDocument.Parse(File.ReadAllText(exported)).RootElement.GetProperty("Samples").EnumerateArray()
-            .Where(e => e.TryGetProperty("Event", out var name) && name.GetString()!.StartsWith("assignment-"))
-            .Select(e => $"{e.GetProperty("GameTime")} {e.GetProperty("WorkerKey").GetString()![^7..]} {e.GetProperty("Capability").GetString()} {(e.GetProperty("Event").GetString() == "assignment-acquired" ? "+" : "-")}").ToArray();
+        string[] events = TraceEvents(host).Where(e => e.Event.StartsWith("assignment-")).Select(e =>
+            $"{e.Sample.GetProperty("GameTime")} {e.Sample.GetProperty("WorkerKey").GetString()![^7..]} {e.Sample.GetProperty("Capability").GetString()} {(e.Event == "assignment-acquired" ? "+" : "-")}").ToArray();
         // the Gardener's forage tops the queue; while it is held, the Farmer skips it, takes the other worker, defers its water job and waits for 7:10
         Assert.Equal(new[] { "700 Worker1 Gardener +", "700 Worker2 Farmer +", "700 Worker2 Farmer -", "710 Worker2 Farmer +" }, events.Take(4));
         Assert.True(events.Count(e => e.EndsWith("Gardener +")) > 1, "a released role is acquired again");
