@@ -16,4 +16,30 @@ public class QuantumFarmRuleTests
         Assert.Equal(new[] { "False", "StardewValley.Buildings.Stable[]", "False", "True", "True", "True" }, host.Lines("[API]").Select(l => l[(l.IndexOf("returned ") + 9)..]));
         Assert.Contains("[Horse] Horse at Homestead1 56,16; stables Farm 5,10, Homestead1 55,14", host.Output);
     }
+
+    [Fact]
+    public void MorningWakeCycleShowsTheNextJokeEverySevenSecondsAndRestartsEachNight()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("drawntext", "morning 31", $"screenshot {host.GamePath}/a.png", "morning 7", $"screenshot {host.GamePath}/b.png", "endday", "ticks 2", "morning 2");
+        var jokes = System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(Path.Combine(HostRun.Root, "006_QuantumFarm", "assets", "dad-jokes.json")))!.ToList();
+        int[] shown = host.Lines("[Drawn] ").Select(l => jokes.IndexOf(l["[Drawn] ".Length..])).Where(i => i >= 0).Distinct().ToArray();
+        Assert.Equal(2, shown.Length);
+        Assert.Equal((shown[0] + 1) % jokes.Count, shown[1]); // seven seconds later, the catalogue's next joke
+        // the first night's countdown ran out, so the second night's screens advanced at once; a new night starts its own 30 seconds
+        Assert.Equal(new[] { "ShippingMenu at 0s", "LevelUpMenu at 30s", "LevelUpMenu at 30s", "SaveGameMenu at 30s", "ShippingMenu at 0s", "LevelUpMenu at 0s", "LevelUpMenu at 0s", "SaveGameMenu at 0s", "ShippingMenu at 0s" },
+            host.Lines("[Menu] night screen ").Select(l => l["[Menu] night screen ".Length..]));
+    }
+
+    [Fact]
+    public void MainFarmProgressionScopeRestoresTheFrozenPlotsObjectsAndNetMetadataAfterTheNight()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "qf_test setup confirm", "qf_test assign", "endday", "objects Farm", "press F9", "answer Yes", "endday", "objects Farm", $"{Api} Verify world");
+        string[] objects = host.Lines("[Object]");
+        Assert.True(objects.Length > 100);
+        Assert.Equal(objects[..(objects.Length / 2)].Order(), objects[(objects.Length / 2)..].Order()); // the offline owners' plots come back as they were
+        Assert.DoesNotContain("[FAIL] Main Farm object, terrain, and animal net dictionaries retain complete reassignment metadata", host.Output);
+        Assert.Contains("[HUD] Repeating-day mode: spring 1, Year 1.", host.Output);
+    }
 }
