@@ -32,13 +32,19 @@ public class QuantumFarmRuleTests
     }
 
     [Fact]
-    public void MainFarmProgressionScopeRestoresTheFrozenPlotsObjectsAndNetMetadataAfterTheNight()
+    public void MainFarmProgressionScopeRestoresFrozenPlotsAndOvernightWeedsNeitherLandOnACropNorStayOnAFrozenPlot()
     {
         var host = HostRun.QuantumFarm();
-        host.Run("ticks 10", "qf_test setup confirm", "qf_test assign", "endday", "objects Farm", "press F9", "answer Yes", "endday", "objects Farm", $"{Api} Verify world");
+        // the host's whole homestead is a field, and so are main-farm plots 1 (the host's, played) and 2 (an offline fixture player's, frozen)
+        host.Run("ticks 10", "qf_test setup confirm", "qf_test assign", "hs_warp 1", "plant 745 0 0 80 65 1", "warp Farm 30 30", "plant 745 0 0 39 36 1", "endday", "objects Farm", "terrain Farm",
+            "press F9", "answer Yes", "endday", "endday", "objects Farm", "terrain Farm", "terrain Homestead1", $"{Api} Verify world");
         string[] objects = host.Lines("[Object]");
         Assert.True(objects.Length > 100);
-        Assert.Equal(objects[..(objects.Length / 2)].Order(), objects[(objects.Length / 2)..].Order()); // the offline owners' plots come back as they were
+        Assert.Equal(objects[..(objects.Length / 2)].Order(), objects[(objects.Length / 2)..].Order()); // the frozen plots' objects come back
+        string[] terrain = host.Lines("[Terrain]");
+        Assert.Equal(terrain[0], terrain[1]); // no overnight weed left on a frozen plot
+        Assert.Equal("[Terrain] HoeDirt 5200", terrain[2]); // nor on a crop
+        Assert.DoesNotContain("[SMAPI] Usage: endday", host.Output); // a night that threw on a taken tile
         Assert.DoesNotContain("[FAIL] Main Farm object, terrain, and animal net dictionaries retain complete reassignment metadata", host.Output);
         Assert.Contains("[HUD] Repeating-day mode: spring 1, Year 1.", host.Output);
     }
