@@ -48,4 +48,21 @@ public class QuantumFarmRuleTests
         Assert.DoesNotContain("[FAIL] Main Farm object, terrain, and animal net dictionaries retain complete reassignment metadata", host.Output);
         Assert.Contains("[HUD] Repeating-day mode: spring 1, Year 1.", host.Output);
     }
+
+    [Fact]
+    public void BuildingPlacementPolicyCountsUpgradeFamiliesAndEveryFarmPerPlayerButLetsUpgradesThrough()
+    {
+        const string Bin = "blueprint \"Shipping Bin\"";
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 100000", "give (O)388 1500", "give (O)390 999", "press F8", "hold (T)dortatro.QuantumFarm_HomesteadAdmin", "hs_warp 1",
+            "usetool 30 40", "answer Coop", "clicktile 30 30", "usetool 30 40", "answer Coop", "clicktile 38 30", "usetool 30 40", "answer Coop", "clicktile 46 30",
+            "carpenterat Homestead1", "blueprint \"Big Coop\"", "clicktile 31 31", "cancel", "endday", "endday", "endday",
+            "carpenterat Homestead1", "blueprint Coop", Bin, "clicktile 40 36", "cancel", "endday", "carpenterat Homestead1", Bin, "clicktile 44 36", "cancel", "endday",
+            "carpenter", Bin, "clicktile 30 12", "cancel", "endday", "carpenterat Homestead1", Bin, "cancel",
+            "farmhand Bob", "as Bob money 100000", "as Bob give (O)388 999", "as Bob give (O)390 999", "as Bob carpenterat Homestead2", "as Bob blueprint Coop");
+        Assert.Contains("[Menu] Choose a Coop to upgrade to Big Coop.", host.Output); // an upgrade adds no building of the family
+        // two coops and a Big Coop make three of the Coop family; two bins on the homestead and one on the main farm make three bins
+        Assert.Equal(new[] { "[HUD] Coop can't be built here.", "[HUD] Shipping Bin can't be built here." }, host.Lines("[HUD]").Where(l => l.Contains("can't")));
+        Assert.Contains("[Bob] [Menu] Choose a site for the Coop.", host.Output); // the host's buildings don't count for Bob
+    }
 }
