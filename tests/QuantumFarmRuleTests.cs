@@ -65,4 +65,31 @@ public class QuantumFarmRuleTests
         Assert.Equal(new[] { "[HUD] Coop can't be built here.", "[HUD] Shipping Bin can't be built here." }, host.Lines("[HUD]").Where(l => l.Contains("can't")));
         Assert.Contains("[Bob] [Menu] Choose a site for the Coop.", host.Output); // the host's buildings don't count for Bob
     }
+
+    [Fact]
+    public void PairedStablePlacementWaitsForTheOpenMenuIsCancelledWhenItsMenuClosesAndIsOfferedFreeAfterReloading()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("ticks 10", "money 30000", "give (O)709 200", "give (O)335 10", "carpenter", "blueprint Stable", "clicktile 30 12", "ticks 5", "menu",
+            "cancel", "ticks 5", "closemenu", "ticks 5", "reload", "ticks 5", "clicktile 50 20", "player");
+        Assert.Contains("[Menu] CarpenterMenu: None on Farm", host.Output); // Robin's first menu stays until the player closes it
+        Assert.Equal(new[] { "[HUD] Now place the linked stable on Host's Homestead.", "[HUD] Linked stable placement was cancelled; the first stable remains under construction.",
+            "[HUD] Your earlier stable is missing its linked counterpart. Finish placing it after the current menu closes; no second payment is required.",
+            "[HUD] Now place the linked stable on Host's Homestead.", "[HUD] Robin started both linked stables. They share one horse." }, host.Lines("[HUD]"));
+        Assert.Contains("money 20000g", host.Lines("[Player] Host")[0]);
+    }
+
+    [Fact]
+    public void StableFixturePlacementTakesTheNearestClearSiteBesideTheHouseOrRefuses()
+    {
+        var host = HostRun.QuantumFarm();
+        // Homestead1's house stands at 59,10 (9x6) with its porch at 64,16; the host's main-farm house at 9,6 (9x6)
+        host.Run("ticks 10", "chest Homestead1 56 14 388 1", "chest Homestead1 69 14 388 1", "chest Farm 6 10 388 1", "chest Farm 19 10 388 1",
+            $"{Api} EnsurePairedStableFixturesForValidation 1", "horses", "farmhand Bob", "chest Homestead2 64 16 388 1",
+            $"{Api} EnsurePairedStableFixturesForValidation 2", $"{Api} EnsurePairedStableFixturesForValidation 99");
+        // chests block the sites nearest each side, and the main farm keeps its west edge (x < 5) clear
+        Assert.Equal(new[] { "[Stable] at Farm 20,10, owner 1, construction 0 days, horse none", "[Stable] at Homestead1 70,14, owner 1, construction 0 days, horse none" }, host.Lines("[Stable]"));
+        Assert.Contains("[API] EnsurePairedStableFixturesForValidation failed: No safe stable site beside Bob's house on Homestead2;", host.Output); // a chest on the porch
+        Assert.Contains("[API] EnsurePairedStableFixturesForValidation failed: The stable fixture owner does not exist in this save.", host.Output);
+    }
 }
