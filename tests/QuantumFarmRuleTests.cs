@@ -84,11 +84,11 @@ public class QuantumFarmRuleTests
     {
         var host = HostRun.QuantumFarm();
         // Homestead1's house stands at 59,10 (9x6) with its porch at 64,16; the host's main-farm house at 9,6 (9x6)
-        host.Run("ticks 10", "chest Homestead1 56 14 388 1", "chest Homestead1 69 14 388 1", "chest Farm 6 10 388 1", "chest Farm 19 10 388 1",
+        host.Run("ticks 10", "chest Homestead1 56 14 388 1", "chest Homestead1 69 14 388 1", "chest Farm 8 10 388 1", "chest Farm 18 10 388 1",
             $"{Api} EnsurePairedStableFixturesForValidation 1", "horses", "farmhand Bob", "chest Homestead2 64 16 388 1",
             $"{Api} EnsurePairedStableFixturesForValidation 2", $"{Api} EnsurePairedStableFixturesForValidation 99");
         // chests block the sites nearest each side, and the main farm keeps its west edge (x < 5) clear
-        Assert.Equal(new[] { "[Stable] at Farm 20,10, owner 1, construction 0 days, horse none", "[Stable] at Homestead1 70,14, owner 1, construction 0 days, horse none" }, host.Lines("[Stable]"));
+        Assert.Equal(new[] { "[Stable] at Farm 19,10, owner 1, construction 0 days, horse none", "[Stable] at Homestead1 70,14, owner 1, construction 0 days, horse none" }, host.Lines("[Stable]"));
         Assert.Contains("[API] EnsurePairedStableFixturesForValidation failed: No safe stable site beside Bob's house on Homestead2;", host.Output); // a chest on the porch
         Assert.Contains("[API] EnsurePairedStableFixturesForValidation failed: The stable fixture owner does not exist in this save.", host.Output);
     }
