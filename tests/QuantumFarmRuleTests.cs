@@ -92,4 +92,17 @@ public class QuantumFarmRuleTests
         Assert.Contains("[API] EnsurePairedStableFixturesForValidation failed: No safe stable site beside Bob's house on Homestead2;", host.Output); // a chest on the porch
         Assert.Contains("[API] EnsurePairedStableFixturesForValidation failed: The stable fixture owner does not exist in this save.", host.Output);
     }
+
+    [Fact]
+    public void EnchantedGroveRugWaitsForRoomWakesOnAnyPlayersEventAndReturnsBesideABlockedTile()
+    {
+        const string Rug = "(F)dortatro.QuantumFarm_EnchantedGroveRug";
+        var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
+        // a full inventory of 36 stacks, the last a lightning rod
+        host.Run(Enumerable.Range(100, 35).Select(i => $"give (O){i}").Concat(new[] { "give (BC)9", "ticks 130", "farmhand Bob", "as Bob eventseen 908074",
+            "place (BC)9 5 6", "ticks 70", $"place {Rug} 5 5", "ticks 2", "step 5 5", "player", "step 30 14", "player" }).ToArray());
+        Assert.Equal(new[] { "[HUD] Make room in your inventory to receive the Nexus Pad.", "[HUD] The farm warp has become a movable Nexus Pad for your farmhouse." }, host.Lines("[HUD]"));
+        // Bob's event wakes the host's pad; the rod on the pad's south tile sends the host back to its north tile
+        Assert.Equal(new[] { "Custom_EnchantedGrove 30,15;", "FarmHouse 5,4;" }, host.Lines("[Player] Host").Select(l => string.Join(' ', l.Split(' ')[5..7])));
+    }
 }
