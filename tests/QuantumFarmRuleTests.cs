@@ -105,4 +105,16 @@ public class QuantumFarmRuleTests
         // Bob's event wakes the host's pad; the rod on the pad's south tile sends the host back to its north tile
         Assert.Equal(new[] { "Custom_EnchantedGrove 30,15;", "FarmHouse 5,4;" }, host.Lines("[Player] Host").Select(l => string.Join(' ', l.Split(' ')[5..7])));
     }
+
+    [Fact]
+    public void SlimeBreedingClassifiesEveryTierPairsTheHighestFirstAndTwoTroughsCarryFivePairs()
+    {
+        var host = HostRun.QuantumFarm();
+        string[] slimes = { "150 0 200", "220 40 40", "60 60 220", "60 60 220", "0 255 0" }; // purple, red, blue, blue, green
+        host.Run(new[] { "ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
+            "endday", "endday", "endday", "warp SlimeHutch 5 5", "slime 255 165 0 male \"Tiger Slime\"", "slime 255 165 0 female \"Tiger Slime\"" }
+            .Concat(slimes.SelectMany(c => new[] { $"slime {c} male", $"slime {c} female" })).Concat(new[] { "troughs 2", "endday", "objects SlimeHutch" }).ToArray());
+        // six like pairs, five carried: the green pair lays nothing; the two blue pairs share one stack
+        Assert.Equal(new[] { "Blue", "Red", "Purple", "Tiger" }, host.Lines("[Object]").Select(l => l.Split(' ')[1]));
+    }
 }
