@@ -103,13 +103,25 @@ public class QuantumFarmTravelTests
     public void Q8_TestHarnessAddsFixturePlayersVerifiesAndCleansUp()
     {
         var host = HostRun.QuantumFarm();
-        host.Run("qf_test setup confirm", "qf_test assign", "qf_test players", "hs_audit", "qf_test verify", "qf_test cleanup confirm", "qf_test players");
+        host.Run("qf_test setup confirm", "qf_test assign", "qf_test players", "qf_test status", "hs_audit", "qf_test verify", "qf_test cleanup confirm", "qf_test players");
         Assert.Contains("[INFO QuantumFarm] Added 11 QuantumFarm fixture player(s); 11 fixture players now exist.", host.Output);
         Assert.Contains("[INFO QuantumFarm]   QF Test 12 [-7443999999999999988] -> Homestead12, plot=12, offline", host.Output);
         Assert.Contains("[INFO QuantumFarm] Homestead audit complete: 0 error(s), 0 warning(s), 12 assigned player(s).", host.Output);
-        Assert.Matches(@"QuantumFarm integration result: \d+ passed, \d+ failed\.", host.Lines("[ERROR QuantumFarm] QuantumFarm integration result:").Concat(host.Lines("[INFO QuantumFarm] QuantumFarm integration result:")).Last());
+        // the three failures left are the host's doorway, which the console setup never installs (the API suite's Setup does)
+        Assert.Equal("[ERROR QuantumFarm] QuantumFarm integration result: 1940 passed, 3 failed.", host.Lines("[ERROR QuantumFarm] QuantumFarm integration result:").Last());
+        Assert.All(host.Lines("[ERROR QuantumFarm] [FAIL]"), line => Assert.Matches("outdoor Homestead entrance upgrade|cliff entrance has|return cave at x=42", line));
         Assert.DoesNotContain("test command failed", host.Output);
         Assert.Contains("[INFO QuantumFarm] Removed 11 QuantumFarm fixture player(s) and reconciled assignments.", host.Output);
+        Assert.Contains("[INFO QuantumFarm] QuantumFarm test roster: 1 eligible player(s), 0 fixture(s).", host.Output);
+    }
+
+    [Fact]
+    public void Q24_QuantumFarmSuiteAddsFixturePlayersInstallsTheHostDoorwayAndPasses()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { "Preflight", "Setup", "Update", "Verify", "Cleanup" }.Select(m => $"api dortatro.QuantumFarm {m} quantumfarm").Append("qf_test players").ToArray());
+        Assert.Equal(new[] { "[API] State=READY", "[API] State=RUNNING", "[API] State=READY", "[API] State=PASSED" }, host.Lines("[API] State="));
+        Assert.Contains("[API] Message=All 1943 quantumfarm assertions passed.", host.Output);
         Assert.Contains("[INFO QuantumFarm] QuantumFarm test roster: 1 eligible player(s), 0 fixture(s).", host.Output);
     }
 

@@ -14,7 +14,7 @@ namespace StardewHost
         private void AddH10Commands()
         {
             this.Add("keep", "keep <name> <modId> <method> [args]: calls a mod's API method and keeps its text result as $name", a => Keep(a[0], a[1], a[2], a.Skip(3).ToArray()));
-            this.Add("damage", "damage <name>: changes one character in the middle of a kept text, as a damaged payload", a => Kept[a[0]] = Kept[a[0]].Remove(Kept[a[0]].Length / 2, 1).Insert(Kept[a[0]].Length / 2, Kept[a[0]][Kept[a[0]].Length / 2] == 'x' ? "y" : "x"));
+            this.Add("damage", "damage <name>: changes one letter of a word in the middle of a kept text, as a damaged but well-formed payload", a => { string text = Kept[a[0]]; int i = text.Length / 2; while (i < text.Length - 1 && !(char.IsLower(text[i]) && char.IsLower(text[i - 1]))) i++; Kept[a[0]] = text.Remove(i, 1).Insert(i, text[i] == 'x' ? "y" : "x"); });
             this.Add("plant", "plant <seedId> <x> <y> <width> <height> <phase>: plants a field of crops at a growth phase on the player's location", a => Plant(a[0], int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]), int.Parse(a[4]), int.Parse(a[5])));
             this.Add("learnrecipe", "learnrecipe <name>: the player learns a crafting recipe", a => Game1.player.craftingRecipes[string.Join(' ', a)] = 0);
             this.Add("terrain", "terrain [location]: counts the terrain features of a location by kind", a => HostOutput.Print("Terrain", string.Join(", ", (a.Length > 0 ? Game1.getLocationFromName(a[0])! : Game1.currentLocation).terrainFeatures.Values.GroupBy(f => f.GetType().Name).OrderBy(g => g.Key).Select(g => $"{g.Key} {g.Count()}"))));

@@ -70,7 +70,7 @@ namespace StardewValley
             return wall == null || wall.Properties.ContainsKey("Passable") || wall.TileIndexProperties.ContainsKey("Passable");
         }
 
-        public bool isTilePlaceable(Vector2 v, bool itemIsPassable = false) => this.isTileOnMap(v) && this.isTilePassable(v) && this.doesTileHaveProperty((int)v.X, (int)v.Y, "NoFurniture", "Back") == null;
+        public bool isTilePlaceable(Vector2 v, bool itemIsPassable = false) => this.isTileOnMap(v) && this.isTilePassable(v) && !this.isWaterTile((int)v.X, (int)v.Y) && this.doesTileHaveProperty((int)v.X, (int)v.Y, "NoFurniture", "Back") == null;
 
         /// <summary>Whether anything in the mask stands on the tile.</summary>
         public virtual bool IsTileOccupiedBy(Vector2 tile, CollisionMask collisionMask = CollisionMask.All, CollisionMask ignorePassables = CollisionMask.None, bool useFarmerTile = false)

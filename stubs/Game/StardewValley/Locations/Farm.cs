@@ -34,7 +34,7 @@ namespace StardewValley.Locations
     {
         public FarmHouse() { }
 
-        public FarmHouse(string mapPath, string name) : base(mapPath, name) { }
+        public FarmHouse(string mapPath, string name) : base(mapPath, name) => this.furniture.Add(new Objects.BedFurniture { ItemId = "2048", Name = "Bed", TileLocation = new Vector2(9, 8) });
 
         public virtual Farmer? owner => Game1.getAllFarmers().FirstOrDefault(f => f.homeLocation.Value == this.NameOrUniqueName);
 
