@@ -214,4 +214,71 @@ public class QuantumFarmTravelTests
         Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,45;", host.Lines("[Alex] [Player] Alex (id 2) at").Single());
         Assert.Contains("[PASS] Homestead2: owner=Alex,", host.Output);
     }
+
+    [Fact]
+    public void PlayerRoster_StaleAndDuplicateClaimsAreFreedPresetAccessIsKeptAndAThirteenthPlayerGoesWithout()
+    {
+        var host = HostRun.QuantumFarm();
+        string key = "dortatro.QuantumFarm/";
+        host.Run(new[] { $"locationdata Homestead3 {key}OwnerId 1", $"locationdata Homestead4 {key}OwnerId 99", $"locationdata Homestead4 {key}AccessLevel Private", $"locationdata Homestead2 {key}AccessLevel Communal" }
+            .Concat(new[] { "Alex", "Bob", "Cat", "Dan", "Eve", "Fay", "Gus", "Hal", "Ivy", "Jon", "Kim", "Lou" }.Select(name => "farmhand " + name))
+            .Concat(new[] { "hs_audit", "qf_test players", "ts_warp Lou homestead" }).ToArray());
+        // the host keeps Homestead1 over its duplicate claim on 3; player 99's claim on 4 is dropped with its access level
+        Assert.Contains("[PASS] Homestead1: owner=Host, access=Visitors", host.Output);
+        Assert.Contains("[PASS] Homestead2: owner=Alex, access=Communal", host.Output);
+        Assert.Contains("[PASS] Homestead3: owner=Bob, access=Visitors", host.Output);
+        Assert.Contains("[PASS] Homestead4: owner=Cat, access=Visitors", host.Output);
+        Assert.Contains("[INFO QuantumFarm] Homestead audit complete: 0 error(s), 0 warning(s), 12 assigned player(s).", host.Output);
+        Assert.All(host.Lines("[WARN QuantumFarm] No unassigned homestead"), line => Assert.EndsWith("is available for Lou.", line));
+        Assert.Contains("[WARN QuantumFarm]   Lou [13] -> UNASSIGNED", host.Output);
+        Assert.Contains("[ERROR QuantumFarm] Lou: Lou has no assigned Homestead.", host.Output);
+    }
+
+    [Fact]
+    public void AdminWarp_TheHostsRequestWarpsTheFarmhandOnItsOwnScreenTheHostLocallyAndBadCommandsAreRefused()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("farmhand Alex", "as Alex warp Town 10 10", "ts_warp Alex farm", "as Alex player", "warp Town 5 5", "ts_warp Host farm", "player",
+            "as Alex ts_warp Host farm", "ts_warp Alex", "ts_warp Alex toplayer", "ts_warp Alex moon", "ts_warp Alex toplayer nobody");
+        Assert.Contains("[INFO QuantumFarm] Alex: Warped Alex to their Main Farm plot.", host.Output);
+        Assert.StartsWith("[Alex] [Player] Alex (id 2) at Farm 11,27;", host.Lines("[Alex] [Player]").Single());
+        // the host's own warp runs locally: no request is sent and its result has no player prefix
+        Assert.Contains("[INFO QuantumFarm] Warped Host to their Main Farm plot.", host.Output);
+        Assert.Single(host.Lines("[INFO QuantumFarm] Sent farm recovery warp"));
+        Assert.StartsWith("[Player] Host (id 1) at Farm 11,9;", host.Lines("[Player] Host").Single());
+        Assert.Contains("[Alex] [ERROR QuantumFarm] ts_warp requires the multiplayer host to load a save.", host.Output);
+        Assert.Equal(3, host.Lines("[ERROR QuantumFarm] Usage: ts_warp <player> farm | homestead | tome | toplayer <player>").Length);
+        Assert.Contains("[ERROR QuantumFarm] No online destination player is named 'nobody'.", host.Output);
+    }
+
+    [Fact]
+    public void OwnershipSnapshots_FarmhandsFollowTheHostsBroadcastsAndAnsweredRequestsAlsoAfterTheHostReloads()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("endday", "farmhand Alex", "press F9", "answer Yes", "farmhand Bob", "press F9", "answer Yes",
+            "reload", "hs_doorway_install 1", "warp Farm 19 5", "step 19 3", "answer Access", "answer Private", "as Bob hs_warp 1", "as Bob player");
+        // Alex takes the start broadcast; Bob, joining later, the answer to his own request; both take the stop broadcast
+        Assert.Equal(new[] { "[Alex] [HUD] Repeating-day mode is active.", "[Bob] [HUD] Repeating-day mode is active.", "[Alex] [HUD] Repeating-day mode stopped.", "[Bob] [HUD] Repeating-day mode stopped." },
+            host.Output.Split('\n').Where(l => l.Contains("] [HUD] Repeating-day mode")).Select(l => l.Split(". ")[0] + ".").ToArray());
+        // after the reload the host's new session reaches Bob: his cached view of Homestead1 turns Private
+        Assert.Contains("[Bob] [HUD] That homestead is private.", host.Output);
+        Assert.DoesNotContain("at Homestead1", host.Lines("[Bob] [Player]").Single());
+    }
+
+    [Fact]
+    public void DoorwaySchedule_AFarDeadlineIsCappedAtTwoDaysAndRepeatedDaysStillCountTowardsIt()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run("playerdata dortatro.QuantumFarm/DoorwayCompletionDay 40", "endday", "mapaction Carpenter", "press F9", "answer Yes", "ticks 1",
+            "mapaction Carpenter", "endday", "mapaction Carpenter", "endday");
+        Assert.Equal(new[]
+        {
+            "[INFO QuantumFarm] Rebased Host's Homestead doorway deadline from day 40 to 4 after the construction clock moved from 2 to 2.",
+            "[INFO QuantumFarm] Rebased Host's Homestead doorway deadline from day 4 to 3 after the construction clock moved from 2 to 1.",
+            "[INFO QuantumFarm] Rebased Host's Homestead doorway deadline from day 3 to 2 after the construction clock moved from 2 to 1.",
+            "[INFO QuantumFarm] Rebased Host's Homestead doorway deadline from day 2 to 1 after the construction clock moved from 2 to 1.",
+        }, host.Lines("[INFO QuantumFarm] Rebased"));
+        Assert.Equal(new[] { "in 2 days.", "in 2 days.", "tomorrow." }, host.Lines("[Dialogue] Robin is working").Select(l => l.Split(" ready ")[1]).ToArray());
+        Assert.Single(host.Lines("[HUD] Robin finished your paired outdoor Homestead entrances."));
+    }
 }
