@@ -44,7 +44,7 @@ public class QuantumFarmRuleTests
         string[] terrain = host.Lines("[Terrain]");
         Assert.Equal(terrain[0], terrain[1]); // no overnight weed left on a frozen plot
         Assert.Equal("[Terrain] HoeDirt 5200", terrain[2]); // nor on a crop
-        Assert.DoesNotContain("[SMAPI] Usage: endday", host.Output); // a night that threw on a taken tile
+        Assert.DoesNotContain("night update failed", host.Output); // a night that threw on a taken tile
         Assert.DoesNotContain("[FAIL] Main Farm object, terrain, and animal net dictionaries retain complete reassignment metadata", host.Output);
         Assert.Contains("[HUD] Repeating-day mode: spring 1, Year 1.", host.Output);
     }

@@ -128,7 +128,10 @@ namespace StardewHost
             Game1.timeOfDay = 600;
             Game1.stats.DaysPlayed++;
             foreach (GameLocation location in Game1.locations.ToList().Where(l => !Commands.SkipDayUpdate.Remove(l.NameOrUniqueName)))
-                location.DayUpdate(Game1.dayOfMonth);
+            {
+                try { location.DayUpdate(Game1.dayOfMonth); }
+                catch (Exception ex) { HostOutput.Print("ERROR game", $"{location.NameOrUniqueName}'s night update failed: {ex.Message}"); }
+            }
             ModEvents.Raise(new SavingEventArgs());
             foreach (Farmer farmer in Game1.getAllFarmers())
             {
