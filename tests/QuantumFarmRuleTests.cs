@@ -10,7 +10,7 @@ public class QuantumFarmRuleTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", $"{Api} RoutePairedStableHorseForValidation 1 Farm", $"{Api} EnsurePairedStableFixturesForValidation 1",
-            $"{Api} ValidatePairedStableFixturePlacement 1", "apiat dortatro.QuantumFarm ConfigurePairedStablesForValidation Farm@5,10 Homestead1@55,14 1",
+            $"{Api} ValidatePairedStableFixturePlacement 1", $"{Api} ConfigurePairedStablesForValidation Farm@5,10 Homestead1@55,14 1",
             $"{Api} ValidatePairedStableFixturePlacement 1", $"{Api} RoutePairedStableHorseForValidation 1 Homestead1", "horses");
         // the fixtures stand beside each farmhouse's porch; only once linked do they validate and share a horse
         Assert.Equal(new[] { "False", "StardewValley.Buildings.Stable[]", "False", "True", "True", "True" }, host.Lines("[API]").Select(l => l[(l.IndexOf("returned ") + 9)..]));

@@ -108,12 +108,21 @@ namespace StardewHost
                 HostOutput.Print("Builder", $"{pair.Key}: {pair.Value.buildingType.Value} at {pair.Value.buildingTile.Value.X},{pair.Value.buildingTile.Value.Y}, {pair.Value.daysUntilBuilt.Value} days");
         }
 
-        /// <summary>Calls a public method of a mod's API with the given words as its arguments, as an outside caller would.</summary>
-        private static void CallApi(string modId, string methodName, string[] args)
+        /// <summary>A public method of a mod's API and its arguments from the given words: $name is a kept text, and <location>@<x>,<y> the building on that tile, as the outside test runner passes the stables it holds.</summary>
+        private static (object Api, MethodInfo Method, object?[] Values) ResolveApiCall(string modId, string methodName, string[] args)
         {
             object api = ModInfo.Find(modId)?.GetApi() ?? throw new ArgumentException($"no API for {modId}");
             MethodInfo method = api.GetType().GetMethod(methodName) ?? throw new ArgumentException($"no method {methodName}");
-            object?[] values = method.GetParameters().Select((p, i) => Convert.ChangeType(args[i].StartsWith('$') ? Kept[args[i][1..]] : args[i], p.ParameterType)).ToArray();
+            object?[] values = method.GetParameters().Select((p, i) => args[i].Contains('@') && args[i].Split('@', ',') is { Length: 3 } at
+                ? Game1.getLocationFromName(at[0])!.getBuildingAt(new Vector2(int.Parse(at[1]), int.Parse(at[2])))
+                : Convert.ChangeType(args[i].StartsWith('$') ? Kept[args[i][1..]] : args[i], p.ParameterType)).ToArray();
+            return (api, method, values);
+        }
+
+        /// <summary>Calls a public method of a mod's API with the given words as its arguments, as an outside caller would.</summary>
+        private static void CallApi(string modId, string methodName, string[] args)
+        {
+            (object api, MethodInfo method, object?[] values) = ResolveApiCall(modId, methodName, args);
             try
             {
                 object? result = method.Invoke(api, values);

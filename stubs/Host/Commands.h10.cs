@@ -77,9 +77,8 @@ namespace StardewHost
 
         private static void Keep(string name, string modId, string methodName, string[] args)
         {
-            object api = ModInfo.Find(modId)?.GetApi() ?? throw new ArgumentException($"no API for {modId}");
-            var method = api.GetType().GetMethod(methodName) ?? throw new ArgumentException($"no method {methodName}");
-            Kept[name] = method.Invoke(api, method.GetParameters().Select((p, i) => Convert.ChangeType(args[i], p.ParameterType)).ToArray())?.ToString() ?? "";
+            (object api, var method, object?[] values) = ResolveApiCall(modId, methodName, args);
+            Kept[name] = method.Invoke(api, values)?.ToString() ?? "";
             HostOutput.Print("API", $"{methodName} returned {Kept[name].Length} characters, kept as ${name}");
         }
     }
