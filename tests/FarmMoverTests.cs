@@ -29,8 +29,10 @@ public class FarmMoverTests
     public void M3_UsingTheFarmMoverOpensTheMoveMenuForThatFarm()
     {
         var host = new HostRun("FarmMover");
-        host.Run("give (BC)org.draronex.farmmoever_FarmMover", "press MouseRight", "menu", "addfarm Homestead1", "warp Homestead1 10 10", "press MouseRight", "menu");
+        host.Run("give (BC)org.draronex.farmmoever_FarmMover", "press MouseRight", "menu", "addfarm Homestead1", "warp Homestead1 10 10",
+            "build Shed 30 10 7 3", "build Coop 40 10 6 3", "press MouseRight", "menu", "clicktile 31 11", "clicktile 50 20", "buildings");
         Assert.Equal(new[] { "[Menu] none", "[Menu] CarpenterMenu: Move on Homestead1" }, host.Lines("[Menu]"));
+        Assert.Contains("[Building] Shed at Homestead1 50,20", host.Output);
     }
 
     [Fact]

@@ -86,10 +86,12 @@ public class HomesteadFarmhandsJobsTests
     public void H5_DailyWagesComeFromThePayrollBankUntilItIsShort()
     {
         string[] status = { "hs_warp 1", "rightclick 44 22", "answer Status", "dialogue" };
-        var host = Run(new[] { "money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
+        // a second lodge on another homestead: each morning's day start runs over both
+        var host = Run(new[] { "hs_warp 3", "build garnovex.HomesteadFarmhands_WorkerLodge 40 20 7 3", "hs_warp 1", "money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
                 "rightclick 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "endday" }
             .Concat(status).Append("endday").Concat(status).Append("buildings").ToArray());
         Assert.Contains("payroll for 2 workers at Homestead1|40,20: 500g -> 0g.", host.Output);
+        Assert.DoesNotContain("failed in the DayStarted event", host.Output);
         string[] dialogues = host.Lines("[Dialogue] Payroll: 0g");
         Assert.Matches(@"Worker 1: \w+ \(paid,.*Worker 2: \w+ \(paid,", dialogues[0]);
         Assert.Matches(@"Worker 1: \w+ \(unpaid,.*Worker 2: \w+ \(unpaid,", dialogues[1]);

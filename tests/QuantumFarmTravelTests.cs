@@ -107,9 +107,8 @@ public class QuantumFarmTravelTests
         Assert.Contains("[INFO QuantumFarm] Added 11 QuantumFarm fixture player(s); 11 fixture players now exist.", host.Output);
         Assert.Contains("[INFO QuantumFarm]   QF Test 12 [-7443999999999999988] -> Homestead12, plot=12, offline", host.Output);
         Assert.Contains("[INFO QuantumFarm] Homestead audit complete: 0 error(s), 0 warning(s), 12 assigned player(s).", host.Output);
-        // the three failures left are the host's doorway, which the console setup never installs (the API suite's Setup does)
-        Assert.Equal("[ERROR QuantumFarm] QuantumFarm integration result: 1940 passed, 3 failed.", host.Lines("[ERROR QuantumFarm] QuantumFarm integration result:").Last());
-        Assert.All(host.Lines("[ERROR QuantumFarm] [FAIL]"), line => Assert.Matches("outdoor Homestead entrance upgrade|cliff entrance has|return cave at x=42", line));
+        Assert.Equal("[INFO QuantumFarm] QuantumFarm integration result: 1943 passed, 0 failed.", host.Lines("[INFO QuantumFarm] QuantumFarm integration result:").Last());
+        Assert.Empty(host.Lines("[ERROR QuantumFarm] [FAIL]"));
         Assert.DoesNotContain("test command failed", host.Output);
         Assert.Contains("[INFO QuantumFarm] Removed 11 QuantumFarm fixture player(s) and reconciled assignments.", host.Output);
         Assert.Contains("[INFO QuantumFarm] QuantumFarm test roster: 1 eligible player(s), 0 fixture(s).", host.Output);

@@ -39,6 +39,7 @@ namespace FarmMover
 			CarpenterMenu menu = CreateMoveMenu(farm);
 			return Game1.getLocationFromName(farm.NameOrUniqueName) == farm
 				&& menu.TargetLocation == farm
+				&& menu.onFarm
 				&& menu.Action == CarpenterMenu.CarpentryAction.Move;
 		}
 
@@ -95,7 +96,9 @@ namespace FarmMover
 
 		private static CarpenterMenu CreateMoveMenu(Farm farm)
 		{
-			return new CarpenterMenu("Robin", farm) { Action = CarpenterMenu.CarpentryAction.Move };
+			CarpenterMenu menu = new CarpenterMenu("Robin", farm) { Action = CarpenterMenu.CarpentryAction.Move };
+			menu.setUpForBuildingPlacement();
+			return menu;
 		}
 
 		private void OnAssetRequested(object? sender, AssetRequestedEventArgs e)

@@ -426,7 +426,7 @@ internal sealed class BuildingManager(
         {
             return;
         }
-        foreach (var (_, building) in GetWorkerHouses())
+        foreach (var (_, building) in GetWorkerHouses().ToList())
         {
             EnsureStations(building);
         }

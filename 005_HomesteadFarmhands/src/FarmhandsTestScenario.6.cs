@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using HomesteadFarmhands.Roles;
 using StardewValley;
 using StardewValley.Buildings;
 using StardewValley.Locations;

@@ -61,6 +61,7 @@ internal sealed class QuantumFarmTestScenario : IQuantumFarmValidationScenario
                     if (this.AddPlayers())
                     {
                         this.AssignPlayers();
+                        this.InstallHostHomesteadPortal();
                         this.Verify();
                     }
 
