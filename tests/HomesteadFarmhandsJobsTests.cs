@@ -203,7 +203,7 @@ public class HomesteadFarmhandsJobsTests
     public void H11_TheCrabberCollectsAquariumOutputAndFillsItsRequestFromSupplies()
     {
         var host = HostRun.QuantumFarm("FjordAquarium");
-        host.Run(BuildLodge.Concat(new[] { "build garnovex.HomesteadFarmhands_Aquarium 50 30 3 3" }).Concat(HireOne)
+        host.Run(BuildLodge.Concat(new[] { "build garnovex.HomesteadFarmhands_Aquarium 50 30 3 3", "farmhand Bob" }).Concat(HireOne) // the tank asks once a day, with a farmhand online too
             .Concat(new[] { "endday", "aquarium_stock 0 698 3 5", "endday", "hs_warp 1", "give 698 2", "rightclick 40 22", "deposit 698", "closemenu", "time 0700", "ticks 4000", "aquarium_tanks", "chest Homestead1 46 22", "chest Homestead1 40 22" }).ToArray());
         Assert.Equal("[Aquarium] tank 0: 698 4/5, output none, request 0 (O)698", host.Lines("[Aquarium]")[0]);
         Assert.Equal(new[] { "[Chest] Homestead1 46,22: (O)812 812 x3", "[Chest] Homestead1 40,22: (O)698 698 x1" }, host.Lines("[Chest]").TakeLast(2));

@@ -31,13 +31,14 @@ public class QuantumFarmApiTests
         host.Run("hs_warp 1", "chest Homestead1 60 22 388 5", "build Coop 50 20 6 3", "moddata 50 20 test.key hello",
             $"keep home dortatro.QuantumFarm ExportOwnedHomestead 1", $"{Api} ValidateOwnedHomesteadPayload 1 $home",
             "build Shed 40 30 7 3", $"{Api} ReplaceOwnedHomestead 1 $home", "hs_warp 1", "buildings", "chest Homestead1 60 22",
-            "damage home", $"{Api} ValidateOwnedHomesteadPayload 1 $home", $"{Api} DescribeOwnedHomestead 1", $"{Api} DescribeMorningWakePolicy");
-        Assert.Contains("[API] ValidateOwnedHomesteadPayload returned \n", host.Output.Replace("\r", ""));
+            "damage home", $"{Api} ValidateOwnedHomesteadPayload 1 $home", $"{Api} DescribeOwnedHomestead 1", $"{Api} DescribeMorningWakePolicy",
+            "farmhand Bob", "keep cabin dortatro.QuantumFarm ExportOwnedHomestead 2", $"{Api} ValidateOwnedHomesteadPayload 2 $cabin");
+        // the host's payload, the damaged one, then a farmhand's, whose home is a cabin
+        Assert.Equal(new[] { "", "QuantumFarm homestead payload digest mismatch.", "" }, host.Lines("[API] ValidateOwnedHomesteadPayload returned ").Select(l => l["[API] ValidateOwnedHomesteadPayload returned ".Length..]));
         Assert.Matches(@"\[API\] ReplaceOwnedHomestead returned [0-9a-f]{64}", host.Output);
         Assert.Contains("[Building] Coop at Homestead1 50,20 (6x3), construction 0 days; test.key=hello", host.Output);
         Assert.DoesNotContain("[Building] Shed at Homestead1", host.Output);
         Assert.Contains("[Chest] Homestead1 60,22: (O)388 Wood x5", host.Output);
-        Assert.Contains("[API] ValidateOwnedHomesteadPayload returned QuantumFarm homestead payload digest mismatch.", host.Output);
         Assert.Contains("[API] caveName=HomesteadCave1", host.Output);
         Assert.Contains("[API] TimeoutSeconds=30", host.Output);
     }
@@ -167,5 +168,6 @@ public class QuantumFarmApiTests
         // Preflight drops the setup's binding, as Reset does
         Assert.Equal(new[] { "False", "True", "False" }, host.Lines("[API] SetupSessionCurrent=").Select(l => l["[API] SetupSessionCurrent=".Length..]));
         Assert.Contains("[API] ProgressionFixture=NOT_PREPARED", host.Output);
+        Assert.Contains("[API] AllProfessions.Luck.SkillPageSixRowsAligned=True", host.Output); // Luck's row below the five, by row id
     }
 }

@@ -16,7 +16,7 @@ namespace FjordAquarium
 
         public override void Entry(IModHelper helper)
         {
-            helper.Events.GameLoop.DayStarted += (_, _) => this.api.StartDay();
+            helper.Events.GameLoop.DayStarted += (_, _) => { if (Context.IsMainPlayer) this.api.StartDay(); };
             helper.Events.Content.AssetRequested += (_, e) =>
             {
                 if (e.NameWithoutLocale.IsEquivalentTo("Maps/Aquarium"))

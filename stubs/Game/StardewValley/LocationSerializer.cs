@@ -1,4 +1,5 @@
-// Stand-in for the game's location save serializer: writes a location's net fields, objects, terrain, buildings (with their interiors), furniture and modData as XML, and reads them back.
+// Stand-in for the game's location save serializer: writes a location's net fields, objects, terrain, buildings (with their interiors), furniture,
+// modData and a cabin's farmhand (by id) as XML, and reads them back.
 using System.Globalization;
 using System.Reflection;
 using System.Xml;
@@ -41,7 +42,12 @@ namespace StardewValley
                 Type? netRef = GenericBase(field.FieldType, typeof(NetRef<>));
                 Type? dict = GenericBase(field.FieldType, typeof(NetDictionary<,,,,>));
                 Type? list = GenericBase(field.FieldType, typeof(NetCollection<>));
-                if (netRef != null && Saved(netRef.GetGenericArguments()[0]))
+                if (fieldValue is Network.NetFarmerRef farmer)
+                {
+                    if (farmer.Value is { } who)
+                        element.Add(new XElement("farmer", new XAttribute("n", field.Name), who.UniqueMultiplayerID));
+                }
+                else if (netRef != null && Saved(netRef.GetGenericArguments()[0]))
                 {
                     if (netRef.GetProperty("Value")!.GetValue(fieldValue) is { } inner)
                         element.Add(new XElement("ref", new XAttribute("n", field.Name), Write(inner, "v")));
@@ -88,6 +94,9 @@ namespace StardewValley
                 object? fieldValue = field.GetValue(value);
                 switch (child.Name.LocalName)
                 {
+                    case "farmer":
+                        ((Network.NetFarmerRef)fieldValue!).Value = Game1.GetPlayer(long.Parse(child.Value))!;
+                        break;
                     case "ref":
                         fieldValue!.GetType().GetProperty("Value")!.SetValue(fieldValue, Read(child.Elements().First()));
                         break;

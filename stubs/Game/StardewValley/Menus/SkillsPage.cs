@@ -1,4 +1,4 @@
-// Stand-in for the game's skills page: one row per skill in display order, with the Luck row (skill 5) left out past the five-row bound.
+// Stand-in for the game's skills page: one row per skill in display order (its id the row's position), with the Luck row (skill 5) left out past the five-row bound.
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -21,7 +21,7 @@ namespace StardewValley.Menus
                 int rowY = row < 5 ? top + row * 68 : -1;
                 if (rowY < 0)
                     continue;
-                this.skillAreas.Add(new ClickableTextureComponent(skill.ToString(), new Rectangle(left, rowY, 148, 36), null, null, null, Rectangle.Empty, 1f) { myID = skill });
+                this.skillAreas.Add(new ClickableTextureComponent(skill.ToString(), new Rectangle(left, rowY, 148, 36), null, null, null, Rectangle.Empty, 1f) { myID = row });
                 this.skillBars.Add(new ClickableTextureComponent(skill.ToString(), new Rectangle(left + 180, rowY, 56, 36), null, null, null, Rectangle.Empty, 1f) { myID = 100 + skill });
                 this.skillBars.Add(new ClickableTextureComponent(skill.ToString(), new Rectangle(left + 420, rowY, 56, 36), null, null, null, Rectangle.Empty, 1f) { myID = 200 + skill });
             }
