@@ -32,14 +32,19 @@ public class HomesteadFarmhandsJobsTests
     [Fact]
     public void H3_SuppliesTakesOnlyFarmhandItemsAndHarvestTakesNothing()
     {
-        var host = Run("give 472 5", "give 178 3", "rightclick 40 22", "deposit 472", "deposit 178", "closemenu", "rightclick 46 22", "deposit 178");
+        var host = Run("give 472 5", "give 178 3", "rightclick 40 22", "deposit 472", "deposit 178", "closemenu", "rightclick 46 22", "deposit 178",
+            "chest Homestead1 30 30", "give (T)Hoe", "usetool 46 22", "usetool 30 30", "objects Homestead1", "player");
         Assert.Equal(new[]
         {
             "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
             "[Chest] Farmhand Supply Locker: (O)472 Parsnip Seeds x5",
             "[Chest] Farmhand Harvest Bin: ",
+            "[Chest] Homestead1 30,30: ",
         }, host.Lines("[Chest]"));
         Assert.Equal(2, host.Lines("[Menu] Hay is greyed out").Length);
+        // a tool hit leaves the empty HARVEST chest in place, while an ordinary empty chest comes off to the player
+        Assert.Equal(new[] { "[Object] Farmhand Supply Locker at Homestead1 40,22", "[Object] Farmhand Harvest Bin at Homestead1 46,22" }, host.Lines("[Object]"));
+        Assert.Contains("[Player]   item (BC)130 Chest x1", host.Output);
     }
 
     [Fact]
@@ -131,11 +136,12 @@ public class HomesteadFarmhandsJobsTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "hs_warp 1", "build Silo 30 30 3 3", "build Coop 20 30 6 3", "animalin 20 30 Clucky", "grabber 20 30 176 3",
-            "ticks 70", "indoorobjects 20 30", "hay Homestead1 10", "feedall 20 30", "hay Homestead1", "crabpot 10 40");
+            "ticks 70", "indoorobjects 20 30", "hay Homestead1 10", "feedall 20 30", "hay Homestead1", "crabpot 10 40", "profession 11", "crabpot 12 40");
         Assert.Equal("[Object] Retired Auto-Grabber Storage at 3,3: (O)176 Egg x3", host.Lines("[Object]")[0]);
         Assert.Equal("[Animal] Clucky: fullness 0", host.Lines("[Animal]")[0]);
         Assert.Equal(new[] { "[Hay] Homestead1: 10/999", "[Hay] Homestead1: 10/999" }, host.Lines("[Hay]"));
-        Assert.Equal("[Object] Crab Pot at 10,40: needs bait True", host.Lines("[Object]")[1]);
+        // a Luremaster needs no bait in the game; with HomesteadFarmhands an empty pot needs it all the same
+        Assert.Equal(new[] { "[Object] Crab Pot at 10,40: needs bait True", "[Object] Crab Pot at 12,40: needs bait True" }, host.Lines("[Object] Crab Pot"));
     }
 
     private static readonly string[] HireOne =
@@ -162,6 +168,24 @@ public class HomesteadFarmhandsJobsTests
         Assert.Equal("[Hay] Homestead1: 19/999", host.Lines("[Hay]")[1]);
         Assert.Empty(host.Lines("[Object]"));
         Assert.Equal("[Chest] Homestead1 46,22: (O)176 Egg x1", host.Lines("[Chest]").Last());
+    }
+
+    [Fact]
+    public void H8_TheRancherMilksShearsAndCutsSurplusGrassIntoTheSilo()
+    {
+        // a second worker, as the Gardener's debris comes first in the queue; the iridium scythe cuts a whole tuft into one hay
+        var host = Run(new[] { "build Silo 30 30 3 3", "build Barn 20 26 7 4", "animalin 20 26 Bessie White Cow", "animalin 20 26 Dolly Sheep", "hay Homestead1 20" }.Concat(HireOne)
+            .Concat(new[] { "rightclick 44 22", "answer Worker2Menu", "dialogue", "answer Hire:Worker2", "give (W)66", "rightclick 40 22", "deposit (W)66", "closemenu",
+                "terrain Homestead1", "time 0700", "ticks 3000", "terrain Homestead1", "hay Homestead1", "endday", "hs_warp 1", "animalsin 20 26", "time 0700", "ticks 3000", "animalsin 20 26", "chest Homestead1 46 22" }).ToArray());
+        int[] grass = host.Lines("[Terrain]").Select(l => int.Parse(System.Text.RegularExpressions.Regex.Match(l, @"Grass (\d+)").Groups[1].Value)).ToArray();
+        Assert.True(grass[1] < grass[0]);
+        Assert.Equal($"[Hay] Homestead1: {20 - 2 + grass[0] - grass[1]}/999", host.Lines("[Hay]")[1]);
+        Assert.Equal(new[]
+        {
+            "[Animal] Bessie: fullness 0, pet False, friendship 15, produce 184", "[Animal] Dolly: fullness 0, pet False, friendship 15, produce 440",
+            "[Animal] Bessie: fullness 255, pet True, friendship 30, produce none", "[Animal] Dolly: fullness 255, pet True, friendship 30, produce none",
+        }, host.Lines("[Animal]"));
+        Assert.Equal("[Chest] Homestead1 46,22: (O)184 Milk x1, (O)440 Wool x1", host.Lines("[Chest]").Last());
     }
 
     [Fact]

@@ -71,13 +71,13 @@ namespace StardewHost
 
         private static void UseToolH9(int x, int y)
         {
-            if (Game1.player.CurrentTool is not Hoe hoe)
+            if (Game1.player.CurrentTool is not Tool tool)
             {
                 HostOutput.Print("Player", $"holds no usable tool ({Game1.player.CurrentItem?.ToString() ?? "nothing"})");
                 return;
             }
-            HostOutput.Print("Player", $"uses the {hoe.Name} at {Game1.currentLocation.NameOrUniqueName} {x},{y}");
-            hoe.DoFunction(Game1.currentLocation, x * 64 + 32, y * 64 + 32, 1, Game1.player);
+            HostOutput.Print("Player", $"uses the {tool.Name} at {Game1.currentLocation.NameOrUniqueName} {x},{y}");
+            tool.DoFunction(Game1.currentLocation, x * 64 + 32, y * 64 + 32, 1, Game1.player);
         }
     }
 }

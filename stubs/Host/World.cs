@@ -127,7 +127,9 @@ namespace StardewHost
             Game1.weatherForTomorrow = "Sun";
             Game1.timeOfDay = 600;
             Game1.stats.DaysPlayed++;
-            foreach (GameLocation location in Game1.locations.ToList().Where(l => !Commands.SkipDayUpdate.Remove(l.NameOrUniqueName)))
+            var locations = new List<GameLocation>(); // with the buildings' interiors, where the animals live
+            Utility.ForEachLocation(l => { if (!locations.Contains(l)) locations.Add(l); return true; });
+            foreach (GameLocation location in locations.Where(l => !Commands.SkipDayUpdate.Remove(l.NameOrUniqueName)))
             {
                 try { location.DayUpdate(Game1.dayOfMonth); }
                 catch (Exception ex) { HostOutput.Print("ERROR game", $"{location.NameOrUniqueName}'s night update failed: {ex.Message}"); }

@@ -118,6 +118,8 @@ namespace StardewValley
                 character.dayUpdate(dayOfMonth);
             foreach (TerrainFeatures.TerrainFeature feature in this.terrainFeatures.Values.ToList())
                 feature.dayUpdate();
+            foreach (FarmAnimal animal in this.animals.Values.ToList())
+                animal.dayUpdate(this);
         }
     }
 

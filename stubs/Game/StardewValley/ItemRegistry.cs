@@ -1,4 +1,4 @@
-// Stand-in for the game's item registry: creates items from qualified ids, with names from Data/Objects and Data/BigCraftables.
+// Stand-in for the game's item registry: creates items from qualified ids, with names from Data/Objects and Data/BigCraftables; weapons (W) by id alone.
 using StardewValley.GameData.BigCraftables;
 
 namespace StardewValley
@@ -16,6 +16,8 @@ namespace StardewValley
                 return new Objects.Furniture { ItemId = id, Name = id, Stack = amount };
             if (itemId.StartsWith("(T)"))
                 return CreateTool(id);
+            if (itemId.StartsWith("(W)"))
+                return new Tools.MeleeWeapon(id) { Name = id };
             var item = new Object(id, amount, quality: quality);
             item.bigCraftable.Value = big;
             ApplyData(item);

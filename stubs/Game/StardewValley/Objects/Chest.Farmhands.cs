@@ -62,8 +62,9 @@ namespace StardewValley.Objects
                 who.addItemToInventory(left);
         }
 
+        /// <summary>A tool hit knocks an empty chest off (the caller gives it back); a chest with items stays.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool performToolAction(Tool t) => false;
+        public override bool performToolAction(Tool t) => this.isEmpty();
     }
 
     public partial class CrabPot : Object
@@ -77,8 +78,9 @@ namespace StardewValley.Objects
 
         public CrabPot() : base(Vector2.Zero, "710") { this.bigCraftable.Value = false; }
 
+        /// <summary>An empty pot needs bait, save for a player with the Luremaster profession (fishing's level-10 profession 11).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool NeedsBait(Farmer player) => this.bait.Value == null;
+        public bool NeedsBait(Farmer player) => this.bait.Value == null && player?.professions.Contains(11) != true;
     }
 
     public partial class FishTankFurniture : Furniture { }

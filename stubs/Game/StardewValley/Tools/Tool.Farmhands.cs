@@ -1,4 +1,4 @@
-// Stand-in for the game's tools: the watering can's water and the fishing rod's tackle.
+// Stand-in for the game's tools: the watering can's water, the weapons' (W) ids (the scythes) and the fishing rod's tackle.
 using Netcode;
 
 namespace StardewValley
@@ -25,6 +25,8 @@ namespace StardewValley.Tools
         public MeleeWeapon() { }
 
         public MeleeWeapon(string itemId) => this.ItemId = itemId;
+
+        public override string TypeDefinitionId => "(W)";
     }
 
     public partial class FishingRod

@@ -6,7 +6,7 @@ namespace StardewValley.Tools
     public partial class Hoe : Tool
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DoFunction(GameLocation location, int x, int y, int power, Farmer who) { }
+        public override void DoFunction(GameLocation location, int x, int y, int power, Farmer who) => base.DoFunction(location, x, y, power, who);
     }
 
     public partial class Axe : Tool { }
