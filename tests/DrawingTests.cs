@@ -143,14 +143,14 @@ public class DrawingTests
     [Fact]
     public void Q22_MorningCountdownIsDrawnOverTheSaveScreen()
     {
-        // one player and a one-line joke: the joke panel spans screen x 184..1096, y 327..415, the player's red "Waiting" starts at 656,435
+        // one player and a one-line joke: the joke panel spans screen x 184..1096, y 327..415, the player's green "Ready" (at the save screen) starts at 656,435
         var host = HostRun.QuantumFarm();
         host.Run("morning 1", $"screenshot {host.GamePath}/shipping.png", "nightnext", "nightnext", "nightnext", "ticks 60", $"screenshot {host.GamePath}/save.png");
         var shot = new Png(Path.Combine(host.GamePath, "save.png"));
         (byte, byte, byte) border = (222, 169, 96);
         Assert.Equal(4 * 88, shot.Count(184, 327, 188, 415, border)); // the panel's left edge
         Assert.Equal(0, shot.Count(0, 0, 1280, 327, border) + shot.Count(0, 415, 1280, 720, border));
-        Assert.True(shot.Count(656, 435, 720, 451, (178, 34, 34)) > 300, host.Output);
+        Assert.True(shot.Count(656, 435, 720, 451, (34, 139, 34)) > 300, host.Output);
         Assert.Equal(0, new Png(Path.Combine(host.GamePath, "shipping.png")).Count(0, 0, 1280, 720, border)); // only over the save screen
     }
 }

@@ -71,9 +71,26 @@ public class QuantumFarmApiTests
         Assert.Contains("[Player] experience 0,0,0,0,0,3000; luck level 5", host.Output);
         string[] night = host.Lines("[Menu] night screen");
         Assert.Equal(new[] { "[Menu] night screen LuckProfessionMenu: Gambler, Assistant", "[Menu] night screen SaveGameMenu" }, night);
-        Assert.Equal(new[] { "[API] DailyLuck=0", "[API] DailyLuck=0.01" }, host.Lines("[API] DailyLuck=")); // the Gambler's better luck next morning
+        Assert.Contains("[Night] daily luck 0.054; farm event none", host.Output); // the night's roll, from the save and the day
+        Assert.Equal(new[] { "[API] DailyLuck=0", "[API] DailyLuck=0.064" }, host.Lines("[API] DailyLuck=")); // the Gambler's better luck next morning
         Assert.Equal(6, host.Lines("[Menu] skill row").Length);
         Assert.Contains("[Menu] skill row 5 at y 394", host.Output);
+        Assert.DoesNotContain("failed", host.Output);
+    }
+
+    [Fact]
+    public void Q21_LuckProfessionsActEachNight()
+    {
+        var host = HostRun.QuantumFarm();
+        host.Run(new[] { "playerdata dortatro.QuantumFarm/AllLuckProfessions5 1", "playerdata dortatro.QuantumFarm/AllLuckProfessions10 1",
+            "gift Robin Lewis Pierre Emily Abigail", "mailtomorrow ccPantry" }.Concat(Enumerable.Repeat(new[] { "endday", $"{Api} DescribeMultiplayerLuckState" }, 4).SelectMany(l => l)).ToArray());
+        // SpiritChild: one of today's five gifts moved the junimos at the night's start
+        Assert.Equal("[HUD] The junimos grew your grass and repaired your fences!", Assert.Single(host.Lines("[HUD] The junimos")));
+        // ShootingStar: the stand-in's own pick brings no event; the bonus pick finds the pantry's
+        Assert.Equal("[Night] daily luck 0.054; farm event WorldChangeEvent 1", host.Lines("[Night]")[0]);
+        Assert.Equal(new[] { "0.054", "-0.042", "0.064", "-0.032" }, host.Lines("[Night] daily luck ").Select(l => l.Split(' ')[3].TrimEnd(';')));
+        // the nights' rolls, then the Gambler's +0.01, FortuneTeller's floor of 0 on a bad day and Lucky's 0.12 on its day
+        Assert.Equal(new[] { "0.064", "0", "0.074", "0.12" }, host.Lines("[API] DailyLuck=").Select(l => l["[API] DailyLuck=".Length..]));
         Assert.DoesNotContain("failed", host.Output);
     }
 
@@ -115,7 +132,7 @@ public class QuantumFarmApiTests
     public void Q22_MorningCountdownShowsAJokeThenAdvancesTheNightScreens()
     {
         var host = HostRun.QuantumFarm();
-        host.Run("morning 32", "drawntext", $"screenshot {host.GamePath}/shot.png");
+        host.Run("farmhand Bob", "farmhand Cid", "as Bob morning 0.1", "as Bob nightnext", "as Cid morning 0.1", "morning 32", "drawntext", $"screenshot {host.GamePath}/shot.png");
         string[] screens = host.Lines("[Menu] night screen");
         Assert.Equal("[Menu] night screen ShippingMenu at 0s", screens[0]);
         Assert.Equal(new[] { "LevelUpMenu", "LevelUpMenu", "SaveGameMenu" }, screens[1..].Select(l => Assert.Single(System.Text.RegularExpressions.Regex.Matches(l, @"screen (\w+) at 3[01]s")).Groups[1].Value));
@@ -123,6 +140,8 @@ public class QuantumFarmApiTests
         var jokes = System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(Path.Combine(HostRun.Root, "006_QuantumFarm", "assets", "dad-jokes.json")))!;
         Assert.Contains(host.Lines("[Drawn] "), line => jokes.Contains(line["[Drawn] ".Length..]));
         Assert.Contains("[Drawn] Waking everyone up", host.Output);
+        // the roster from each player's end-of-night status: Bob left his shipping for a level-up screen, Cid is shipping, the host reached the save screen
+        Assert.Equal(new[] { "[Drawn] Bob", "[Drawn] Level-up screen", "[Drawn] Cid", "[Drawn] Shipping screen", "[Drawn] Host", "[Drawn] Ready" }, host.Lines("[Drawn] ")[^6..]);
     }
 
     [Fact]

@@ -106,10 +106,14 @@ namespace StardewHost
             OnEachScreen(() => ModEvents.Raise(new TimeChangedEventArgs(old, Game1.timeOfDay)));
         }
 
-        /// <summary>Ends the day: DayEnding, each location's day update, Saving, the new date and weather, DayStarted.</summary>
+        /// <summary>Ends the day: DayEnding, the night's "start" barrier, the new date, weather, daily luck and gift counters, each location's day update, the night's farm event, Saving, DayStarted.</summary>
         public static void EndDay()
         {
             ModEvents.Raise(new DayEndingEventArgs());
+            Game1.newDaySync ??= new StardewValley.Network.NetSynchronizer { Instance = true };
+            while (!Game1.newDaySync.isBarrierReady("start")) { }
+            foreach (Friendship friendship in Game1.getAllFarmers().SelectMany(f => f.friendshipData.Values))
+                friendship.GiftsToday = 0;
             if (Game1.isLightning)
                 Utility.overnightLightning(Game1.timeOfDay);
             Game1.dayOfMonth++;
@@ -127,11 +131,14 @@ namespace StardewHost
             Game1.weatherForTomorrow = "Sun";
             Game1.timeOfDay = 600;
             Game1.stats.DaysPlayed++;
+            Game1.player.team.sharedDailyLuck.Value = Utility.CreateDaySaveRandom().Next(-100, 101) / 1000.0;
             foreach (GameLocation location in Game1.locations.ToList().Where(l => !Commands.SkipDayUpdate.Remove(l.NameOrUniqueName)))
             {
                 try { location.DayUpdate(Game1.dayOfMonth); }
                 catch (Exception ex) { HostOutput.Print("ERROR game", $"{location.NameOrUniqueName}'s night update failed: {ex.Message}"); }
             }
+            StardewValley.Events.FarmEvent? farmEvent = Utility.pickFarmEvent();
+            HostOutput.Print("Night", $"daily luck {Game1.player.team.sharedDailyLuck.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}; farm event {farmEvent switch { null => "none", StardewValley.Events.WorldChangeEvent change => $"WorldChangeEvent {change.whichEvent}", _ => farmEvent.GetType().Name }}");
             ModEvents.Raise(new SavingEventArgs());
             foreach (Farmer farmer in Game1.getAllFarmers())
             {
@@ -143,6 +150,7 @@ namespace StardewHost
             }
             ModEvents.Raise(new SavedEventArgs());
             OnEachScreen(() => ModEvents.Raise(new DayStartedEventArgs()));
+            Game1.newDaySync = null;
         }
 
         /// <summary>Raises a per-screen event on each local screen in turn, with that screen's state, as SMAPI does in split-screen.</summary>

@@ -112,8 +112,9 @@ namespace StardewValley.Menus
 
     public partial class SaveGameMenu : IClickableMenu
     {
+        /// <summary>The save screen comes once the player is through the night's other screens: they are ready.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void update(GameTime time) { }
+        public override void update(GameTime time) => Game1.player.team.endOfNightStatus.UpdateState("ready");
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void draw(SpriteBatch b) { }
