@@ -1,4 +1,4 @@
-// The host program's console: mod commands go to the handler the mod registered; host commands stand in for the player and the clock.
+// The host program's console: mod commands go to the handler the mod registered; host commands stand in for the player and the clock; the action button on a building's human door runs its door action.
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
 using StardewModdingAPI.Events;
@@ -26,8 +26,8 @@ namespace StardewHost
             this.host["hud"] = ("hud: shows the HUD messages of the session", _ => Game1.hudMessages.ForEach(m => HostOutput.Print("HUD", m.message)));
             this.host["adoptpet"] = ("adoptpet <Cat|Dog> <name> <bowlX> <bowlY>: adopts a pet with its own bowl on the farm", a => World.AddPet(Game1.getFarm(), a[0], a[1], new Vector2(int.Parse(a[2]), int.Parse(a[3]))));
 
-            // each other file of this class adds its commands in a private Add…Commands method
-            foreach (var method in typeof(Commands).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Where(m => m.Name.StartsWith("Add") && m.Name.EndsWith("Commands")))
+            // each other file of this class adds its commands in a private Add…Commands method, called in the order of their names (as help lists them)
+            foreach (var method in typeof(Commands).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Where(m => m.Name.StartsWith("Add") && m.Name.EndsWith("Commands")).OrderBy(m => m.Name, StringComparer.Ordinal))
                 method.Invoke(this, null);
         }
 
@@ -95,6 +95,12 @@ namespace StardewHost
             });
             foreach (Pet pet in pets)
                 HostOutput.Print("Pet", $"{pet.Name} ({pet.petType.Value}) at {pet.currentLocation?.NameOrUniqueName} {pet.Tile.X},{pet.Tile.Y}; player walks through {pet.farmerPassesThrough}; collides {pet.collidesWithOtherCharacters.Value}");
+        }
+
+        private static void UseDoor()
+        {
+            if (!InputHelper.Suppressed.Contains(SButton.MouseRight))
+                Game1.player.currentLocation?.buildings.FirstOrDefault(b => b.getPointForHumanDoor() == InputHelper.CursorTile.ToPoint())?.doAction(InputHelper.CursorTile, Game1.player);
         }
     }
 }

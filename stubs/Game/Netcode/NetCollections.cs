@@ -1,4 +1,4 @@
-// Stand-in for the game's Netcode collections: plain lists and dictionaries with the net API's member names.
+// Stand-in for the game's Netcode collections: plain lists and dictionaries with the net API's member names, and the dictionary bookkeeping that QuantumFarm's progression scope reads by name.
 using System.Collections;
 using Microsoft.Xna.Framework;
 
@@ -61,6 +61,11 @@ namespace Netcode
         public int RemoveWhere(Func<KeyValuePair<TKey, TValue>, bool> match) { var gone = this.dict.Where(match).ToList(); foreach (var pair in gone) this.Remove(pair.Key); return gone.Count; }
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => this.dict.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
+
+        public int Length => this.dict.Count;
+
+        private readonly Dictionary<TKey, NetVersion> dictReassigns = new();
+        private readonly List<object> outgoingChanges = new();
     }
 
     public partial class NetFieldDictionary<TKey, TValue, TField, TSerialDict, TSelf> : NetDictionary<TKey, TValue, TField, TSerialDict, TSelf> where TKey : notnull { }

@@ -1,4 +1,4 @@
-// Stand-in for the game's characters: position, tile and location state for NPCs, pets and farmers.
+// Stand-in for the game's characters: position, tile, bounding box and location state for NPCs, pets and farmers.
 using Microsoft.Xna.Framework;
 using Netcode;
 using StardewValley.Mods;
@@ -26,6 +26,8 @@ namespace StardewValley
 
         public void setTileLocation(Vector2 tileLocation) => this.Position = tileLocation * 64;
         public void faceDirection(int direction) => this.FacingDirection = direction;
+
+        public virtual Rectangle GetBoundingBox() => new((int)this.Position.X, (int)this.Position.Y, 64, 64);
     }
 
     public partial class NPC : Character

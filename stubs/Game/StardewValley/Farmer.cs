@@ -54,6 +54,12 @@ namespace StardewValley
         }
 
         public bool hasOrWillReceiveMail(string id) => this.mailReceived.Contains(id);
+
+        public int HouseUpgradeLevel { get => this.houseUpgradeLevel.Value; set => this.houseUpgradeLevel.Value = value; }
+
+        public int freezePause;
+
+        public bool CanMove { get; set; } = true;
     }
 }
 

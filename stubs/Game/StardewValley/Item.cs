@@ -2,6 +2,7 @@
 using Microsoft.Xna.Framework;
 using Netcode;
 using StardewValley.Mods;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace StardewValley
 {
@@ -29,6 +30,8 @@ namespace StardewValley
         public abstract Item getOne();
         public virtual bool canStackWith(ISalable other) => other is Item item && item.QualifiedItemId == this.QualifiedItemId && item.Quality == this.Quality && this.maximumStackSize() > 1;
         public override string ToString() => $"{this.QualifiedItemId} {this.Name} x{this.Stack}";
+
+        public virtual void drawInMenu(SpriteBatch spriteBatch, Vector2 location, float scaleSize) { }
     }
 
     public partial interface ISalable

@@ -1,5 +1,6 @@
-// Stand-in for the game's item registry: creates items from qualified ids, with names from Data/Objects and Data/BigCraftables; weapons (W) by id alone.
+// Stand-in for the game's item registry: creates items from qualified ids, with names from Data/Objects and Data/BigCraftables; tools from Data/Tools, of the class their data names; weapons (W) by id alone.
 using StardewValley.GameData.BigCraftables;
+using StardewValley.GameData.Tools;
 
 namespace StardewValley
 {
@@ -54,6 +55,15 @@ namespace StardewValley
                 item.price.Value = data.Price;
             }
             item.Name ??= item.ItemId;
+        }
+
+        private static Tool CreateTool(string id)
+        {
+            ToolData data = Game1.content.Load<Dictionary<string, ToolData>>("Data/Tools")[id];
+            var tool = (Tool)Activator.CreateInstance(typeof(Tool).Assembly.GetType("StardewValley.Tools." + data.ClassName)!)!;
+            tool.ItemId = id;
+            tool.Name = data.Name;
+            return tool;
         }
     }
 

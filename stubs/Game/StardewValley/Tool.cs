@@ -1,4 +1,4 @@
-// Stand-in for the game's tools: a tool used on a tile reaches the object there, which comes off to the player if its tool action says so.
+// Stand-in for the game's tools: a tool made by its constructor has its class's item id; a tool used on a tile reaches the object there, which comes off to the player if its tool action says so.
 namespace StardewValley
 {
     public abstract partial class Tool : Item
@@ -15,5 +15,7 @@ namespace StardewValley
                 who.addItemToInventoryBool(obj);
             }
         }
+
+        protected Tool() => this.ItemId = this.GetType().Name;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's buildings: tile area, type, indoors and construction state.
+// Stand-in for the game's buildings: tile area (queried by coordinates too), type, indoors and construction state.
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Netcode;
@@ -38,6 +38,10 @@ namespace StardewValley.Buildings
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void dayUpdate(int dayOfMonth) { if (!Utility.isFestivalDay(dayOfMonth, Game1.season)) this.AdvanceConstruction(); }
+
+        public bool occupiesTile(int x, int y, bool applyTilePropertyRadius = false) => this.occupiesTile(new Microsoft.Xna.Framework.Vector2(x, y));
+
+        public void UpdateIndoorParent() { }
     }
 
     /// <summary>A pet bowl: a two-by-two building that a pet belongs to, watered by rain.</summary>

@@ -64,6 +64,9 @@ namespace StardewValley.Menus
         public void okButtonClicked() { this.isActive = false; Game1.activeClickableMenu = null; }
         public void RemoveLevelFromLevelList() => Game1.player.newLevels.Remove(new Point(this.currentSkill, this.currentLevel));
         public void getImmediateProfessionPerk(int whichProfession) { }
+
+        public LevelUpMenu(int skill, int level) { this.currentSkill = skill; this.currentLevel = level; this.isProfessionChooser = level % 5 == 0; }
+        public override void update(GameTime time) { if (!this.isActive) this.exitThisMenu(); else Game1.player.team.endOfNightStatus.UpdateState("level"); }
     }
 
     public partial class ReadyCheckDialog : IClickableMenu
@@ -71,6 +74,8 @@ namespace StardewValley.Menus
         private string message = "";
         public string checkName = "";
         public ClickableTextureComponent cancelButton = new(Rectangle.Empty, null, Rectangle.Empty, 1f);
+
+        public override void draw(SpriteBatch b) => b.DrawString(Game1.dialogueFont, this.message, new Vector2(this.xPositionOnScreen + borderWidth, this.yPositionOnScreen + borderWidth), Game1.textColor);
     }
 
     public partial class ShippingMenu : IClickableMenu
@@ -78,6 +83,9 @@ namespace StardewValley.Menus
         public int currentPage = -1;
         public ClickableTextureComponent okButton = new(Rectangle.Empty, null, Rectangle.Empty, 1f);
         public bool CanReceiveInput() => true;
+
+        public override void update(GameTime time) => Game1.player.team.endOfNightStatus.UpdateState("shipment");
+        public override void receiveLeftClick(int x, int y, bool playSound = true) { if (this.currentPage == -1 && this.okButton.containsPoint(x, y)) this.exitThisMenu(playSound); }
     }
 
     public partial class AnimalQueryMenu : IClickableMenu
@@ -89,6 +97,13 @@ namespace StardewValley.Menus
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void receiveLeftClick(int x, int y, bool playSound = true) { }
+
+        public AnimalQueryMenu(FarmAnimal animal)
+        {
+            this.animal = animal;
+            this.textBox = new TextBox(null, null, null, Color.Black) { Text = animal.displayName };
+            this.moveHomeButton = new ClickableTextureComponent(new Rectangle(600, 400, 64, 64), null, Rectangle.Empty, 4f);
+        }
     }
 
     public partial class PurchaseAnimalsMenu : IClickableMenu

@@ -6,5 +6,7 @@ namespace StardewValley.Network
         public virtual bool isBarrierReady(string name) => true;
         public bool hasInstance() => this.Instance;
         public bool hasSaved() => this.Saved;
+
+        public bool Instance, Saved;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's terrain features.
+// Stand-in for the game's terrain features: their tile, area and modData, and the large ones (bushes) that stand on farms.
 using Microsoft.Xna.Framework;
 using Netcode;
 using StardewValley.Mods;
@@ -11,5 +11,9 @@ namespace StardewValley.TerrainFeatures
         public Vector2 Tile { get; set; }
         public ModDataDictionary modData { get; } = new();
         public virtual bool isPassable(Character? c = null) => false;
+
+        public virtual Rectangle getBoundingBox() => new((int)this.Tile.X * 64, (int)this.Tile.Y * 64, 64, 64);
     }
+
+    public abstract partial class LargeTerrainFeature : TerrainFeature { }
 }
