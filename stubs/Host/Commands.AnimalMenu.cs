@@ -6,7 +6,7 @@ namespace StardewHost
 {
     public partial class Commands
     {
-        private void AddJ9Commands()
+        private void AddAnimalMenuCommands()
         {
             this.Add("animalmenu", "animalmenu <name>: opens the animal menu of a farm animal (as clicking it)", a => Game1.activeClickableMenu = new AnimalQueryMenu(Game1.locations.SelectMany(l => l.animals.Values.Concat(l.buildings.Select(b => b.indoors.Value).OfType<AnimalHouse>().SelectMany(h => h.animals.Values))).First(x => x.displayName == string.Join(' ', a))));
             this.Add("movebutton", "movebutton: clicks the move-home button of the open animal menu", _ => { var menu = (AnimalQueryMenu)Game1.activeClickableMenu!; menu.receiveLeftClick(menu.moveHomeButton!.bounds.Center.X, menu.moveHomeButton.bounds.Center.Y); });

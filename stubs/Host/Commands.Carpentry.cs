@@ -18,7 +18,7 @@ namespace StardewHost
         private static SpriteBatch? screen;
         private static readonly List<ScreenState> screens = new();
 
-        private void AddH002Commands()
+        private void AddCarpentryCommands()
         {
             screens.Add(new ScreenState { Player = Game1.player });
             ScreenHost.SwitchTo = SwitchScreen;

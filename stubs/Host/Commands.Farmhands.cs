@@ -14,7 +14,7 @@ namespace StardewHost
 {
     public partial class Commands
     {
-        private void AddH7Commands()
+        private void AddFarmhandsCommands()
         {
             this.Add("carpenterat", "carpenterat <location>: opens Robin's carpenter menu for a farm (as answering Robin's 'where?' question)", a => OpenCarpenterAt(Game1.getLocationFromName(a[0]) ?? throw new ArgumentException($"no location {a[0]}")));
             this.Add("shop", "shop <id>: shows a shop's stock from Data/Shops", a => HostOutput.Print("Shop", $"{a[0]}: {string.Join(", ", Game1.content.Load<Dictionary<string, ShopData>>("Data/Shops")[a[0]].Items.Select(i => ItemRegistry.Create(i.ItemId!).DisplayName))}"));

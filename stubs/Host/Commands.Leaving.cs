@@ -10,7 +10,7 @@ namespace StardewHost
         /// <summary>Locations that the coming night's day update leaves out, once.</summary>
         public static readonly HashSet<string> SkipDayUpdate = new();
 
-        private void AddK9Commands()
+        private void AddLeavingCommands()
         {
             this.Add("leave", "leave <player>: the farmhand on the last split screen leaves; they stay in the save, offline", a => Leave(ScreenOf(a[0])));
             this.Add("skipdayupdate", "skipdayupdate <location>: tonight's day update misses the location, as when the game finished its day before the overnight synchronization", a => SkipDayUpdate.Add(a[0]));

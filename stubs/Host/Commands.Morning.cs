@@ -11,7 +11,7 @@ namespace StardewHost
 {
     public partial class Commands
     {
-        private void AddJ10Commands()
+        private void AddMorningCommands()
         {
             this.Add("morning", "morning <seconds>: ends the night with the shipping, a level-up, a profession and the save screens queued, then passes ticks for that many real seconds, showing each screen as it opens", a => Morning(double.Parse(a[0])));
             this.Add("event", "event <location> <x> <y>: the player is in a plain (not festival) event there, which exits to that tile", a => { Game1.warpFarmer(a[0], int.Parse(a[1]), int.Parse(a[2]), false); Game1.CurrentEvent = new Event(); Game1.CurrentEvent.setExitLocation(a[0], int.Parse(a[1]), int.Parse(a[2])); });

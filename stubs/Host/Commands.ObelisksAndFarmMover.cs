@@ -10,7 +10,7 @@ namespace StardewHost
 {
     public partial class Commands
     {
-        private void AddH034Commands()
+        private void AddObelisksAndFarmMoverCommands()
         {
             this.Add("give", "give <itemId> [count]: gives the player an item and holds it", a => Give(a[0], a.Length > 1 ? int.Parse(a[1]) : 1));
             this.Add("place", "place <itemId> <x> <y>: places an item from the inventory on a tile of the player's location", a => Place(a[0], int.Parse(a[1]), int.Parse(a[2])));

@@ -11,7 +11,7 @@ namespace StardewHost
         /// <summary>Text results kept by name; the api command reads an argument $name from here.</summary>
         public static readonly Dictionary<string, string> Kept = new();
 
-        private void AddH10Commands()
+        private void AddQuantumFarmApiCommands()
         {
             this.Add("keep", "keep <name> <modId> <method> [args]: calls a mod's API method and keeps its text result as $name", a => Keep(a[0], a[1], a[2], a.Skip(3).ToArray()));
             this.Add("damage", "damage <name>: changes one letter of a word in the middle of a kept text, as a damaged but well-formed payload", a => { string text = Kept[a[0]]; int i = text.Length / 2; while (i < text.Length - 1 && !(char.IsLower(text[i]) && char.IsLower(text[i - 1]))) i++; Kept[a[0]] = text.Remove(i, 1).Insert(i, text[i] == 'x' ? "y" : "x"); });

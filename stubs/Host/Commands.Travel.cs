@@ -9,17 +9,17 @@ namespace StardewHost
 {
     public partial class Commands
     {
-        private void AddH8Commands()
+        private void AddTravelCommands()
         {
             this.Add("answer", "answer <key>: chooses the answer with that key (shown in brackets) in the open question", a => Answer(string.Join(' ', a)));
             this.Add("step", "step <x> <y>: the player walks onto a tile of their location, running its TouchAction", a => Step(int.Parse(a[0]), int.Parse(a[1])));
-            this.Add("useitem", "useitem: uses the held item (a totem, the return scepter)", _ => UseItemH8());
+            this.Add("useitem", "useitem: uses the held item (a totem, the return scepter)", _ => UseHeldItem());
             this.Add("festival", "festival <location> <x> <y>: the player is at a festival there (the festival's exit tile)", a => { Game1.warpFarmer(a[0], int.Parse(a[1]), int.Parse(a[2]), false); Game1.CurrentEvent = new Event { isFestival = true }; Game1.CurrentEvent.setExitLocation(a[0], int.Parse(a[1]), int.Parse(a[2])); });
             this.Add("leavefestival", "leavefestival: the festival ends and the player leaves it (pass ticks for the fade)", _ => Game1.CurrentEvent?.exitEvent());
             this.Add("reload", "reload: saves, returns to the title and loads the save again, each player where they stand (the world stays in memory)", _ => Reload());
             this.Add("eventseen", "eventseen <id>: the player has seen an event (such as 65, the farm cave's)", a => Game1.player.eventsSeen.Add(a[0]));
-            this.Add("namepet", "namepet <name>: the player names the pet of their adoption event; the host receives the request", a => NamePetH8(a[0]));
-            this.Add("marry", "marry <name>: the player marries a villager, who moves into the player's home", a => MarryH8(a[0]));
+            this.Add("namepet", "namepet <name>: the player names the pet of their adoption event; the host receives the request", a => NamePet(a[0]));
+            this.Add("marry", "marry <name>: the player marries a villager, who moves into the player's home", a => MarryVillager(a[0]));
             this.Add("patio", "patio <name>: the spouse spends the morning on the patio, then shows where they are", a => { NPC spouse = Game1.getCharacterFromName(a[0])!; spouse.setUpForOutdoorPatioActivity(); HostOutput.Print("NPC", $"{spouse.Name} at {spouse.currentLocation?.NameOrUniqueName} {spouse.Tile.X},{spouse.Tile.Y}"); });
             this.Add("mapaction", "mapaction <words...>: the player uses a map Action (such as Carpenter) on their tile", a => Game1.currentLocation.performAction(a, Game1.player, new xTile.Dimensions.Location(Game1.player.TilePoint.X, Game1.player.TilePoint.Y)));
         }
@@ -42,7 +42,7 @@ namespace StardewHost
             }
         }
 
-        private static void UseItemH8()
+        private static void UseHeldItem()
         {
             if (Game1.player.CurrentItem is StardewValley.Tools.Wand wand)
                 wand.wandWarpForReal();
@@ -50,7 +50,7 @@ namespace StardewHost
                 item.totemWarpForReal(Game1.player);
         }
 
-        private static void NamePetH8(string name)
+        private static void NamePet(string name)
         {
             var stream = new MemoryStream();
             new BinaryWriter(stream).Write(name);
@@ -58,7 +58,7 @@ namespace StardewHost
             typeof(Event).GetMethod("hostActionNamePet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(Game1.CurrentEvent ?? new Event(), new object[] { Game1.player, new BinaryReader(stream) });
         }
 
-        private static void MarryH8(string name)
+        private static void MarryVillager(string name)
         {
             GameLocation home = Utility.getHomeOfFarmer(Game1.player);
             home.characters.Add(new NPC(null, new Vector2(5, 5) * 64, home.NameOrUniqueName, 2, name));

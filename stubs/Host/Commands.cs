@@ -26,9 +26,9 @@ namespace StardewHost
             this.host["hud"] = ("hud: shows the HUD messages of the session", _ => Game1.hudMessages.ForEach(m => HostOutput.Print("HUD", m.message)));
             this.host["adoptpet"] = ("adoptpet <Cat|Dog> <name> <bowlX> <bowlY>: adopts a pet with its own bowl on the farm", a => World.AddPet(Game1.getFarm(), a[0], a[1], new Vector2(int.Parse(a[2]), int.Parse(a[3]))));
 
-            // each other file of this class adds its commands in a private Add…Commands method, called in the order of their names (as help lists them)
-            foreach (var method in typeof(Commands).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Where(m => m.Name.StartsWith("Add") && m.Name.EndsWith("Commands")).OrderBy(m => m.Name, StringComparer.Ordinal))
-                method.Invoke(this, null);
+            // each other file of this class adds its commands in a private Add…Commands method, called in this order (as help lists them)
+            this.AddCarpentryCommands(); this.AddObelisksAndFarmMoverCommands(); this.AddQuantumFarmApiCommands(); this.AddFarmhandsCommands(); this.AddTravelCommands(); this.AddQuantumFarmWorldCommands();
+            this.AddMorningCommands(); this.AddDrawingCommands(); this.AddAnimalMenuCommands(); this.AddEndOfNightScreenCommands(); this.AddLeavingCommands(); this.AddScreenshotCommands();
         }
 
         private void Add(string name, string usage, Action<string[]> run) => this.host[name] = (usage, run);

@@ -10,12 +10,12 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterH9()
+        private static void RegisterAnimalsAndCrops()
         {
-            ExtendH034("Data/Tools", new Dictionary<string, ToolData>());
-            ExtendH034("Data/FarmAnimals", new Dictionary<string, FarmAnimalData> { ["White Chicken"] = new() { DisplayName = "White Chicken", House = "Coop", DaysToMature = 3 } });
-            ExtendH034("Data/Crops", new Dictionary<string, CropData> { ["745"] = new() { Seasons = new() { "spring" }, DaysInPhase = new() { 1, 1, 2, 2, 2 }, RegrowDays = 4, HarvestItemId = "400" } });
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
+            ExtendDictionaryAsset("Data/Tools", new Dictionary<string, ToolData>());
+            ExtendDictionaryAsset("Data/FarmAnimals", new Dictionary<string, FarmAnimalData> { ["White Chicken"] = new() { DisplayName = "White Chicken", House = "Coop", DaysToMature = 3 } });
+            ExtendDictionaryAsset("Data/Crops", new Dictionary<string, CropData> { ["745"] = new() { Seasons = new() { "spring" }, DaysInPhase = new() { 1, 1, 2, 2, 2 }, RegrowDays = 4, HarvestItemId = "400" } });
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, ObjectData>
             {
                 ["400"] = new() { Name = "Strawberry", Type = "Basic", Category = -79, Price = 120 },
                 ["745"] = new() { Name = "Strawberry Seeds", Type = "Seeds", Category = -74, Price = 0 },
@@ -27,7 +27,7 @@ namespace StardewModdingAPI.Framework
                 ["439"] = new() { Name = "Purple Slime Egg", Type = "Basic", Price = 5000, ContextTags = new() { "slime_egg_item" } },
                 ["857"] = new() { Name = "Tiger Slime Egg", Type = "Basic", Price = 8000, ContextTags = new() { "slime_egg_item" } },
             });
-            ExtendH034("Data/Buildings", new Dictionary<string, BuildingData>
+            ExtendDictionaryAsset("Data/Buildings", new Dictionary<string, BuildingData>
             {
                 ["Slime Hutch"] = new() { Name = "Slime Hutch", Description = "Slime Hutch.", BuildCost = 10000, BuildDays = 3, Size = new Point(11, 6), HumanDoor = new Point(5, 5), IndoorMap = "SlimeHutch", IndoorMapType = "StardewValley.SlimeHutch", BuildMaterials = new() { new() { ItemId = "(O)390", Amount = 500 }, new() { ItemId = "(O)338", Amount = 10 }, new() { ItemId = "(O)337", Amount = 1 } } },
             });

@@ -5,9 +5,9 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterK9()
+        private static void RegisterAquariumFish()
         {
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData> { ["699"] = new() { Name = "Tiger Trout", Type = "Fish", Category = -4, Price = 150 }, ["700"] = new() { Name = "Bullhead", Type = "Fish", Category = -4, Price = 75 } });
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, ObjectData> { ["699"] = new() { Name = "Tiger Trout", Type = "Fish", Category = -4, Price = 150 }, ["700"] = new() { Name = "Bullhead", Type = "Fish", Category = -4, Price = 75 } });
         }
     }
 }

@@ -6,14 +6,14 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterI16()
+        private static void RegisterBarnAnimals()
         {
-            ExtendH034("Data/FarmAnimals", new Dictionary<string, FarmAnimalData>
+            ExtendDictionaryAsset("Data/FarmAnimals", new Dictionary<string, FarmAnimalData>
             {
                 ["White Cow"] = new() { DisplayName = "White Cow", House = "Barn", HarvestType = FarmAnimalHarvestType.HarvestWithTool, HarvestTool = "MilkPail", ProduceItemId = "184", DaysToMature = 1 },
                 ["Sheep"] = new() { DisplayName = "Sheep", House = "Barn", HarvestType = FarmAnimalHarvestType.HarvestWithTool, HarvestTool = "Shears", ProduceItemId = "440", DaysToMature = 1 },
             });
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, ObjectData>
             {
                 ["184"] = new() { Name = "Milk", Type = "Basic", Category = -6, Price = 125 },
                 ["440"] = new() { Name = "Wool", Type = "Basic", Category = -18, Price = 340 },

@@ -7,17 +7,17 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterH002()
+        private static void RegisterBuildings()
         {
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, ObjectData>
             {
                 ["709"] = new() { Name = "Hardwood", Type = "Basic", Category = -16, Price = 15 },
                 ["330"] = new() { Name = "Clay", Type = "Basic", Category = -16, Price = 20 },
                 ["334"] = new() { Name = "Copper Bar", Type = "Basic", Category = -15, Price = 60 },
                 ["335"] = new() { Name = "Iron Bar", Type = "Basic", Category = -15, Price = 120 },
             });
-            ExtendH034("Strings/StringsFromCSFiles", new Dictionary<string, string> { ["LoadGameMenu.cs.11020"] = "{0}g" });
-            ExtendH034("Data/Buildings", new Dictionary<string, BuildingData>
+            ExtendDictionaryAsset("Strings/StringsFromCSFiles", new Dictionary<string, string> { ["LoadGameMenu.cs.11020"] = "{0}g" });
+            ExtendDictionaryAsset("Data/Buildings", new Dictionary<string, BuildingData>
             {
                 ["Coop"] = Home(Blueprint("Coop", 4000, 3, 6, 3, new Point(2, 2), null, null, ("(O)388", 300), ("(O)390", 100)), "Coop", "StardewValley.AnimalHouse"),
                 ["Big Coop"] = Home(Blueprint("Big Coop", 10000, 3, 6, 3, new Point(2, 2), "Coop", null, ("(O)388", 400), ("(O)390", 150)), "Coop", "StardewValley.AnimalHouse"),

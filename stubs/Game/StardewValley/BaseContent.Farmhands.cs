@@ -12,14 +12,14 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterH7()
+        private static void RegisterFarmhands()
         {
-            ExtendH034("Data/Shops", new Dictionary<string, ShopData>
+            ExtendDictionaryAsset("Data/Shops", new Dictionary<string, ShopData>
             {
                 ["AnimalShop"] = new() { Items = { new() { Id = "(O)178", ItemId = "(O)178" }, new() { Id = "(BC)165", ItemId = "(BC)165" } } },
                 ["Carpenter"] = new() { Items = { new() { Id = "(O)388", ItemId = "(O)388" }, new() { Id = "(O)390", ItemId = "(O)390" } } },
             });
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, ObjectData>
             {
                 ["178"] = new() { Name = "Hay", Type = "Basic", Category = 0, Price = 50 },
                 ["428"] = new() { Name = "Cloth", Type = "Basic", Category = -26, Price = 470 },
@@ -33,12 +33,12 @@ namespace StardewModdingAPI.Framework
                 ["309"] = new() { Name = "Acorn", Type = "Basic", Category = -74, Price = 20 },
                 ["310"] = new() { Name = "Maple Seed", Type = "Basic", Category = -74, Price = 5 },
             });
-            ExtendH034("Data/FruitTrees", new Dictionary<string, FruitTreeData> { ["628"] = new() });
-            ExtendH034("Data/Crops", new Dictionary<string, CropData> { ["472"] = new() { Seasons = { "spring" }, DaysInPhase = { 1, 1, 1, 1 }, HarvestItemId = "24" } });
-            ExtendH034("Data/WildTrees", new Dictionary<string, WildTreeData> { ["1"] = new() { SeedItemId = "(O)309" }, ["2"] = new() { SeedItemId = "(O)310" } });
-            ExtendH034("Data/Tools", new Dictionary<string, ToolData> { ["Hoe"] = new() { ClassName = "Hoe", Name = "Hoe" }, ["WateringCan"] = new() { ClassName = "WateringCan", Name = "Watering Can" } });
-            ExtendH034("Data/Machines", new Dictionary<string, MachineData>());
-            ExtendH034("Data/BigCraftables", new Dictionary<string, BigCraftableData> { ["165"] = new() { Name = "Auto-Grabber", DisplayName = "Auto-Grabber" } });
+            ExtendDictionaryAsset("Data/FruitTrees", new Dictionary<string, FruitTreeData> { ["628"] = new() });
+            ExtendDictionaryAsset("Data/Crops", new Dictionary<string, CropData> { ["472"] = new() { Seasons = { "spring" }, DaysInPhase = { 1, 1, 1, 1 }, HarvestItemId = "24" } });
+            ExtendDictionaryAsset("Data/WildTrees", new Dictionary<string, WildTreeData> { ["1"] = new() { SeedItemId = "(O)309" }, ["2"] = new() { SeedItemId = "(O)310" } });
+            ExtendDictionaryAsset("Data/Tools", new Dictionary<string, ToolData> { ["Hoe"] = new() { ClassName = "Hoe", Name = "Hoe" }, ["WateringCan"] = new() { ClassName = "WateringCan", Name = "Watering Can" } });
+            ExtendDictionaryAsset("Data/Machines", new Dictionary<string, MachineData>());
+            ExtendDictionaryAsset("Data/BigCraftables", new Dictionary<string, BigCraftableData> { ["165"] = new() { Name = "Auto-Grabber", DisplayName = "Auto-Grabber" } });
         }
     }
 }

@@ -3,10 +3,10 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterK7()
+        private static void RegisterFarmhandsFixture()
         {
-            ExtendH034("Data/Objects", new Dictionary<string, StardewValley.GameData.Objects.ObjectData> { ["0"] = new() { Name = "Weeds", Type = "Litter", Category = 0 } });
-            ExtendH034("Data/Tools", new Dictionary<string, StardewValley.GameData.Tools.ToolData> { ["PrismaticPickaxe"] = new() { ClassName = "Pickaxe", Name = "Prismatic Pickaxe", UpgradeLevel = 5 }, ["PrismaticAxe"] = new() { ClassName = "Axe", Name = "Prismatic Axe", UpgradeLevel = 5 } });
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, StardewValley.GameData.Objects.ObjectData> { ["0"] = new() { Name = "Weeds", Type = "Litter", Category = 0 } });
+            ExtendDictionaryAsset("Data/Tools", new Dictionary<string, StardewValley.GameData.Tools.ToolData> { ["PrismaticPickaxe"] = new() { ClassName = "Pickaxe", Name = "Prismatic Pickaxe", UpgradeLevel = 5 }, ["PrismaticAxe"] = new() { ClassName = "Axe", Name = "Prismatic Axe", UpgradeLevel = 5 } });
             Func<object> beach = ContentCore.BaseAssets["Maps/Beach"];
             ContentCore.BaseAssets["Maps/Beach"] = () =>
             {

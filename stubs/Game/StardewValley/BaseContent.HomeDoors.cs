@@ -5,7 +5,7 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterK8()
+        private static void RegisterHomeDoors()
         {
             foreach (string home in new[] { "Maps/FarmHouse", "Maps/Cabin" })
             {

@@ -5,9 +5,9 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterK7r()
+        private static void RegisterSupplies()
         {
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, ObjectData>
             {
                 ["322"] = new() { Name = "Wood Fence", Type = "Crafting", Category = -8, Price = 1 },
                 ["368"] = new() { Name = "Basic Fertilizer", Type = "Basic", Category = -19, Price = 2 },

@@ -7,9 +7,9 @@ namespace StardewModdingAPI.Framework
 {
     public static partial class BaseContent
     {
-        private static void RegisterH8()
+        private static void RegisterTravel()
         {
-            ExtendH034("Data/Objects", new Dictionary<string, ObjectData>
+            ExtendDictionaryAsset("Data/Objects", new Dictionary<string, ObjectData>
             {
                 ["294"] = new() { Name = "Twig", Type = "Litter", Category = 0 },
                 ["295"] = new() { Name = "Twig", Type = "Litter", Category = 0 },
@@ -18,7 +18,7 @@ namespace StardewModdingAPI.Framework
                 ["674"] = new() { Name = "Weeds", Type = "Litter", Category = 0 },
                 ["688"] = new() { Name = "Warp Totem: Farm", Type = "Basic", Category = 0, Price = 20 },
             });
-            ExtendH034("Strings/Locations", new Dictionary<string, string>
+            ExtendDictionaryAsset("Strings/Locations", new Dictionary<string, string>
             {
                 ["ScienceHouse_CarpenterMenu"] = "Robin: What can I do for you?",
                 ["ScienceHouse_CarpenterMenu_Shop"] = "Shop",
@@ -30,9 +30,9 @@ namespace StardewModdingAPI.Framework
                 ["ScienceHouse_CarpenterMenu_Construct"] = "Construct Farm Buildings",
                 ["ScienceHouse_CarpenterMenu_Leave"] = "Leave",
             });
-            ExtendH034("Data/BigCraftables", new Dictionary<string, StardewValley.GameData.BigCraftables.BigCraftableData> { ["128"] = new() { Name = "Mushroom Box" }, ["Dehydrator"] = new() { Name = "Dehydrator" } });
-            ExtendH034("Data/Events/Farm", new Dictionary<string, string> { ["65/H"] = "none/-1000 -1000/farmer 8 8 0 Demetrius 8 6 2/end" });
-            ExtendH034("Data/Tools", new Dictionary<string, ToolData> { ["ReturnScepter"] = new() { ClassName = "Wand", Name = "Return Scepter", DisplayName = "Return Scepter" } });
+            ExtendDictionaryAsset("Data/BigCraftables", new Dictionary<string, StardewValley.GameData.BigCraftables.BigCraftableData> { ["128"] = new() { Name = "Mushroom Box" }, ["Dehydrator"] = new() { Name = "Dehydrator" } });
+            ExtendDictionaryAsset("Data/Events/Farm", new Dictionary<string, string> { ["65/H"] = "none/-1000 -1000/farmer 8 8 0 Demetrius 8 6 2/end" });
+            ExtendDictionaryAsset("Data/Tools", new Dictionary<string, ToolData> { ["ReturnScepter"] = new() { ClassName = "Wand", Name = "Return Scepter", DisplayName = "Return Scepter" } });
             foreach (var (name, warp) in new[] { ("BusStop", "0 23 Farm 79 17"), ("Forest", "68 0 Farm 41 64"), ("Backwoods", "14 39 Farm 40 0") })
             {
                 Func<object> blank = ContentCore.BaseAssets["Maps/" + name];
@@ -43,7 +43,7 @@ namespace StardewModdingAPI.Framework
                     return map;
                 };
             }
-            ExtendH034("Strings/UI", new Dictionary<string, string> { ["NotEnoughMoney3"] = "You don't have enough money." });
+            ExtendDictionaryAsset("Strings/UI", new Dictionary<string, string> { ["NotEnoughMoney3"] = "You don't have enough money." });
         }
     }
 }

@@ -14,7 +14,7 @@ namespace StardewModdingAPI.Framework
             ("Forest", 120, 120), ("Backwoods", 50, 40), ("Woods", 90, 75), ("Mountain", 135, 41), ("Beach", 104, 50),
         };
 
-        /// <summary>Registers every base asset; each file of the stand-in adds its own in a private static Register… method of this class, called in the order of their names (Robin's blueprints keep it).</summary>
+        /// <summary>Registers every base asset; each file of the stand-in adds its own in a private static Register… method of this class, called in this order (Robin's blueprints keep it).</summary>
         public static void Register()
         {
             ContentCore.BaseAssets["Data/Objects"] = () => new Dictionary<string, ObjectData>
@@ -32,22 +32,22 @@ namespace StardewModdingAPI.Framework
             ContentCore.BaseAssets["Maps/Cabin"] = () => xTile.Map.CreateBlank("Cabin", 12, 10);
             foreach (var (name, width, height) in OtherMaps)
                 ContentCore.BaseAssets["Maps/" + name] = () => xTile.Map.CreateBlank(name, width, height);
-            foreach (var method in typeof(BaseContent).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name.StartsWith("Register")).OrderBy(m => m.Name, StringComparer.Ordinal))
-                method.Invoke(null, null);
+            RegisterBuildings(); RegisterMiniObelisksAndSigns(); RegisterValidation(); RegisterFarmhands(); RegisterTravel(); RegisterAnimalsAndCrops();
+            RegisterBarnAnimals(); RegisterFarmhandsFixture(); RegisterSupplies(); RegisterHomeDoors(); RegisterAquariumFish();
         }
 
-        private static void RegisterH034()
+        private static void RegisterMiniObelisksAndSigns()
         {
-            ExtendH034("Data/BigCraftables", new Dictionary<string, BigCraftableData>
+            ExtendDictionaryAsset("Data/BigCraftables", new Dictionary<string, BigCraftableData>
             {
                 ["238"] = new() { Name = "Mini-Obelisk", DisplayName = "Mini-Obelisk" },
                 ["TextSign"] = new() { Name = "Text Sign", DisplayName = "Text Sign" },
             });
-            ExtendH034("Strings/StringsFromCSFiles", new Dictionary<string, string> { ["OnlyPlaceOnFarm"] = "This can only be placed on a farm." });
+            ExtendDictionaryAsset("Strings/StringsFromCSFiles", new Dictionary<string, string> { ["OnlyPlaceOnFarm"] = "This can only be placed on a farm." });
         }
 
         /// <summary>Adds entries to a base dictionary asset, creating it if no other file did.</summary>
-        private static void ExtendH034<T>(string name, Dictionary<string, T> entries)
+        private static void ExtendDictionaryAsset<T>(string name, Dictionary<string, T> entries)
         {
             Func<object>? previous = ContentCore.BaseAssets.GetValueOrDefault(name);
             ContentCore.BaseAssets[name] = () =>

@@ -28,7 +28,7 @@ namespace StardewValley
         public bool IsWinterHere() => Game1.currentSeason == "winter";
         public bool isFarmBuildingInterior() => this is AnimalHouse;
         public bool isWaterTile(int xTile, int yTile) => this.doesTileHaveProperty(xTile, yTile, "Water", "Back") != null;
-        public virtual bool checkForEvents() => this.CheckForEventsH8();
+        public virtual bool checkForEvents() => this.PlayFirstUnseenEvent();
 
         public bool CanPlantSeedsHere(string itemId, int tileX, int tileY, bool isGardenPot, out string deniedMessage)
         {

@@ -13,7 +13,7 @@ namespace StardewValley
                 run(this, action, Game1.player, playerStandingPosition);
         }
 
-        private bool CheckForEventsH8()
+        private bool PlayFirstUnseenEvent()
         {
             Dictionary<string, string> events;
             try

@@ -6,7 +6,7 @@ namespace StardewValley
 {
     public partial class GameLocation
     {
-        private Map LoadWarpsH10(Map map)
+        private Map LoadWarps(Map map)
         {
             string[] words = map.Properties.TryGetValue("Warp", out PropertyValue? value) ? (value?.ToString() ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>();
             for (int i = 0; i + 4 < words.Length; i += 5)

@@ -47,7 +47,7 @@ namespace StardewValley
         public Map map { get => this.Map; set => this.Map = value; }
         public Map Map
         {
-            get => this.loadedMap ??= this.LoadWarpsH10(this.LoadMap());
+            get => this.loadedMap ??= this.LoadWarps(this.LoadMap());
             set => this.loadedMap = value;
         }
 
