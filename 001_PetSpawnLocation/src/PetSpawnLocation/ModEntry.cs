@@ -50,6 +50,7 @@ namespace PetSpawnLocation
 
 
         private bool Pets_Collide_With_Others_Allowed = true;
+        private GameLocation safeCheckLocation;
 
         private SButton Player_Walk_Through_ToggleKey { get; set; } = SButton.PageUp;
         private SButton Pets_Collide_With_Others_ToggleKey { get; set; } = SButton.PageDown;
@@ -92,7 +93,8 @@ namespace PetSpawnLocation
             if (Context.IsWorldReady && Game1.IsMasterGame)
             {
                 petfound = "0";
-                Command_Pets_update_list(args);
+                if (args.Length > 0)
+                    Command_Pets_update_list(args);
                 if (args.Length == 0)
                 {
                     Monitor.Log("usage:\npetspawnlocation list | list of all your pets \npetspawnlocation *petname* | to set the new position \npetspawnlocation *petname* rain | to set the new position on raining days\npetspawnlocation *petname* reset | set default settings to the pet\npetspawnlocation *petname* rename *newpetname* | rename the pet", LogLevel.Info);
@@ -228,7 +230,7 @@ namespace PetSpawnLocation
                 {
 
                     List<String> list = new List<String>();
-                    String[] dataArray = null;
+                    String[] dataArray = new String[0];
 
                     foreach (var item in petlist)
                     {
@@ -350,8 +352,10 @@ namespace PetSpawnLocation
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                Monitor.Log("Command failed: " + ex.Message, LogLevel.Error);
+                petfound = "99";
             }
         }
 
@@ -468,7 +472,9 @@ namespace PetSpawnLocation
                                     ((Building)pet.GetPetBowl()).GetParentLocation()?.NameOrUniqueName,
                                     pet.homeLocationName.Value);
                                 pos_t = new Vector2(pos_t_x, pos_t_y);
+                                this.safeCheckLocation = Game1.getLocationFromName(loc_t_Name);
                                 pos_t = this.FindSafePosition(pos_t);
+                                this.safeCheckLocation = null;
                             }
                             else
                             {
@@ -526,7 +532,7 @@ namespace PetSpawnLocation
 
         private bool floor_check(Vector2 vector)
         {
-            var gameLocation = Game1.getFarm();
+            var gameLocation = this.safeCheckLocation ?? Game1.getFarm();
             if (gameLocation.IsTileOccupiedBy(vector, CollisionMask.All))
                 return false;
             if (!gameLocation.isTileOnMap(vector))
@@ -638,7 +644,7 @@ namespace PetSpawnLocation
 
         private void PRESSPlayerPassesThrough(object sender, ButtonPressedEventArgs e)
         {
-            if (Helper.Input.IsDown(this.Player_Walk_Through_ToggleKey) && Player_Walk_Through_Allowed == false)
+            if (e.Button == this.Player_Walk_Through_ToggleKey && Player_Walk_Through_Allowed == false)
             {
                 try
                 {
@@ -661,7 +667,7 @@ namespace PetSpawnLocation
                 }
 
             }
-            else if (Helper.Input.IsDown(this.Player_Walk_Through_ToggleKey) && Player_Walk_Through_Allowed == true)
+            else if (e.Button == this.Player_Walk_Through_ToggleKey && Player_Walk_Through_Allowed == true)
             {
                 try
                 {
@@ -690,7 +696,7 @@ namespace PetSpawnLocation
 
         private void PRESSAllPassesThrough(object sender, ButtonPressedEventArgs e)
         {
-            if (Helper.Input.IsDown(this.Pets_Collide_With_Others_ToggleKey) && Pets_Collide_With_Others_Allowed == false)
+            if (e.Button == this.Pets_Collide_With_Others_ToggleKey && Pets_Collide_With_Others_Allowed == false)
             {
                 try
                 {
@@ -713,7 +719,7 @@ namespace PetSpawnLocation
                 }
 
             }
-            else if (Helper.Input.IsDown(this.Pets_Collide_With_Others_ToggleKey) && Pets_Collide_With_Others_Allowed == true)
+            else if (e.Button == this.Pets_Collide_With_Others_ToggleKey && Pets_Collide_With_Others_Allowed == true)
             {
                 try
                 {
