@@ -84,7 +84,7 @@ public class HomesteadFarmhandsJobsTests
         Assert.Equal("[Bob] [HUD] No funds were deposited; the bank may be full or the player may not have enough money.", replies[1]);
         Assert.EndsWith("was hired and paid 250g for today's shift.", replies[2]);
         Assert.EndsWith("'s employment has ended.", replies[3]);
-        Assert.Empty(host.Lines("[HUD]"));
+        Assert.Equal(new[] { "[HUD] Host's garnovex.HomesteadFarmhands_WorkerLodge construction completed!" }, host.Lines("[HUD]"));
     }
 
     [Fact]

@@ -47,6 +47,15 @@ namespace QuantumCarpentry.Patches
         {
         }
         
+        private static bool wasUnderConstructionBeforeDayUpdate;
+
+        [HarmonyPatch(nameof(Building.dayUpdate))]
+        [HarmonyPrefix]
+        private static void DayUpdate_Prefix(Building __instance)
+        {
+            wasUnderConstructionBeforeDayUpdate = __instance.daysOfConstructionLeft.Value > 0;
+        }
+
         [HarmonyPatch(nameof(Building.dayUpdate))]
         [HarmonyPostfix]
         public static void DayUpdate_Postfix(Building __instance, int dayOfMonth)
@@ -61,10 +70,10 @@ namespace QuantumCarpentry.Patches
             try
             {
                 var config = ModEntry.GetConfig();
-                if (config == null || !config.EnableDebugLogging)
+                if (config == null)
                     return;
 
-                if (__instance.daysOfConstructionLeft.Value == 0)
+                if (wasUnderConstructionBeforeDayUpdate && __instance.daysOfConstructionLeft.Value == 0)
                 {
                     var notifConfig = ModEntry.GetConfig();
                     if (notifConfig != null && notifConfig.ShowConstructionNotifications)
