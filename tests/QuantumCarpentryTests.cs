@@ -66,6 +66,7 @@ public class QuantumCarpentryTests
         Assert.Contains("[HUD] Not enough money or materials for Coop.", host.Output);
         Assert.Contains("[Menu] Wood 350/300", host.Output);
         Assert.Contains("[Menu] Stone 100/100", host.Output);
+        Assert.Equal(new[] { "[Menu] Wood x300 (red)", "[Menu] Wood x300" }, host.Lines("[Menu] Wood x"));
         Assert.Contains("[Player] Host (id 1) at FarmHouse 9,9; money 0g", host.Output);
         Assert.DoesNotContain("[Player]   item", host.Output);
         Assert.Equal("[Chest] FarmHouse 3,3: (O)388 Wood x50", host.Lines("[Chest]").Last());

@@ -258,9 +258,7 @@ namespace QuantumCarpentry.Patches
 
             try
             {
-                var builderField = __instance.GetType().GetField("builder",
-                    BindingFlags.NonPublic | BindingFlags.Instance);
-                string baseBuilder = builderField?.GetValue(__instance) as string ?? "Robin";
+                string baseBuilder = __instance.Builder ?? "Robin";
 
                 if (PlayerHasBuildingUnderConstruction(baseBuilder))
                 {
@@ -368,14 +366,14 @@ namespace QuantumCarpentry.Patches
                 // Find and replace the ContainsId calls in the ingredient drawing code
                 for (int i = 0; i < codes.Count - 4; i++)
                 {
-                    if (codes[i].opcode == OpCodes.Call &&
+                    if ((codes[i].opcode == OpCodes.Call || codes[i].opcode == OpCodes.Callvirt) &&
                         codes[i].operand != null &&
                         codes[i].operand.ToString().Contains("ContainsId"))
                     {
                         // Replace with our custom method call
                         codes[i] = new CodeInstruction(OpCodes.Call,
-                            typeof(CarpenterMenuPatches).GetMethod(nameof(HasMaterialIncludingChests),
-                            BindingFlags.Public | BindingFlags.Static));
+                            typeof(CarpenterMenuPatches).GetMethod(nameof(HasMaterialIncludingChestsForInventory),
+                            BindingFlags.NonPublic | BindingFlags.Static));
                         break;
                     }
                 }
@@ -386,6 +384,12 @@ namespace QuantumCarpentry.Patches
             }
 
             return codes;
+        }
+
+        // Takes the inventory instance left on the stack by the replaced ContainsId call
+        private static bool HasMaterialIncludingChestsForInventory(object inventory, string qualifiedItemId, int requiredAmount)
+        {
+            return HasMaterialIncludingChests(qualifiedItemId, requiredAmount);
         }
 
         // Custom method that our transpiler calls instead of ContainsId
@@ -761,7 +765,7 @@ namespace QuantumCarpentry.Patches
             // Check player's basement if they have it unlocked
             if (playerHome.upgradeLevel >= 3)
             {
-                var basement = Game1.getLocationFromName("Cellar");
+                var basement = playerHome.GetCellar();
                 if (basement != null)
                 {
                     searchLocations.Add((basement, "Player Basement"));
