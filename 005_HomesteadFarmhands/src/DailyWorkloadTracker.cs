@@ -259,6 +259,11 @@ internal sealed class DailyWorkloadTracker
 
         foreach (FarmAnimal animal in farm.getAllFarmAnimals().Distinct())
         {
+            if (!inScope(GetAnimalScopeTile(farm, animal)))
+            {
+                continue;
+            }
+
             if (!animal.wasPet.Value)
             {
                 counts["Animal care"]++;
@@ -387,6 +392,11 @@ internal sealed class DailyWorkloadTracker
 
         foreach (FarmAnimal animal in farm.getAllFarmAnimals().Distinct())
         {
+            if (!inScope(GetAnimalScopeTile(farm, animal)))
+            {
+                continue;
+            }
+
             GameLocation animalLocation = animal.currentLocation ?? farm;
             Vector2 tile = animal.Position / 64f;
             if (!animal.wasPet.Value)
@@ -420,6 +430,18 @@ internal sealed class DailyWorkloadTracker
             TileY = (int)tile.Y,
             ItemId = itemId
         });
+    }
+
+    private static Vector2 GetAnimalScopeTile(Farm farm, FarmAnimal animal)
+    {
+        GameLocation? location = animal.currentLocation;
+        if (location is null || location == farm)
+        {
+            return animal.Position / 64f;
+        }
+
+        Building? building = farm.buildings.FirstOrDefault(candidate => candidate.GetIndoors() == location);
+        return building is null ? animal.Position / 64f : building.getPointForHumanDoor().ToVector2();
     }
 
     private static string? Qualify(string? itemId)
