@@ -5,6 +5,8 @@ public class HomesteadFarmhandsValidationTests
 {
     private const string Api = "api dortatro.QuantumFarm";
     private const string Hopper = "rancher unloaded and then restored the vanilla hopper";
+    // The rancher grazes one tagged tuft once the hay runs out, then cuts that tuft into the silo, so only full tufts are left to see.
+    private const string Pasture = "rancher used pasture grass after the hay supply ran out";
 
     [Fact]
     public void H15_TheFixtureRunsEveryRoleAndVerifyPrintsItsAssertions()
@@ -13,9 +15,9 @@ public class HomesteadFarmhandsValidationTests
         host.Run("ticks 10", "farmhands_test setup confirm", "ticks 3000", "farmhands_test verify");
         Assert.Contains("[PASS] Farmhands integration scenario created on Homestead1 on Spring 1, Year 2 at 10x worker speed.", host.Output);
         Assert.Contains("[PASS] The greenhouse worker paused for missing seeds", host.Output);
-        // The one failure left: no code of the project unloads or restores a hay hopper, or writes a "…ha-hopper-hay" key.
-        Assert.Equal(new[] { "[ERROR QuantumFarm] [FAIL] " + Hopper }, host.Lines("[ERROR QuantumFarm] [FAIL]"));
-        Assert.Contains("Farmhands integration result: 57 passed, 1 failed.", host.Output);
+        // No code of the project unloads or restores a hay hopper, or writes a "…ha-hopper-hay" key.
+        Assert.Equal(new[] { "[ERROR QuantumFarm] [FAIL] " + Pasture, "[ERROR QuantumFarm] [FAIL] " + Hopper }, host.Lines("[ERROR QuantumFarm] [FAIL]"));
+        Assert.Contains("Farmhands integration result: 56 passed, 2 failed.", host.Output);
         Assert.Contains("Aquarium tanks: 1:698 3/4, 2:162 1/1", host.Output);
     }
 
@@ -27,9 +29,9 @@ public class HomesteadFarmhandsValidationTests
             $"{Api} Verify farmhands", $"{Api} Cleanup farmhands");
         Assert.Equal(new[] { "[API] State=READY", "[API] State=RUNNING", "[API] State=RUNNING", "[API] State=RUNNING", "[API] State=FAILED" }, host.Lines("[API] State="));
         Assert.Contains("[API] Message=Farmhands phase: running, elapsed=", host.Output);
-        Assert.Contains("assertions=57/58; waiting on: " + Hopper + ";", host.Output);
-        Assert.Contains("[API] AssertionsPassed=57", host.Output);
-        Assert.Contains("[API] Failures=" + Hopper + "\n", host.Output.Replace("\r", ""));
+        Assert.Contains("assertions=56/58; waiting on: " + Pasture + "; " + Hopper + ";", host.Output);
+        Assert.Contains("[API] AssertionsPassed=56", host.Output);
+        Assert.Contains("[API] Failures=" + Pasture + "; " + Hopper + "\n", host.Output.Replace("\r", ""));
     }
 
     [Fact]

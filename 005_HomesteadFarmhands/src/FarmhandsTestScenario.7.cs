@@ -30,7 +30,7 @@ namespace HomesteadFarmhands
     {
         private static bool TaggedGrassWasUsed(Farm farm)
         {
-            return !farm.terrainFeatures.Values.OfType<Grass>().Any(grass => grass.modData.GetValueOrDefault(FixtureKey) == "rancher-grass" && grass.numberOfWeeds.Value < 4)
+            return farm.terrainFeatures.Values.OfType<Grass>().Any(grass => grass.modData.GetValueOrDefault(FixtureKey) == "rancher-grass" && grass.numberOfWeeds.Value < 4)
                 || !farm.terrainFeatures.Values.OfType<Grass>().Any(grass => grass.modData.GetValueOrDefault(FixtureKey) == "rancher-grass");
         }
 
