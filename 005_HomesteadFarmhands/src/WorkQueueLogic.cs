@@ -153,8 +153,10 @@ internal static class WorkQueueLogic
             }
             selectedTypes.UnionWith(itemIds);
         }
-        // The filter also admits values after the break whose ids all fall inside the chosen set.
-        return values.Where(value => getQualifiedItemIds(value).All(selectedTypes.Contains)).ToArray();
+        // The filter also admits values after the break whose non-blank ids all fall inside the chosen set.
+        return values.Where(value => getQualifiedItemIds(value)
+            .Where(itemId => !string.IsNullOrWhiteSpace(itemId))
+            .All(selectedTypes.Contains)).ToArray();
     }
 
     /// <summary>
