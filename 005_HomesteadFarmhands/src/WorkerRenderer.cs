@@ -385,6 +385,11 @@ internal sealed class WorkerRenderer
             movedPixels += spend;
             if (spend >= axisDistance)
             {
+                if (Math.Abs(delta.X) > 0.01f && Math.Abs(delta.Y) > 0.01f)
+                {
+                    avatar.Position.X = destination.X;
+                    continue;
+                }
                 avatar.Position = destination;
                 if (avatar.RouteIndex < avatar.Route.Count)
                     avatar.RouteIndex++;
