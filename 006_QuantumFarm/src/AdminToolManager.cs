@@ -613,7 +613,7 @@ namespace QuantumFarm
                     animal = outdoorAnimal;
                     source.animals.Remove(animalId);
                     house.animals[animalId] = animal;
-                    building.currentOccupants.Value++;
+                    building.currentOccupants.Value = house.animalsThatLiveHere.Count;
                 }
                 else if (house.animals.TryGetValue(animalId, out FarmAnimal indoorAnimal))
                 {
@@ -740,7 +740,6 @@ namespace QuantumFarm
         {
             long animalId = animal.myID.Value;
             Building previousHome = animal.home;
-            bool wasIndoors = animal.currentLocation is AnimalHouse;
 
             foreach (Farm farm in Game1.locations.OfType<Farm>())
             {
@@ -758,9 +757,9 @@ namespace QuantumFarm
             animal.currentLocation = targetHouse;
             animal.reload(targetBuilding);
 
-            if (wasIndoors && previousHome is not null && previousHome != targetBuilding && previousHome.currentOccupants.Value > 0)
+            if (previousHome is not null && previousHome != targetBuilding && previousHome.currentOccupants.Value > 0)
                 previousHome.currentOccupants.Value--;
-            if (!wasIndoors || previousHome != targetBuilding)
+            if (previousHome != targetBuilding)
                 targetBuilding.currentOccupants.Value++;
 
             animal.setRandomPosition(targetHouse);
