@@ -70,9 +70,10 @@ internal static class ContentPackConfigMigrator
             File.ReadAllText(path),
             new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
 
-        return document.RootElement.EnumerateObject()
+        JsonElement id = document.RootElement.EnumerateObject()
             .FirstOrDefault(property => property.Name.Equals("UniqueID", StringComparison.OrdinalIgnoreCase))
-            .Value.GetString();
+            .Value;
+        return id.ValueKind == JsonValueKind.String ? id.GetString() : null;
     }
 
     private static Dictionary<string, JsonElement> ReadConfig(string path)
