@@ -66,7 +66,7 @@ internal static class CrowProtectionPatcher
         int crowCount = Math.Min(4, cropCount / 16);
         for (int crow = 0; crow < crowCount; crow++)
         {
-            if (Game1.random.NextDouble() < 0.3)
+            if (Game1.random.NextDouble() >= 0.3)
             {
                 continue;
             }
