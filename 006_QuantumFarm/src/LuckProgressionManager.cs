@@ -609,7 +609,7 @@ internal sealed class LuckProgressionManager
     private static FarmEvent? PickBonusFarmEvent(int seedEnhancer)
     {
         Random random = new((int)Game1.stats.DaysPlayed + (int)Game1.uniqueIDForThisGame / 2 + seedEnhancer);
-        if (Game1.weddingToday || Game1.getOnlineFarmers().Any(farmer => farmer.GetSpouseFriendship()?.IsMarried() ?? false))
+        if (Game1.weddingToday || Game1.getOnlineFarmers().Any(farmer => farmer.GetSpouseFriendship() is Friendship friendship && friendship.IsMarried() && friendship.WeddingDate == Game1.Date))
         {
             return null;
         }

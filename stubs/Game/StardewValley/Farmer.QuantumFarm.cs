@@ -79,6 +79,7 @@ namespace StardewValley
     {
         public int Points { get; set; }
         public int GiftsToday { get; set; }
+        public WorldDate? WeddingDate { get; set; }
         public bool IsMarried() => false;
     }
 
