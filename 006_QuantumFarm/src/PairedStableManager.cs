@@ -134,7 +134,7 @@ internal sealed class PairedStableManager
             true,
             Game1.activeClickableMenu == this.pendingSecondMenu,
             this.pendingSecondMenu.onFarm,
-            e.Ticks > this.pendingMenuOpenedTick + 2);
+            Game1.ticks > this.pendingMenuOpenedTick + 2);
         if (!shouldCancel) return;
         this.monitor.Log("Linked stable placement was cancelled before the Homestead stable was built.", LogLevel.Info);
         Game1.addHUDMessage(new HUDMessage("Linked stable placement was cancelled; the first stable remains under construction.", HUDMessage.error_type));
