@@ -770,7 +770,7 @@ namespace HomesteadFarmhands
                     if (desired == WorkResult.Fertilized)
                     {
                         return string.IsNullOrEmpty(dirt.fertilizer.Value)
-                            && FindItem(supply, item => item.Category == StardewValley.Object.fertilizerCategory)
+                            && FindItem(supply, item => item.Category == StardewValley.Object.fertilizerCategory && item.QualifiedItemId != ItemRegistry.type_object + "805")
                                 is not null;
                     }
                     return desired == WorkResult.Planted
@@ -848,6 +848,7 @@ namespace HomesteadFarmhands
                     Item? fertilizer = FindItem(
                         supply,
                         item => item.Category == StardewValley.Object.fertilizerCategory
+                            && item.QualifiedItemId != ItemRegistry.type_object + "805"
                     );
                     if (fertilizer is not null)
                     {
@@ -1276,6 +1277,7 @@ namespace HomesteadFarmhands
                 WorkResult.Fertilized => FindItem(
                     supply,
                     item => item.Category == StardewValley.Object.fertilizerCategory
+                        && item.QualifiedItemId != ItemRegistry.type_object + "805"
                 ),
                 WorkResult.Watered => FindTool<WateringCan>(supply),
                 _ => null,
