@@ -6,7 +6,7 @@ public class DrawingTests
     private static readonly (byte, byte, byte) White = (255, 255, 255);
 
     [Fact]
-    public void Q22_HouseLabelIsDrawnOverTheOwnersFarmhouse()
+    public void HouseLabelIsDrawnOverTheOwnersFarmhouse()
     {
         // The host's farmhouse on plot 1 stands at tiles 9,6 (9x6); the view is centred on the player at 11,12,
         // so the house covers screen pixels x 480..1056, y -56..328.
@@ -22,7 +22,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void C4_IngredientPanelShowsWhatIsMissingInRed()
+    public void IngredientPanelShowsWhatIsMissingInRed()
     {
         // the panel's ingredient lines stand at screen x 520..640, y 340..450 beside the blueprint
         var lacking = new HostRun("QuantumCarpentry");
@@ -35,7 +35,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void H13_FundsLabelIsDrawnAboveTheWorkerFarmhouse()
+    public void FundsLabelIsDrawnAboveTheWorkerFarmhouse()
     {
         // the lodge stands at tiles 40,20 (7x3); with the view centred on the player at 43,24 its top edge is at screen y 60
         var host = HostRun.QuantumFarm();
@@ -48,7 +48,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void Q21_SkillsPageDrawsTheLuckRowBelowTheFiveSkills()
+    public void SkillsPageDrawsTheLuckRowBelowTheFiveSkills()
     {
         // the page opens at 0,0; its rows' names stand at screen x 212..360, 68 pixels apart, the sixth (Luck) at y 394
         var host = HostRun.QuantumFarm();
@@ -59,7 +59,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void Q22_ReadyRosterLinesAreDrawnInTheReadyCheckDialog()
+    public void ReadyRosterLinesAreDrawnInTheReadyCheckDialog()
     {
         // the dialog sized to its three lines is centred; its text starts at screen 588,256, one line each 16 pixels
         var host = HostRun.QuantumFarm();
@@ -70,7 +70,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void H4_WorkAreaSelectionIsOutlinedFromTheFirstCornerToTheCursor()
+    public void WorkAreaSelectionIsOutlinedFromTheFirstCornerToTheCursor()
     {
         // corner 40,26 and cursor 45,28 with the view centred on the player at 43,24: the outline spans screen x 416..800, y 456..648
         var host = HostRun.QuantumFarm();
@@ -87,7 +87,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void Q19_ResidentMatrixDrawsTheSlimeRowInItsTierColour()
+    public void ResidentMatrixDrawsTheSlimeRowInItsTierColour()
     {
         // the menu's first resident row stands at screen x 72.., y 192..224, left of the destination grid
         var host = HostRun.QuantumFarm();
@@ -100,7 +100,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void Q16_NexusPadGlowsOverItsTile()
+    public void NexusPadGlowsOverItsTile()
     {
         // the pad at tile 5,5 with the view centred on the player at 9,9 covers screen x 352..416, y 72..136
         var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
@@ -112,7 +112,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void Q6_RobinStandsAtThePendingDoorwaySite()
+    public void RobinStandsAtThePendingDoorwaySite()
     {
         // the plot-1 doorway site is at tile 21.5,5; with the view centred on the player at 21,6 Robin covers screen x 608..672, y 136..264
         var host = HostRun.QuantumFarm();
@@ -123,7 +123,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void H13_AWalkingWorkerIsDrawnAtItsTile()
+    public void AWalkingWorkerIsDrawnAtItsTile()
     {
         // with the view centred on the player at 34,26, a worker at tile x,y is drawn 64x128 from screen x*64-1568, y*64-1368
         var host = HostRun.QuantumFarm();
@@ -141,7 +141,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void Q22_MorningCountdownIsDrawnOverTheSaveScreen()
+    public void MorningCountdownIsDrawnOverTheSaveScreen()
     {
         // one player and a one-line joke: the joke panel spans screen x 184..1096, y 327..415, the player's green "Ready" (at the save screen) starts at 656,435
         var host = HostRun.QuantumFarm();

@@ -16,7 +16,7 @@ public class FarmMoverTests
         => Homestead.Concat(before).Concat(new[] { $"{Api} Preflight construction", $"{Api} Setup construction", $"{Api} Update construction", $"{Api} Verify construction", $"{Api} Cleanup construction", "buildings" }).ToArray();
 
     [Fact]
-    public void M1_ItemTextureAndApiExist()
+    public void ItemTextureAndApiExist()
     {
         var host = new HostRun("FarmMover");
         host.Run("give (BC)org.draronex.farmmoever_FarmMover", "texture LooseSprites/org.draronex.farmmoever", $"{Api} Preflight construction");
@@ -26,7 +26,7 @@ public class FarmMoverTests
     }
 
     [Fact]
-    public void M3_UsingTheFarmMoverOpensTheMoveMenuForThatFarm()
+    public void UsingTheFarmMoverOpensTheMoveMenuForThatFarm()
     {
         var host = new HostRun("FarmMover");
         host.Run("give (BC)org.draronex.farmmoever_FarmMover", "press MouseRight", "menu", "addfarm Homestead1", "warp Homestead1 10 10",
@@ -36,7 +36,7 @@ public class FarmMoverTests
     }
 
     [Fact]
-    public void M2_SuitePassesOnAHomesteadAndRefusesTheMainFarm()
+    public void SuitePassesOnAHomesteadAndRefusesTheMainFarm()
     {
         var host = new HostRun("FarmMover");
         host.Run(new[] { "warp Farm 30 30", $"{Api} Setup construction" }.Concat(Suite()).ToArray());

@@ -12,7 +12,7 @@ public class FinallyObelisksTests
     };
 
     [Fact]
-    public void O1_PlacesManyObelisksOnFarmsOnly()
+    public void PlacesManyObelisksOnFarmsOnly()
     {
         var host = new HostRun("FinallyObelisks");
         host.Run("give (BC)238 9", "place (BC)238 3 3", "addfarm Homestead1", "warp Farm 30 30", "place (BC)238 20 20", "place (BC)238 25 20",
@@ -22,7 +22,7 @@ public class FinallyObelisksTests
     }
 
     [Fact]
-    public void O2_TravelsToTheNearestObeliskOnTheChannelWithItsErrors()
+    public void TravelsToTheNearestObeliskOnTheChannelWithItsErrors()
     {
         var host = new HostRun("FinallyObelisks");
         host.Run(Channel.Concat(new[]
@@ -37,7 +37,7 @@ public class FinallyObelisksTests
     }
 
     [Fact]
-    public void O3_WarpOrNewDayCancelsAPendingTrip()
+    public void WarpOrNewDayCancelsAPendingTrip()
     {
         var host = new HostRun("FinallyObelisks");
         host.Run(Channel.Concat(new[] { "use 20 20", "warp Farm 5 5", "ticks 5", "player", "use 20 20", "endday", "ticks 5", "player" }).ToArray());
@@ -47,7 +47,7 @@ public class FinallyObelisksTests
     }
 
     [Fact]
-    public void O4_AFarmhandTravelsOnTheirOwnScreen()
+    public void AFarmhandTravelsOnTheirOwnScreen()
     {
         var host = new HostRun("FinallyObelisks");
         host.Run(new[] { "farmhand Alex", "screen Alex" }.Concat(Channel).Concat(new[] { "use 20 20", "ticks 5", "player" }).ToArray());

@@ -17,7 +17,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H2_WorkerFarmhouseOncePerHomesteadNeverOnTheMainFarm_Silo999_NoAutoGrabber()
+    public void WorkerFarmhouseOncePerHomesteadNeverOnTheMainFarm_Silo999_NoAutoGrabber()
     {
         var host = Run("give 388 300", "give 390 100", "give 428 5", "money 30000",
             "carpenterat Homestead1", "blueprint garnovex.HomesteadFarmhands_WorkerLodge", "carpenterat Farm",
@@ -30,7 +30,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H3_SuppliesTakesOnlyFarmhandItemsAndHarvestTakesNothing()
+    public void SuppliesTakesOnlyFarmhandItemsAndHarvestTakesNothing()
     {
         var host = Run("give 472 5", "give 178 3", "rightclick 40 22", "deposit 472", "deposit 178", "closemenu", "rightclick 46 22", "deposit 178",
             "chest Homestead1 30 30", "give (T)Hoe", "usetool 46 22", "usetool 30 30", "objects Homestead1", "player");
@@ -48,7 +48,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H4_LedgerFundsHiresDismissesChecksAssignsAndShowsStatus()
+    public void LedgerFundsHiresDismissesChecksAssignsAndShowsStatus()
     {
         string[] ledger = { "rightclick 44 22" }, worker = { "rightclick 44 22", "answer Worker1Menu", "dialogue" };
         var host = Run(new[] { "money 3000" }
@@ -72,7 +72,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H4_AFarmhandsLedgerRequestsCrossToTheHostAndBack()
+    public void AFarmhandsLedgerRequestsCrossToTheHostAndBack()
     {
         var host = HostRun.QuantumFarm();
         host.Run(new[] { "ticks 10", "farmhand Bob" }.Concat(BuildLodge.Select(l => l.Replace("Homestead1", "Homestead2")).Where(l => l != "hs_warp 1"))
@@ -88,7 +88,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H5_DailyWagesComeFromThePayrollBankUntilItIsShort()
+    public void DailyWagesComeFromThePayrollBankUntilItIsShort()
     {
         string[] status = { "hs_warp 1", "rightclick 44 22", "answer Status", "dialogue" };
         // a second lodge on another homestead: each morning's day start runs over both
@@ -104,7 +104,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H6_TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
+    public void TheScanQueuesTheHomesteadsAndThePlotsWorkBlockedUntilSuppliesArrive()
     {
         var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
             "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses", "farmhands_work", "farmhands_status", "give 472 5", "rightclick 40 22", "deposit 472", "closemenu", "ticks 40", "farmhands_work");
@@ -118,7 +118,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H14_TraceRecordsAWorkersMovesAndExportsThemAsJson()
+    public void TraceRecordsAWorkersMovesAndExportsThemAsJson()
     {
         var host = Run("money 1000", "rightclick 44 22", "answer Fund1000", "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer Hire:Worker1",
             "farmhands_trace start", "time 0700", "ticks 600", "farmhands_trace stop", "farmhands_trace status");
@@ -132,7 +132,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H12_AutoGrabbersBecomeChestsTheAutoFeederIsOffAndEmptyCrabPotsNeedBait()
+    public void AutoGrabbersBecomeChestsTheAutoFeederIsOffAndEmptyCrabPotsNeedBait()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "hs_warp 1", "build Silo 30 30 3 3", "build Coop 20 30 6 3", "animalin 20 30 Clucky", "grabber 20 30 176 3",
@@ -150,7 +150,7 @@ public class HomesteadFarmhandsJobsTests
     };
 
     [Fact]
-    public void H7_TheFarmerHarvestsIntoHarvestClearsDeadCropsAndWatersDryOnes()
+    public void TheFarmerHarvestsIntoHarvestClearsDeadCropsAndWatersDryOnes()
     {
         var host = Run(new[] { "crop 30 30 472 ripe", "crop 31 30 472 dead", "crop 32 30 472 young" }.Concat(HireOne)
             .Concat(new[] { "give (T)Hoe", "give (T)WateringCan", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "closemenu",
@@ -160,7 +160,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H8_TheRancherPetsAndFeedsFromTheSiloAndCollectsProducts()
+    public void TheRancherPetsAndFeedsFromTheSiloAndCollectsProducts()
     {
         var host = Run(new[] { "build Silo 30 30 3 3", "build Coop 20 26 6 3", "animalin 20 26 Clucky", "hay Homestead1 20", "putin 20 26 3 4 176" }.Concat(HireOne)
             .Concat(new[] { "time 0700", "ticks 3000", "animalsin 20 26", "hay Homestead1", "indoorobjects 20 26", "chest Homestead1 46 22" }).ToArray());
@@ -171,7 +171,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H8_TheRancherMilksShearsAndCutsSurplusGrassIntoTheSilo()
+    public void TheRancherMilksShearsAndCutsSurplusGrassIntoTheSilo()
     {
         // a second worker, as the Gardener's debris comes first in the queue; the iridium scythe cuts a whole tuft into one hay
         var host = Run(new[] { "build Silo 30 30 3 3", "build Barn 20 26 7 4", "animalin 20 26 Bessie White Cow", "animalin 20 26 Dolly Sheep", "hay Homestead1 20" }.Concat(HireOne)
@@ -189,7 +189,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H9_TheGrowerHarvestsPlantsAndWatersOnlyAnAssignedGreenhouse()
+    public void TheGrowerHarvestsPlantsAndWatersOnlyAnAssignedGreenhouse()
     {
         string[] assign = { "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses" };
         string[] supplies = { "give (T)Hoe", "give (T)WateringCan", "give 472 10", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "deposit 472", "closemenu" };
@@ -205,7 +205,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H10_TheGardenerDoesTheTrackersWorkOnTheHomesteadThenOnThePlot()
+    public void TheGardenerDoesTheTrackersWorkOnTheHomesteadThenOnThePlot()
     {
         var host = Run(new[] { "drop 30 30 294", "drop 31 30 309", "drop 32 30 16 spawned" }.Concat(HireOne)
             .Concat(new[] { "time 0700", "ticks 3000", "farmhands_status", "objects Homestead1", "chest Homestead1 46 22" }).ToArray());
@@ -215,7 +215,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H11_TheCrabberEmptiesAndRebaitsTheOwnersCrabPots()
+    public void TheCrabberEmptiesAndRebaitsTheOwnersCrabPots()
     {
         var host = Run(new[] { "crabpot 20 30 715", "crabpot 22 30" }.Concat(HireOne)
             .Concat(new[] { "give 685 5", "rightclick 40 22", "deposit 685", "closemenu", "time 0700", "ticks 4000", "crabpots", "chest Homestead1 46 22" }).ToArray());
@@ -224,7 +224,7 @@ public class HomesteadFarmhandsJobsTests
     }
 
     [Fact]
-    public void H11_TheCrabberCollectsAquariumOutputAndFillsItsRequestFromSupplies()
+    public void TheCrabberCollectsAquariumOutputAndFillsItsRequestFromSupplies()
     {
         var host = HostRun.QuantumFarm("FjordAquarium");
         host.Run(BuildLodge.Concat(new[] { "build garnovex.HomesteadFarmhands_Aquarium 50 30 3 3", "farmhand Bob" }).Concat(HireOne) // the tank asks once a day, with a farmhand online too

@@ -3,7 +3,7 @@ namespace QuantumFarm.Tests;
 public class HomesteadFarmhandsTests
 {
     [Fact]
-    public void H0_StartsThroughTheHostAndReportsTheEmptyStateOfANewSave()
+    public void StartsThroughTheHostAndReportsTheEmptyStateOfANewSave()
     {
         var host = new HostRun("HomesteadFarmhands");
         host.Run("farmhands_status", "farmhands_trace status", "ticks 5");

@@ -1,6 +1,6 @@
 namespace QuantumFarm.Tests;
 
-/// <summary>HomesteadFarmhands' validation (H15): the farmhands_test fixture and the validation API suites through QuantumFarm's API.</summary>
+/// <summary>HomesteadFarmhands' validation: the farmhands_test fixture and the validation API suites through QuantumFarm's API.</summary>
 public class HomesteadFarmhandsValidationTests
 {
     private const string Api = "api dortatro.QuantumFarm";
@@ -9,7 +9,7 @@ public class HomesteadFarmhandsValidationTests
     private const string Pasture = "rancher used pasture grass after the hay supply ran out";
 
     [Fact]
-    public void H15_TheFixtureRunsEveryRoleAndVerifyPrintsItsAssertions()
+    public void TheFixtureRunsEveryRoleAndVerifyPrintsItsAssertions()
     {
         var host = HostRun.QuantumFarm("FjordAquarium");
         host.Run("ticks 10", "farmhands_test setup confirm", "ticks 3000", "farmhands_test verify");
@@ -22,7 +22,7 @@ public class HomesteadFarmhandsValidationTests
     }
 
     [Fact]
-    public void H15_TheFarmhandsSuiteRunsThroughQuantumFarmsApi()
+    public void TheFarmhandsSuiteRunsThroughQuantumFarmsApi()
     {
         var host = HostRun.QuantumFarm("FjordAquarium");
         host.Run("ticks 10", $"{Api} Preflight farmhands", $"{Api} Setup farmhands", $"{Api} Update farmhands", "ticks 3000", $"{Api} Update farmhands",
@@ -35,7 +35,7 @@ public class HomesteadFarmhandsValidationTests
     }
 
     [Fact]
-    public void H15_TheAutomationSuiteRelaysHarvestIntoTheFarmhouseNetwork()
+    public void TheAutomationSuiteRelaysHarvestIntoTheFarmhouseNetwork()
     {
         var host = HostRun.QuantumFarm("FjordAquarium", "FjordAutomation");
         host.Run("ticks 10", $"{Api} Setup farmhands", "ticks 3000", $"{Api} Preflight farmhands.automation", $"{Api} Setup farmhands.automation",

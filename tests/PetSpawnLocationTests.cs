@@ -3,7 +3,7 @@ namespace QuantumFarm.Tests;
 public class PetSpawnLocationTests
 {
     [Fact]
-    public void P1_StartWritesDefaultSettingsAndReadsThemBack()
+    public void StartWritesDefaultSettingsAndReadsThemBack()
     {
         var host = new HostRun("PetSpawnLocation");
         host.Run();
@@ -15,7 +15,7 @@ public class PetSpawnLocationTests
     }
 
     [Fact]
-    public void P2_CommandsSetResetAndRenameSpawns()
+    public void CommandsSetResetAndRenameSpawns()
     {
         var host = new HostRun("PetSpawnLocation");
         host.Run("warp Farm 30 30", "petspawnlocation Whiskers", "warp FarmHouse 5 5", "petspawnlocation Whiskers rain",
@@ -29,7 +29,7 @@ public class PetSpawnLocationTests
     }
 
     [Fact]
-    public void P3_DayStartWarpsPetsToBowlCustomAndRainSpawns()
+    public void DayStartWarpsPetsToBowlCustomAndRainSpawns()
     {
         var host = new HostRun("PetSpawnLocation");
         host.Run("adoptpet Dog Rex 60 7", "endday", "warp Farm 31 31", "petspawnlocation Rex", "warp FarmHouse 5 5", "petspawnlocation Rex rain",
@@ -41,7 +41,7 @@ public class PetSpawnLocationTests
     }
 
     [Fact]
-    public void P4_WarpAppliesThePetFlagsInThePlayersLocation()
+    public void WarpAppliesThePetFlagsInThePlayersLocation()
     {
         var host = new HostRun("PetSpawnLocation");
         host.Run("adoptpet Dog Rex 60 7", "press PageUp", "warp Farm 10 10", "pets");
@@ -49,7 +49,7 @@ public class PetSpawnLocationTests
     }
 
     [Fact]
-    public void P5_TogglesShowTranslatedMessagesAndSaveTheSetting()
+    public void TogglesShowTranslatedMessagesAndSaveTheSetting()
     {
         var host = new HostRun("PetSpawnLocation");
         host.Run("press PageUp", "press PageDown");

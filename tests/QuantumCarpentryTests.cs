@@ -17,7 +17,7 @@ public class QuantumCarpentryTests
     private static string[] Build(string blueprint, int x, int y) => new[] { "carpenter", $"blueprint {blueprint}", $"clicktile {x} {y}" };
 
     [Fact]
-    public void C1_StartAppliesPatchesAndRegistersOptionsWithTheConfigMenu()
+    public void StartAppliesPatchesAndRegistersOptionsWithTheConfigMenu()
     {
         var host = Host("GenericModConfigMenu");
         host.Run("gmcm_list", "gmcm_set YourName.QuantumCarpentry \"Use Chest Materials\" false", "gmcm_set YourName.QuantumCarpentry \"No Such Option\" true");
@@ -31,7 +31,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C2_CommandsShowBuilderRecordsAndConstructions()
+    public void CommandsShowBuilderRecordsAndConstructions()
     {
         var host = Host();
         host.Run(new[] { "qc_status", "money 4000", "give (O)388 300", "give (O)390 100" }.Concat(Build("Coop", 20, 20)).Concat(new[] { "qc_test", "qc_status" }).ToArray());
@@ -41,7 +41,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C3_EachPlayerGetsOwnBuilderOneBuildingEachAndStaleRecordsGoOvernight()
+    public void EachPlayerGetsOwnBuilderOneBuildingEachAndStaleRecordsGoOvernight()
     {
         var host = Host();
         host.Run(new[] { "farmhand Alex", "money 20000", "give (O)388 600", "give (O)390 200", "as Alex money 6000", "as Alex give (O)388 350", "as Alex give (O)390 150" }
@@ -57,7 +57,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C4_CoopTakesMissingWoodAndStoneFromChests()
+    public void CoopTakesMissingWoodAndStoneFromChests()
     {
         var host = Host();
         host.Run(new[] { "chest FarmHouse 3 3 (O)388 150 (O)390 100", "money 4000", "give (O)388 100" }.Concat(Build("Coop", 20, 20))
@@ -74,7 +74,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C5_HouseUpgradeIsPaidPartlyFromChests()
+    public void HouseUpgradeIsPaidPartlyFromChests()
     {
         var host = Host();
         host.Run("chest FarmHouse 4 4 (O)388 100", "money 12000", "give (O)388 300", "houseupgrade", "chest FarmHouse 4 4 (O)388 100", "houseupgrade", "player", "chest FarmHouse 4 4");
@@ -85,7 +85,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C6_DeluxeCoopMovesToLargerSiteForPremiumUpgradeAndCancelRestoresIt()
+    public void DeluxeCoopMovesToLargerSiteForPremiumUpgradeAndCancelRestoresIt()
     {
         var host = Host();
         host.Run("warp Farm 1 1", "build \"Deluxe Coop\" 20 20 6 3 0", "money 50000", "give (O)709 200", "give (O)390 300", "carpenter", $"blueprint {PremiumCoop}",
@@ -100,7 +100,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C7_AnimalsOnTheSiteMoveToTheNearestSafeTile()
+    public void AnimalsOnTheSiteMoveToTheNearestSafeTile()
     {
         var host = Host();
         host.Run(new[] { "addanimal Clucky 22 21", "addanimal Daisy 25 22", "addanimal Door 22 23", "money 4000", "give (O)388 300", "give (O)390 100" }.Concat(Build("Coop", 20, 20)).Append("animals").ToArray());
@@ -109,7 +109,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C8_PremiumCoopAndBarnUpgradeFromTheDeluxeBuildings()
+    public void PremiumCoopAndBarnUpgradeFromTheDeluxeBuildings()
     {
         var host = Host();
         host.Run("carpenter");
@@ -118,7 +118,7 @@ public class QuantumCarpentryTests
     }
 
     [Fact]
-    public void C9_SecondPairedStableIsFreeAndAllowed()
+    public void SecondPairedStableIsFreeAndAllowed()
     {
         var host = Host();
         host.Run("carpenter", "blueprint Stable", "playerdata dortatro.QuantumFarm/PairedStableSecondPlacement Farm", "blueprint Stable", "clicktile 30 30", "player", "warp Farm 1 1", "buildings");

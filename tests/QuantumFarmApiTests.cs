@@ -7,7 +7,7 @@ public class QuantumFarmApiTests
     private static string[] Suite(string suite) => new[] { "Preflight", "Setup", "Update", "Verify" }.Select(m => $"{Api} {m} {suite}").Append($"{Api} Cleanup {suite}").ToArray();
 
     [Fact]
-    public void Q24_SuitesRunThroughTheApiAndReportTheirGaps()
+    public void SuitesRunThroughTheApiAndReportTheirGaps()
     {
         var host = HostRun.QuantumFarm();
         host.Run(new[] { $"{Api} GetTestSuiteIds", $"{Api} GetTestDependencies construction", "hs_warp 1" }
@@ -25,7 +25,7 @@ public class QuantumFarmApiTests
     }
 
     [Fact]
-    public void Q24_OwnedHomesteadRoundTripsThroughThePayload()
+    public void OwnedHomesteadRoundTripsThroughThePayload()
     {
         var host = HostRun.QuantumFarm();
         host.Run("hs_warp 1", "chest Homestead1 60 22 388 5", "build Coop 50 20 6 3", "moddata 50 20 test.key hello",
@@ -44,7 +44,7 @@ public class QuantumFarmApiTests
     }
 
     [Fact]
-    public void Q23_LightningCrowsWeedsAndTheSmallFixes()
+    public void LightningCrowsWeedsAndTheSmallFixes()
     {
         var host = HostRun.QuantumFarm();
         host.Run("weather Storm", "endday", "hs_warp 1", "give (BC)9", "place (BC)9 60 25", "time 2400", "objects Homestead1",
@@ -63,7 +63,7 @@ public class QuantumFarmApiTests
     }
 
     [Fact]
-    public void Q21_LuckExperienceLevelsProfessionScreenAndSkillsRow()
+    public void LuckExperienceLevelsProfessionScreenAndSkillsRow()
     {
         var host = HostRun.QuantumFarm();
         host.Run("warp Farm 20 20", "dig 20 21", "treasure", "skills", $"{Api} ApplyLuckExperienceSync 3000", "skills",
@@ -80,7 +80,7 @@ public class QuantumFarmApiTests
     }
 
     [Fact]
-    public void Q21_LuckProfessionsActEachNight()
+    public void LuckProfessionsActEachNight()
     {
         var host = HostRun.QuantumFarm();
         host.Run(new[] { "playerdata dortatro.QuantumFarm/AllLuckProfessions5 1", "playerdata dortatro.QuantumFarm/AllLuckProfessions10 1",
@@ -96,7 +96,7 @@ public class QuantumFarmApiTests
     }
 
     [Fact]
-    public void Q22_ReadyCheckRosterOnTheHostAndTheFarmhand()
+    public void ReadyCheckRosterOnTheHostAndTheFarmhand()
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Bob", "readycheck festivalStart", "ticks 120", "readymessage",
@@ -130,7 +130,7 @@ public class QuantumFarmApiTests
     }
 
     [Fact]
-    public void Q22_MorningCountdownShowsAJokeThenAdvancesTheNightScreens()
+    public void MorningCountdownShowsAJokeThenAdvancesTheNightScreens()
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Bob", "farmhand Cid", "as Bob morning 0.1", "as Bob nightnext", "as Cid morning 0.1", "morning 32", "drawntext", $"screenshot {host.GamePath}/shot.png");
@@ -146,7 +146,7 @@ public class QuantumFarmApiTests
     }
 
     [Fact]
-    public void Q22_HouseLabelsFollowTheClientSettingAfterAConfigMenuReset()
+    public void HouseLabelsFollowTheClientSettingAfterAConfigMenuReset()
     {
         var host = HostRun.QuantumFarm();
         Directory.CreateDirectory(Path.Combine(host.GamePath, "ConfigFiles-v2"));

@@ -6,7 +6,7 @@ public class QuantumFarmRuleTests
     private const string Api = "api dortatro.QuantumFarm";
 
     [Fact]
-    public void Q24_PairedStableHelpersBuildLinkValidateAndRouteTheFixturePair()
+    public void PairedStableHelpersBuildLinkValidateAndRouteTheFixturePair()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", $"{Api} RoutePairedStableHorseForValidation 1 Farm", $"{Api} EnsurePairedStableFixturesForValidation 1",

@@ -3,7 +3,7 @@ namespace QuantumFarm.Tests;
 public class QuantumFarmTests
 {
     [Fact]
-    public void Q1_StartAppliesPatchesRegistersCommandsAndConfigOptions()
+    public void StartAppliesPatchesRegistersCommandsAndConfigOptions()
     {
         var host = HostRun.QuantumFarm();
         host.Run("help", "gmcm_list");
@@ -15,7 +15,7 @@ public class QuantumFarmTests
     }
 
     [Fact]
-    public void Q2_TwelveHomesteadsAndTheHostsOwnOne()
+    public void TwelveHomesteadsAndTheHostsOwnOne()
     {
         var host = HostRun.QuantumFarm();
         host.Run("hs_warp 1", "player", "buildings", "warp HomesteadCave1 8 10", "player");
@@ -29,7 +29,7 @@ public class QuantumFarmTests
     }
 
     [Fact]
-    public void Q3_MainFarmHasTwelvePlotsWithHomesBinsAndDebris()
+    public void MainFarmHasTwelvePlotsWithHomesBinsAndDebris()
     {
         var host = HostRun.QuantumFarm();
         host.Run("warp Farm 10 10", "buildings", "objects Farm");
@@ -40,7 +40,7 @@ public class QuantumFarmTests
     }
 
     [Fact]
-    public void Q25_ModulesLoadIntoTheirOwnFoldersAndMissingOnesAreReported()
+    public void ModulesLoadIntoTheirOwnFoldersAndMissingOnesAreReported()
     {
         var host = HostRun.QuantumFarm();
         host.Run("gmcm_list", "hs_audit");

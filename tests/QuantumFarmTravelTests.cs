@@ -3,7 +3,7 @@ namespace QuantumFarm.Tests;
 public class QuantumFarmTravelTests
 {
     [Fact]
-    public void Q5_WarpCommandsAndTheirErrors()
+    public void WarpCommandsAndTheirErrors()
     {
         var host = HostRun.QuantumFarm();
         host.Run("hs_warp 3", "player", "hs_warp 13", "hs_home", "player", "farmhand Alex", "ts_warp Alex homestead", "ts_warp Alex tome", "ts_warp Alex toplayer Host", "as Alex player", "ts_warp nobody farm");
@@ -18,7 +18,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q7_AuditEndsWithItsSummaryCountingItsFailures()
+    public void AuditEndsWithItsSummaryCountingItsFailures()
     {
         var host = HostRun.QuantumFarm();
         host.Run("hs_audit");
@@ -29,7 +29,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q9_ClearPlotWarnsThenRemovesNaturalGrowthFromThatPlotOnly()
+    public void ClearPlotWarnsThenRemovesNaturalGrowthFromThatPlotOnly()
     {
         var host = HostRun.QuantumFarm();
         host.Run("warp Farm 10 10", "give 674 1", "place 674 5 5", "qf_clearplot current", "objects Farm", "qf_clearplot current confirm", "objects Farm");
@@ -42,7 +42,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q10_MovePlotQueuesCancelsRefusesPlotOneAndSwapsOvernight()
+    public void MovePlotQueuesCancelsRefusesPlotOneAndSwapsOvernight()
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Alex", "qf_moveplot Host 3 confirm", "qf_moveplot Alex 1 confirm", "qf_moveplot Alex 3", "qf_moveplot Alex 3 confirm", "qf_moveplot cancel", "qf_moveplot status",
@@ -60,7 +60,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q6_DoorwayBoughtFromRobinIsReadyAfterTwoDaysAndOpensTheTravelMenu()
+    public void DoorwayBoughtFromRobinIsReadyAfterTwoDaysAndOpensTheTravelMenu()
     {
         var host = HostRun.QuantumFarm();
         host.Run("money 10000", "give 388 450", "houseupgrade", "endday", "endday", "endday",
@@ -84,7 +84,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q4_TotemScepterExitsFestivalAndLoadingLeadToTheFarmhandsOwnPlot()
+    public void TotemScepterExitsFestivalAndLoadingLeadToTheFarmhandsOwnPlot()
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Alex", "as Alex give 688", "as Alex warp Town 10 10", "as Alex useitem", "as Alex player",
@@ -100,7 +100,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q8_TestHarnessAddsFixturePlayersVerifiesAndCleansUp()
+    public void TestHarnessAddsFixturePlayersVerifiesAndCleansUp()
     {
         var host = HostRun.QuantumFarm();
         host.Run("qf_test setup confirm", "qf_test assign", "qf_test players", "qf_test status", "hs_audit", "qf_test verify", "qf_test cleanup confirm", "qf_test players");
@@ -115,7 +115,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q24_QuantumFarmSuiteAddsFixturePlayersInstallsTheHostDoorwayAndPasses()
+    public void QuantumFarmSuiteAddsFixturePlayersInstallsTheHostDoorwayAndPasses()
     {
         var host = HostRun.QuantumFarm();
         host.Run(new[] { "Preflight", "Setup", "Update", "Verify", "Cleanup" }.Select(m => $"api dortatro.QuantumFarm {m} quantumfarm").Append("qf_test players").ToArray());
@@ -125,7 +125,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q13_VisitorsLeaveWithF7CannotChangeTheHomesteadButUseDoorsAndPrivateRefusesEntry()
+    public void VisitorsLeaveWithF7CannotChangeTheHomesteadButUseDoorsAndPrivateRefusesEntry()
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Alex", "as Alex hs_warp 1", "as Alex press F7", "as Alex player", "as Alex hs_warp 1", "as Alex give 388 1",
@@ -141,7 +141,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q14_FirstEntryIntoTheOwnedCaveOffersBatsOrMushrooms()
+    public void FirstEntryIntoTheOwnedCaveOffersBatsOrMushrooms()
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Alex", "eventseen 65", "hs_warp 1", "step 67 6", "ticks 10", "answer Mushrooms", "objects",
@@ -156,7 +156,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q15_ANewPetGoesToTheOwnersHomesteadBowlAndTheSpousePatioSitsOnTheHomestead()
+    public void ANewPetGoesToTheOwnersHomesteadBowlAndTheSpousePatioSitsOnTheHomestead()
     {
         var host = HostRun.QuantumFarm();
         host.Run("farmhand Alex", "as Alex namepet Rex", "hs_doorway_install 2", "as Alex namepet Rex", "pets", "as Alex namepet Max",
@@ -171,7 +171,7 @@ public class QuantumFarmTravelTests
     }
 
     [Fact]
-    public void Q15_AFarmEventPlaysOnlyOnTheOwnersHomesteadOnceTheDoorwayIsUnlocked()
+    public void AFarmEventPlaysOnlyOnTheOwnersHomesteadOnceTheDoorwayIsUnlocked()
     {
         var host = HostRun.QuantumFarm();
         host.Run("warp Farm 10 10", "hs_warp 1", "hs_doorway_install 1", "warp Farm 10 12", "farmhand Alex", "hs_doorway_install 2", "as Alex hs_warp 1", "hs_warp 1", "hs_home", "hs_warp 1", "as Alex hs_warp 2");

@@ -6,7 +6,7 @@ public class QuantumFarmWorldTests
     private const string Wand = "hold (T)dortatro.QuantumFarm_HomesteadAdmin";
 
     [Fact]
-    public void Q12_AdminWandMovesAnimalsAndBuildingsFillsTheGreenhouseBuildsACoopAndExpires()
+    public void AdminWandMovesAnimalsAndBuildingsFillsTheGreenhouseBuildsACoopAndExpires()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "press F8", Wand, "hs_warp 1",
@@ -25,7 +25,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q18_MainFarmBuildsUtilitiesOnlyAFourthCoopIsRefusedAndVisitorsCantChangeAHomestead()
+    public void MainFarmBuildsUtilitiesOnlyAFourthCoopIsRefusedAndVisitorsCantChangeAHomestead()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "money 100000", "carpenter", "cancel", "farmhand Bob", "ticks 10", "press F8", Wand, "hs_warp 1",
@@ -43,7 +43,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q17_PairedStablesShareOneHorseThatFollowsThePlayerAndACancelledSecondPlacementIsReported()
+    public void PairedStablesShareOneHorseThatFollowsThePlayerAndACancelledSecondPlacementIsReported()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "money 30000", "give (O)709 200", "give (O)335 10", "carpenter", "blueprint Stable", "clicktile 30 12", "cancel", "ticks 5",
@@ -60,7 +60,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q20_PairedSlimesWithWateredTroughsLayEggsByTheRuleAndNoneWithoutWater()
+    public void PairedSlimesWithWateredTroughsLayEggsByTheRuleAndNoneWithoutWater()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
@@ -72,7 +72,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q16_WithSveTheNexusPadIsGrantedOnceAndStepsIntoTheEnchantedGroveAndBack()
+    public void WithSveTheNexusPadIsGrantedOnceAndStepsIntoTheEnchantedGroveAndBack()
     {
         const string Rug = "(F)dortatro.QuantumFarm_EnchantedGroveRug";
         var host = HostRun.QuantumFarm("--installed", "FlashShifter.StardewValleyExpandedCP");
@@ -84,7 +84,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q19_TheSlimeHutchRegisterOpensTheResidentMatrixForItsOwnerOnly()
+    public void TheSlimeHutchRegisterOpensTheResidentMatrixForItsOwnerOnly()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "money 20000", "give (O)390 500", "give (O)338 10", "give (O)337 1", "carpenterat Homestead1", "blueprint \"Slime Hutch\"", "clicktile 30 30", "cancel",
@@ -96,7 +96,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q11_RepeatingDayRewindsToASunnyDayAndOnlyOnlineOwnersPropertyAdvances()
+    public void RepeatingDayRewindsToASunnyDayAndOnlyOnlineOwnersPropertyAdvances()
     {
         const string Api = "api dortatro.QuantumFarm";
         var host = HostRun.QuantumFarm();
@@ -113,7 +113,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q19_TheAnimalMenuMoveButtonOpensTheMatrixThatMovesAndRenamesAnimalsForTheOwnerOnly()
+    public void TheAnimalMenuMoveButtonOpensTheMatrixThatMovesAndRenamesAnimalsForTheOwnerOnly()
     {
         var host = HostRun.QuantumFarm();
         // the matrix's first row at y 210, its home columns at x 450 and 574, its rename button at 400,620
@@ -130,7 +130,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q11_F9IsRefusedWhileTheHostHasNoHomestead()
+    public void F9IsRefusedWhileTheHostHasNoHomestead()
     {
         var host = HostRun.QuantumFarm();
         host.Run("ticks 10", "endday", "locationdata Homestead1 dortatro.QuantumFarm/OwnerId 99", "press F9", "player");
@@ -160,7 +160,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q19_TheAquariumRegisterMovesAndSwapsFishPopulationsBetweenTanks()
+    public void TheAquariumRegisterMovesAndSwapsFishPopulationsBetweenTanks()
     {
         var host = HostRun.QuantumFarm("FjordAquarium");
         // two boards: the first Aquarium's tanks 1 and 2 at x 440 and 541, the second's tank 1 at x 852, all on row y 220
@@ -175,7 +175,7 @@ public class QuantumFarmWorldTests
     }
 
     [Fact]
-    public void Q11_ARealOnlineFarmhandsHomesteadAdvancesWhileAFarmhandWhoLeftStaysFrozen()
+    public void ARealOnlineFarmhandsHomesteadAdvancesWhileAFarmhandWhoLeftStaysFrozen()
     {
         const string Api = "api dortatro.QuantumFarm";
         var host = HostRun.QuantumFarm();
