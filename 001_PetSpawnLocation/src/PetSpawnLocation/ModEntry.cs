@@ -383,16 +383,16 @@ namespace PetSpawnLocation
 
         private List<Pet> GetAllPetsAnywhere()
         {
-            List<Pet> temp = new List<Pet>();
+            List<Pet> pets = new List<Pet>();
             Utility.ForEachLocation(location =>
             {
                 foreach (var npc in location.characters)
                 {
                     if (npc is Pet pet)
                     {
-                        if (pet.petType != null && !temp.Contains(pet))
+                        if (pet.petType != null && !pets.Contains(pet))
                         {
-                            temp.Add(pet);
+                            pets.Add(pet);
                         }
                     }
                 }
@@ -402,9 +402,9 @@ namespace PetSpawnLocation
             {
                 if (npc is Pet pet)
                 {
-                    if (pet.petType != null && !temp.Contains(pet))
+                    if (pet.petType != null && !pets.Contains(pet))
                     {
-                        temp.Add(pet);
+                        pets.Add(pet);
                     }
                 }
             }
@@ -415,14 +415,14 @@ namespace PetSpawnLocation
                 {
                     if (npc is Pet pet)
                     {
-                        if (pet.petType != null && !temp.Contains(pet))
+                        if (pet.petType != null && !pets.Contains(pet))
                         {
-                            temp.Add(pet);
+                            pets.Add(pet);
                         }
                     }
                 }
             }
-            return temp;
+            return pets;
         }
 
 
@@ -463,13 +463,13 @@ namespace PetSpawnLocation
 
                             if (pet.GetPetBowl() != null)
                             {
-                                pos_t_x = ((Building)pet.GetPetBowl()).tileX.Value;
-                                pos_t_y = ((Building)pet.GetPetBowl()).tileY.Value - 1;
+                                pos_t_x = pet.GetPetBowl().tileX.Value;
+                                pos_t_y = pet.GetPetBowl().tileY.Value - 1;
                                 loc_t_Name = PetLocationPolicy.ResolveDefaultOutdoorLocation(
                                     loc_t_Name,
                                     0,
                                     0,
-                                    ((Building)pet.GetPetBowl()).GetParentLocation()?.NameOrUniqueName,
+                                    pet.GetPetBowl().GetParentLocation()?.NameOrUniqueName,
                                     pet.homeLocationName.Value);
                                 pos_t = new Vector2(pos_t_x, pos_t_y);
                                 this.safeCheckLocation = Game1.getLocationFromName(loc_t_Name);
@@ -502,8 +502,8 @@ namespace PetSpawnLocation
                         try
                         {
                             map = Game1.getLocationFromName(loc_t_Name).Map;
-                            var t3 = new Random();
-                            var t1 = new Vector2((float)t3.Next(map.Layers[0].LayerWidth), (float)t3.Next(map.Layers[0].LayerHeight));
+                            var random = new Random();
+                            var randomTile = new Vector2((float)random.Next(map.Layers[0].LayerWidth), (float)random.Next(map.Layers[0].LayerHeight));
                         }
                         catch
                         {
@@ -659,7 +659,7 @@ namespace PetSpawnLocation
                     Config.Player_Walk_Through_Allowed = Player_Walk_Through_Allowed;
                     SavePlayerConfig();
                     message_Player_Walk_Through_ONLabel = Helper.Translation.Get("label.message_Player_Walk_Through_ON");
-                    Game1.addHUDMessage(new HUDMessage(message_Player_Walk_Through_ONLabel, 2));
+                    Game1.addHUDMessage(new HUDMessage(message_Player_Walk_Through_ONLabel, HUDMessage.newQuest_type));
 
                 }
                 catch
@@ -682,7 +682,7 @@ namespace PetSpawnLocation
                     Config.Player_Walk_Through_Allowed = Player_Walk_Through_Allowed;
                     SavePlayerConfig();
                     message_Player_Walk_Through_OFFLabel = Helper.Translation.Get("label.message_Player_Walk_Through_OFF");
-                    Game1.addHUDMessage(new HUDMessage(message_Player_Walk_Through_OFFLabel, 3));
+                    Game1.addHUDMessage(new HUDMessage(message_Player_Walk_Through_OFFLabel, HUDMessage.error_type));
 
                 }
                 catch
@@ -711,7 +711,7 @@ namespace PetSpawnLocation
                     Config.Pets_Collide_With_Others_Allowed = Pets_Collide_With_Others_Allowed;
                     SavePlayerConfig();
                     message_Pets_Collide_With_Others_ONLabel = Helper.Translation.Get("label.message_Pets_Collide_With_Others_ON");
-                    Game1.addHUDMessage(new HUDMessage(message_Pets_Collide_With_Others_ONLabel, 2));
+                    Game1.addHUDMessage(new HUDMessage(message_Pets_Collide_With_Others_ONLabel, HUDMessage.newQuest_type));
 
                 }
                 catch
@@ -734,7 +734,7 @@ namespace PetSpawnLocation
                     Config.Pets_Collide_With_Others_Allowed = Pets_Collide_With_Others_Allowed;
                     SavePlayerConfig();
                     message_Pets_Collide_With_Others_OFFLabel = Helper.Translation.Get("label.message_Pets_Collide_With_Others_OFF");
-                    Game1.addHUDMessage(new HUDMessage(message_Pets_Collide_With_Others_OFFLabel, 3));
+                    Game1.addHUDMessage(new HUDMessage(message_Pets_Collide_With_Others_OFFLabel, HUDMessage.error_type));
 
                 }
                 catch
