@@ -218,10 +218,8 @@ public static class NetWorldStatePatches
 
         try
         {
-            string baseBuilder = builderName;
-
             // Generate the unique key
-            string newKey = GetBuilderKey(baseBuilder);
+            string newKey = GetBuilderKey(builderName);
 
             // Get construction state values
             int daysConstructionLeft = building.daysOfConstructionLeft.Value;

@@ -80,7 +80,7 @@ namespace QuantumCarpentry.Patches
                     return true;
                 }
 
-                Vector2 destination = new((Game1.viewport.X + Game1.getMouseX()) / 64, (Game1.viewport.Y + Game1.getMouseY()) / 64);
+                Vector2 destination = new((Game1.viewport.X + Game1.getMouseX()) / Game1.tileSize, (Game1.viewport.Y + Game1.getMouseY()) / Game1.tileSize);
                 if (!CanPlacePremiumUpgrade(__instance, pending, destination))
                 {
                     Game1.addHUDMessage(new HUDMessage(
@@ -96,8 +96,8 @@ namespace QuantumCarpentry.Patches
             if (__instance.Action != CarpenterMenu.CarpentryAction.Upgrade || !__instance.onFarm || Game1.IsFading())
                 return true;
 
-            Vector2 clickedTile = new((Game1.viewport.X + Game1.getOldMouseX()) / 64,
-                (Game1.viewport.Y + Game1.getOldMouseY()) / 64);
+            Vector2 clickedTile = new((Game1.viewport.X + Game1.getOldMouseX()) / Game1.tileSize,
+                (Game1.viewport.Y + Game1.getOldMouseY()) / Game1.tileSize);
             Building? building = __instance.TargetLocation?.getBuildingAt(clickedTile);
             if (building == null || !string.Equals(building.buildingType.Value, sourceBuilding,
                     StringComparison.Ordinal))
@@ -221,11 +221,11 @@ namespace QuantumCarpentry.Patches
         private static string GetBuilderKey(string baseBuilder)
         {
             var config = ModEntry.GetConfig();
-            bool isTestMode = Context.IsMultiplayer || (config?.EnableTestingMode ?? false);
+            bool usePlayerScope = Context.IsMultiplayer || (config?.EnableTestingMode ?? false);
             return BuilderKeyPolicy.GetBuilderKey(
                 baseBuilder,
                 Game1.player.UniqueMultiplayerID,
-                isTestMode);
+                usePlayerScope);
         }
 
         private static bool PlayerHasBuildingUnderConstruction(string baseBuilder)
@@ -542,13 +542,13 @@ namespace QuantumCarpentry.Patches
 
                     if (blueprint.MagicalConstruction)
                     {
-                        Utility.drawTextWithShadow(b, Game1.content.LoadString("Strings\\StringsFromCSFiles:LoadGameMenu.cs.11020", (object)cost), Game1.dialogueFont,
+                        Utility.drawTextWithShadow(b, Game1.content.LoadString("Strings\\StringsFromCSFiles:LoadGameMenu.cs.11020", cost), Game1.dialogueFont,
                             new Vector2(ingredient_position.X + 64f, ingredient_position.Y + 8f), Game1.textColor * 0.5f, 1f, -1f, -1, -1, 0f);
-                        Utility.drawTextWithShadow(b, Game1.content.LoadString("Strings\\StringsFromCSFiles:LoadGameMenu.cs.11020", (object)cost), Game1.dialogueFont,
+                        Utility.drawTextWithShadow(b, Game1.content.LoadString("Strings\\StringsFromCSFiles:LoadGameMenu.cs.11020", cost), Game1.dialogueFont,
                             new Vector2(ingredient_position.X + 64f + 4f - 1f, ingredient_position.Y + 8f), Game1.textColor * 0.25f, 1f, -1f, -1, -1, 0f);
                     }
 
-                    Utility.drawTextWithShadow(b, Game1.content.LoadString("Strings\\StringsFromCSFiles:LoadGameMenu.cs.11020", (object)cost), Game1.dialogueFont,
+                    Utility.drawTextWithShadow(b, Game1.content.LoadString("Strings\\StringsFromCSFiles:LoadGameMenu.cs.11020", cost), Game1.dialogueFont,
                         new Vector2(ingredient_position.X + 64f + 4f, ingredient_position.Y + 4f), text_color, 1f, -1f, -1, -1,
                         blueprint.MagicalConstruction ? 0f : 0.25f);
                 }
@@ -786,10 +786,7 @@ namespace QuantumCarpentry.Patches
             }
 
             // Remove duplicates
-            var uniqueChests = accessibleChests.Distinct().ToList();
-            accessibleChests = uniqueChests; // Replace the original list with deduplicated one
-
-            return accessibleChests;
+            return accessibleChests.Distinct().ToList();
         }
 
         private static void CheckLocationForChests(GameLocation location, List<Chest> chests, string locationDescription)
@@ -797,9 +794,8 @@ namespace QuantumCarpentry.Patches
             if (location == null) return;
 
             // Check objects placed directly in the location
-            foreach (var kvp in location.Objects.Values)
+            foreach (var obj in location.Objects.Values)
             {
-                var obj = kvp as Chest;
                 if (obj is Chest chest)
                 {
                     // Only include general storage chests, exclude Mini-Shipping Bins and other special containers
