@@ -111,7 +111,7 @@ namespace FarmMover
 						&& pair.Key != GrowerTargetKey
 						&& !IsTransientFarmhandState(pair.Key))
 					.All(pair => snapshot.Building.modData.TryGetValue(pair.Key, out string? value) && value == pair.Value));
-			bool farmhandsControlCenterMoved = target.buildings.Where(building => building.modData.ContainsKey(GrowerPerimeterKey)).All(lodge =>
+			bool growerAssignmentsValid = target.buildings.Where(building => building.modData.ContainsKey(GrowerPerimeterKey)).All(lodge =>
 				ModEntry.ParsePoints(lodge.modData.GetValueOrDefault(GrowerPerimeterKey, null)).All(point =>
 					target.buildings.Any(building =>
 						building.tileX.Value == point.X
@@ -119,7 +119,7 @@ namespace FarmMover
 			KeyValuePair<string, BuilderData>[] builderRecords = Game1.netWorldState.Value.Builders.Pairs
 				.Where(pair => string.Equals(pair.Value.buildingLocation.Value, target.NameOrUniqueName, StringComparison.Ordinal))
 				.ToArray();
-			bool childHouseOwnerRecordGreaterThanDependent = builderRecords
+			bool builderRecordsHealthy = builderRecords
 				.GroupBy(pair => (pair.Value.buildingTile.Value.X, pair.Value.buildingTile.Value.Y, pair.Value.buildingType.Value))
 				.All(group =>
 			{
@@ -135,8 +135,8 @@ namespace FarmMover
 					return false;
 				}
 
-				int dependentDay = Math.Max(building.daysOfConstructionLeft.Value, building.daysUntilUpgrade.Value);
-				return dependentDay == group.Single().Value.daysUntilBuilt.Value;
+				int daysLeft = Math.Max(building.daysOfConstructionLeft.Value, building.daysUntilUpgrade.Value);
+				return daysLeft == group.Single().Value.daysUntilBuilt.Value;
 			});
 			bool passed = moveCapabilityValidated
 				&& buildings.Count > 0
@@ -147,8 +147,8 @@ namespace FarmMover
 				&& ownersRetained == buildings.Count
 				&& farmhousesProtected
 				&& metadataRetained == buildings.Count
-				&& farmhandsControlCenterMoved
-				&& childHouseOwnerRecordGreaterThanDependent;
+				&& growerAssignmentsValid
+				&& builderRecordsHealthy;
 			IDictionary<string, string> result = Status(passed ? "PASSED" : "FAILED");
 			result["BuildingsRetained"] = buildingsRetained.ToString();
 			result["BuildingsChangedTile"] = buildingsMoved.ToString();
@@ -157,9 +157,9 @@ namespace FarmMover
 			result["FarmhousesProtected"] = protectedFarmhouses.Count.ToString();
 			result["FarmhousesUnmoved"] = farmhousesProtected.ToString();
 			result["MetadataRetained"] = metadataRetained.ToString();
-			result["FarmhandsGrowerAssignmentsValid"] = farmhandsControlCenterMoved.ToString();
+			result["FarmhandsGrowerAssignmentsValid"] = growerAssignmentsValid.ToString();
 			result["BuilderRecords"] = builderRecords.Length.ToString();
-			result["BuilderRecordsHealthy"] = childHouseOwnerRecordGreaterThanDependent.ToString();
+			result["BuilderRecordsHealthy"] = builderRecordsHealthy.ToString();
 			return result;
 		}
 
@@ -257,7 +257,7 @@ namespace FarmMover
 								!ReferenceEquals(other, building)
 								&& other.occupiesTile(tileX, tileY, false));
 							bool largeFeature = target.largeTerrainFeatures.Any(feature =>
-								feature.getBoundingBox().Contains(tileX * 64 + 1, tileY * 64 + 1));
+								feature.getBoundingBox().Contains(tileX * Game1.tileSize + 1, tileY * Game1.tileSize + 1));
 							if (target.Map.GetLayer("Back")?.Tiles[tileX, tileY] is null
 								|| target.objects.ContainsKey(tile)
 								|| target.terrainFeatures.ContainsKey(tile)

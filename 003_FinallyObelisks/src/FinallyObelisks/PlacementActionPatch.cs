@@ -27,7 +27,7 @@ public static class PlacementActionPatch
             return false;
         }
 
-        Vector2 tileLocation = new Vector2(x / 64, y / 64);
+        Vector2 tileLocation = new Vector2(x / Game1.tileSize, y / Game1.tileSize);
         if (!location.CanItemBePlacedHere(tileLocation, false, CollisionMask.All, CollisionMask.All & ~CollisionMask.Characters)
             || location.objects.ContainsKey(tileLocation))
         {
