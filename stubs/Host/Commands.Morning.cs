@@ -25,8 +25,8 @@ namespace StardewHost
         {
             Game1.newDaySync = new StardewValley.Network.NetSynchronizer { Instance = true };
             Game1.endOfNightMenus.Push(new SaveGameMenu());
-            Game1.endOfNightMenus.Push(new LevelUpMenu(0, 5));
-            Game1.endOfNightMenus.Push(new LevelUpMenu(2, 3));
+            Game1.endOfNightMenus.Push(new LevelUpMenu(Farmer.farmingSkill, 5));
+            Game1.endOfNightMenus.Push(new LevelUpMenu(Farmer.foragingSkill, 3));
             Game1.activeClickableMenu = new ShippingMenu { okButton = { bounds = new Rectangle(1100, 600, 64, 64) } };
             Game1.showEndOfNightStuff();
             var time = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(16));

@@ -73,7 +73,7 @@ namespace StardewHost
             GameLocation location = Game1.currentLocation;
             for (int tileX = x; tileX < x + width; tileX++)
                 for (int tileY = y; tileY < y + height; tileY++)
-                    location.terrainFeatures[new Vector2(tileX, tileY)] = new HoeDirt(1, location) { crop = new Crop(seedId, tileX, tileY, location) { currentPhase = { Value = phase } } };
+                    location.terrainFeatures[new Vector2(tileX, tileY)] = new HoeDirt(HoeDirt.watered, location) { crop = new Crop(seedId, tileX, tileY, location) { currentPhase = { Value = phase } } };
             HostOutput.Print("World", $"planted {width * height} crops of {seedId} at {location.NameOrUniqueName} {x},{y}");
         }
 

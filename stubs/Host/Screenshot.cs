@@ -75,8 +75,7 @@ namespace StardewHost
             var harmony = new Harmony("StardewHost.Screenshot");
             foreach (MethodInfo method in typeof(SpriteBatch).GetMethods().Where(m => m.DeclaringType == typeof(SpriteBatch) && m.Name == "Draw"))
                 harmony.Patch(method, prefix: new HarmonyMethod(typeof(Screenshot).GetMethod(nameof(UseDrawableTexture), BindingFlags.NonPublic | BindingFlags.Static)));
-            SpriteFont font = BlockFont();
-            Game1.smallFont = Game1.dialogueFont = font;
+            Game1.smallFont = Game1.dialogueFont = BlockFont();
             return game.GraphicsDevice;
         }
 

@@ -66,7 +66,7 @@ namespace StardewValley
             xTile.Layers.Layer back = this.Map.GetLayer("Back")!;
             var tile = new Vector2(Game1.random.Next(back.LayerWidth), Game1.random.Next(back.LayerHeight));
             if (!weedsOnly && this.CanItemBePlacedHere(tile) && !this.IsNoSpawnTile(tile))
-                this.terrainFeatures.Add(tile, new Grass(1, 4));
+                this.terrainFeatures.Add(tile, new Grass(Grass.springGrass, 4));
         }
     }
 }
