@@ -746,7 +746,7 @@ internal sealed class AnimalRelocationManager
             modIDs: [helper.ModRegistry.ModID],
             playerIDs: [Game1.MasterPlayer.UniqueMultiplayerID]);
         Game1.addHUDMessage(
-            new HUDMessage($"Asked the host to move {resident.DisplayName}.", 2));
+            new HUDMessage($"Asked the host to move {resident.DisplayName}.", HUDMessage.newQuest_type));
     }
 
     internal void RequestRename(

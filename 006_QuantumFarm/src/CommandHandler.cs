@@ -98,7 +98,7 @@ namespace QuantumFarm
 
             bool confirmed = args.Any(value => value.Equals("confirm", StringComparison.OrdinalIgnoreCase));
             string[] plotArgs = args.Where(value => !value.Equals("confirm", StringComparison.OrdinalIgnoreCase)).ToArray();
-            if (plotArgs.Length < 2 || !int.TryParse(plotArgs[^1], out int targetPlot) || targetPlot < 2 || targetPlot > 12)
+            if (plotArgs.Length < 2 || !int.TryParse(plotArgs[^1], out int targetPlot) || targetPlot < 2 || targetPlot > MainFarmManager.PlotCount)
             {
                 this.monitor.Log("Usage: qf_moveplot <player> <2-12> confirm | qf_moveplot <status|cancel>", LogLevel.Error);
                 return;
@@ -159,7 +159,7 @@ namespace QuantumFarm
             {
                 plot = this.mainFarmManager.GetPlotIndex(Game1.player);
             }
-            else if (!int.TryParse(plotArgs[0], out plot) || plot < 1 || plot > 12)
+            else if (!int.TryParse(plotArgs[0], out plot) || plot < 1 || plot > MainFarmManager.PlotCount)
             {
                 this.monitor.Log("Usage: qf_clearplot [current|1-12] confirm", LogLevel.Error);
                 return;
@@ -170,7 +170,7 @@ namespace QuantumFarm
                 return;
             }
 
-            int top = (plot - 1) * 18, bottom = top + 18;
+            int top = (plot - 1) * MainFarmManager.PlotHeight, bottom = top + MainFarmManager.PlotHeight;
             bool InArea(Vector2 tile) => tile.Y >= top && tile.Y < bottom;
 
             var treeTiles = farm.terrainFeatures.Pairs
@@ -218,7 +218,7 @@ namespace QuantumFarm
                 return;
             }
 
-            if (args.Length != 1 || !int.TryParse(args[0], out int plot) || plot < 1 || plot > 12)
+            if (args.Length != 1 || !int.TryParse(args[0], out int plot) || plot < 1 || plot > MainFarmManager.PlotCount)
             {
                 this.monitor.Log("Usage: hs_doorway_install <1-12>", LogLevel.Error);
                 return;
@@ -465,8 +465,7 @@ namespace QuantumFarm
 
             if (target.UniqueMultiplayerID == Game1.player.UniqueMultiplayerID)
             {
-                var localResult = this.ExecuteAdminWarp(request);
-                this.LogAdminWarpResult(localResult);
+                this.LogAdminWarpResult(this.ExecuteAdminWarp(request));
                 return;
             }
 

@@ -742,7 +742,7 @@ internal sealed class HomeTravelManager
             string ownerId = homesteadManager.GetOwnerId(location);
             Farmer? owner = Game1.getAllFarmers().FirstOrDefault(player => player.UniqueMultiplayerID.ToString() == ownerId);
             int plot = owner is not null && MainFarmPlotAssignment.TryGet(owner, out int assigned) ? assigned : 0;
-            if (who is not null && plot is >= 1 and <= 12 && owner is not null && HasUpgrade(owner))
+            if (who is not null && plot is >= 1 and <= MainFarmManager.PlotCount && owner is not null && HasUpgrade(owner))
                 OpenExteriorDoorwayMenu(who, plot);
             return;
         }
@@ -1069,7 +1069,7 @@ internal sealed class HomeTravelManager
 
         Farmer[] farmers = Game1.getAllFarmers().Where(player => player is not null && !player.isUnclaimedFarmhand)
             .GroupBy(player => player.UniqueMultiplayerID).Select(group => group.First()).ToArray();
-        for (int plot = 1; plot <= 12; plot++)
+        for (int plot = 1; plot <= MainFarmManager.PlotCount; plot++)
         {
             // Any owner of this plot who has paid keeps its doorway available;
             // every other plot's original cliff remains blocked.
@@ -1149,7 +1149,7 @@ internal sealed class HomeTravelManager
 
         Farmer? owner = Game1.getAllFarmers().FirstOrDefault(player => player.UniqueMultiplayerID.ToString() == homesteadManager.GetOwnerId(homestead));
         int plot = owner is not null && MainFarmPlotAssignment.TryGet(owner, out int assignedPlot) ? assignedPlot : 0;
-        if (installed && plot is >= 1 and <= 12)
+        if (installed && plot is >= 1 and <= MainFarmManager.PlotCount)
         {
             touchTile.Properties["TouchAction"] = $"{PortalTouchAction} {plot}";
             touchTile.Properties["NoSpawn"] = "All";
@@ -1162,7 +1162,7 @@ internal sealed class HomeTravelManager
         foreach (string layerId in new[] { "Back2", "Back3", "Buildings" })
         {
             Layer layer = map.GetLayer(layerId) ?? throw new InvalidOperationException($"Quantum main farm is missing its {layerId} layer.");
-            for (int plot = 1; plot <= 12; plot++)
+            for (int plot = 1; plot <= MainFarmManager.PlotCount; plot++)
             {
                 for (int slot = 0; slot < 4; slot++)
                 {
@@ -1478,6 +1478,6 @@ internal sealed class HomeTravelManager
     {
         public Dictionary<(string, int, int), Tile> ClosedTiles { get; } = new();
         public Dictionary<(string, int, int), Tile> OpenTiles { get; } = new();
-        public bool[] Installed { get; } = new bool[12];
+        public bool[] Installed { get; } = new bool[MainFarmManager.PlotCount];
     }
 }

@@ -478,8 +478,8 @@ namespace QuantumFarm
                 if (cave is null)
                     continue;
                 var ownerId = GetOwnerId(homestead) ?? "";
-                var match = cave.modData.TryGetValue(CaveOwnerIdKey, out var current) ? current : "";
-                if (match == ownerId)
+                var caveOwnerId = cave.modData.TryGetValue(CaveOwnerIdKey, out var current) ? current : "";
+                if (caveOwnerId == ownerId)
                     continue;
                 cave.modData[CaveOwnerIdKey] = ownerId;
                 cave.modData.Remove(CaveChoiceKey);
@@ -1091,7 +1091,7 @@ namespace QuantumFarm
                     if (cave.objects.ContainsKey(tile))
                         continue;
                     var spore = ItemRegistry.Create<StardewValley.Object>("(BC)128");
-                    spore.fragility.Value = 2;
+                    spore.fragility.Value = StardewValley.Object.fragility_Strong;
                     cave.setObject(tile, spore);
                 }
             }
@@ -1458,21 +1458,21 @@ namespace QuantumFarm
                     map.GetLayer(layerName)?.Tiles[removed.X, removed.Y]?.Properties.Remove("Action");
             }
 
-            var map1Back = map.GetLayer("Back");
+            var backLayer = map.GetLayer("Back");
             var untitledSheet = map.GetTileSheet("untitled tile sheet");
-            if (map1Back != null && untitledSheet != null)
+            if (backLayer != null && untitledSheet != null)
             {
                 var pathTiles = new HashSet<int> { 275, 276, 277, 278 };
                 for (var y = 7; y <= 12; y++)
                 {
                     for (var x = 61; x <= 78; x++)
                     {
-                        var tile = map1Back.Tiles[x, y];
+                        var tile = backLayer.Tiles[x, y];
                         if (tile?.TileSheet == untitledSheet && pathTiles.Contains(tile.TileIndex))
                         {
                             var rowBase = ((y - 7) % 2 == 0) ? 350 : 375;
-                            map1Back.Tiles[x, y] = new xTile.Tiles.StaticTile(
-                                    map1Back, untitledSheet, xTile.Tiles.BlendMode.Alpha, rowBase + ((x - 61) % 3));
+                            backLayer.Tiles[x, y] = new xTile.Tiles.StaticTile(
+                                    backLayer, untitledSheet, xTile.Tiles.BlendMode.Alpha, rowBase + ((x - 61) % 3));
                         }
                     }
                 }
@@ -1482,12 +1482,12 @@ namespace QuantumFarm
                 {
                     for (var x = 61; x <= 78; x++)
                     {
-                        var tile = map1Back.Tiles[x, y];
+                        var tile = backLayer.Tiles[x, y];
                         if (tile?.TileSheet == untitledSheet && bushTiles.Contains(tile.TileIndex))
                         {
                             var rowBase = ((y - 7) % 2 == 0) ? 350 : 375;
-                            map1Back.Tiles[x, y] = new xTile.Tiles.StaticTile(
-                                    map1Back, untitledSheet, xTile.Tiles.BlendMode.Alpha, rowBase + ((x - 61) % 3));
+                            backLayer.Tiles[x, y] = new xTile.Tiles.StaticTile(
+                                    backLayer, untitledSheet, xTile.Tiles.BlendMode.Alpha, rowBase + ((x - 61) % 3));
                         }
                     }
                 }
@@ -1497,12 +1497,12 @@ namespace QuantumFarm
                 {
                     for (var x = 48; x <= 50; x++)
                     {
-                        var tile = map1Back.Tiles[x, y];
+                        var tile = backLayer.Tiles[x, y];
                         if (tile?.TileSheet == untitledSheet && weatheredFenceTiles.Contains(tile.TileIndex))
                         {
                             var rowBase = ((y - 15) % 2 == 0) ? 350 : 375;
-                            map1Back.Tiles[x, y] = new xTile.Tiles.StaticTile(
-                                    map1Back, untitledSheet, xTile.Tiles.BlendMode.Alpha, rowBase + (x - 48));
+                            backLayer.Tiles[x, y] = new xTile.Tiles.StaticTile(
+                                    backLayer, untitledSheet, xTile.Tiles.BlendMode.Alpha, rowBase + (x - 48));
                         }
                     }
                 }

@@ -218,7 +218,7 @@ internal sealed class HostSoloModeManager : IHostSoloModeApiSource
 
     public bool ShouldProgressMainFarmTile(GameLocation location, int tileY)
         => !IsActive || location is not Farm farm || MainFarmManager.Instance?.IsActive(farm) != true
-            || !RepeatingDayPolicy.IsFrozenPlotTile(tileY, 18, 12, GetFrozenMainFarmPlots());
+            || !RepeatingDayPolicy.IsFrozenPlotTile(tileY, MainFarmManager.PlotHeight, MainFarmManager.PlotCount, GetFrozenMainFarmPlots());
 
     private HashSet<int> GetFrozenMainFarmPlots()
     {
@@ -235,7 +235,7 @@ internal sealed class HostSoloModeManager : IHostSoloModeApiSource
                     : homesteads.GetHomesteadIndex(homesteads.GetOwnedHomestead(player)),
                 Owner = player.UniqueMultiplayerID.ToString()
             })
-            .Where(entry => entry.Plot is >= 1 and <= 12 && !string.IsNullOrWhiteSpace(entry.Owner) && !onlineIds.Contains(entry.Owner))
+            .Where(entry => entry.Plot is >= 1 and <= MainFarmManager.PlotCount && !string.IsNullOrWhiteSpace(entry.Owner) && !onlineIds.Contains(entry.Owner))
             .Select(entry => entry.Plot)
             .ToHashSet();
     }

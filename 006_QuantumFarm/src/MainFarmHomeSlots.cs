@@ -32,7 +32,7 @@ internal static class MainFarmHomeSlots
         System.Func<Cabin>? createHome = null)
     {
         List<Cabin> created = new();
-        for (int plot = 2; plot <= 12; plot++)
+        for (int plot = 2; plot <= MainFarmManager.PlotCount; plot++)
         {
             string name = GetHomeName(plot);
             Cabin? existing = Game1.getLocationFromName(name) as Cabin;
@@ -158,23 +158,23 @@ internal static class MainFarmHomeSlots
             .Where(building =>
                 building.modData.TryGetValue(plotKey, out string value) &&
                 int.TryParse(value, out int plot) &&
-                plot is >= 2 and <= 12)
+                plot is >= 2 and <= MainFarmManager.PlotCount)
             .Select(building => building.nonInstancedIndoorsName.Value)
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .ToHashSet();
         foreach (Cabin saved_cabin in saved.OfType<Cabin>()
             .Where(cabin => homeNames.Contains(cabin.NameOrUniqueName)))
         {
-            Cabin? index = Game1.getLocationFromName(saved_cabin.Name) as Cabin;
-            bool added = index is null;
-            index ??= (createHome ?? CreateNativeHome)();
-            index.name.Value = saved_cabin.Name;
-            index.uniqueName.Value = saved_cabin.uniqueName.Value;
-            index.isStructure.Value = false;
-            index.isAlwaysActive.Value = true;
-            index.farmhandReference.Set(saved_cabin.farmhandReference);
+            Cabin? liveCabin = Game1.getLocationFromName(saved_cabin.Name) as Cabin;
+            bool added = liveCabin is null;
+            liveCabin ??= (createHome ?? CreateNativeHome)();
+            liveCabin.name.Value = saved_cabin.Name;
+            liveCabin.uniqueName.Value = saved_cabin.uniqueName.Value;
+            liveCabin.isStructure.Value = false;
+            liveCabin.isAlwaysActive.Value = true;
+            liveCabin.farmhandReference.Set(saved_cabin.farmhandReference);
             if (added)
-                Game1.locations.Add(index);
+                Game1.locations.Add(liveCabin);
         }
     }
 
@@ -189,7 +189,7 @@ internal static class MainFarmHomeSlots
         System.Action<Cabin>? initializeHome = null)
     {
         if (!Context.IsMainPlayer || !Context.IsWorldReady ||
-            plot <= 1 || plot > 12 ||
+            plot <= 1 || plot > MainFarmManager.PlotCount ||
             residence is null)
             return null!;
 
@@ -328,7 +328,7 @@ internal static class MainFarmHomeSlots
                 !building.modData.TryGetValue(plotKey, out string value) ||
                 !int.TryParse(value, out int plot))
                 continue;
-            if (plot is >= 2 and <= 12)
+            if (plot is >= 2 and <= MainFarmManager.PlotCount)
                 return plot;
         }
         return 0;

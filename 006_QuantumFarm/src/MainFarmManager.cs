@@ -1133,7 +1133,7 @@ internal sealed class MainFarmManager
             return false;
         }
         // At most 64 moves may be stored; the 65th request is refused before projection.
-        if (pending.Count >= 64)
+        if (pending.Count >= PlotMoveQueuePolicy.MaximumMoves)
         {
             message = "The overnight plot queue is limited to 64 moves.";
             return false;
@@ -1529,7 +1529,7 @@ internal sealed class MainFarmManager
     // Fill each plot up to a fixed number of mature trees and debris, in a per-plot random order.
     private void ScatterStarterGrowth(Farm farm, bool reflowPreviousStarterTrees)
     {
-        string[] allowed = new[] { "1", "2", "3" };
+        string[] allowed = new[] { Tree.bushyTree, Tree.leafyTree, Tree.pineTree };
         string[] debris = new[] { "(O)294", "(O)295", "(O)343", "(O)450" };
         for (int plot = 1; plot <= MainFarmManager.PlotCount; plot++)
         {
@@ -1559,7 +1559,7 @@ internal sealed class MainFarmManager
                 candidates.RemoveAt(index);
                 // Types cycle through the allowed list starting from the existing count. With 46
                 // trees, 2 are added, as types "2" and "3", at growth stage 5.
-                farm.terrainFeatures[tile] = new Tree(allowed[(trees + i) % allowed.Length], 5);
+                farm.terrainFeatures[tile] = new Tree(allowed[(trees + i) % allowed.Length], Tree.treeStage);
             }
 
             int debrisCount = farm.objects.Pairs
@@ -1607,16 +1607,16 @@ internal sealed class MainFarmManager
         {
             Tree tree = (Tree)pair.Value;
             // Without a reflow, every starter tree is grown to maturity.
-            if (!reflowPreviousStarterTrees && tree.growthStage.Value < 5)
-                tree.growthStage.Value = 5;
+            if (!reflowPreviousStarterTrees && tree.growthStage.Value < Tree.treeStage)
+                tree.growthStage.Value = Tree.treeStage;
             // On a reflow, mature trees next to an already accepted tree are removed.
-            if (reflowPreviousStarterTrees && tree.growthStage.Value >= 5 &&
+            if (reflowPreviousStarterTrees && tree.growthStage.Value >= Tree.treeStage &&
                 !farm.objects.ContainsKey(pair.Key) &&
                 acceptedTrees.Any(accepted => Math.Abs(pair.Key.X - accepted.X) <= 1 && Math.Abs(pair.Key.Y - accepted.Y) <= 1))
                 farm.terrainFeatures.Remove(pair.Key);
             else
             {
-                if (reflowPreviousStarterTrees && tree.growthStage.Value >= 5 &&
+                if (reflowPreviousStarterTrees && tree.growthStage.Value >= Tree.treeStage &&
                     !farm.objects.ContainsKey(pair.Key) && !allowedTypes.Contains(tree.treeType.Value))
                 {
                     // Replacement types come from the tile and plot. Tile (10, 40) on plot 3 gives

@@ -58,12 +58,12 @@ namespace QuantumFarm
                 activeScopes.Add(farm, shared);
                 try
                 {
-                    MaskDictionary(farm.netObjects, tile => RepeatingDayPolicy.IsFrozenPlotTile((int)tile.Y, 18, 12, frozenPlots));
-                    MaskDictionary(farm.terrainFeatures, tile => RepeatingDayPolicy.IsFrozenPlotTile((int)tile.Y, 18, 12, frozenPlots));
-                    MaskDictionary(farm.animals, animal => animal is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)animal.Tile.Y, 18, 12, frozenPlots));
-                    MaskCollection(farm.resourceClumps, clump => clump is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)clump.Tile.Y, 18, 12, frozenPlots));
-                    MaskCollection(farm.largeTerrainFeatures, feature => feature is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)feature.Tile.Y, 18, 12, frozenPlots));
-                    MaskCollection(farm.furniture, furniture => furniture is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)furniture.TileLocation.Y, 18, 12, frozenPlots));
+                    MaskDictionary(farm.netObjects, tile => RepeatingDayPolicy.IsFrozenPlotTile((int)tile.Y, MainFarmManager.PlotHeight, MainFarmManager.PlotCount, frozenPlots));
+                    MaskDictionary(farm.terrainFeatures, tile => RepeatingDayPolicy.IsFrozenPlotTile((int)tile.Y, MainFarmManager.PlotHeight, MainFarmManager.PlotCount, frozenPlots));
+                    MaskDictionary(farm.animals, animal => animal is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)animal.Tile.Y, MainFarmManager.PlotHeight, MainFarmManager.PlotCount, frozenPlots));
+                    MaskCollection(farm.resourceClumps, clump => clump is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)clump.Tile.Y, MainFarmManager.PlotHeight, MainFarmManager.PlotCount, frozenPlots));
+                    MaskCollection(farm.largeTerrainFeatures, feature => feature is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)feature.Tile.Y, MainFarmManager.PlotHeight, MainFarmManager.PlotCount, frozenPlots));
+                    MaskCollection(farm.furniture, furniture => furniture is not null && RepeatingDayPolicy.IsFrozenPlotTile((int)furniture.TileLocation.Y, MainFarmManager.PlotHeight, MainFarmManager.PlotCount, frozenPlots));
                 }
                 catch
                 {

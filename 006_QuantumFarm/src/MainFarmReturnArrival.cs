@@ -21,7 +21,7 @@ namespace QuantumFarm
                 return false;
             }
 
-            arrival = new Point(11, 9 + ((plot - 1) * 18));
+            arrival = new Point(11, 9 + ((plot - 1) * MainFarmManager.PlotHeight));
             return true;
         }
     }

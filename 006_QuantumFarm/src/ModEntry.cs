@@ -398,8 +398,7 @@ namespace QuantumFarm
                 && !this.homesteadManager.CanModify(Game1.currentLocation, Game1.player)
                 && (!Context.IsMainPlayer || !this.adminToolManager.IsAdminTool(Game1.player.CurrentTool)))
             {
-                Item handItem = Game1.player.CurrentItem;
-                bool escapeItem = this.teleporterManager.IsVisitorEscapeItem(handItem);
+                bool escapeItem = this.teleporterManager.IsVisitorEscapeItem(Game1.player.CurrentItem);
                 bool traversalAction = this.teleporterManager.IsVisitorTraversalAction(Game1.currentLocation, tile);
                 if ((e.Button.IsUseToolButton() && !escapeItem)
                     || (e.Button.IsActionButton() && !escapeItem && !traversalAction))

@@ -310,8 +310,8 @@ internal sealed class PairedStableManager
 
         this.pendingFirstStable = candidates[0];
         this.pendingSecondFarm = main.buildings.Contains(candidates[0]) ? homestead : main;
-        player.modData[PairedStableManager.SecondPlacementKey] = ((Farm)this.pendingSecondFarm).NameOrUniqueName;
-        this.monitor.Log($"Recovered an unpaired stable for {player.Name}; queued its linked placement on {((Farm)this.pendingSecondFarm).NameOrUniqueName}.", LogLevel.Info);
+        player.modData[PairedStableManager.SecondPlacementKey] = this.pendingSecondFarm.NameOrUniqueName;
+        this.monitor.Log($"Recovered an unpaired stable for {player.Name}; queued its linked placement on {this.pendingSecondFarm.NameOrUniqueName}.", LogLevel.Info);
         Game1.addHUDMessage(new HUDMessage("Your earlier stable is missing its linked counterpart. Finish placing it after the current menu closes; no second payment is required.", HUDMessage.newQuest_type));
     }
 
