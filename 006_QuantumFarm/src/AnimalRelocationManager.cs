@@ -208,8 +208,8 @@ internal sealed class AnimalRelocationManager
         float layerDepth)
     {
         var position = new Vector2(
-            tile.X * 64f + 6f + part.X,
-            tile.Y * 64f + 8f + part.Y);
+            tile.X * Game1.tileSize + 6f + part.X,
+            tile.Y * Game1.tileSize + 8f + part.Y);
         return new TemporaryAnimatedSprite
         {
             id = RegisterSpriteId,
@@ -1023,7 +1023,7 @@ internal sealed class AnimalRelocationManager
             sourceHutch.characters.Remove(slime);
             targetHutch.characters.Add(slime);
             slime.currentLocation = targetHutch;
-            slime.Position = targetTile!.Value * 64f;
+            slime.Position = targetTile!.Value * Game1.tileSize;
             return new AnimalRelocationResult
             {
                 Success = true,

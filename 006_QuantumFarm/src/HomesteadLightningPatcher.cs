@@ -85,7 +85,7 @@ namespace QuantumFarm
 						lightningRod.minutesUntilReady.Value = Utility.CalculateMinutesUntilMorning(Game1.timeOfDay);
 						lightningRod.shakeTimer = 1000;
 						lightning.createBolt = true;
-						lightning.boltPosition = (lightningRodTile * 64f) + new Vector2(32f, 0f);
+						lightning.boltPosition = (lightningRodTile * Game1.tileSize) + new Vector2(32f, 0f);
 						farm.lightningStrikeEvent.Fire(lightning);
 						return;
 					}
@@ -102,7 +102,7 @@ namespace QuantumFarm
 								tree.struckByLightningCountdown.Value = 4;
 								tree.shake(tile, doEvenIfStillShaking: true);
 								lightning.createBolt = true;
-								lightning.boltPosition = (tile * 64f) + new Vector2(32f, -128f);
+								lightning.boltPosition = (tile * Game1.tileSize) + new Vector2(32f, -128f);
 								break;
 							default:
 								var cropBefore = (feature as HoeDirt)?.crop;
@@ -112,13 +112,13 @@ namespace QuantumFarm
 									lightning.destroyedTerrainFeature = true;
 									lightning.createBolt = true;
 									farm.terrainFeatures.Remove(tile);
-									lightning.boltPosition = (tile * 64f) + new Vector2(32f, -128f);
+									lightning.boltPosition = (tile * Game1.tileSize) + new Vector2(32f, -128f);
 								}
 
 								if (cropAlive && cropBefore.dead.Value)
 								{
 									lightning.createBolt = true;
-									lightning.boltPosition = (tile * 64f) + new Vector2(32f, 0f);
+									lightning.boltPosition = (tile * Game1.tileSize) + new Vector2(32f, 0f);
 								}
 								break;
 						}

@@ -1073,7 +1073,7 @@ internal sealed class MainFarmManager
         var spot = bowl.GetPetSpot();
         // Converts the bowl's tile spot to pixels at 64 per tile, so spot (50, 10) becomes (3200,
         // 640).
-        pet.Position = new Vector2(spot.X * 64, spot.Y * 64);
+        pet.Position = new Vector2(spot.X * Game1.tileSize, spot.Y * Game1.tileSize);
         owned.characters.Add(pet);
         bowl.AssignPet(pet);
         who.autoGenerateActiveDialogueEvent("gotPet", 4);

@@ -440,7 +440,7 @@ namespace QuantumFarm
             {
                 // Width and height are at least one tile, so a building that reports zero size can
                 // still intersect the viewport.
-                Rectangle buildingBounds = new(building.tileX.Value * 64, building.tileY.Value * 64, Math.Max(1, building.tilesWide.Value) * 64, Math.Max(1, building.tilesHigh.Value) * 64);
+                Rectangle buildingBounds = new(building.tileX.Value * Game1.tileSize, building.tileY.Value * Game1.tileSize, Math.Max(1, building.tilesWide.Value) * Game1.tileSize, Math.Max(1, building.tilesHigh.Value) * Game1.tileSize);
                 if (!buildingBounds.Intersects(viewportBounds))
                     continue;
 
@@ -478,7 +478,7 @@ namespace QuantumFarm
                 // its top. Example: tileX 10, door X 3 gives 13.5 tiles, which is 864 pixels.
                 float doorX = building.humanDoor.X >= 0 ? building.tileX.Value + building.humanDoor.X + 0.5f : building.tileX.Value + building.tilesWide.Value / 2f;
                 float doorY = building.humanDoor.Y >= 0 ? building.tileY.Value + building.humanDoor.Y - 1f : building.tileY.Value - 0.75f;
-                Vector2 worldCenter = new(doorX * 64f, doorY * 64f);
+                Vector2 worldCenter = new(doorX * Game1.tileSize, doorY * Game1.tileSize);
                 // Converts world pixels to screen pixels so the label follows the camera.
                 Vector2 labelCenter = Game1.GlobalToLocal(Game1.viewport, worldCenter);
                 DrawWorldLabel(e.SpriteBatch, owner, labelCenter);

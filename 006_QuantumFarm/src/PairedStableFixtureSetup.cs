@@ -81,10 +81,10 @@ internal static class PairedStableFixtureSetup
         if (farm.NameOrUniqueName == nameof(Farm) && site.Footprint.Left < 5)
             return false;
         Rectangle pixels = new(
-            site.Footprint.X * 64,
-            site.Footprint.Y * 64,
-            site.Footprint.Width * 64,
-            site.Footprint.Height * 64);
+            site.Footprint.X * Game1.tileSize,
+            site.Footprint.Y * Game1.tileSize,
+            site.Footprint.Width * Game1.tileSize,
+            site.Footprint.Height * Game1.tileSize);
         if (!farm.buildings.Contains(stable) || Bounds(stable) != site.Footprint)
         {
             if (farm.farmers.Any(player => player.GetBoundingBox().Intersects(pixels)))
@@ -100,9 +100,9 @@ internal static class PairedStableFixtureSetup
                 || farm.buildings.Any(other => other != stable
                     && Bounds(other).Contains(point))
                 || farm.furniture.Any(item => item.GetBoundingBox().Intersects(
-                    new Rectangle(point.X * 64, point.Y * 64, 64, 64)))
+                    new Rectangle(point.X * Game1.tileSize, point.Y * Game1.tileSize, Game1.tileSize, Game1.tileSize)))
                 || farm.largeTerrainFeatures.Any(feature => feature.getBoundingBox().Intersects(
-                    new Rectangle(point.X * 64, point.Y * 64, 64, 64))))
+                    new Rectangle(point.X * Game1.tileSize, point.Y * Game1.tileSize, Game1.tileSize, Game1.tileSize))))
             {
                 return false;
             }
