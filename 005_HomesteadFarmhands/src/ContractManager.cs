@@ -429,8 +429,8 @@ internal sealed class ContractManager
             string assigned = building.modData.GetValueOrDefault(FarmhandData.AssignedCapabilityKey(role)) ?? "idle";
             int ticks = int.TryParse(building.modData.GetValueOrDefault(FarmhandData.WorkTicksKey(role)), out int parsedTicks)
                 ? Math.Max(0, parsedTicks) : 0;
-            int halfTicks = ticks / 420 * 10;
-            return $"Worker {Array.IndexOf(FarmhandData.WorkerSlots, role) + 1}: {FarmhandData.GetWorkerName(building, role)} ({paid}, {assigned}, {halfTicks / 60.0:0.0}/8.0h)";
+            int workedMinutes = ticks / WorkforceLogic.TicksPerTenGameMinutes * 10;
+            return $"Worker {Array.IndexOf(FarmhandData.WorkerSlots, role) + 1}: {FarmhandData.GetWorkerName(building, role)} ({paid}, {assigned}, {workedMinutes / 60.0:0.0}/8.0h)";
         }));
         string summary = building.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/DailyTaskSummary") ?? "Daily tasks: no scan yet.";
         Game1.drawObjectDialogue(

@@ -1180,17 +1180,17 @@ namespace HomesteadFarmhands
             }
 
             int fertilizer = dirt.GetFertilizerQualityBoostLevel();
-            double silverChance =
+            double goldChance =
                 0.2 * (owner.FarmingLevel / 10.0)
                 + 0.2 * fertilizer * ((owner.FarmingLevel + 2.0) / 12.0)
                 + 0.01;
-            double goldChance = Math.Min(0.75, silverChance * 2.0);
+            double silverChance = Math.Min(0.75, goldChance * 2.0);
             int quality;
-            if (fertilizer >= 3 && random.NextDouble() < silverChance / 2.0)
+            if (fertilizer >= 3 && random.NextDouble() < goldChance / 2.0)
                 quality = 4;
-            else if (random.NextDouble() < silverChance)
+            else if (random.NextDouble() < goldChance)
                 quality = 2;
-            else if (random.NextDouble() < goldChance || fertilizer >= 3)
+            else if (random.NextDouble() < silverChance || fertilizer >= 3)
                 quality = 1;
             else
                 quality = 0;

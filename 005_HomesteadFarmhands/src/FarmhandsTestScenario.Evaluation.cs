@@ -75,7 +75,7 @@ internal sealed partial class FarmhandsTestScenario
 		Check("player received an Iridium Rod with Deluxe Bait and Spinner", PlayerHasEquippedValidationRod(), failures, ref passes);
 		Check("farmer harvested the mature crop", TaggedHarvestedCropWasProcessed(farm, "farmer-mature"), failures, ref passes);
 		Check("farmer cleared the dead crop", TaggedDeadCropWasCleared(farm, "farmer-dead"), failures, ref passes);
-		Check("workers preserved prepared empty outdoor dirt instead of planting it", FindTaggedDirt(farm, "farmer-empty") is HoeDirt crop && crop.crop is null,
+		Check("workers preserved prepared empty outdoor dirt instead of planting it", FindTaggedDirt(farm, "farmer-empty") is HoeDirt dirt && dirt.crop is null,
 			failures, ref passes);
 		Check("workers preserved the bare outdoor field tile instead of hoeing or planting it", OutdoorBareTileStayedEmpty(farm),
 			failures, ref passes);
@@ -269,7 +269,7 @@ internal sealed partial class FarmhandsTestScenario
 			failures.Add(description);
 	}
 
-	private static readonly (string Item, int Tile)[] RelayExpectedItems =
+	private static readonly (string Item, int Quantity)[] RelayExpectedItems =
 	{
 		("(O)24", 111), ("(O)388", 112), ("(O)390", 113), ("(O)382", 114),
 		("(O)771", 115), ("(O)92", 116), ("(O)178", 117), ("(O)709", 118),

@@ -93,23 +93,23 @@ internal sealed partial class FarmhandsTestScenario
     /// <summary>
     /// Finds a straight strip of five open, player-reachable tiles, preferring those nearest the kitchen.
     /// </summary>
-    private static (Vector2 CapacitorTile, Vector2 DevicesTile, Vector2[] SendTiles, Vector2 ReceiveTile, RelayDirection SendingDirection) FindOpenRelayFixtureTiles(FarmHouse house)
+    private static (Vector2 ReceiverTile, Vector2 DestinationTile, Vector2[] PathwayTiles, Vector2 WorkbenchTile, RelayDirection InjectDirection) FindOpenRelayFixtureTiles(FarmHouse house)
     {
         var reachable = GetReachableInteriorTiles(house);
         var kitchen = house.getKitchenStandingSpot();
         Vector2[] offsets = { new(1, 0), new(-1, 0), new(0, 1), new(0, -1) };
-        foreach (var devicesTile in reachable.OrderBy(tile => System.Math.Abs(tile.X - kitchen.X) + System.Math.Abs(tile.Y - kitchen.Y)).ThenBy(tile => tile.Y).ThenBy(tile => tile.X))
+        foreach (var destinationTile in reachable.OrderBy(tile => System.Math.Abs(tile.X - kitchen.X) + System.Math.Abs(tile.Y - kitchen.Y)).ThenBy(tile => tile.Y).ThenBy(tile => tile.X))
         {
-            if (!IsOpenInteriorFixtureTile(house, devicesTile)) continue;
+            if (!IsOpenInteriorFixtureTile(house, destinationTile)) continue;
             foreach (var offset in offsets)
             {
-                var capacitor = devicesTile - offset;
-                var send = devicesTile + offset;
-                var secondSend = devicesTile + offset * 2;
-                var receive = devicesTile + offset * 3;
-                if (!reachable.Contains(capacitor) || !reachable.Contains(send) || !reachable.Contains(secondSend) || !reachable.Contains(receive)) continue;
-                if (!IsOpenInteriorFixtureTile(house, capacitor) || !IsOpenInteriorFixtureTile(house, send) || !IsOpenInteriorFixtureTile(house, secondSend) || !IsOpenInteriorFixtureTile(house, receive)) continue;
-                return (capacitor, devicesTile, new[] { send, secondSend }, receive, DirectionForOffset(offset));
+                var receiver = destinationTile - offset;
+                var pathway = destinationTile + offset;
+                var secondPathway = destinationTile + offset * 2;
+                var workbench = destinationTile + offset * 3;
+                if (!reachable.Contains(receiver) || !reachable.Contains(pathway) || !reachable.Contains(secondPathway) || !reachable.Contains(workbench)) continue;
+                if (!IsOpenInteriorFixtureTile(house, receiver) || !IsOpenInteriorFixtureTile(house, pathway) || !IsOpenInteriorFixtureTile(house, secondPathway) || !IsOpenInteriorFixtureTile(house, workbench)) continue;
+                return (receiver, destinationTile, new[] { pathway, secondPathway }, workbench, DirectionForOffset(offset));
             }
         }
         throw new InvalidOperationException("No five-tile player-reachable farmhouse strip was available for the Relay, Big Stone Chest, Fjord Pathway, and Workbench fixture.");

@@ -205,8 +205,8 @@ internal sealed partial class FarmhandsTestScenario
 
         if (phase == "waiting-for-seeds")
         {
-            var grower = lodge.modData.GetValueOrDefault(FarmhandData.RoleIssueKey("Grower"));
-            if (grower?.Contains("seed", StringComparison.OrdinalIgnoreCase) == true)
+            var growerIssue = lodge.modData.GetValueOrDefault(FarmhandData.RoleIssueKey("Grower"));
+            if (growerIssue?.Contains("seed", StringComparison.OrdinalIgnoreCase) == true)
             {
                 monitor.Log("[PASS] The greenhouse worker paused for missing seeds while outdoor empty soil remained excluded. Automatically restocking SUPPLIES to test same-day resume.", LogLevel.Info);
                 Restock();
@@ -330,7 +330,7 @@ internal sealed partial class FarmhandsTestScenario
         var originalDay = Game1.dayOfMonth;
         var originalTime = Game1.timeOfDay;
         var originalGreenhouse = farm.greenhouseUnlocked.Value;
-        var hadMarnieStory = Game1.player.mailReceived.Contains("ccPantry");
+        var hadPantryMail = Game1.player.mailReceived.Contains("ccPantry");
         try
         {
             Bootstrap(farm);
@@ -343,7 +343,7 @@ internal sealed partial class FarmhandsTestScenario
             Game1.dayOfMonth = originalDay;
             Game1.timeOfDay = originalTime;
             farm.greenhouseUnlocked.Value = originalGreenhouse;
-            if (!hadMarnieStory)
+            if (!hadPantryMail)
                 Game1.player.mailReceived.Remove("ccPantry");
             throw;
         }

@@ -237,18 +237,18 @@ internal sealed partial class FarmhandsTestScenario
             ?? throw new InvalidOperationException($"{farm.NameOrUniqueName} has no player farmhouse.");
         relayHouse = farmHouse.GetIndoors() as FarmHouse
             ?? throw new InvalidOperationException("The Homestead farmhouse has no FarmHouse interior.");
-        foreach (var object_ in relayHouse.Objects.Pairs
+        foreach (var tile in relayHouse.Objects.Pairs
             .Where(pair => pair.Value.modData.GetValueOrDefault(FixtureKey) == RelayFixtureValue)
             .Select(pair => pair.Key).ToArray())
-            relayHouse.Objects.Remove(object_);
+            relayHouse.Objects.Remove(tile);
         foreach (var feature in relayHouse.terrainFeatures.Pairs
             .Where(pair => pair.Value.modData.GetValueOrDefault(FixtureKey) == RelayFixtureValue)
             .Select(pair => pair.Key).ToArray())
             relayHouse.terrainFeatures.Remove(feature);
-        foreach (var object_ in farm.Objects.Pairs
+        foreach (var tile in farm.Objects.Pairs
             .Where(pair => pair.Value.modData.GetValueOrDefault(FixtureKey) == RelayFixtureValue)
             .Select(pair => pair.Key).ToArray())
-            farm.Objects.Remove(object_);
+            farm.Objects.Remove(tile);
         (relaySenderTile, RelayDirection collectPort) = FindDeviceTileForTarget(farm, relayHarvest.TileLocation);
         (relayReceiverTile, Vector2 destinationTile, relayPathwayTiles, relayWorkbenchTile, RelayDirection injectPort) =
             FindOpenRelayFixtureTiles(relayHouse);

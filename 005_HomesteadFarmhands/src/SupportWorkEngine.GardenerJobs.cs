@@ -26,7 +26,7 @@ internal sealed partial class SupportWorkEngine
                     WorkQueueKind.Maintenance
                 },
                 out WorkQueueKind queueKind,
-                out string queueMessage))
+                out _))
         {
             return false;
         }

@@ -115,13 +115,13 @@ namespace HomesteadFarmhands
 
             if (task.Kind == GardenerTaskKind.MachineOutput)
             {
-                if (!task.Location.Objects.TryGetValue(task.Tile, out StardewValley.Object computedMachine))
+                if (!task.Location.Objects.TryGetValue(task.Tile, out StardewValley.Object machine))
                     return true;
-                if (FarmhandChestAccess.IsOutputPending(computedMachine))
+                if (FarmhandChestAccess.IsOutputPending(machine))
                     return false;
-                if (!IsReadyGardenerOutput(computedMachine))
+                if (!IsReadyGardenerOutput(machine))
                     return true;
-                if (!TryCollectReadyMachineOutput(computedMachine, task.Location, job.Harvest, out int collected))
+                if (!TryCollectReadyMachineOutput(machine, task.Location, job.Harvest, out int collected))
                 {
                     job.Lodge.modData[FarmhandData.RoleIssueKey("Gardener")] = "Waiting for room in the HARVEST chest before collecting machine output.";
                     return false;

@@ -195,7 +195,7 @@ internal sealed partial class SupportWorkEngine
                 {
                     animal.wasPet.Value = true;
                     animal.friendshipTowardFarmer.Value = Math.Min(1000, animal.friendshipTowardFarmer.Value + 15);
-                    animal.happiness.Value = (byte)Math.Min(255, animal.happiness.Value + CrabPotActionPauseTicks);
+                    animal.happiness.Value = (byte)Math.Min(255, animal.happiness.Value + 30);
                     job.Petted++;
                 }
                 if ((int)animal.fullness < byte.MaxValue)
@@ -263,8 +263,8 @@ internal sealed partial class SupportWorkEngine
             if (!forage)
                 harvest.Stack = currentDrop.Stack;
             int collectedStack = harvest.Stack;
-            Item collectedStory = harvest.getOne();
-            collectedStory.Stack = collectedStack;
+            Item collectedCopy = harvest.getOne();
+            collectedCopy.Stack = collectedStack;
             if (!TryAddToHarvest(job.Harvest, harvest))
             {
                 job.Lodge.modData[FarmhandData.RoleIssueKey("Rancher")] =
@@ -276,7 +276,7 @@ internal sealed partial class SupportWorkEngine
                 RecordForageHarvest(job.Owner, task.Location, currentDrop,
                     collectedStack / Math.Max(1, currentDrop.Stack));
             FarmhandSpecialOrderProgress.RecordAnimalProductCollection(
-                job.Owner, job.Harvest, collectedStory, collectedStack);
+                job.Owner, job.Harvest, collectedCopy, collectedStack);
             job.Lodge.modData.Remove(FarmhandData.RoleIssueKey("Rancher"));
             job.Collected += collectedStack;
             job.LastCompletedItemId = harvest.QualifiedItemId;
@@ -292,11 +292,11 @@ internal sealed partial class SupportWorkEngine
             [
                 ItemRegistry.Create("(O)766", random.Next(10, 21))
             ];
-            int metallicCopies = 0;
+            int petrifiedSlimeCount = 0;
             while (random.NextDouble() < 0.33)
-                metallicCopies++;
-            if (metallicCopies > 0)
-                drops.Add(ItemRegistry.Create("(O)557", metallicCopies));
+                petrifiedSlimeCount++;
+            if (petrifiedSlimeCount > 0)
+                drops.Add(ItemRegistry.Create("(O)557", petrifiedSlimeCount));
             int totalQuantity = drops.Sum(drop => drop.Stack);
             int slimeStack = drops[0].Stack;
             if (FarmhandChestAccess.IsBusy(job.Harvest) || !CanAcceptAll(job.Harvest, drops))

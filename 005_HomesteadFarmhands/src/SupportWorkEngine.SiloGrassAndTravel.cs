@@ -179,7 +179,7 @@ internal sealed partial class SupportWorkEngine
                 WorkQueueKind.AquariumReplenish
             },
             out WorkQueueKind kind,
-            out string gate))
+            out _))
             return false;
         if (kind is WorkQueueKind.TimedMachineGather or WorkQueueKind.AquariumReplenish)
             return QueueAquariumJob(farm, lodge, supply, harvest, kind);
@@ -195,7 +195,7 @@ internal sealed partial class SupportWorkEngine
         }
 
         List<CrabPotTarget> pots = new();
-        bool soldBaitAvailable = FindPreferredCrabPotBait(supply) is not null;
+        bool baitAvailable = FindPreferredCrabPotBait(supply) is not null;
         foreach (GameLocation location in Game1.locations)
         {
             string locationContext = location.GetLocationContextId();
@@ -205,7 +205,7 @@ internal sealed partial class SupportWorkEngine
                 Item? held = pot.heldObject.Value;
                 bool shouldService = kind == WorkQueueKind.CrabPotGather
                     ? CrabberLogic.ShouldGather(locationContext, pot.owner.Value, owner.UniqueMultiplayerID, held is not null)
-                    : CrabberLogic.ShouldReplenish(locationContext, pot.owner.Value, owner.UniqueMultiplayerID, held is not null, pot.bait.Value is not null, soldBaitAvailable);
+                    : CrabberLogic.ShouldReplenish(locationContext, pot.owner.Value, owner.UniqueMultiplayerID, held is not null, pot.bait.Value is not null, baitAvailable);
                 if (shouldService)
                     pots.Add(new CrabPotTarget(location, tile, pot));
             }
@@ -250,11 +250,11 @@ internal sealed partial class SupportWorkEngine
         crabberJobs[FarmhandData.GetBuildingKey(lodge)] = job;
         BeginCrabberTrip(job);
 
-        int tripCount = job.BatchEnd - job.Index;
+        int firstTripPotCount = job.BatchEnd - job.Index;
         lodge.modData[FarmhandData.RoleReportKey("Crabber")] =
             kind == WorkQueueKind.CrabPotGather
-                ? $"Gathering queue: {batchSize} of {availableCount} pots. Trip 1 is harvesting {tripCount} pot{(tripCount == 1 ? "" : "s")} carrying at most {config.MaximumUniqueItemTypesPerTrip} unique catch types."
-                : $"Replenishing queue: trip 1 is carrying one bait type to {tripCount} empty pot{(tripCount == 1 ? "" : "s")}.";
+                ? $"Gathering queue: {batchSize} of {availableCount} pots. Trip 1 is harvesting {firstTripPotCount} pot{(firstTripPotCount == 1 ? "" : "s")} carrying at most {config.MaximumUniqueItemTypesPerTrip} unique catch types."
+                : $"Replenishing queue: trip 1 is carrying one bait type to {firstTripPotCount} empty pot{(firstTripPotCount == 1 ? "" : "s")}.";
         lodge.modData.Remove(FarmhandData.RoleIssueKey("Crabber"));
         return true;
     }

@@ -255,8 +255,8 @@ internal sealed class WorkerRenderer
             : null;
         if (!string.IsNullOrWhiteSpace(heldId) && ItemRegistry.GetData(heldId) is ParsedItemData itemData)
         {
-            var item = new Rectangle((int)local.X + 42, (int)local.Y + 34, 32, 32);
-            batch.Draw(itemData.GetTexture(), item, itemData.GetSourceRect(), Color.White, 0f, Vector2.Zero, SpriteEffects.None, avatarLayer + 0.0003f);
+            var itemBounds = new Rectangle((int)local.X + 42, (int)local.Y + 34, 32, 32);
+            batch.Draw(itemData.GetTexture(), itemBounds, itemData.GetSourceRect(), Color.White, 0f, Vector2.Zero, SpriteEffects.None, avatarLayer + 0.0003f);
         }
         string displayName = FarmhandData.GetWorkerName(building, worker);
         Vector2 nameSize = Game1.smallFont.MeasureString(displayName);
@@ -272,9 +272,9 @@ internal sealed class WorkerRenderer
         Hat? hat = Game1.getAllFarmers().FirstOrDefault(farmer => farmer.UniqueMultiplayerID == ownerId)?.hat.Value;
         if (hat == null)
             return;
-        (float backRightAnchorSourcePixels, float rightLeftAnchorSourcePixels) = WorkerHatLayout.GetAnchor(avatar.Facing);
-        var control = new Vector2(backRightAnchorSourcePixels, rightLeftAnchorSourcePixels);
-        hat.draw(batch, Utility.snapDrawPosition(local + control), 1, 1, layer, avatar.Facing);
+        (float hatOffsetX, float hatOffsetY) = WorkerHatLayout.GetAnchor(avatar.Facing);
+        var hatOffset = new Vector2(hatOffsetX, hatOffsetY);
+        hat.draw(batch, Utility.snapDrawPosition(local + hatOffset), 1, 1, layer, avatar.Facing);
     }
     public void Reset()
     {
