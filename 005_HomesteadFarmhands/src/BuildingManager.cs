@@ -90,7 +90,7 @@ internal sealed class BuildingManager(
             var buildings = asset.AsDictionary<string, BuildingData>().Data;
             if (buildings.TryGetValue("Silo", out var silo))
             {
-                silo.HayCapacity = 999;
+                silo.HayCapacity = FarmhandAnimalCarePolicy.SiloCapacity;
             }
             else
             {

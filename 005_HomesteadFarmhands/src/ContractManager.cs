@@ -284,8 +284,7 @@ internal sealed class ContractManager
 
         if (e.Type == RequestType && Context.IsMainPlayer)
         {
-            var request = e.ReadAs<FarmhandRequest>();
-            ProcessRequest(request, e.FromPlayerID);
+            ProcessRequest(e.ReadAs<FarmhandRequest>(), e.FromPlayerID);
         }
         else if (e.Type == ResponseType && !Context.IsMainPlayer && e.FromPlayerID == Game1.MasterPlayer.UniqueMultiplayerID)
         {

@@ -581,7 +581,7 @@ namespace HomesteadFarmhands
                         target,
                         config.MaximumBuildingDetourTiles
                     ),
-                    64,
+                    Game1.tileSize,
                     3
                 ),
             };
@@ -1054,7 +1054,7 @@ namespace HomesteadFarmhands
             trip.Phase = TripPhase.Returning;
             trip.TicksRemaining = WorkerTravelLogic.GetWaypointTravelTicks(
                 WorkerRoutePlanner.GetRouteDistance(farm, trip.Target, origin, config.MaximumBuildingDetourTiles),
-                64,
+                Game1.tileSize,
                 3
             );
             building.modData["garnovex.HomesteadFarmhands/WorkerPhase"] = "Returning";
@@ -1079,7 +1079,7 @@ namespace HomesteadFarmhands
                     nextTarget,
                     config.MaximumBuildingDetourTiles
                 ),
-                64,
+                Game1.tileSize,
                 3
             );
             building.modData["garnovex.HomesteadFarmhands/WorkerPhase"] = "WorkingPass";
@@ -1374,7 +1374,7 @@ namespace HomesteadFarmhands
                 yield break;
             }
 
-            int top = (plot - 1) * 18;
+            int top = (plot - 1) * GardenerScopeLogic.MainFarmPlotHeight;
             yield return (
                 mainFarm,
                 GetWorkZone(mainFarm, homestead, building),
@@ -1413,8 +1413,8 @@ namespace HomesteadFarmhands
                     )
                 )
                 {
-                    top = Math.Max(0, (plot - 1) * 18);
-                    bottom = Math.Min(mapHeight, top + 18);
+                    top = Math.Max(0, (plot - 1) * GardenerScopeLogic.MainFarmPlotHeight);
+                    bottom = Math.Min(mapHeight, top + GardenerScopeLogic.MainFarmPlotHeight);
                     left = Math.Min(mapWidth, 5);
                     right = Math.Min(mapWidth, 39);
                 }

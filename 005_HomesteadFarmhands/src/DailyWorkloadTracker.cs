@@ -93,10 +93,10 @@ internal sealed class DailyWorkloadTracker
                 && int.TryParse(owner.modData.GetValueOrDefault("dortatro.QuantumFarm/MainFarmPlotAssignment"), out int mainFarmPlot)
                 && mainFarmPlot is >= 1 and <= 12)
             {
-                int plotTop = (mainFarmPlot - 1) * 18;
+                int plotTop = (mainFarmPlot - 1) * GardenerScopeLogic.MainFarmPlotHeight;
                 mainFarmTop = plotTop;
                 ListFarm(Game1.getFarm(), tile => tile.X is >= 5 and < 39
-                    && tile.Y >= plotTop && tile.Y < plotTop + 18, lodgeKey, items);
+                    && tile.Y >= plotTop && tile.Y < plotTop + GardenerScopeLogic.MainFarmPlotHeight, lodgeKey, items);
             }
 
             // Main Farm may not have lodge modData, but its pots are still the saved
@@ -138,8 +138,8 @@ internal sealed class DailyWorkloadTracker
         Farmer? owner = GetOwner(homestead);
         if (owner is not null && int.TryParse(owner.modData.GetValueOrDefault("dortatro.QuantumFarm/MainFarmPlotAssignment"), out int mainFarmPlot) && mainFarmPlot is >= 1 and <= 12)
         {
-            int plotTop = (mainFarmPlot - 1) * 18;
-            CountFarm(Game1.getFarm(), tile => tile.X is >= 5 and < 39 && tile.Y >= plotTop && tile.Y < plotTop + 18, counts);
+            int plotTop = (mainFarmPlot - 1) * GardenerScopeLogic.MainFarmPlotHeight;
+            CountFarm(Game1.getFarm(), tile => tile.X is >= 5 and < 39 && tile.Y >= plotTop && tile.Y < plotTop + GardenerScopeLogic.MainFarmPlotHeight, counts);
         }
         if (owner is not null)
         {
@@ -307,7 +307,7 @@ internal sealed class DailyWorkloadTracker
                 Add(items, lodgeKey, "Trees and tappers", "Gather fruit", farm, tile, fruitTree.fruit.FirstOrDefault()?.QualifiedItemId);
             }
             else if (feature is Tree wildTree
-                && GardenerTreeLogic.ShouldRemove(wildTree.growthStage.Value, 5, GardenerTreeLogic.IsPlayerProtected(wildTree.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/ManualSapling"))))
+                && GardenerTreeLogic.ShouldRemove(wildTree.growthStage.Value, Tree.treeStage, GardenerTreeLogic.IsPlayerProtected(wildTree.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/ManualSapling"))))
             {
                 Add(items, lodgeKey, "Forage and grounds", "Clear wild seedling", farm, tile, wildTree.GetData()?.SeedItemId);
             }
@@ -398,7 +398,7 @@ internal sealed class DailyWorkloadTracker
             }
 
             GameLocation animalLocation = animal.currentLocation ?? farm;
-            Vector2 tile = animal.Position / 64f;
+            Vector2 tile = animal.Position / Game1.tileSize;
             if (!animal.wasPet.Value)
             {
                 Add(items, lodgeKey, "Animal care", "Pet animal", animalLocation, tile, animal.displayName);
@@ -437,11 +437,11 @@ internal sealed class DailyWorkloadTracker
         GameLocation? location = animal.currentLocation;
         if (location is null || location == farm)
         {
-            return animal.Position / 64f;
+            return animal.Position / Game1.tileSize;
         }
 
         Building? building = farm.buildings.FirstOrDefault(candidate => candidate.GetIndoors() == location);
-        return building is null ? animal.Position / 64f : building.getPointForHumanDoor().ToVector2();
+        return building is null ? animal.Position / Game1.tileSize : building.getPointForHumanDoor().ToVector2();
     }
 
     private static string? Qualify(string? itemId)
@@ -532,7 +532,7 @@ internal sealed class DailyWorkloadTracker
         if (item.Action == "Replenish bait")
         {
             return supply is not null && supply.Items.Any(value => value is not null && value.Stack > 0
-                && CrabberLogic.IsUsableBait(value.QualifiedItemId, value.Category, -21, value.HasContextTag("bait_item")))
+                && CrabberLogic.IsUsableBait(value.QualifiedItemId, value.Category, StardewValley.Object.baitCategory, value.HasContextTag("bait_item")))
                 ? (true, null)
                 : (false, "waiting for bait in SUPPLIES");
         }

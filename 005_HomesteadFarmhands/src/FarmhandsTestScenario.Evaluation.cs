@@ -84,7 +84,7 @@ internal sealed partial class FarmhandsTestScenario
 		Check("rancher petted every animal", farm.getAllFarmAnimals().All(animal => animal.wasPet.Value), failures, ref passes);
 		Check("rancher fed every animal using silo hay or pasture grass", farm.getAllFarmAnimals().All(animal => animal.fullness.Value == 255), failures, ref passes);
 		Check("each silo definition holds one full 999-hay stack",
-			Game1.buildingData.TryGetValue("Silo", out BuildingData siloData) && siloData.HayCapacity == 999,
+			Game1.buildingData.TryGetValue("Silo", out BuildingData siloData) && siloData.HayCapacity == FarmhandAnimalCarePolicy.SiloCapacity,
 			failures, ref passes);
 		Check(
 			"rancher used pasture grass after the hay supply ran out",

@@ -103,7 +103,7 @@ namespace HomesteadFarmhands
             protectedSeedling.modData["garnovex.HomesteadFarmhands/ManualSapling"] = "player";
             farm.terrainFeatures.Add(tiles[5], protectedSeedling);
 
-            var tapped = new Tree("1", 5, false);
+            var tapped = new Tree(Tree.bushyTree, Tree.treeStage, false);
             tapped.modData[FixtureKey] = "tapped-tree";
             tapped.hasMoss.Value = true;
             farm.terrainFeatures.Add(tiles[6], tapped);
@@ -194,7 +194,7 @@ namespace HomesteadFarmhands
             forage.modData[FixtureKey] = "homestead-forage";
             farm.Objects.Add(tiles[1], forage);
 
-            var grass = new Grass(1, 4);
+            var grass = new Grass(Grass.springGrass, 4);
             grass.modData[FixtureKey] = "rancher-grass";
             farm.terrainFeatures.Add(tiles[2], grass);
 
@@ -230,7 +230,7 @@ namespace HomesteadFarmhands
         {
             foreach (var tile in tiles)
             {
-                var grass = new Grass(1, 4);
+                var grass = new Grass(Grass.springGrass, 4);
                 grass.modData[FixtureKey] = "rancher-grass";
                 farm.terrainFeatures.Add(tile, grass);
             }

@@ -45,7 +45,7 @@ internal sealed partial class FarmhandsTestScenario
 
     private static void AddDirt(GameLocation location, Vector2 tile, String tag, Action<Crop> configure)
     {
-        var dirt = new HoeDirt(0, location)
+        var dirt = new HoeDirt(HoeDirt.dry, location)
         {
             modData = { [FixtureKey] = tag },
             crop = new("472", (Int32)tile.X, (Int32)tile.Y, location),
@@ -56,7 +56,7 @@ internal sealed partial class FarmhandsTestScenario
 
     private static void AddEmptyDirt(GameLocation location, Vector2 tile, String tag)
     {
-        location.terrainFeatures.Add(tile, new HoeDirt(0, location) { modData = { [FixtureKey] = tag } });
+        location.terrainFeatures.Add(tile, new HoeDirt(HoeDirt.dry, location) { modData = { [FixtureKey] = tag } });
     }
 
     private static void AddTaggedObject(GameLocation location, Vector2 tile, String id, String tag)
@@ -168,7 +168,7 @@ internal sealed partial class FarmhandsTestScenario
         return x > 0 && y > 0 && x < width - 1 && y < height - 1
             && !location.Objects.ContainsKey(tile)
             && !location.terrainFeatures.ContainsKey(tile)
-            && !location.furniture.Any(furniture => furniture.GetBoundingBox().Contains(x * 64 + 32, y * 64 + 32))
+            && !location.furniture.Any(furniture => furniture.GetBoundingBox().Contains(x * Game1.tileSize + 32, y * Game1.tileSize + 32))
             && location.Map.GetLayer("Back")?.Tiles[x, y] is not null
             && location.Map.GetLayer("Buildings")?.Tiles[x, y] is null;
     }
@@ -195,7 +195,7 @@ internal sealed partial class FarmhandsTestScenario
             .FirstOrDefault(tile => relayHouse.isTileOnMap(tile) && relayHouse.isTilePassable(tile) && !relayHouse.Objects.ContainsKey(tile));
         if (safeTile == Vector2.Zero) safeTile = relayHouse.getEntryLocation().ToVector2();
         if (ReferenceEquals(Game1.currentLocation, relayHouse)) Game1.player.setTileLocation(safeTile);
-        else Game1.warpFarmer(relayHouse.NameOrUniqueName, (Int32)safeTile.X, (Int32)safeTile.Y, 2);
+        else Game1.warpFarmer(relayHouse.NameOrUniqueName, (Int32)safeTile.X, (Int32)safeTile.Y, Game1.down);
     }
 
     private static IEnumerable<Vector2> AllMapTiles(GameLocation location)

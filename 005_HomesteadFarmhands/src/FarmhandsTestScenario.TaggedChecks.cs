@@ -148,7 +148,7 @@ namespace HomesteadFarmhands
         private static bool TaggedCrabPotsAreHarvestedAndDeluxeBaited()
         {
             CrabPot[] pots = Game1.locations.SelectMany(location => location.Objects.Values).OfType<CrabPot>().Where(pot => pot.modData.ContainsKey(FixtureKey)).ToArray();
-            return pots.Length == 3 && pots.All(pot => pot.heldObject.Value == null && !pot.readyForHarvest.Value && (pot.bait.Value as SObject)?.QualifiedItemId == "(O)DeluxeBait");
+            return pots.Length == 3 && pots.All(pot => pot.heldObject.Value == null && !pot.readyForHarvest.Value && pot.bait.Value?.QualifiedItemId == "(O)DeluxeBait");
         }
 
         private static bool TaggedCrabPotsAreHarvestedButAwaitingBait()

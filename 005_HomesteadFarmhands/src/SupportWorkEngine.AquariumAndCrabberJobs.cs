@@ -378,7 +378,7 @@ internal sealed partial class SupportWorkEngine
     {
         job.Stage = stage;
         var distance = WorkerRoutePlanner.GetLocationRouteDistance(location, start, goal);
-        job.TicksRemaining = WorkerTravelLogic.GetWaypointTravelTicks(Math.Max(1, distance), 64, 3);
+        job.TicksRemaining = WorkerTravelLogic.GetWaypointTravelTicks(Math.Max(1, distance), Game1.tileSize, 3);
         job.Lodge.modData[FarmhandData.RolePhaseKey("Crabber")] = phase;
         job.Lodge.modData[FarmhandData.RoleLocationKey("Crabber")] = location.NameOrUniqueName;
         job.Lodge.modData[FarmhandData.RoleStartKey("Crabber")] = $"{start.X},{start.Y}";

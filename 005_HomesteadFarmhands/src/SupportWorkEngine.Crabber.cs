@@ -121,7 +121,7 @@ namespace HomesteadFarmhands
 
         private void RecordCrabPotCatch(Farmer owner, Item catchItem)
         {
-            owner.gainExperience((int)StardewValley.Farmer.fishingSkill, 5);
+            owner.gainExperience(StardewValley.Farmer.fishingSkill, 5);
             if (!DataLoader.Fish(Game1.content).TryGetValue(catchItem.ItemId, out var rawFishData))
             {
                 return;

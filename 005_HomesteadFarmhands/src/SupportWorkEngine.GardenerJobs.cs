@@ -134,7 +134,7 @@ internal sealed partial class SupportWorkEngine
             {
                 Tree { hasMoss.Value: true } => GardenerTaskKind.TreeMoss,
                 FruitTree { fruit.Count: > 0 } => GardenerTaskKind.FruitTree,
-                Tree wild when GardenerTreeLogic.ShouldRemove(wild.growthStage.Value, 5, GardenerTreeLogic.IsPlayerProtected(wild.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/ManualSapling"))) => GardenerTaskKind.WildSeedling,
+                Tree wild when GardenerTreeLogic.ShouldRemove(wild.growthStage.Value, Tree.treeStage, GardenerTreeLogic.IsPlayerProtected(wild.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/ManualSapling"))) => GardenerTaskKind.WildSeedling,
                 _ => (GardenerTaskKind?)null,
             }))
             .Concat(farm.Objects.Pairs.Where(pair => InScope(pair.Key)).Select(pair => (pair.Key, Kind: IsBrokenFence(pair.Value) ? GardenerTaskKind.FenceRepair

@@ -133,7 +133,7 @@ namespace HomesteadFarmhands
 
             if (!job.Farm.terrainFeatures.TryGetValue(task.Tile, out TerrainFeature seedling) ||
                 seedling is not Tree seedlingTree ||
-                !GardenerTreeLogic.ShouldRemove(seedlingTree.growthStage.Value, 5, GardenerTreeLogic.IsPlayerProtected(seedlingTree.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/ManualSapling"))))
+                !GardenerTreeLogic.ShouldRemove(seedlingTree.growthStage.Value, Tree.treeStage, GardenerTreeLogic.IsPlayerProtected(seedlingTree.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/ManualSapling"))))
                 return true;
             string seedId = seedlingTree.GetData()?.SeedItemId;
             if (!string.IsNullOrWhiteSpace(seedId))
@@ -305,12 +305,12 @@ namespace HomesteadFarmhands
                 || !int.TryParse(owner.modData.GetValueOrDefault("dortatro.QuantumFarm/MainFarmPlotAssignment"), out int assignment)
                 || assignment < 1 || assignment > 12)
                 return false;
-            top = (assignment - 1) * 18;
+            top = (assignment - 1) * GardenerScopeLogic.MainFarmPlotHeight;
             origin = new Point(21, top + 16);
             return true;
         }
         private static int GetGardenerTravelTicks(Farm farm, Point start, Point target)
-            => WorkerTravelLogic.GetWaypointTravelTicks(WorkerRoutePlanner.GetGardenerRouteDistance(farm, start, target), 64, 3);
+            => WorkerTravelLogic.GetWaypointTravelTicks(WorkerRoutePlanner.GetGardenerRouteDistance(farm, start, target), Game1.tileSize, 3);
         private List<StardewValley.Buildings.Building> GetAssignedGreenhouses(Farm farm, StardewValley.Buildings.Building lodge)
             => farm.buildings
                 .Where(building => (building is GreenhouseBuilding

@@ -155,7 +155,7 @@ internal sealed partial class SupportWorkEngine
                     {
                         if (supply.Items.OfType<Hoe>().Any())
                         {
-                            dirt = new(0, indoors);
+                            dirt = new(HoeDirt.dry, indoors);
                             indoors.terrainFeatures.Add(position, dirt);
                             hoed++;
                         }
@@ -416,8 +416,7 @@ internal sealed partial class SupportWorkEngine
 
     private static Farmer? GetOwner(Farm farm)
     {
-        string? rawOwnerId = farm.modData.GetValueOrDefault("dortatro.QuantumFarm/OwnerId");
-        if (!long.TryParse(rawOwnerId, out long ownerId))
+        if (!long.TryParse(farm.modData.GetValueOrDefault("dortatro.QuantumFarm/OwnerId"), out long ownerId))
         {
             return null;
         }

@@ -157,12 +157,12 @@ internal sealed partial class SupportWorkEngine
     private static int GetRancherTravelTicks(Farm farm, Point start, Point target)
     {
         int distance = WorkerRoutePlanner.GetGardenerRouteDistance(farm, start, target);
-        return WorkerTravelLogic.GetWaypointTravelTicks(distance, 64, 3);
+        return WorkerTravelLogic.GetWaypointTravelTicks(distance, Game1.tileSize, 3);
     }
     private int GetFarmTravelTicks(Farm farm, Point start, Point target)
     {
         int distance = WorkerRoutePlanner.GetRouteDistance(farm, start, target, config.MaximumBuildingDetourTiles);
-        return WorkerTravelLogic.GetWaypointTravelTicks(distance, 64, 3);
+        return WorkerTravelLogic.GetWaypointTravelTicks(distance, Game1.tileSize, 3);
     }
     private bool QueueCrabber(Farm farm, Building lodge, Chest supply, Chest harvest)
     {

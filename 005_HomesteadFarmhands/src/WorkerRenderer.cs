@@ -63,7 +63,7 @@ internal sealed class WorkerRenderer
                         : new Point(exterior.X + Array.IndexOf(FarmhandData.WorkerSlots, worker) - 1, exterior.Y);
                     if (!avatars.TryGetValue(key, out AvatarState? avatar))
                     {
-                        avatar = CreateAvatar(building, worker, exterior.ToVector2() * 64f, farm.NameOrUniqueName);
+                        avatar = CreateAvatar(building, worker, exterior.ToVector2() * Game1.tileSize, farm.NameOrUniqueName);
                         avatars[key] = avatar;
                     }
                     MoveAlongRoute(avatar, farm, target, role is "Gardener" or "Rancher");
@@ -87,7 +87,7 @@ internal sealed class WorkerRenderer
                     if (!avatars.TryGetValue(key, out AvatarState? avatar) ||
                         !string.Equals(avatar.LocationName, farm.NameOrUniqueName, StringComparison.Ordinal))
                     {
-                        avatar = CreateAvatar(building, worker, start.ToVector2() * 64f, farm.NameOrUniqueName);
+                        avatar = CreateAvatar(building, worker, start.ToVector2() * Game1.tileSize, farm.NameOrUniqueName);
                         avatars[key] = avatar;
                     }
                     MoveAlongRoute(avatar, farm, target, role is "Gardener" or "Rancher");
@@ -114,7 +114,7 @@ internal sealed class WorkerRenderer
             if (!avatars.TryGetValue(key, out AvatarState? avatar) ||
                 !string.Equals(avatar.LocationName, location, StringComparison.Ordinal))
             {
-                avatar = CreateAvatar(building, worker, start.ToVector2() * 64f, location);
+                avatar = CreateAvatar(building, worker, start.ToVector2() * Game1.tileSize, location);
                 avatars[key] = avatar;
             }
             MoveAlongLocationRoute(avatar, Game1.currentLocation, target);
@@ -150,7 +150,7 @@ internal sealed class WorkerRenderer
                 Point? plannedStart = FarmhandData.TryParsePoint(building.modData.GetValueOrDefault(FarmhandData.RoleStartKey(capability)), out Point parsedStart) ? parsedStart : null;
                 Point? plannedTarget = FarmhandData.TryParsePoint(building.modData.GetValueOrDefault(FarmhandData.RoleTargetKey(capability)), out Point parsedTarget) ? parsedTarget : null;
                 string? assignedLocation = building.modData.GetValueOrDefault(FarmhandData.RoleLocationKey(capability));
-                var plannedRoute = avatar?.Route as IReadOnlyList<Point> ?? GetExpectedRoute(assignedLocation, plannedStart, plannedTarget, capability);
+                var plannedRoute = avatar?.Route ?? GetExpectedRoute(assignedLocation, plannedStart, plannedTarget, capability);
                 snapshots.Add(new WorkerMovementSnapshot
                 {
                     WorkerKey = workerKey,
@@ -169,7 +169,7 @@ internal sealed class WorkerRenderer
                     AnimationPhase = avatar?.LastAnimationPhase ?? 0,
                     AnimationFrame = avatar?.LastAnimationFrame ?? 0,
                     AnimationOffsetY = avatar?.LastAnimationOffsetY ?? 0,
-                    Facing = avatar?.Facing ?? 2,
+                    Facing = avatar?.Facing ?? Game1.down,
                     ActualPosition = avatar?.Position,
                     RouteIndex = avatar?.RouteIndex ?? 0,
                     RouteCount = avatar?.Route.Count ?? 0,
@@ -288,7 +288,7 @@ internal sealed class WorkerRenderer
         {
             string label = $"Remaining Funds: {FarmhandData.GetPayrollBalance(building):N0}G";
             Vector2 size = Game1.smallFont.MeasureString(label) * 1.5f;
-            var position = new Vector2((building.tileX.Value + building.tilesWide.Value / 2f) * 64f, building.tileY.Value * 64 - 12);
+            var position = new Vector2((building.tileX.Value + building.tilesWide.Value / 2f) * Game1.tileSize, building.tileY.Value * Game1.tileSize - 12);
             Vector2 local = Game1.GlobalToLocal(Game1.viewport, position);
             Vector2 textPosition = new(local.X - size.X / 2f, local.Y - size.Y);
             var backdrop = new Rectangle((int)textPosition.X - 8, (int)textPosition.Y - 3, (int)size.X + 16, (int)size.Y + 6);
@@ -313,21 +313,21 @@ internal sealed class WorkerRenderer
         var sprite = new AnimatedSprite
         {
             spriteTexture = GetTexture(building, worker),
-            framesPerAnimation = 4,
+            framesPerAnimation = WorkerAnimationLogic.FramesPerDirection,
             interval = 175f
         };
         sprite.SpriteWidth = 16;
         sprite.SpriteHeight = 32;
         sprite.loadedTexture = sprite.textureName.Value;
         sprite.CurrentFrame = 0;
-        sprite.faceDirection(WorkerAnimationLogic.GetAuthoredSpriteFacing(2));
-        return new AvatarState { Position = position, Facing = 2, LocationName = locationName, Sprite = sprite };
+        sprite.faceDirection(WorkerAnimationLogic.GetAuthoredSpriteFacing(Game1.down));
+        return new AvatarState { Position = position, Facing = Game1.down, LocationName = locationName, Sprite = sprite };
     }
     private void MoveAlongLocationRoute(AvatarState avatar, GameLocation location, Point target)
     {
         if (avatar.RouteTarget != target)
         {
-            var start = new Point((int)Math.Round(avatar.Position.X / 64f), (int)Math.Round(avatar.Position.Y / 64f));
+            var start = new Point((int)Math.Round(avatar.Position.X / Game1.tileSize), (int)Math.Round(avatar.Position.Y / Game1.tileSize));
             avatar.Route = WorkerRoutePlanner.GetLocationRoute(location, start, target).Skip(1).ToArray();
             avatar.RouteIndex = 0;
             avatar.RouteTarget = target;
@@ -338,7 +338,7 @@ internal sealed class WorkerRenderer
     {
         if (avatar.RouteTarget != target)
         {
-            var start = new Point((int)Math.Round(avatar.Position.X / 64f), (int)Math.Round(avatar.Position.Y / 64f));
+            var start = new Point((int)Math.Round(avatar.Position.X / Game1.tileSize), (int)Math.Round(avatar.Position.Y / Game1.tileSize));
             avatar.Route = (constrainToVisibleWalkableArea ? WorkerRoutePlanner.GetGardenerRoute(farm, start, target) : WorkerRoutePlanner.GetRoute(farm, start, target, this.config.MaximumBuildingDetourTiles)).Skip(1).ToArray();
             avatar.RouteIndex = 0; avatar.RouteTarget = target;
         }
@@ -355,7 +355,7 @@ internal sealed class WorkerRenderer
         // animation with that same moved distance.
         while (speed > 0)
         {
-            Vector2 destination = avatar.RouteIndex < avatar.Route.Count ? avatar.Route[avatar.RouteIndex].ToVector2() * 64f : target.ToVector2() * 64f;
+            Vector2 destination = avatar.RouteIndex < avatar.Route.Count ? avatar.Route[avatar.RouteIndex].ToVector2() * Game1.tileSize : target.ToVector2() * Game1.tileSize;
             Vector2 delta = destination - avatar.Position;
             float axisDistance = Math.Abs(delta.X) > 0.01f ? Math.Abs(delta.X) : Math.Abs(delta.Y);
             if (axisDistance <= 0.01f)
@@ -436,7 +436,7 @@ internal sealed class WorkerRenderer
     {
         string target = avatar.RouteTarget is { } point ? $"{point.X},{point.Y}" : "none";
         this.monitor.Log(
-            $"Farmhand avatar [{key}]: position={avatar.Position.X / 64f:0.00},{avatar.Position.Y / 64f:0.00}, " +
+            $"Farmhand avatar [{key}]: position={avatar.Position.X / Game1.tileSize:0.00},{avatar.Position.Y / Game1.tileSize:0.00}, " +
                                      $"target={target}, routeStep={avatar.RouteIndex}/{avatar.Route.Count}, moving={avatar.Moving}.",
                                  LogLevel.Info);
     }
