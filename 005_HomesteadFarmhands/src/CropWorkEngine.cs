@@ -770,7 +770,7 @@ namespace HomesteadFarmhands
                     if (desired == WorkResult.Fertilized)
                     {
                         return string.IsNullOrEmpty(dirt.fertilizer.Value)
-                            && FindItem(supply, item => item.Category == StardewValley.Object.fertilizerCategory && item.QualifiedItemId != ItemRegistry.type_object + "805")
+                            && FindItem(supply, IsSoilFertilizer)
                                 is not null;
                     }
                     return desired == WorkResult.Planted
@@ -845,11 +845,7 @@ namespace HomesteadFarmhands
                     && string.IsNullOrEmpty(dirt.fertilizer.Value)
                 )
                 {
-                    Item? fertilizer = FindItem(
-                        supply,
-                        item => item.Category == StardewValley.Object.fertilizerCategory
-                            && item.QualifiedItemId != ItemRegistry.type_object + "805"
-                    );
+                    Item? fertilizer = FindItem(supply, IsSoilFertilizer);
                     if (fertilizer is not null)
                     {
                         dirt.fertilizer.Value = fertilizer.ItemId;
@@ -1227,6 +1223,12 @@ namespace HomesteadFarmhands
             return chest.Items.OfType<TTool>().FirstOrDefault();
         }
 
+        /// <summary>A fertilizer for soil: tree fertilizer shares the category but does nothing on crop soil.</summary>
+        internal static bool IsSoilFertilizer(Item item)
+        {
+            return item.Category == StardewValley.Object.fertilizerCategory && item.QualifiedItemId != ItemRegistry.type_object + "805";
+        }
+
         private static Item? FindItem(Chest chest, Func<Item, bool> predicate)
         {
             return chest.Items.FirstOrDefault(item =>
@@ -1274,11 +1276,7 @@ namespace HomesteadFarmhands
             {
                 WorkResult.Hoed => FindTool<Hoe>(supply),
                 WorkResult.Planted => FindPlantableSeed(supply, farm, target),
-                WorkResult.Fertilized => FindItem(
-                    supply,
-                    item => item.Category == StardewValley.Object.fertilizerCategory
-                        && item.QualifiedItemId != ItemRegistry.type_object + "805"
-                ),
+                WorkResult.Fertilized => FindItem(supply, IsSoilFertilizer),
                 WorkResult.Watered => FindTool<WateringCan>(supply),
                 _ => null,
             };

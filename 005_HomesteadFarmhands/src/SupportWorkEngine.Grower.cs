@@ -181,7 +181,7 @@ internal sealed partial class SupportWorkEngine
 
                     if (dirt.crop is null)
                     {
-                        Item? fertilizer = supply.Items.FirstOrDefault(item => item?.Category == StardewValley.Object.fertilizerCategory && item.QualifiedItemId != ItemRegistry.type_object + "805" && item.Stack > 0);
+                        Item? fertilizer = supply.Items.FirstOrDefault(item => item is not null && CropWorkEngine.IsSoilFertilizer(item) && item.Stack > 0);
                         if (string.IsNullOrEmpty(dirt.fertilizer.Value) && fertilizer is not null)
                         {
                             dirt.fertilizer.Value = fertilizer.ItemId;
