@@ -69,10 +69,6 @@ namespace QuantumCarpentry.Patches
 
             try
             {
-                var config = ModEntry.GetConfig();
-                if (config == null)
-                    return;
-
                 if (wasUnderConstructionBeforeDayUpdate && __instance.daysOfConstructionLeft.Value == 0)
                 {
                     var notifConfig = ModEntry.GetConfig();
