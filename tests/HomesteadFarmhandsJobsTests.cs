@@ -192,12 +192,13 @@ public class HomesteadFarmhandsJobsTests
     public void TheGrowerHarvestsPlantsAndWatersOnlyAnAssignedGreenhouse()
     {
         string[] assign = { "rightclick 44 22", "answer Worker1Menu", "dialogue", "answer AssignGreenhouses" };
-        string[] supplies = { "give (T)Hoe", "give (T)WateringCan", "give 472 10", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "deposit 472", "closemenu" };
+        string[] supplies = { "give (T)Hoe", "give (T)WateringCan", "give 472 10", "give 368 1", "rightclick 40 22", "deposit (T)Hoe", "deposit (T)WateringCan", "deposit 472", "deposit 368", "closemenu" };
         string[] work = { "time 0700", "ticks 6000", "dirt Greenhouse", "chest Homestead1 46 22" };
         string[] ripe = { "warp Greenhouse 5 5", "crop 20 5 472 ripe", "hs_warp 1" };
         var assigned = Run(ripe.Concat(HireOne).Concat(assign).Concat(supplies).Concat(work).ToArray());
         var unassigned = Run(ripe.Concat(HireOne).Concat(supplies).Concat(work).ToArray());
-        Assert.Equal(10, assigned.Lines("[Dirt]").Count(l => l.EndsWith(": wet, crop 472 phase 0")));
+        Assert.Equal(10, assigned.Lines("[Dirt]").Count(l => l.Contains(": wet, crop 472 phase 0")));
+        Assert.Contains("[Dirt] 0,0: wet, crop 472 phase 0, fertilizer (O)368", assigned.Output); // the game's fertilizer checks read the qualified id
         Assert.Contains("[Dirt] 20,5: dry, no crop", assigned.Output);
         Assert.Equal("[Chest] Homestead1 46,22: (O)24 Parsnip x1", assigned.Lines("[Chest]").Last());
         Assert.DoesNotContain(unassigned.Lines("[Dirt]"), l => l.Contains(": wet"));

@@ -848,7 +848,7 @@ namespace HomesteadFarmhands
                     Item? fertilizer = FindItem(supply, IsSoilFertilizer);
                     if (fertilizer is not null)
                     {
-                        dirt.fertilizer.Value = fertilizer.ItemId;
+                        dirt.fertilizer.Value = fertilizer.QualifiedItemId;
                         ConsumeOne(supply, fertilizer);
                         return WorkResult.Fertilized;
                     }

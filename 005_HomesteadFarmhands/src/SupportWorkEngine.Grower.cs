@@ -184,7 +184,7 @@ internal sealed partial class SupportWorkEngine
                         Item? fertilizer = supply.Items.FirstOrDefault(item => item is not null && CropWorkEngine.IsSoilFertilizer(item) && item.Stack > 0);
                         if (string.IsNullOrEmpty(dirt.fertilizer.Value) && fertilizer is not null)
                         {
-                            dirt.fertilizer.Value = fertilizer.ItemId;
+                            dirt.fertilizer.Value = fertilizer.QualifiedItemId;
                             ConsumeOne(supply, fertilizer);
                             fertilized++;
                         }

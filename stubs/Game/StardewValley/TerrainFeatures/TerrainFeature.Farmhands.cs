@@ -27,7 +27,7 @@ namespace StardewValley.TerrainFeatures
         public Crop? crop { get => this.netCrop.Value; set => this.netCrop.Value = value!; }
 
         public override bool isPassable(Character? c = null) => true;
-        public int GetFertilizerQualityBoostLevel() => this.fertilizer.Value switch { "(O)368" or "368" => 1, "(O)369" or "369" => 2, "(O)919" or "919" => 3, _ => 0 };
+        public int GetFertilizerQualityBoostLevel() => this.fertilizer.Value switch { "(O)368" => 1, "(O)369" => 2, "(O)919" => 3, _ => 0 };
         public void destroyCrop(bool showAnimation) => this.crop = null;
 
         /// <summary>Plants a seed whose crop data exists; a fertilizer goes into the soil instead.</summary>
