@@ -48,13 +48,13 @@ public class QuantumFarmApiTests
     {
         var host = HostRun.QuantumFarm();
         host.Run("weather Storm", "endday", "hs_warp 1", "give (BC)9", "place (BC)9 60 25", "time 2400", "objects Homestead1",
-            "plant 745 40 30 8 8 3", "endday", "crops Homestead1", "learnrecipe Scarecrow", "endday", "crops Homestead1",
+            "plant 745 40 30 8 8 3", "endday", "crops Homestead1", "learnrecipe Scarecrow", "endday", "endday", "crops Homestead1",
             "hs_warp 2", "plant 745 0 0 80 16 3", "endday", "terrain Homestead2",
             "eventseen 992553", "ticks 120", "recipes", "farmselect", "addlocation Custom_JenkinsHouse", "schedule Victor");
         Assert.Contains("[Object] Lightning Rod at Homestead1 60,25 holding Battery Pack", host.Output);
         string[] crops = host.Lines("[Crops] Homestead1");
         Assert.StartsWith("[Crops] Homestead1: 64 crops", crops[0]); // no crows before anyone knows the Scarecrow recipe
-        Assert.DoesNotContain("64 crops", crops[1]);
+        Assert.DoesNotContain("64 crops", crops[1]); // each crow comes at 30 %: the save's second night brings one
         Assert.Matches(@"\[Terrain\] Grass \d+, HoeDirt 1280", host.Output); // weeds only beside the full field
         Assert.Contains("[Player] crafting recipes: Scarecrow, Furnace", host.Output);
         Assert.Contains("[Menu] farm type ModFarm_FrontierFarm: icon 44x40, source 44x40, scale 2", host.Output);

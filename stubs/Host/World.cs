@@ -131,6 +131,7 @@ namespace StardewHost
             Game1.weatherForTomorrow = "Sun";
             Game1.timeOfDay = 600;
             Game1.stats.DaysPlayed++;
+            Game1.random = Utility.CreateDaySaveRandom(); // the game seeds the night's rolls, such as the crows, from the save and the day
             Game1.player.team.sharedDailyLuck.Value = Utility.CreateDaySaveRandom().Next(-100, 101) / 1000.0;
             var locations = new List<GameLocation>(); // with the buildings' interiors, where the animals live
             Utility.ForEachLocation(l => { if (!locations.Contains(l)) locations.Add(l); return true; });
